@@ -1,0 +1,256 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
+
+namespace Tunnel.OneCd;
+
+public static partial class DirectRecipes
+{
+    /// <summary>
+    /// Извлекает ГТД-документы из .1CD: документ «ГТДИмпорт», проведённый, не помеченный на удаление,
+    /// чья дата попадает в [from, конец дня to]. Табличные части «Разделы» и «Товары».
+    /// Контрагент резолвится через справочник контрагентов; если партия товара — «ПоступлениеТоваровУслуг»,
+    /// контрагент берётся из этого документа. Номер ГТД — по справочнику «НомераГТД».
+    /// </summary>
+    public static GtdDocResult GtdDocs(string oneCdPath, DateTime from, DateTime to)
+    {
+        var env = GetEnv(oneCdPath);
+        var db = env.Db;
+        var meta = env.Meta();
+        var result = new GtdDocResult(new List<GtdDocItem>());
+        var doc = meta.FindObject("Document", "ГТДИмпорт");
+        if (doc == null || !db.Tables.TryGetValue(doc.Physical, out var t)) return result;
+        var pairs = meta.AttrFieldPairs(doc.Uuid);
+
+        // Upper bound is exclusive midnight after the to date, so the whole last day is included
+        // whatever time of day to carries.
+        var hi = to.Date.AddDays(1);
+
+        // First pass: select candidate documents only (kept small), keyed by _IDRRef hex.
+        var numkey = t.Fields.Keys.FirstOrDefault(k => k.Equals("_NUMBER", StringComparison.OrdinalIgnoreCase)) ?? "_NUMBER";
+        var datek = t.Fields.Keys.FirstOrDefault(k => k.Equals("_DATE_TIME", StringComparison.OrdinalIgnoreCase)) ?? "_DATE_TIME";
+        var fldKonter = FindFldCol(t, pairs, "RREF", "Контрагент");
+        var fldNumberGtd = FindFldCol(t, pairs, "RREF", "НомерГТД");
+        var fldValuta = FindFldCol(t, pairs, "RREF", "ВалютаДокумента");
+        var fldKurs = FindFldCol(t, pairs, "", "КурсДокумента", "КурсВзаиморасчетов");
+        var fldSbor = FindFldCol(t, pairs, "", "ТаможенныйСбор");
+        var fldShtraf = FindFldCol(t, pairs, "", "ТаможенныйШтраф");
+        // Ставка из представления: первое число с необязательной дробной частью.
+        double RateOf(string repr)
+        {
+            // First number in the text, with a dot or comma decimal. For example "20%" gives 20
+            // and "7,5 %" gives 7.5; no digits gives 0.
+            var m = Regex.Match(repr, @"\d+(?:[.,]\d+)?");
+            return m.Success && double.TryParse(m.Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
+        }
+        string LineCol(IOneCTable tab) => tab.Fields.Keys.FirstOrDefault(k => k.StartsWith("_LineNo", StringComparison.OrdinalIgnoreCase)) ?? "";
+        var selected = new Dictionary<string, (string num, string date, string konter, string gtd, string valuta, decimal kurs, decimal sbor, decimal shtraf)>();
+        foreach (var row in t.Rows())
+        {
+            if (row.IsEmpty) continue;
+            if (row.GetBool("_MARKED") == true) continue;
+            // The posted check applies only when the table has a _POSTED column; otherwise every
+            // unmarked row in range is taken.
+            if (t.Fields.ContainsKey("_POSTED") && row.GetBool("_POSTED") != true) continue;
+            var dt = row.GetDateTime(datek);
+            if (dt == null || dt < from || dt >= hi) continue;
+            var key = Hex(row.GetRawBytes("_IDRREF"));
+            // A reference is expected as 16 bytes, which is 32 hex characters; rows with any other
+            // length are dropped.
+            if (key.Length != 32) continue;
+            // Same _IDRRef read twice keeps the later row.
+            selected[key] = (
+                (row.GetString(numkey) ?? "").Trim(),
+                dt.Value.ToString("yyyy-MM-dd"),
+                fldKonter.Length > 0 ? Hex(row.GetRawBytes(fldKonter)) : "",
+                fldNumberGtd.Length > 0 ? Hex(row.GetRawBytes(fldNumberGtd)) : "",
+                fldValuta.Length > 0 ? Hex(row.GetRawBytes(fldValuta)) : "",
+                fldKurs.Length > 0 ? row.GetNumeric(fldKurs) : 0m,
+                fldSbor.Length > 0 ? row.GetNumeric(fldSbor) : 0m,
+                fldShtraf.Length > 0 ? row.GetNumeric(fldShtraf) : 0m);
+        }
+        // Nothing in range means the reference tables are not read at all.
+        if (selected.Count == 0) return result;
+
+        // Справочники для резолва ссылок: представления, контрагенты, счета.
+        var g = env.GlobalRepr();
+        Dictionary<string, (string, string)> cpById;
+        // A failure to load counterparties leaves an empty map, so documents are still returned,
+        // just without resolved counterparty codes.
+        try
+        {
+            cpById = env.Cp().CpById;
+        }
+        catch
+        {
+            cpById = new Dictionary<string, (string, string)>();
+        }
+        var accById = env.Core.AccById;
+        var kodByOkpoId = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var okpoObj = meta.FindObject("Reference", "НомераГТД");
+        // Номера ГТД: представление по _DESCRIPTION, иначе по _CODE.
+        if (fldNumberGtd.Length > 0 && okpoObj != null && db.Tables.TryGetValue(okpoObj.Physical, out var ot))
+        {
+            bool hasDesc2 = ot.Fields.ContainsKey("_DESCRIPTION");
+            bool hasCode = ot.Fields.ContainsKey("_CODE");
+            foreach (var row in ot.Rows())
+            {
+                if (row.IsEmpty) continue;
+                var kk = Hex(row.GetRawBytes("_IDRREF"));
+                if (kk.Length != 32) continue;
+                string d2 = hasDesc2 ? (row.GetString("_DESCRIPTION") ?? "").Trim() : "";
+                if (d2.Length == 0 && hasCode) d2 = (row.GetString("_CODE") ?? "").Trim();
+                // Entries with neither description nor code are not stored, so such GTD numbers
+                // resolve to an empty string.
+                if (d2.Length > 0) kodByOkpoId[kk] = d2;
+            }
+        }
+
+        // Табличные части: колонки разрешаются один раз до чтения строк.
+        string ownerCol = doc.Physical + "_IDRREF";
+
+        var vts = meta.VtNums(doc.Uuid);
+        var gtdByOwner = new Dictionary<string, List<(int ln, GtdSecItem it)>>();
+        {
+            var vt20400 = ObjTable(db, doc, vts, "Разделы");
+            if (vt20400 != null)
+            {
+                var vtLine = LineCol(vt20400);
+                var vtTav = FindFldCol(vt20400, pairs, "", "ТаможеннаяСтоимость");
+                var vtRate = FindFldCol(vt20400, pairs, "", "СтавкаПошлины");
+                var vtDuty = FindFldCol(vt20400, pairs, "", "СуммаПошлины");
+                var vtVatAmt = FindFldCol(vt20400, pairs, "", "СуммаНДС");
+                var vtVatRef = FindFldCol(vt20400, pairs, "RREF", "СтавкаНДС");
+                // The numeric VAT-rate column is looked up only when there is no reference column;
+                // with a reference the rate is parsed from its representation.
+                var vtVatRate = vtVatRef.Length > 0 ? "" : FindFldCol(vt20400, pairs, "", "СтавкаНДС");
+                foreach (var row in vt20400.Rows())
+                {
+                    if (row.IsEmpty) continue;
+                    var od = Hex(row.GetRawBytes(ownerCol));
+                    // Rows of documents that did not pass the first-pass filter are skipped, so
+                    // tabular data is collected only for selected documents.
+                    if (!selected.ContainsKey(od)) continue;
+                    var vrate = vtVatRef.Length > 0
+                        ? RateOf(RefRepr(g, db, Hex(row.GetRawBytes(vtVatRef))))
+                        : vtVatRate.Length > 0 ? (double)row.GetNumeric(vtVatRate) : 0;
+                    var itm = new GtdSecItem(
+                        vtTav.Length > 0 ? (double)row.GetNumeric(vtTav) : 0,
+                        vtRate.Length > 0 ? (double)row.GetNumeric(vtRate) : 0,
+                        vtDuty.Length > 0 ? (double)row.GetNumeric(vtDuty) : 0,
+                        vrate,
+                        vtVatAmt.Length > 0 ? (double)row.GetNumeric(vtVatAmt) : 0);
+                    if (!gtdByOwner.TryGetValue(od, out var lst)) gtdByOwner[od] = lst = new List<(int, GtdSecItem)>();
+                    // Without a line-number column, sections are numbered 1, 2, 3 in read order so
+                    // the later OrderBy keeps that order.
+                    lst.Add((vtLine.Length > 0 ? (int)row.GetNumeric(vtLine) : lst.Count + 1, itm));
+                }
+            }
+        }
+
+        // Товары и ссылки на документы партий.
+        var goodsByOwner = new Dictionary<string, List<GtdGoodItem>>();
+        var gtdBatches = new Dictionary<string, (int doc, string payload)>();
+
+        var pn = meta.FindObject("Document", "ПоступлениеТоваровУслуг");
+        {
+            var vt20339 = ObjTable(db, doc, vts, "Товары");
+            if (vt20339 != null)
+            {
+                var lineCol = LineCol(vt20339);
+                var cNom = FindFldCol(vt20339, pairs, "RREF", "Номенклатура");
+                var cQty = FindFldCol(vt20339, pairs, "", "Количество");
+                var cCus = FindFldCol(vt20339, pairs, "", "ФактурнаяСтоимость");
+                var cDut = FindFldCol(vt20339, pairs, "", "СуммаПошлины");
+                var cVat = FindFldCol(vt20339, pairs, "", "СуммаНДС");
+                var cDatRef = FindFldCol(vt20339, pairs, "_RRREF", "ДокументПартии");
+                var cDatTyp = FindFldCol(vt20339, pairs, "_RTREF", "ДокументПартии");
+                var cInvAcc = FindFldCol(vt20339, pairs, "RREF", "СчетУчетаБУ", "СчетУчета");
+                var cVatAcc = FindFldCol(vt20339, pairs, "RREF", "СчетУчетаНДС", "СчетНДС");
+                var cWh = FindFldCol(vt20339, pairs, "RREF", "Склад");
+                foreach (var row in vt20339.Rows())
+                {
+                    if (row.IsEmpty) continue;
+                    var od = Hex(row.GetRawBytes(ownerCol));
+                    if (!selected.ContainsKey(od)) continue;
+
+                    // Goods without a line-number column all get 0, so their order after the
+                    // stable sort is read order.
+                    int ln = lineCol.Length > 0 ? (int)row.GetNumeric(lineCol) : 0;
+                    string batchHex = "";
+                    GtdGoodItem item;
+                    if (cDatRef.Length > 0)
+                    {
+                        var refh = Hex(row.GetRawBytes(cDatRef));
+                        int typ = cDatTyp.Length > 0 ? Be4(row.GetRawBytes(cDatTyp)) : 0;
+                        // A batch reference counts only if it is 16 bytes, has a positive type
+                        // number and is not all zero; anything else leaves the batch label empty.
+                        if (refh.Length == 32 && typ > 0 && refh.Any(ch => ch != '0'))
+                        {
+                            var numBatch = env.Docs().Get(typ, refh);
+                            // Метка документа партии для отображения.
+                            batchHex = numBatch.Length > 0 ? DocLabel(env, typ) + " №" + numBatch : DocLabel(env, typ);
+                            // Партия из «Поступление товаров и услуг»: запоминаем документ из строки с наименьшим номером.
+                            if (pn != null && typ == pn.Num)
+                            {
+                                // Without a line-number column every receipt row gets
+                                // int.MaxValue, so only the first receipt row read for a document
+                                // is kept.
+                                int aln = lineCol.Length > 0 ? ln : int.MaxValue;
+                                // Keeps the receipt reference from the lowest line number per
+                                // document; on equal numbers the earlier row read wins.
+                                if (!gtdBatches.TryGetValue(od, out var prev) || aln < prev.doc) gtdBatches[od] = (aln, refh);
+                            }
+                        }
+                    }
+                    item = new GtdGoodItem(
+                        ln,
+                        cNom.Length > 0 ? RefRepr(g, db, Hex(row.GetRawBytes(cNom))) : "",
+                        cQty.Length > 0 ? (double)row.GetNumeric(cQty) : 0,
+                        cCus.Length > 0 ? (double)row.GetNumeric(cCus) : 0,
+                        cDut.Length > 0 ? (double)row.GetNumeric(cDut) : 0,
+                        cVat.Length > 0 ? (double)row.GetNumeric(cVat) : 0,
+                        batchHex,
+                        cInvAcc.Length > 0 ? AccCode(accById, Hex(row.GetRawBytes(cInvAcc))) : "",
+                        cWh.Length > 0 ? RefRepr(g, db, Hex(row.GetRawBytes(cWh))) : "",
+                        cVatAcc.Length > 0 ? AccCode(accById, Hex(row.GetRawBytes(cVatAcc))) : "");
+                    if (!goodsByOwner.TryGetValue(od, out var glist)) goodsByOwner[od] = glist = new List<GtdGoodItem>();
+                    glist.Add(item);
+                }
+            }
+        }
+        // Контрагенты документов поступления - одним пакетным запросом по ID.
+        var inBatches = pn != null && gtdBatches.Count > 0
+                    ? GtdBatchCpIds(env, pn, gtdBatches.Values.Select(x => x.payload).ToHashSet(StringComparer.OrdinalIgnoreCase))
+                    : new Dictionary<string, string>();
+
+        // Final assembly
+        var outItems = new List<GtdDocItem>();
+        foreach (var (owner, b) in selected)
+        {
+            // Defaults come from the document's own counterparty; the goods-receipt counterparty
+            // below overrides them only when it resolves to a non-empty code.
+            var (contraHex, gtdHex) = KodOkpoOf(cpById, b.konter);
+            string kod = contraHex;
+            string naim = gtdHex;
+            // The GTD number is looked up only for a 32-character reference; otherwise it stays
+            // empty.
+            string areaIn = b.gtd.Length == 32 && kodByOkpoId.TryGetValue(b.gtd, out var ns) ? ns : "";
+            // Если партия из поступления, контрагент берётся из этого документа.
+            if (gtdBatches.TryGetValue(owner, out var gb) && inBatches.TryGetValue(gb.payload, out var givenId))
+            {
+                var (ak, ank) = KodOkpoOf(cpById, givenId);
+                if (ak.Length > 0) { kod = ak; naim = ank; }
+            }
+            gtdByOwner.TryGetValue(owner, out var lst);
+            goodsByOwner.TryGetValue(owner, out var glist);
+            outItems.Add(new GtdDocItem(
+                RefToGuid(owner), b.num, b.date, areaIn, kod, naim,
+                contraHex, RefRepr(g, db, b.valuta), (double)b.kurs, (double)b.sbor, (double)b.shtraf,
+                (lst ?? new List<(int, GtdSecItem)>()).OrderBy(x => x.ln).Select(x => x.it).ToList(),
+                (glist ?? new List<GtdGoodItem>()).OrderBy(x => x.lineNo).ToList()));
+        }
+        // Dates are yyyy-MM-dd strings, so ordinal descending order is newest first; number breaks
+        // ties ordinally, meaning "10" sorts before "9".
+        return new GtdDocResult(outItems.OrderByDescending(x => x.docDate, StringComparer.Ordinal).ThenBy(x => x.docNum, StringComparer.Ordinal).ToList());
+    }
+}
