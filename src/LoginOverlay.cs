@@ -210,7 +210,7 @@ internal sealed class LoginOverlay : Panel
         string setupError = await Portal.AppLoginStartAsync(challenge, Environment.MachineName);
         if (setupError.Length > 0) { Reset(); ShowError(setupError); return; }
 
-        string url = "https://cabinet.example/dallavik/settings/app-login?k=" + challenge;
+        string url = _app.CabinetUrl + "/dallavik/settings/app-login?k=" + challenge;
         try
         {
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });

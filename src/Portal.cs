@@ -23,7 +23,7 @@ internal static class Portal
                                           string accessToken, string? json = null)
     {
         // path is appended to the fixed host as is, so it has to begin with "/".
-        var r = new HttpRequestMessage(method, "https://portal.example" + path);
+        var r = new HttpRequestMessage(method, AppConfig.Current.PortalUrl + path);
         r.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         if (json is not null)
         {
@@ -94,7 +94,7 @@ internal static class Portal
             });
             // Sent without a Bearer header, unlike Req, because the app has no site session at
             // this point.
-            var r = new HttpRequestMessage(HttpMethod.Post, "https://portal.example/api/tunnel/app-login")
+            var r = new HttpRequestMessage(HttpMethod.Post, AppConfig.Current.PortalUrl + "/api/tunnel/app-login")
             {
                 Content = new StringContent(json, Encoding.UTF8, "application/json"),
             };
@@ -119,7 +119,7 @@ internal static class Portal
         try
         {
             var json = JsonSerializer.Serialize(new { loginSecret });
-            var r = new HttpRequestMessage(HttpMethod.Post, "https://portal.example/api/tunnel/app-login")
+            var r = new HttpRequestMessage(HttpMethod.Post, AppConfig.Current.PortalUrl + "/api/tunnel/app-login")
             {
                 Content = new StringContent(json, Encoding.UTF8, "application/json"),
             };

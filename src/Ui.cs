@@ -71,7 +71,7 @@ internal static class Ui
         return child;
     }
 
-    internal static Control[] FitAll(Control host, Control[] children)
+    internal static Control[] FitAll(Control host, params Control[] children)
     {
         foreach (var c in children) Fit(c, host);
         return children;
@@ -97,7 +97,7 @@ internal static class Ui
     {
         // The form is marked before the early return. This way Fit still sees it as processed when
         // K is 1.
-        if (c is Form) _scaled.AddOrUpdate(c, true);
+        if (c is Form) _scaled.GetValue(c, _ => true);
         if (Math.Abs(K - 1.0F) < 0.01F) return;
         // Sizes and locations scale by K. Point-sized fonts already follow the system DPI, so only
         // Fake still has to be applied to them.

@@ -1,0 +1,47 @@
+using Microsoft.Web.WebView2.WinForms;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tunnel.Tests;
+
+/// <summary>Общее для тестов: своя папка данных агента и прокачка сообщений окна.</summary>
+internal static class TestEnv
+{
+    /// <summary>Новая пустая папка данных (config.json) для теста.</summary>
+    public static string NewDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "tunnel-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        AppConfig.Dir = dir;
+        return dir;
+    }
+
+    /// <summary>Крутить цикл сообщений, пока условие не выполнится (или не выйдет время).</summary>
+    public static bool Pump(Func<bool> done, int ms = 10000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(ms);
+        while (!done())
+        {
+            if (DateTime.UtcNow > until) return false;
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        return true;
+    }
+
+    public static IEnumerable<Control> All(Control root)
+    {
+        foreach (Control c in root.Controls)
+        {
+            yield return c;
+            foreach (var x in All(c)) yield return x;
+        }
+    }
+
+    /// <summary>Адрес, открытый во встроенном браузере окна.</summary>
+    public static string PageOf(Control root) =>
+        All(root).OfType<WebView2>().Single().CoreWebView2?.Source ?? "";
+
+    /// <summary>Адрес кабинета-заглушки, запущенной командой тестов (CABINET_URL).</summary>
+    public static string Cabinet => Environment.GetEnvironmentVariable("CABINET_URL") ?? "http://127.0.0.1:5199";
+}
