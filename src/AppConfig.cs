@@ -24,6 +24,8 @@ internal sealed class AppConfig
     // Адреса сайта: портал (привязка баз, вход через сайт) и кабинет (продление ключа канала).
     public string PortalUrl { get; set; } = "https://portal.example";
     public string CabinetUrl { get; set; } = "https://cabinet.example";
+    /// <summary>Хэш пароля доступа к окну настроек; пусто — защиты нет.</summary>
+    public string AccessPasswordHash { get; set; } = "";
     public List<BridgeConfig> Bases { get; set; } = new();
     public UpdateConfig Update { get; set; } = new();
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Tunnel.OneCd.DirectRecipes;
+using static Tunnel.OneCd.DirectRecipes;
 
 namespace Tunnel;
 
@@ -30,12 +30,12 @@ internal sealed class ComOneCReader : IOneCReader
 
     private object? Connect()
     {
-        var comType = Type.GetTypeFromProgID("V83.COMConnector");
+        var comType = OneCPlatform.ComType("V83.COMConnector");
         if (comType is null) return null;
 
         // Values are placed between double quotes in the connection string without escaping, so a
         // quote inside a path or password would break the string.
-        var connStr = _cfg.Kind == ModeKind.File
+        var connStr = _cfg.Kind == BaseKind.File
             ? $"File=\"{_cfg.FilePath}\";Usr=\"{_cfg.OneCUser}\";Pwd=\"{_cfg.OneCPassword}\";"
             : $"Srvr=\"{_cfg.SqlServer}\";Ref=\"{_cfg.SqlBase}\";Usr=\"{_cfg.OneCUser}\";Pwd=\"{_cfg.OneCPassword}\";";
         dynamic connector = Activator.CreateInstance(comType)!;
@@ -47,7 +47,7 @@ internal sealed class ComOneCReader : IOneCReader
     {
         // The ProgID is checked first so a missing connector yields the platform status line
         // instead of a COM error.
-        if (System.Type.GetTypeFromProgID("V83.COMConnector") is null)
+        if (OneCPlatform.ComType("V83.COMConnector") is null)
         {
             info = OneCPlatform.StatusLine();
             return false;
@@ -60,7 +60,7 @@ internal sealed class ComOneCReader : IOneCReader
             var name = Prop(md, "Имя")?.ToString() ?? "?";
             var syn = Prop(md, "Синоним")?.ToString() ?? "";
             var ver = Prop(md, "Версия")?.ToString() ?? "";
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(conn);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(conn)) System.Runtime.InteropServices.Marshal.ReleaseComObject(conn);
             info = $"конфигурация «{name}» {ver}" + (string.IsNullOrEmpty(syn) ? "" : $" ({syn})");
             return true;
         }
@@ -106,7 +106,7 @@ internal sealed class ComOneCReader : IOneCReader
                 // Only the first row is reported in detail as a sample; the totals cover all rows.
                 if (n == 1) first = $"{Prop(sel, "Контрагент")} · ИНН {Prop(sel, "ИНН")} · ИКПУ {ikpu}";
             }
-            Marshal.ReleaseComObject(conn);
+            if (Marshal.IsComObject(conn)) Marshal.ReleaseComObject(conn);
             result = $"{n} строк реализаций · {ikpus.Count} уник. ИКПУ · сумма {sum:N0} · НДС {nds:N0}" +
                      (n > 0 ? $"\n  первая: {first}" : "");
             return true;
@@ -176,7 +176,7 @@ internal sealed class ComOneCReader : IOneCReader
             };
             // The connection is released only on the success path; when a query throws, control
             // goes to the catch without releasing it.
-            Marshal.ReleaseComObject(conn);
+            if (Marshal.IsComObject(conn)) Marshal.ReleaseComObject(conn);
             json = System.Text.Json.JsonSerializer.Serialize(rows, JsonOpts);
             return true;
         }
@@ -199,7 +199,7 @@ internal sealed class ComOneCReader : IOneCReader
     private static string[] AccountsArg(IReadOnlyDictionary<string, string>? args, string[] def)
     {
         if (args is not null && args.TryGetValue("accounts", out var v) && !string.IsNullOrWhiteSpace(v))
-            return v.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            return v.Split(',').Select(s => s.Trim()).Where(s => s != "").ToArray();
         return def;
     }
 

@@ -6,18 +6,27 @@ using Tunnel.OneCd;
 namespace Tunnel;
 
 /// <summary>Читатель 1С без платформы: отчёты строятся прямым чтением файла .1CD.
-/// Продажи, а также проверка базы, файла которой нет, идут через COM-соединение 1С.</summary>
-sealed class DirectOneCReader : IOneCReader
+/// Продажи, а также проверка базы, файла которой нет, идут через COM-соединение 1С.
+/// Те же рецепты по базе MS SQL — SqlOneCReader (другой источник таблиц).</summary>
+class DirectOneCReader : IOneCReader
 {
     private readonly BridgeConfig _cfg;
     private readonly ComOneCReader _com; // для Probe() без файла базы и для ReadSales()
 
     public DirectOneCReader(BridgeConfig cfg) { _cfg = cfg; _com = new ComOneCReader(cfg); }
 
-    private static bool ComAvailable()
-        => Type.GetTypeFromProgID("V83.COMConnector") != null;
+    /// <summary>Чем читаем — для сообщений.</summary>
+    protected virtual string Kind => ".1CD";
 
-    public bool Probe(out string info)
+    private static bool ComAvailable()
+        => OneCPlatform.ComType("V83.COMConnector") != null;
+
+    /// <summary>Источник таблиц для DirectRecipes: путь к файлу .1CD.</summary>
+    protected virtual string Source => Path.Combine(_cfg.FilePath, "1Cv8.1CD");
+
+    protected virtual List<OsvRow> Osv(DateTime from, DateTime to) => OsvDirect.BuildOsv(Source, from, to);
+
+    public virtual bool Probe(out string info)
     {
         // The database file is always looked up as 1Cv8.1CD inside FilePath; every direct recipe
         // reads this same path.
@@ -66,7 +75,7 @@ sealed class DirectOneCReader : IOneCReader
             or "contract_reqs" or "employee_months" or "inventory_count" or "aging_lots"
             or "no_contract_docs" or "account_analysis" or "subconto_turnovers"))
         {
-            json = $"Неизвестный рецепт «{recipe}» — прямое чтение .1CD его не поддерживает. Обновите мост.";
+            json = $"Неизвестный рецепт «{recipe}» — прямое чтение {Kind} его не поддерживает. Обновите мост.";
             return false;
         }
 
@@ -74,11 +83,11 @@ sealed class DirectOneCReader : IOneCReader
         // back as false with the recipe key and message instead of throwing to the caller.
         try
         {
-            var f = Path.Combine(_cfg.FilePath, "1Cv8.1CD");
+            var f = Source;
             switch (key)
             {
                 case "osv":
-                    json = JsonSerializer.Serialize<object>(OsvDirect.BuildOsv(f, from, to), JsonOpts);
+                    json = JsonSerializer.Serialize<object>(Osv(from, to), JsonOpts);
                     break;
                 case "balances":
                     json = JsonSerializer.Serialize(DirectRecipes.Balances(f, to).Select(x => new BalRow(x.code, x.name, x.debit, x.credit)), JsonOpts);
@@ -231,7 +240,7 @@ sealed class DirectOneCReader : IOneCReader
             }
             return true;
         }
-        catch (Exception e) { json = $"Прямое чтение .1CD ({key}): {e.Message}"; return false; }
+        catch (Exception e) { json = $"Прямое чтение {Kind} ({key}): {e.Message}"; return false; }
     }
 
 
@@ -251,7 +260,7 @@ sealed class DirectOneCReader : IOneCReader
 
     private static string[]? AccountsArg(IReadOnlyDictionary<string, string> args)
         => args.TryGetValue("accounts", out var v) && !string.IsNullOrWhiteSpace(v)
-            ? v.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            ? v.Split(',').Select(s => s.Trim()).Where(s => s != "").ToArray()
             : null;
 
     /// <summary>Префиксы счетов выборки старения: заданные в accounts, иначе — набор по умолчанию.</summary>

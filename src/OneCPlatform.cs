@@ -15,7 +15,26 @@ static class OneCPlatform
     private const string X86Root = @"C:\Program Files (x86)\1cv8";
 
     public static bool ComRegistered()
-        => Type.GetTypeFromProgID("V83.COMConnector") != null;
+        => ComType("V83.COMConnector") != null;
+
+    /// <summary>Класс COM по ProgID. Где среда не умеет COM (Mono), — класс программы
+    /// с этим ProgId из сборок рядом с агентом.</summary>
+    public static Type? ComType(string progId)
+    {
+        try { return Type.GetTypeFromProgID(progId); }
+        catch (NotImplementedException) { }
+        foreach (var dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
+        {
+            Type[] types;
+            try { types = System.Reflection.Assembly.LoadFrom(dll).GetTypes(); }
+            catch { continue; }
+            foreach (var t in types)
+                if (t.GetCustomAttributes(typeof(System.Runtime.InteropServices.ProgIdAttribute), false)
+                     .Any(a => ((System.Runtime.InteropServices.ProgIdAttribute)a).Value == progId))
+                    return t;
+        }
+        return null;
+    }
 
     /// <summary>Самая свежая 64-битная платформа с компонентой COM-соединения.</summary>
     public static string? FindComConnectorDll()

@@ -3,7 +3,7 @@ namespace Tunnel
     internal static class OneCReaderFactory
     {
         /// <summary>
-        /// Order matters: UseCom wins over DirectRead, and DirectRead applies only to MsSql bases;
+        /// Order matters: UseCom wins over DirectRead, and DirectRead applies only to file bases;
         /// a null cfg falls through to the COM reader.
         /// </summary>
         public static IOneCReader Create(BridgeConfig? cfg)
@@ -11,7 +11,7 @@ namespace Tunnel
             if (cfg?.UseCom == true)
                 return new ComOneCReader(cfg);
 
-            if (cfg?.DirectRead == true && cfg.Kind == BaseKind.MsSql)
+            if (cfg?.DirectRead == true && cfg.Kind == BaseKind.File)
                 return new DirectOneCReader(cfg);
             if (cfg?.Kind == BaseKind.Sql)
                 return new SqlOneCReader(cfg);

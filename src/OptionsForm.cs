@@ -324,7 +324,7 @@ internal sealed class OptionsForm : Form
 
     private static string BaseInfo(BridgeConfig b)
         => (string.IsNullOrWhiteSpace(b.BaseName) ? "(без названия)" : b.BaseName)
-           + " · " + (b.Kind == ConnectionKind.File ? "файловая" : "SQL");
+           + " · " + (b.Kind == BaseKind.File ? "файловая" : "SQL");
 
     private void SaveAndClose()
     {

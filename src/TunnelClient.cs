@@ -71,7 +71,7 @@ namespace Tunnel
         private RealtimeChannel? _channel;
         private RealtimeBroadcast<TunnelCommand>? _broadcast;
         private volatile bool _stopped;
-        private Timer? _watchdog;
+        private System.Threading.Timer? _watchdog;
         private long _lastBeatTicks;
         private long _lastCommandTicks;
         private int _reconnecting; // CAS-гейт: одновременно идёт только один реконнект
@@ -223,7 +223,7 @@ namespace Tunnel
             _renewLastTry = DateTime.UtcNow;
             try
             {
-                using var req = new HttpRequestMessage(HttpMethod.Post, "https://cabinet.example/api/tunnel/renew");
+                using var req = new HttpRequestMessage(HttpMethod.Post, _app.CabinetUrl + "/api/tunnel/renew");
                 req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _cfg.ChannelToken);
                 using var resp = await RenewHttp.SendAsync(req).ConfigureAwait(false);
                 var body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -524,7 +524,7 @@ namespace Tunnel
         private void StartWatchdog()
         {
             if (_watchdog != null) return;
-            var timerRef = new Timer(_ => WatchdogTick(), null,
+            var timerRef = new System.Threading.Timer(_ => WatchdogTick(), null,
                 TimeSpan.FromSeconds(WatchdogPeriodSec), TimeSpan.FromSeconds(WatchdogPeriodSec));
             // Сторож мог запуститься параллельно — лишний таймер освобождается.
             if (Interlocked.CompareExchange(ref _watchdog, timerRef, null) != null)

@@ -119,7 +119,7 @@ internal sealed class WizardForm : Form
         CancelButton = _bCancel;
 
         ShowStep(0);
-        LoadPortalBases();
+        Load += (_, _) => LoadPortalBases();   // BeginInvoke ответа нужен готовый handle окна
         Ui.ScaleTree(this);
     }
 
@@ -970,7 +970,7 @@ internal sealed class WizardForm : Form
             Account = _app.AccountEmail,
             ChannelToken = _channelToken,
             BaseName = name.Length > 0 ? name : code,
-            Kind = _rServer.Checked ? BaseKind.OneCServer : BaseKind.FileBase,
+            Kind = _rServer.Checked ? BaseKind.Sql : BaseKind.File,
             FilePath = _file.Text.Trim(),
             SqlServer = _sqlServer.Text.Trim(),
             SqlBase = _sqlBase.Text.Trim(),

@@ -4,7 +4,7 @@ public static partial class DirectRecipes
 {
     // ===== Дебиторка / Кредиторка (список контрагентов Дт/Кт/сальдо + валютные строки) =====
     public sealed partial record DebtItem(string counterparty, string inn, double debit, double credit, double balance,
-        IReadOnlyList<CpCurLine> curLines, string cpRef, IReadOnlyList<DebtAccLine> accounts);
+        IReadOnlyList<CpCurLine>? curLines = null, string cpRef = "", IReadOnlyList<DebtAccLine>? accounts = null);
     /// <summary>
     /// One account line of a counterparty's debt: the balance carried on that account alone, listed
     /// in DebtItem.accounts next to the counterparty totals.

@@ -25,7 +25,7 @@ public static partial class DirectRecipes
 		var vcol = vtName + "DT";
 		var vcol2 = vtName + "CT";
 		var dim = ResolveCurrencyDim(db, reg, vtName);
-		var cfd = dim.refF; var cdf = dim.baseF; var dcur = dim.cur;
+		var cfd = dim.dt; var cdf = dim.ct; var dcur = dim.rep;
 
 		// Period rows are compared with "per >= end", so end is the last second of the day: a row
 		// stamped exactly at midnight of the next day is excluded, and so is one at 23:59:59 of
@@ -45,11 +45,11 @@ public static partial class DirectRecipes
 			var ctr = Hex(r.GetRawBytes("_ACCOUNTCTRREF"));
 			var cF = cfd != null ? Hex(r.GetRawBytes(cfd)) : "";
 			var cC = cdf != null ? Hex(r.GetRawBytes(cdf)) : "";
-			if (AccById.ContainsKey(dtr)) { Acb(dBal, (dtr, cF), vt); Acb(dSum, (dtr, cF), sm); }
+			if (AccById.ContainsKey(dtr)) { Acc(dBal, (dtr, cF), vt); Acc(dSum, (dtr, cF), sm); }
 			// The credit leg subtracts the credit-side currency amount and the ruble sum, so one
 			// figure per account and currency is debit minus credit; a posting with both legs on
 			// known accounts adds to two keys.
-			if (AccById.ContainsKey(ctr)) { Acb(dBal, (ctr, cC), -vt2); Acb(dSum, (ctr, cC), -sm); }
+			if (AccById.ContainsKey(ctr)) { Acc(dBal, (ctr, cC), -vt2); Acc(dSum, (ctr, cC), -sm); }
 		}
 		// Keys come from both dictionaries, so a combination with a ruble balance but no currency
 		// amount still reaches the filter below.
@@ -69,7 +69,7 @@ public static partial class DirectRecipes
 			// 0 USD with 15.40 in rubles left from rounding is still reported.
 			if (bal == 0m && rub == 0m) continue;
 			var a = AccById[acc];
-			items.Add(new FxBalItem(a.code, a.name, curName, (double)bal, (double)rub));
+			items.Add(new FxBalItem(a.Code, a.Name, curName, (double)bal, (double)rub));
 		}
 		return items.OrderBy(r => r.account, StringComparer.Ordinal).ThenBy(r => r.currency, StringComparer.Ordinal).ToList();
 	}
@@ -88,7 +88,7 @@ public static partial class DirectRecipes
 		if (vtName == null) return new();
 		var vcol = vtName + "DT"; var vcol2 = vtName + "CT";
 		var dim = ResolveCurrencyDim(env.Db, core.Reg, vtName);
-		var cfd = dim.refF; var cdf = dim.baseF; var dcur = dim.cur;
+		var cfd = dim.dt; var cdf = dim.ct; var dcur = dim.rep;
 		if (cfd == null || cdf == null) return new();
 
 		// Here end is exclusive midnight after "to", so every moment of the last day is included;
@@ -114,15 +114,15 @@ public static partial class DirectRecipes
 			bool hD = AccById.ContainsKey(dtr), hC = AccById.ContainsKey(ctr);
 			if (before)
 			{
-				if (hD) Acd(ibV, (dtr, cD), vt);
-				if (hC) Acd(ibV, (ctr, cC), -vt2);
+				if (hD) Acc(ibV, (dtr, cD), vt);
+				if (hC) Acc(ibV, (ctr, cC), -vt2);
 			}
 			else
 			{
-				if (hD) Acd(turDt, (dtr, cD), vt);
+				if (hD) Acc(turDt, (dtr, cD), vt);
 				// Credit turnover is kept positive and subtracted when the closing balance is
 				// formed, e.g. opening 100, debit 40, credit 70 gives closing 70.
-				if (hC) Acd(turCt, (ctr, cC), vt2);
+				if (hC) Acc(turCt, (ctr, cC), vt2);
 			}
 		}
 		var keys = new HashSet<(string, string)>();
@@ -143,7 +143,7 @@ public static partial class DirectRecipes
 			var oB = ib + td - tc;
 			if (ib == 0 && td == 0 && tc == 0 && oB == 0) continue;
 			var a = AccById[acc];
-			var ca = a.code;
+			var ca = a.Code;
 			if (!outp.TryGetValue(ca, out var list)) { list = new List<OsvCurLine>(); outp[ca] = list; }
 			// Signed balances are split into debit and credit columns: a negative opening of -25
 			// shows as 0 debit and 25 credit.
@@ -176,7 +176,7 @@ public static partial class DirectRecipes
 		var end = to.Date.AddDays(1);
 		// Maps account reference to account code for settlement accounts only, selected by ordinal
 		// code prefix.
-		var settleAccCodes = AccById.Where(kv => SettleDocPrefixes.Any(pf => kv.Value.code.StartsWith(pf, StringComparison.Ordinal))).ToDictionary(kv => kv.Key, kv => kv.Value.code);
+		var settleAccCodes = AccById.Where(kv => SettleDocPrefixes.Any(pf => kv.Value.Code.StartsWith(pf, StringComparison.Ordinal))).ToDictionary(kv => kv.Key, kv => kv.Value.Code);
 		var agg = new Dictionary<(string, string), (DateTime d, string num, string label, string part, string balA, string acc, decimal sum, string direct)>();
 		foreach (var r in core.Reg.Rows())
 		{
@@ -261,7 +261,7 @@ public static partial class DirectRecipes
 			var contrRef = AcceResolve(dr, edD, cp, extMap) ?? AcceResolve(cr, edC, cp, extMap) ?? "";
 			var tp = Be4(r.GetRawBytes("_RECORDERTREF"));
 			tmp.Add((per.Value, new AuditEntryItem(per.Value.ToString("yyyy-MM-dd"), DocLabel(env, tp), nres.Get(tp, rrRef),
-				(double)sum, core.AccById.TryGetValue(dr, out var ad) ? ad.code : "", core.AccById.TryGetValue(cr, out var ac) ? ac.code : "",
+				(double)sum, core.AccById.TryGetValue(dr, out var ad) ? ad.Code : "", core.AccById.TryGetValue(cr, out var ac) ? ac.Code : "",
 				contrRef.Length == 32 ? RefToGuid(contrRef) : "")));
 		}
 		// Ordering uses the full timestamp, not the formatted date, so entries within one day keep
@@ -304,7 +304,7 @@ public static partial class DirectRecipes
 		{
 			int sep = kv.Key.IndexOf('|');
 			var dAcc = AccById[kv.Key[..sep]]; var cAcc = AccById[kv.Key[(sep + 1)..]];
-			items.Add(new CrossItem(dAcc.code, cAcc.code, dAcc.name, cAcc.name, (double)kv.Value));
+			items.Add(new CrossItem(dAcc.Code, cAcc.Code, dAcc.Name, cAcc.Name, (double)kv.Value));
 		}
 		return items.OrderBy(r => r.dr, StringComparer.Ordinal).ThenBy(r => r.cr, StringComparer.Ordinal).ToList();
 	}

@@ -80,9 +80,9 @@ public static partial class DirectRecipes
         var abandoned = env.Abandoned();
         // `prefixes` must not be null. An account is selected when its code starts with any of the
         // given prefixes.
-        var acc2num = core.AccById.Where(kv => prefixes.Any(kv.Value.code.StartsWith)).ToDictionary(kv => kv.Key, kv => kv.Value.code);
+        var acc2num = core.AccById.Where(kv => prefixes.Any(kv.Value.Code.StartsWith)).ToDictionary(kv => kv.Key, kv => kv.Value.Code);
         var code2name = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var kv in core.AccById) if (acc2num.ContainsKey(kv.Key)) code2name[kv.Value.code] = kv.Value.Item2;
+        foreach (var kv in core.AccById) if (acc2num.ContainsKey(kv.Key)) code2name[kv.Value.Code] = kv.Value.Item2;
         var agg = new Dictionary<string, (int tS, int subNum, decimal dr, decimal cr)>();
         foreach (var r in core.Reg.Rows())
         {
@@ -142,7 +142,7 @@ public static partial class DirectRecipes
         var dayAfterTo = to.Date.AddDays(1);
         // The code "00.00.00" selects every account in the chart.
         var anyAcc = account == "00.00.00";
-        var sel = core.AccById.Where(kv => anyAcc || kv.Value.code == account).Select(kv => kv.Key).ToHashSet();
+        var sel = core.AccById.Where(kv => anyAcc || kv.Value.Code == account).Select(kv => kv.Key).ToHashSet();
         // An account missing from the chart yields an empty list, not an error.
         if (sel.Count == 0) return new List<AccAnItem>();   // счёта нет в плане → 0 строк
         var acc = new Dictionary<string, (int a1, int a2, decimal sum)>();
@@ -172,7 +172,31 @@ public static partial class DirectRecipes
         return items.OrderBy(x => x.side, StringComparer.Ordinal).ThenBy(x => x.corr, StringComparer.Ordinal).ThenByDescending(x => Math.Abs(x.sum)).ToList();
     }
 
+    /// <summary>
+    /// One side of a posting for AccountAnalysisEd: the turnover goes under the key
+    /// "dt|kt" + correspondent account id + the side's subconto 1 and 2, with their table numbers.
+    /// A correspondent account missing from the chart is left out.
+    /// </summary>
+    private static void AddAnalysisSide(Core core, Dictionary<string, List<(int dim, string name, string valueId)>> edRich,
+        Dictionary<string, Dictionary<int, string>> extDim, Dictionary<string, (int a1, int a2, decimal sum)> acc,
+        bool isDebit, string dt, string ct, decimal sum, string rref, int ln)
+    {
+        var own = isDebit ? dt : ct; var corr = isDebit ? ct : dt;
+        if (!core.AccById.ContainsKey(corr)) return;
+        edRich.TryGetValue(rref + "|" + ln + "|" + (isDebit ? 0 : 1), out var ds);
+        var s1 = PickSubconto(extDim, own, 1, ds); var s2 = PickSubconto(extDim, own, 2, ds);
+        var key = (isDebit ? "dt" : "kt") + "|" + corr + "|" + (s1?.Item2 ?? "") + "|" + (s2?.Item2 ?? "");
+        acc.TryGetValue(key, out var a);
+        acc[key] = (s1?.Item1 ?? a.a1, s2?.Item1 ?? a.a2, a.sum + sum);
+    }
+
     // ── Внутренние помощники ──
+    private static void Acc<TK>(Dictionary<TK, decimal> d, TK k, decimal v) where TK : notnull
+    {
+        d.TryGetValue(k, out var cur);
+        d[k] = cur + v;
+    }
+
     private static IOneCTable FindEdTable(IOneCSource db, Core core)
     {
         // The table linked by UUID to the current register is preferred. If none is found, the
@@ -181,9 +205,9 @@ public static partial class DirectRecipes
         if (reg != null)
         {
             var ed = core.Entries.FirstOrDefault(e => e.Kind.Equals("AccRgED", StringComparison.OrdinalIgnoreCase) && e.Uuid == reg.Uuid);
-            if (ed != null && db.Tables.TryGetValue(ed.Physical, out var t) && Ok(t)) return t;
+            if (ed != null && db.Tables.TryGetValue(ed.Physical, out var t) && IsAccountingRegister(t)) return t;
         }
-        return db.Tables.Values.FirstOrDefault(t => Regex.IsMatch(t.Name, @"^_AccRgED\d+$", RegexOptions.IgnoreCase) && Ok(t))
+        return db.Tables.Values.FirstOrDefault(t => Regex.IsMatch(t.Name, @"^_AccRgED\d+$", RegexOptions.IgnoreCase) && IsAccountingRegister(t))
                ?? throw new InvalidDataException("таблица субконто регистра (_AccRgED*) не найдена");
     }
 
@@ -218,7 +242,7 @@ public static partial class DirectRecipes
             Tally(Hex(r.GetRawBytes("_ACCOUNTDTRREF")), 0); Tally(Hex(r.GetRawBytes("_ACCOUNTCTRREF")), 1);
             void Tally(string acc, int corr)
             {
-                if (!core.AccById.TryGetValue(acc, out var a) || !prefixes.Any(a.code.StartsWith)) return;
+                if (!core.AccById.TryGetValue(acc, out var a) || !prefixes.Any(a.Code.StartsWith)) return;
                 if (!ed.TryGetValue(rref + "|" + ln + "|" + corr, out var entry)) return;
                 foreach (var (t, d) in entry) if (t > 0) tally[t] = tally.GetValueOrDefault(t) + 1;
             }

@@ -168,6 +168,51 @@ public static partial class DirectRecipes
         return result;
     }
 
+    /// <summary>
+    /// Значение субконто счёта acc в позиции slot по строкам ED проводки (ds): вид субконто берётся
+    /// из ExtDim, значение — из строки ED того же вида. null — вида, строки или ссылки нет
+    /// (пустая ссылка — нули).
+    /// </summary>
+    private static (int exId, string refHex)? ExtBody(Dictionary<string, Dictionary<int, string>> ext, string acc, int slot,
+        List<(int dim, string name, string valueId)>? ds)
+    {
+        if (ds == null || !ext.TryGetValue(acc, out var kinds) || !kinds.TryGetValue(slot, out var kind)) return null;
+        foreach (var (dim, name, valueId) in ds)
+            if (name == kind && valueId.Length == 32 && valueId.Any(ch => ch != '0')) return (dim, valueId);
+        return null;
+    }
+
+    /// <summary>Контрагент (субконто 1) стороны проводки; "" — нет.</summary>
+    private static string SideCp(Dictionary<string, Dictionary<int, string>> ext, string acc, List<(int dim, string name, string valueId)>? ds)
+        => ExtBody(ext, acc, 1, ds)?.refHex ?? "";
+
+    /// <summary>Договор (субконто 2) стороны проводки.</summary>
+    private static (int, string)? SideContract(Dictionary<string, Dictionary<int, string>> ext, string acc, List<(int dim, string name, string valueId)>? ds)
+        => ExtBody(ext, acc, 2, ds);
+
+    /// <summary>Субконто slot стороны side проводки акта сверки; "" — нет.</summary>
+    private static string ReconCp(string acc, int side, int slot, List<(int dim, string name, string valueId)>? lines, Dictionary<string, Dictionary<int, string>> ext)
+        => ExtBody(ext, acc, slot, lines)?.refHex ?? "";
+
+    /// <summary>Договор (субконто 2) строки акта сверки.</summary>
+    private static (int, string)? ReconDimRef(string acc, List<(int dim, string name, string valueId)>? lines, Dictionary<string, Dictionary<int, string>> ext)
+        => ExtBody(ext, acc, 2, lines);
+
+    private static (int, string)? PickSubconto(Dictionary<string, Dictionary<int, string>> ext, string acc, int slot, List<(int dim, string name, string valueId)>? ds)
+        => ExtBody(ext, acc, slot, ds);
+
+    /// <summary>Контрагент партии (субконто 1); null — нет.</summary>
+    private static string? ResolveLotCp(string acc, List<(int dim, string name, string valueId)>? lines, Dictionary<string, Dictionary<int, string>> ext)
+        => ExtBody(ext, acc, 1, lines)?.refHex;
+
+    /// <summary>Субконто 1 стороны проводки: номер таблицы и ссылка.</summary>
+    private static (int t, string refc)? AcceResolve(string acc, List<(int dim, string name, string valueId)>? ds, Dictionary<string, Dictionary<int, string>> ext)
+        => ExtBody(ext, acc, 1, ds);
+
+    /// <summary>Субконто 1 стороны проводки, если это контрагент из справочника; иначе null.</summary>
+    private static string? AcceResolve(string acc, List<(int dim, string name, string valueId)>? ds, Cp cp, Dictionary<string, Dictionary<int, string>> ext)
+        => ExtBody(ext, acc, 1, ds) is { } b && cp.CpById.ContainsKey(b.refHex) ? b.refHex : null;
+
     /// <summary>Id → родитель в плане счетов.</summary>
     private static Dictionary<string, string> BuildParent(Core core)
     {
@@ -259,7 +304,7 @@ public static partial class DirectRecipes
         {
             if (!core.AccById.TryGetValue(acc, out var ai)) return;
             // Accounts are filtered by code prefix, e.g. prefix "60" takes both 60 and 60.01.
-            if (!prefixes.Any(ai.c.StartsWith)) return;
+            if (!prefixes.Any(ai.Code.StartsWith)) return;
 
             // The set merges repeated counterparties on one side, so a line adds its amount once
             // per distinct name/INN pair.
@@ -273,7 +318,7 @@ public static partial class DirectRecipes
             if (pairs.Count == 0) pairs.Add(("", ""));
             foreach (var (cn, ci) in pairs)
             {
-                var k = ai.c + "\u0001" + ai.n + "\u0001" + cn + "\u0001" + ci;
+                var k = ai.Code + "\u0001" + ai.Name + "\u0001" + cn + "\u0001" + ci;
                 grain.TryGetValue(k, out var cell);
                 // The second tuple item holds a running sum of amounts; the name part is carried
                 // over from the existing cell.
@@ -289,6 +334,151 @@ public static partial class DirectRecipes
         _ = e.Cp();
         _ = e.ExtDim();
         _ = e.Meta();
+    }
+
+    /// <summary>
+    /// Открытая база и то, что рецепты строят по ней: метаданные, контрагенты, субконто,
+    /// представления. Каждая часть собирается при первом обращении и живёт, пока база в кэше.
+    /// </summary>
+    private sealed class Env : IDisposable
+    {
+        public long Mtime;
+        public IOneCSource Db = null!;
+        public Core Core = null!;
+        private ConfigMeta? _meta;
+        private Cp? _cp;
+        private Dictionary<string, Dictionary<int, string>>? _extDim;
+        private Dictionary<string, List<(int dim, string name, string valueId)>>? _edRich;
+        private RefRepr? _repr;
+        private Dictionary<string, string>? _global;
+        private DocNumbers? _docs;
+        private AbandonedDocs? _abandoned;
+
+        public ConfigMeta Meta() => _meta ??= ConfigMeta.Build(Db, Core.Entries);
+        // Throws when no counterparty catalog resolves; a failed attempt is retried on the next call.
+        public Cp Cp() => _cp ??= ResolveCounterparties(Db, Core, Meta());
+        public Dictionary<string, Dictionary<int, string>> ExtDim() => _extDim ??= ResolveExtDim(Db, Core);
+        public Dictionary<string, List<(int dim, string name, string valueId)>> EdRich() => _edRich ??= BuildEdRich(Db, Core);
+        public RefRepr Repr() => _repr ??= new RefRepr(Db, Meta());
+        public Dictionary<string, string> GlobalRepr() => _global ??= BuildGlobalRepr(Db);
+        public DocNumbers Docs() => _docs ??= new DocNumbers(Db);
+        public AbandonedDocs Abandoned() => _abandoned ??= new AbandonedDocs(Db);
+        public void Dispose() => Db.Dispose();
+    }
+
+    /// <summary>План счетов и регистр бухгалтерии базы: поля периода и суммы, счета по ссылке.</summary>
+    private sealed class Core
+    {
+        public IOneCTable Chart = null!, Reg = null!;
+        public string PeriodF = "", SumF = "";
+        public Dictionary<string, (string Code, string Name, bool OffBalance, int OrderType)> AccById = new();
+        public List<DbNameEntry> Entries = new();
+
+        /// <summary>Счёт по ссылке есть в плане и его код начинается с prefix.</summary>
+        public bool AccHasPrefix(string accId, string prefix)
+            => AccById.TryGetValue(accId, out var a) && a.Code.StartsWith(prefix, StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// Справочник контрагентов: номер таблицы, индекс субконто проводок
+    /// («регистратор|строка|сторона» → (тип, ссылка)) и наименование с ИНН по ссылке.
+    /// </summary>
+    private sealed class Cp
+    {
+        public int CpTableNum;
+        public Dictionary<string, List<(int, string)>> EdIndex = new();
+        public Dictionary<string, (string name, string inn)> CpById = new();
+    }
+
+    /// <summary>Номера документов: _Document{n}._IDRREF → _NUMBER; таблица читается один раз.</summary>
+    private sealed class DocNumbers
+    {
+        private readonly IOneCSource _db;
+        private readonly Dictionary<int, Dictionary<string, string>> _byType = new();
+
+        public DocNumbers(IOneCSource db) => _db = db;
+
+        /// <summary>Пустая строка — нет таблицы, строкового номера или такого документа.</summary>
+        public string Get(int docTypeNum, string recRefHex)
+        {
+            if (!_byType.TryGetValue(docTypeNum, out var map))
+            {
+                map = new Dictionary<string, string>();
+                if (_db.Tables.TryGetValue("_Document" + docTypeNum, out var t)
+                    && t.Fields.TryGetValue("_NUMBER", out var nf) && nf.Type is "NVC" or "NC")
+                    foreach (var r in t.Rows())
+                    {
+                        if (r.IsEmpty) continue;
+                        var id = Hex(r.GetRawBytes("_IDRREF"));
+                        if (id.Length == 32) map[id] = (r.GetString("_NUMBER") ?? "").Trim();
+                    }
+                _byType[docTypeNum] = map;
+            }
+            return map.TryGetValue(recRefHex, out var n) ? n : "";
+        }
+    }
+
+    /// <summary>
+    /// Брошенные движения: регистратор из таблицы _Document{n}, которого в ней нет или который
+    /// помечен на удаление. Регистратор, чьей таблицы нет в базе, брошенным не считается.
+    /// </summary>
+    private sealed class AbandonedDocs
+    {
+        private readonly IOneCSource _db;
+        private readonly Dictionary<int, HashSet<string>?> _liveByType = new();
+
+        public AbandonedDocs(IOneCSource db) => _db = db;
+
+        public bool Is(int recTref, string rref)
+        {
+            if (!_liveByType.TryGetValue(recTref, out var live))
+            {
+                live = null;
+                if (_db.Tables.TryGetValue("_Document" + recTref, out var t))
+                {
+                    live = new HashSet<string>();
+                    foreach (var r in t.Rows())
+                        if (!r.IsEmpty && r.GetBool("_MARKED") != true) live.Add(Hex(r.GetRawBytes("_IDRREF")));
+                }
+                _liveByType[recTref] = live;
+            }
+            return live != null && !live.Contains(rref);
+        }
+    }
+
+    /// <summary>Общий словарь представлений: ссылка (32 hex) → наименование по всем таблицам _ReferenceN.</summary>
+    private static Dictionary<string, string> BuildGlobalRepr(IOneCSource db)
+    {
+        var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var t in db.Tables.Values)
+        {
+            if (!Regex.IsMatch(t.Name, @"^_Reference\d+$", RegexOptions.IgnoreCase)) continue;
+            if (!t.Fields.ContainsKey("_IDRREF") || !t.Fields.ContainsKey("_DESCRIPTION")) continue;
+            foreach (var r in t.Rows())
+            {
+                if (r.IsEmpty) continue;
+                var id = Hex(r.GetRawBytes("_IDRREF"));
+                if (id.Length == 32) map[id] = (r.GetString("_DESCRIPTION") ?? "").Trim();
+            }
+        }
+        return map;
+    }
+
+    /// <summary>Строки справочника _Reference{num}: ссылка → (наименование, ИНН); нет таблицы — пусто.</summary>
+    internal static Dictionary<string, (string text, string inn)> ReprTable(IOneCSource db, ConfigMeta meta, int num)
+    {
+        var map = new Dictionary<string, (string text, string inn)>(StringComparer.OrdinalIgnoreCase);
+        if (!db.Tables.TryGetValue("_Reference" + num, out var t) || !t.Fields.ContainsKey("_DESCRIPTION")) return map;
+        var uuid = meta.ByPhysical("_Reference" + num)?.Uuid;
+        var innF = (uuid != null ? InnFieldByAttr(meta, uuid, t) : null) ?? DetectInnField(t);
+        foreach (var r in t.Rows())
+        {
+            if (r.IsEmpty) continue;
+            var id = Hex(r.GetRawBytes("_IDRREF"));
+            if (id.Length != 32) continue;
+            map[id] = ((r.GetString("_DESCRIPTION") ?? "").Trim(), innF != null ? (r.GetString(innF) ?? "").Trim() : "");
+        }
+        return map;
     }
 
     private static Env GetEnv(string path)
@@ -415,7 +605,7 @@ public static partial class DirectRecipes
             void Tally(string acc, int corr)
             {
                 if (!core.AccById.TryGetValue(acc, out var ai)) return;
-                if (!cpProbePrefixes.Any(ai.c.StartsWith)) return;
+                if (!cpProbePrefixes.Any(ai.Code.StartsWith)) return;
                 if (!edIndex.TryGetValue(rref + "|" + lineNo + "|" + corr, out var dims)) return;
                 foreach (var ed in dims)
                 {
@@ -559,6 +749,19 @@ public static partial class DirectRecipes
         return null;
     }
 
+
+    /// <summary>
+    /// Столбец "_Fld{n}{suffix}" таблицы t для первого из реквизитов names (по парам имя → номер,
+    /// где имена повторяются у шапки и табличных частей); "" — ни одного нет.
+    /// </summary>
+    private static string FindFldCol(IOneCTable t, IReadOnlyList<(string Name, int Num)> pairs, string suffix, params string[] names)
+    {
+        foreach (var nm in names)
+            foreach (var (name, num) in pairs)
+                if (name.Equals(nm, StringComparison.OrdinalIgnoreCase) && t.Fields.ContainsKey("_Fld" + num + suffix))
+                    return "_Fld" + num + suffix;
+        return "";
+    }
 
     /// <summary>
     /// ФизическоеЛицо → (Должность, Подразделение) по последней по периоду записи регистра

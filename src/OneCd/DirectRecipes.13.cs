@@ -2,7 +2,6 @@ using System.Buffers;
 using System.IO.Compression;
 using System.Text;
 using System.Text.RegularExpressions;
-using Tunnel.Cloud;
 
 namespace Tunnel.OneCd;
 
@@ -18,25 +17,6 @@ public static partial class DirectRecipes
     public static readonly string[] GoodsPrefixes = { "10", "11", "28", "29" };
     private static readonly string[] SettleDocPrefixes = { "40", "43", "60", "63" };
     private static readonly string[] SaleSettlePrefixes = { "40", "43" };
-
-    public sealed partial record DebtItem
-    {
-        public DebtItem(string counterparty, string inn, double debit, double credit, double balance,
-                        IReadOnlyList<CpCurLine>? curLines = null, string cpRef = "",
-                        IReadOnlyList<DebtAccLine>? accounts = null)
-        {
-            this.counterparty = counterparty;
-            this.inn = inn;
-            this.debit = debit;
-            this.credit = credit;
-            this.balance = balance;
-            this.curLines = curLines;
-            this.cpRef = cpRef;
-            this.accounts = accounts;
-        }
-    }
-
-    public sealed record BalItem(string code, string name, double debit, double credit);
 
     private static readonly Dictionary<string, Env> s_cache = new();
     private static readonly object s_cacheLock = new();

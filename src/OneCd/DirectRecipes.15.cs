@@ -1,6 +1,4 @@
 using System.Windows.Forms;
-using static Tunnel.Programs.Abs.OneC.TcpClient.Services.ExtractionUtilsOne;
-using static Tunnel.Programs.Abs.WinformsUtils;
 
 namespace Tunnel.OneCd
 {

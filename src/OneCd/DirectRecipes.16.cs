@@ -22,12 +22,4 @@ public static partial class DirectRecipes
         List<GtdSecItem> sections, List<GtdGoodItem> items);
 
     public sealed record GtdDocResult(List<GtdDocItem> docs);
-
-    public sealed partial record KizLineItem(
-        string docGuid, string docNum, string docDate, bool posted,
-        string cpName, string cpInn,
-        int lineNo, string itemName, double qty,
-        int kizCount,
-        string packType,
-        List<string> codes);
 }

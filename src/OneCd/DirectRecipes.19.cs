@@ -1,5 +1,4 @@
 #nullable enable
-using Tunnel.Core;
 namespace Tunnel.OneCd;
 
 public static partial class DirectRecipes

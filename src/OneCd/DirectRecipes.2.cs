@@ -430,6 +430,106 @@ public static partial class DirectRecipes
     }
 
     /// <summary>
+    /// Обороты по контрагентам на расчётных счетах (prefixes, иначе SettlePrefixes): как AccountOsv,
+    /// но в строки попадает только первое субконто из справочника контрагентов.
+    /// </summary>
+    public static List<CpTurnItem> CpTurnovers(string oneCdPath, DateTime from, DateTime to, string[]? prefixes)
+    {
+        var env = GetEnv(oneCdPath);
+        var db = env.Db;
+        var core = env.Core;
+        var cpNum = env.Cp().CpTableNum;
+        var extDim = env.ExtDim();
+        var repr = env.Repr();
+        var totals = new OsvTotals();
+        totals.EdRich = env.EdRich();
+        totals.Targets = core.AccById
+            .Where(kv => IsMoney(kv.Value.Code, prefixes ?? SettlePrefixes))
+            .Select(kv => kv.Key)
+            .ToHashSet();
+        var upperExcl = to.Date.AddDays(1);
+
+        var valueResource = ResolveSplitResource(core.Reg, 2);
+        var (curDtField, curCtField, currencyNames) = valueResource != null
+            ? ResolveCurrencyDim(db, core.Reg, valueResource)
+            : (null, null, new Dictionary<string, string>());
+        totals.HasCur = valueResource != null && curDtField != null && curCtField != null;
+
+        foreach (IOneCRow row in core.Reg.Rows())
+        {
+            if (row.IsEmpty) continue;
+            if (!row.GetBool("_ACTIVE").GetValueOrDefault(true)) continue;
+            var period = row.GetDateTime(core.PeriodF);
+            if (!period.HasValue || period.Value >= upperExcl) continue;
+            var posting = new OsvPosting
+            {
+                Before = period.Value < from,
+                Sum = row.GetNumeric(core.SumF),
+                Rref = Hex(row.GetRawBytes("_RECORDERRREF")),
+                LineNo = (int)row.GetNumeric("_LINENO"),
+                ValueDt = totals.HasCur ? row.GetNumeric(valueResource + "DT") : 0m,
+                ValueCt = totals.HasCur ? row.GetNumeric(valueResource + "CT") : 0m,
+                CurDt = totals.HasCur ? Hex(row.GetRawBytes(curDtField!)) : "",
+                CurCt = totals.HasCur ? Hex(row.GetRawBytes(curCtField!)) : "",
+            };
+            AddOsvSide(totals, extDim, Hex(row.GetRawBytes("_ACCOUNTDTRREF")), 0, true, ref posting);
+            AddOsvSide(totals, extDim, Hex(row.GetRawBytes("_ACCOUNTCTRREF")), 1, false, ref posting);
+        }
+
+        var currencyMap = BuildCpCurMap(totals.OpenFx, totals.TurnDtFx, totals.TurnCtFx, currencyNames);
+        var result = new List<CpTurnItem>();
+        foreach (var (cpId, (ed, refHex)) in totals.Meta)
+        {
+            // Subconto values of another catalog (contracts, employees, …) are left out.
+            if (ed != cpNum) continue;
+            totals.Open.TryGetValue(cpId, out var open);
+            totals.TurnDt.TryGetValue(cpId, out var turnDt);
+            totals.TurnCt.TryGetValue(cpId, out var turnCt);
+            var close = open + turnDt - turnCt;
+            if (open == 0m && turnDt == 0m && turnCt == 0m && close == 0m) continue;
+            var (name, inn) = repr.Get(ed, refHex);
+            currencyMap.TryGetValue(cpId, out var currencyLines);
+            result.Add(new CpTurnItem(RefToGuid(cpId), name, inn, (double)open, (double)turnDt, (double)turnCt, (double)close, currencyLines));
+        }
+        return result.OrderByDescending(r => Math.Abs(r.turnDt) + Math.Abs(r.turnCt)).ToList();
+    }
+
+    /// <summary>
+    /// One side of a posting in AccountOsv/CpTurnovers: an account outside Targets is skipped; the
+    /// amount goes to the counterparty of subconto slot 1 (empty key without one), before from into
+    /// the opening balance, otherwise into the debit or credit turnover.
+    /// </summary>
+    private static void AddOsvSide(OsvTotals t, Dictionary<string, Dictionary<int, string>> ext, string acc, int side,
+        bool isDebit, ref OsvPosting p)
+    {
+        if (!t.Targets.Contains(acc)) return;
+        t.EdRich.TryGetValue(p.Rref + "|" + p.LineNo + "|" + side, out var ds);
+        var body = ExtBody(ext, acc, 1, ds);
+        var cp = body?.refHex ?? "";
+        t.Meta[cp] = body ?? (0, "");
+        if (p.Before) Acc(t.Open, cp, isDebit ? p.Sum : -p.Sum);
+        else Acc(isDebit ? t.TurnDt : t.TurnCt, cp, p.Sum);
+        // Currency amounts follow the same split, keyed "counterparty|currency" for BuildCpCurMap.
+        var cur = isDebit ? p.CurDt : p.CurCt;
+        var value = isDebit ? p.ValueDt : p.ValueCt;
+        if (!t.HasCur || cur.Length != 32 || value == 0m) return;
+        if (p.Before) Acc(t.OpenFx, cp + "|" + cur, isDebit ? value : -value);
+        else Acc(isDebit ? t.TurnDtFx : t.TurnCtFx, cp + "|" + cur, value);
+    }
+
+    /// <summary>Счёт выбран точно по коду.</summary>
+    private static bool IsOsvAccount(KeyValuePair<string, (string Code, string Name, bool OffBalance, int OrderType)> kv, string account)
+        => kv.Value.Code == account;
+
+    /// <summary>Код счёта начинается с account.</summary>
+    private static bool IsOsvAccountPrefix(KeyValuePair<string, (string Code, string Name, bool OffBalance, int OrderType)> kv, string account)
+        => kv.Value.Code.StartsWith(account, StringComparison.Ordinal);
+
+    /// <summary>Расчётный счёт акта сверки: по prefixes, иначе ReconSettlePrefixes.</summary>
+    private static bool IsReconAccount(KeyValuePair<string, (string Code, string Name, bool OffBalance, int OrderType)> kv, string[]? prefixes)
+        => IsMoney(kv.Value.Code, prefixes ?? ReconSettlePrefixes);
+
+    /// <summary>
     /// Accumulators for AccountOsv, keyed by counterparty id. The Fx maps hold foreign-currency
     /// amounts alongside the base-currency ones.
     /// </summary>

@@ -4,7 +4,6 @@ namespace Tunnel.OneCd;
 
 public static partial class DirectRecipes
 {
-    public sealed partial record AuditEntryItem(string date, string docType, string docNum, double sum, string dtAcc, string ktAcc, string cpRef);
     public sealed record EmpMonthItem(string month, double accrued, double paid, double balance);
     public sealed record SignerRow(string name, string position);
     /// <summary>
@@ -21,5 +20,4 @@ public static partial class DirectRecipes
     /// closed and main are independent flags, so a closed account may still be marked main.
     /// </summary>
     public sealed record OrgAccountRow(string number, string bank, string mfo, string currency, string kind, bool closed, bool main);
-    public sealed partial record OrgFounderRow(string name, double sharePct, double amount);
 }

@@ -27,7 +27,7 @@ public static partial class DirectRecipes
     /// <summary>
     /// purpose, settleAcc and settleAccName default to empty strings rather than null.
     /// </summary>
-    public sealed record DocRegItem(string @ref, string number, string date,
+    public sealed partial record DocRegItem(string @ref, string number, string date,
         double? sum, string note, bool manual, string cpRef, string cpName, string cpInn,
         string purpose = "", string settleAcc = "", string settleAccName = "");
 }

@@ -8,6 +8,27 @@ public static partial class DirectRecipes
 
 
 
+/// <summary>
+/// Представление ссылки справочника по номеру его таблицы _Reference{n}: наименование и ИНН.
+/// Каждая таблица читается при первом обращении к ней.
+/// </summary>
+internal sealed class RefRepr
+{
+    private readonly IOneCSource _db;
+    private readonly ConfigMeta _meta;
+    private readonly Dictionary<int, Dictionary<string, (string text, string inn)>> _byTable = new();
+
+    public RefRepr(IOneCSource db, ConfigMeta meta) { _db = db; _meta = meta; }
+
+    /// <summary>Пустые строки — нет такой таблицы или ссылки.</summary>
+    public (string text, string inn) Get(int tableNum, string refHex)
+    {
+        if (!_byTable.TryGetValue(tableNum, out var map))
+            _byTable[tableNum] = map = DirectRecipes.ReprTable(_db, _meta, tableNum);
+        return map.TryGetValue(refHex, out var v) ? v : ("", "");
+    }
+}
+
 /// <summary>Словарь физических имён 1С: файл DBNames → пары «табличное имя ↔ объект метаданных»
 /// (формат {UUID,"Тип",номер}) — замена запуску платформы.</summary>
 public sealed record DbNameEntry(string Uuid, string Kind, int Num, string Physical);

@@ -348,4 +348,40 @@ public static partial class DirectRecipes
         // comparing the dates.
         return list.OrderByDescending(x => x.date).ToList();
     }
+
+    /// <summary>Столбец реквизита name в таблице t: "_Fld{n}", иначе ссылочный; "" — нет.</summary>
+    static string AttrCol(IReadOnlyDictionary<string, int> af, IOneCTable t, string name)
+        => PlainCol(t, af, name) ?? RefColAny(t, af, name) ?? "";
+
+    /// <summary>Номер Fld реквизита (в том числе реквизита табличной части); null — нет.</summary>
+    static int? TabAttr(IReadOnlyDictionary<string, int> af, string name)
+        => af.TryGetValue(name, out var n) ? n : null;
+
+    /// <summary>Табличная часть документа с колонкой реквизита fld и столбец ссылки на документ.</summary>
+    static (IOneCTable table, string ownerCol)? ItemSectionTable(IOneCSource db, ConfigMeta.Obj doc, int? fld, bool isRef)
+    {
+        var ownerCol = doc.Physical + "_IDRREF";
+        return fld is { } f && FindOwnerVt(db, doc.Physical, "_Fld" + f + (isRef ? "RREF" : ""), ownerCol) is { } t
+            ? (t, ownerCol) : null;
+    }
+
+    /// <summary>Реквизит шапки: ссылка — представлением по общему словарю, строка — как есть.</summary>
+    static string ResolveDocField(string col, IOneCRow row, Dictionary<string, string> global)
+    {
+        if (col.Length == 0) return "";
+        if (!col.EndsWith("RREF", StringComparison.OrdinalIgnoreCase)) return (row.GetString(col) ?? "").Trim();
+        return global.TryGetValue(Hex(row.GetRawBytes(col)), out var v) ? v.Trim() : "";
+    }
+
+    /// <summary>Номер ГТД: ссылка — по справочнику НомераГТД, строка — как есть.</summary>
+    static string GtdNumber(IOneCRow row, string col, Dictionary<string, string> gtdNums)
+    {
+        if (col.Length == 0) return "";
+        if (!col.EndsWith("RREF", StringComparison.OrdinalIgnoreCase)) return (row.GetString(col) ?? "").Trim();
+        return gtdNums.TryGetValue(Hex(row.GetRawBytes(col)), out var v) ? v : "";
+    }
+
+    /// <summary>Код счёта из реквизита-ссылки на план счетов; "" — нет.</summary>
+    static string GtdQ1C(string col, IOneCRow row, Dictionary<string, (string Code, string Name, bool OffBalance, int OrderType)> acc)
+        => col.EndsWith("RREF", StringComparison.OrdinalIgnoreCase) && acc.TryGetValue(Hex(row.GetRawBytes(col)), out var a) ? a.Code : "";
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using Tunnel;
 using System.Runtime.CompilerServices;
+using Cl = (int, string);
 
 namespace Tunnel.OneCd
 {
@@ -45,10 +46,11 @@ namespace Tunnel.OneCd
             void Cje(string accHex, string recHex, int line, int side, bool isDt, decimal sum, DateTime period)
             {
                 if (!vatAccs.Contains(accHex)) return;
-                // The lookup key is the recorder hex followed by the line and side, each padded to
-                // six digits; line 3 on the credit side appends "000003000001". Only a
-                // 32-character owner (a 16-byte reference in hex) is attributed to a document.
-                if (edRich.TryGetValue(core.EdKey(recHex + line.ToString("D6") + side.ToString("D6")), out var z) && z.owner.Length == 32)
+                // The lookup key is recorder|line|side, as everywhere in EdRich. Only a 32-character
+                // owner (a subconto value of the declaration's document type) is attributed to a
+                // document.
+                if (edRich.TryGetValue(recHex + "|" + line + "|" + side, out var zl)
+                    && zl.Select(x => (x.dim, owner: x.valueId)).FirstOrDefault(x => x.dim == gtd.Num) is { owner.Length: 32 } z)
                 {
                     var cur = agg.TryGetValue(z.owner, out var a) ? a : (dt: 0m, cr: 0m);
                     agg[z.owner] = isDt ? (cur.dt + sum, cur.cr) : (cur.dt, cur.cr + sum);
@@ -88,6 +90,9 @@ namespace Tunnel.OneCd
             var dtRot = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
             var ctRot = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
             void Add(Dictionary<string, decimal> d, string key, decimal v) { d.TryGetValue(key, out var x); d[key] = x + v; }
+            // The asset is the subkonto of that side pointing into the fixed-asset catalog; "" — none.
+            string SubkontoTableKey(int side, (string recorder, int lineNo) rk)
+                => ed.TryGetValue(rk.recorder + "|" + rk.lineNo + "|" + side, out var l) && l.FirstOrDefault(x => x.Item1 == osNum) is { Item2.Length: 32 } s ? s.Item2 : "";
             foreach (var r in core.Reg.Rows())
             {
                 if (r.IsEmpty) continue;
@@ -101,11 +106,11 @@ namespace Tunnel.OneCd
                 var rk = (recorder: Hex(r.GetRawBytes("_RECORDERRREF")), lineNo: (int)r.GetNumeric("_LINENO"));
                 // Account 01 holds cost: a debit adds to the asset on subkonto side 0, and a
                 // credit subtracts on side 1.
-                if (aD1) Add(dtRot, core.SubkontoTableKey(0, rk), sum);
-                if (aC1) Add(dtRot, core.SubkontoTableKey(1, rk), -sum);
+                if (aD1) Add(dtRot, SubkontoTableKey(0, rk), sum);
+                if (aC1) Add(dtRot, SubkontoTableKey(1, rk), -sum);
                 // Account 02 holds depreciation: a credit adds to it, and a debit reduces it.
-                if (aD2) Add(ctRot, core.SubkontoTableKey(0, rk), -sum);
-                if (aC2) Add(ctRot, core.SubkontoTableKey(1, rk), sum);
+                if (aD2) Add(ctRot, SubkontoTableKey(0, rk), -sum);
+                if (aC2) Add(ctRot, SubkontoTableKey(1, rk), sum);
             }
             var descMap = new Dictionary<string, (string name, string inv)>(StringComparer.OrdinalIgnoreCase);
             if (osNum > 0 && db.Tables.TryGetValue("_Reference" + osNum, out var osTbl) && osTbl.Fields.ContainsKey("_DESCRIPTION"))

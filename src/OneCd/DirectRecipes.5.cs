@@ -253,4 +253,21 @@ public static partial class DirectRecipes
         // ties ordinally, meaning "10" sorts before "9".
         return new GtdDocResult(outItems.OrderByDescending(x => x.docDate, StringComparer.Ordinal).ThenBy(x => x.docNum, StringComparer.Ordinal).ToList());
     }
+
+    /// <summary>Табличная часть name документа doc (таблица doc_VT{n} со ссылкой на документ); null — нет.</summary>
+    private static IOneCTable? ObjTable(IOneCSource db, ConfigMeta.Obj doc, IReadOnlyDictionary<string, int> vts, string name)
+        => vts.TryGetValue(name, out var n) && db.Tables.TryGetValue(doc.Physical + "_VT" + n, out var t)
+           && t.Fields.ContainsKey(doc.Physical + "_IDRREF") ? t : null;
+
+    /// <summary>Представление ссылки (32 hex) по общему словарю; "" — нет.</summary>
+    private static string RefRepr(Dictionary<string, string> g, IOneCSource db, string hex)
+        => hex.Length == 32 && g.TryGetValue(hex, out var v) ? v : "";
+
+    /// <summary>Наименование и ИНН контрагента по ссылке; ("", "") — не найден.</summary>
+    private static (string, string) KodOkpoOf(Dictionary<string, (string, string)> cpById, string hex)
+        => cpById.TryGetValue(hex, out var v) ? (v.Item1.Trim(), v.Item2) : ("", "");
+
+    /// <summary>Код счёта по ссылке; "" — нет в плане счетов.</summary>
+    private static string AccCode(Dictionary<string, (string Code, string Name, bool OffBalance, int OrderType)> accById, string hex)
+        => accById.TryGetValue(hex, out var a) ? a.Code : "";
 }

@@ -302,6 +302,28 @@ public static partial class DirectRecipes
         return new GoodsWhResult(sorted, sums);
     }
 
+    // Одна сторона проводки по счёту товаров: количество и сумма — в зерно счёт|склад|номенклатура
+    // (дебет прибавляет, кредит вычитает); дебет против счёта поставщиков (60…) — цена последней закупки.
+    static void AddGoodsLeg(Core core, int nomNum, int whNum,
+        System.Collections.Generic.Dictionary<string, (string acc, string wh, string nom, decimal qty, decimal sum)> grain,
+        System.Collections.Generic.Dictionary<string, (System.DateTime at, decimal price)> lastIn,
+        string acc, System.Collections.Generic.List<(int t, string d)>? sub, decimal qty, bool isDebit,
+        System.DateTime? period, decimal sum, string ctAcc)
+    {
+        if (sub == null || !AccMaterial(core, acc)) return;
+        var nom = sub.FirstOrDefault(x => x.t == nomNum).d;
+        if (nom is not { Length: 32 }) return;
+        // A posting without a warehouse subconto goes under an empty warehouse.
+        var wh = whNum > 0 ? sub.FirstOrDefault(x => x.t == whNum).d ?? "" : "";
+        var key = acc + "|" + wh + "|" + nom;
+        grain.TryGetValue(key, out var g);
+        grain[key] = (acc, wh, nom, g.qty + (isDebit ? qty : -qty), g.sum + (isDebit ? sum : -sum));
+        // On equal dates the later-read posting wins.
+        if (isDebit && qty > 0 && period is { } at && core.AccHasPrefix(ctAcc, "60")
+            && (!lastIn.TryGetValue(nom, out var prev) || at >= prev.at))
+            lastIn[nom] = (at, sum / qty);
+    }
+
     // Последняя цена продажи на дату ≤ excl: из документов реализации (непомеченных), иначе из регистра цен.
     static System.Collections.Generic.Dictionary<string, (System.DateTime at, decimal price)> LastSalePrices(Env env, System.DateTime excl)
     {
@@ -317,8 +339,8 @@ public static partial class DirectRecipes
                 && vt.Fields.ContainsKey(link))
             {
                 var pairs = meta.AttrFieldPairs(doc.Uuid);
-                var nomCol = VtCol(vt, pairs, "RREF", "Номенклатура");
-                var priceCol = VtCol(vt, pairs, "", "Цена");
+                var nomCol = FindFldCol(vt, pairs, "RREF", "Номенклатура");
+                var priceCol = FindFldCol(vt, pairs, "", "Цена");
                 if (nomCol.Length > 0 && priceCol.Length > 0)
                 {
                     // Uses the header's own spelling of _DATE_TIME when present, so later lookups

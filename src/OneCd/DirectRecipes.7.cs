@@ -44,7 +44,7 @@ public static partial class DirectRecipes
             System.Globalization.CultureInfo.GetCultureInfo("ru-RU"), true)).ToList();
     }
 
-    /// <summary>Начисления и выплаты физлица по счёту зарплаты за N месяцев, помесячно, с входящим сальдо.</summary>
+    /// <summary>Начисления и выплаты физлица по счёту зарплаты за N месяцев, помесячно, с сальдо на конец месяца.</summary>
     public static List<EmpMonthItem> EmployeeMonths(string oneCdPath, DateTime to, string physKey, int months)
     {
         var e = GetEnv(oneCdPath);
@@ -71,7 +71,7 @@ public static partial class DirectRecipes
 
         var accr = new Dictionary<string, decimal>();
         var paid = new Dictionary<string, decimal>();
-        var netAll = new Dictionary<string, decimal>(StringComparer.Ordinal);   // НачислениеЗарплаты − ВыплатаЗарплаты всех проводок
+        var netAll = new Dictionary<string, decimal>(StringComparer.Ordinal);   // Кт − Дт 6710 физлица по месяцам, все проводки
 
         foreach (IOneCRow r in core.Reg.Rows())
         {
@@ -94,52 +94,44 @@ public static partial class DirectRecipes
 
             void post(string? accId, List<(int num, string repr)>? parts, bool accrual)
             {
-                // Only the two salary accounts are processed; entries on any other account leave
-                // all totals unchanged.
-                if (accId == null || accId != core.Younm && accId != core.Vynm) return;
-                CoaEntry entry = core.Coa.Get(accId);
+                // Only the salary account (6710 and its subaccounts) is processed; entries on any
+                // other account leave all totals unchanged.
+                if (accId == null || !core.AccHasPrefix(accId, SalaryPrefix)) return;
                 foreach ((int num, string repr) in parts ?? new())
                 {
-                    // A subkonto counts only if one of its prefixes starts with `SalaryPrefix`.
-                    if (!SalaryPrefixes(entry.Sub, num).Any(p => p.StartsWith(SalaryPrefix, StringComparison.Ordinal))) continue;
-                    // Only the requested person within the window feeds the accrual and payment
-                    // totals. `netAll` below ignores both filters, so the balance includes all
-                    // earlier history for every employee.
-                    if (inRange && num == physNum && physId == repr)
+                    // Only the requested person counts: a credit is an accrual, a debit a payment.
+                    if (num != physNum || physId != repr) continue;
+                    if (inRange)
                     {
                         if (accrual) accr[m] = accr.GetValueOrDefault(m) + sum;
                         else         paid[m] = paid.GetValueOrDefault(m) + sum;
                     }
-                    // Debits on the accrual account add to `netAll` and credits subtract from it,
-                    // for every subkonto that passes the salary-prefix check.
-                    if (accId == core.Vynm && CoaEntry.NetPair.Contains(entry.Code))
-                    {
-                        decimal w = accrual ? sum : -sum;
-                        netAll[m] = netAll.GetValueOrDefault(m) + w;   // все сотрудники → сальдо
-                    }
+                    // `netAll` ignores the window, so the balance includes all earlier history.
+                    decimal w = accrual ? sum : -sum;
+                    netAll[m] = netAll.GetValueOrDefault(m) + w;
                 }
             }
 
-            post(dt, drParts, true);
-            post(ct, ccParts, false);
+            post(dt, drParts, false);
+            post(ct, ccParts, true);
         }
 
-        // сальдо: входящее на месяц = все проводки до него, накапливается
+        // сальдо: на конец месяца = все проводки по него включительно, накапливается
         List<string> monthsSorted = netAll.Keys.OrderBy(x => x, StringComparer.Ordinal).ToList();
         var runBal = new Dictionary<string, decimal>();
         decimal rb = 0;
         foreach (string mm in monthsSorted) { rb += netAll[mm]; runBal[mm] = rb; }
-        // The opening balance of a month is the running total of the last month strictly before
-        // it, or 0 if there is none. With net 100 in January and −30 in February, February opens
-        // at 100 and March at 70.
-        decimal openingBal(string mm)
+        // The closing balance of a month is the running total of the last month not after it, or
+        // 0 if there is none. With net 100 in January and −30 in February, January closes at 100
+        // and February and March at 70.
+        decimal closingBal(string mm)
         {
             decimal b = 0m;
             foreach (string x in monthsSorted)
             {
                 // "yyyy-MM" keys sort ordinally in calendar order, so the scan can stop at the
-                // first month not earlier than `mm`.
-                if (string.CompareOrdinal(x, mm) >= 0) break;
+                // first month later than `mm`.
+                if (string.CompareOrdinal(x, mm) > 0) break;
                 b = runBal[x];
             }
             return b;
@@ -153,7 +145,7 @@ public static partial class DirectRecipes
             decimal net = accr.TryGetValue(m, out decimal v) ? v : 0m;
             decimal pd = paid.TryGetValue(m, out decimal w) ? w : 0m;
             // Sums are converted from decimal to double only here, after all accumulation is done.
-            rows.Add(new EmpMonthItem(m, (double)net, (double)pd, (double)openingBal(m)));
+            rows.Add(new EmpMonthItem(m, (double)net, (double)pd, (double)closingBal(m)));
         }
         return rows;
     }

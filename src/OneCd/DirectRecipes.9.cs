@@ -142,17 +142,13 @@ public static partial class DirectRecipes
             idx.TryGetValue(rec + "|" + line + "|0", out var edDt);
             idx.TryGetValue(rec + "|" + line + "|1", out var edCt);
             Cg(dtK, edDt, qdtVal, true); Cg(ctK, edCt, qctVal, false);
-            void Cg(string accK, List<(int nfield, string referenced)>? ed, decimal q, bool isDt)
+            void Cg(string accK, List<(int t, string referenced)>? ed, decimal q, bool isDt)
             {
-                // Accounts missing from the physical-to-account map are skipped before the
-                // material check.
-                if (!db.PhysToAcc.TryGetValue(accK, out _)) return;
                 if (!AccMaterial(core, accK)) return;
-                // Only the first subconto is considered, and only when it points into the dominant
-                // goods table. A posting whose account matches but whose subconto is another kind
-                // is ignored.
-                if (ed == null || !ed.Any(e => e.nfield == 1 && TableOf(e.referenced) == nomNum)) return;
-                string nom = ed.First(e => e.nfield == 1).referenced;
+                // Only a subconto that points into the dominant goods table is considered. A
+                // posting whose account matches but whose subconto is another kind is ignored.
+                if (ed == null || !ed.Any(e => e.t == nomNum)) return;
+                string nom = ed.First(e => e.t == nomNum).referenced;
                 string key = nom + "|" + accK;
                 // Credits before the period go into the same outgoing bucket as credits inside it,
                 // while pre-period debits go to the opening bucket. So qtyOut and sumOut cover
@@ -225,8 +221,8 @@ public static partial class DirectRecipes
             string ctK = Hex(r.GetRawBytes("_ACCOUNTCTRREF"));
             idx.TryGetValue(rec + "|" + line + "|0", out var edDt);
             idx.TryGetValue(rec + "|" + line + "|1", out var edCt);
-            bool md = AccMaterial(core, dtK) && (edDt?.Any(e2 => e2.nfield == 1 && e2.referenced == nomId) ?? false);
-            bool mc = AccMaterial(core, ctK) && (edCt?.Any(e2 => e2.nfield == 1 && e2.referenced == nomId) ?? false);
+            bool md = AccMaterial(core, dtK) && (edDt?.Any(e2 => e2.t == nomNum && e2.d == nomId) ?? false);
+            bool mc = AccMaterial(core, ctK) && (edCt?.Any(e2 => e2.t == nomNum && e2.d == nomId) ?? false);
             if (!md && !mc) continue;
             decimal sum = r.GetNumeric(core.SumF);
             int rt = Be4(r.GetRawBytes("_RECORDERTREF"));
@@ -242,6 +238,9 @@ public static partial class DirectRecipes
         // OrderBy is stable, so rows from the same day keep their register order.
         return acc.OrderBy(x => x.day).Select(x => x.row).ToList();
     }
+
+    /// <summary>Счёт учёта запасов: код начинается с одного из GoodsPrefixes.</summary>
+    private static bool AccMaterial(Core core, string accId) => GoodsPrefixes.Any(p => core.AccHasPrefix(accId, p));
 
     // Сотрудники: начислено / выплачено / к выплате; должность и подразделение — из карточек сотрудников.
     public static List<EmployeeItem> Employees(string oneCdPath, DateTime from, DateTime to)
@@ -311,31 +310,18 @@ public static partial class DirectRecipes
             string dtK = Hex(r.GetRawBytes("_ACCOUNTDTRREF"));
             string ctK = Hex(r.GetRawBytes("_ACCOUNTCTRREF"));
             idx.TryGetValue(rec + "|" + line + "|0", out var edDt); idx.TryGetValue(rec + "|" + line + "|1", out var edCt);
-            void Che(string accK, List<(int nfield, string referenced)>? ed, bool isDt)
+            void Che(string accK, List<(int t, string referenced)>? ed, bool isDt)
             {
-                if (!db.PhysToAcc.TryGetValue(accK, out var _m)) return;
-                int acct = (int)_m.schet;
-                // Account numbers at or above the offset are shifted back down, so both numbering
-                // ranges are checked against the same salary plans.
-                if (acct >= OneCMetadataResolver.Kt1TotalOffset) acct -= OneCMetadataResolver.Kt1TotalOffset;
-                if (!AccSalary(acct, accK, PlanD, PlanC)) return;
-                if (ed == null || !ed.Any(e => e.nfield == 1 && TableOf(e.referenced) == physNum)) return;
-                string phys = ed.First(e => e.nfield == 1).referenced;
-                if (isDt)
-                {
-                    // On the debit side, only the Spoje10 account feeds closeNet. On the credit
-                    // side, every account except Spoje10 does. The sign of closeNet is flipped
-                    // later to give the payable amount.
-                    if (accK == Spoje10) closeNet[phys] = (closeNet.TryGetValue(phys, out var v) ? v : 0) + sum;
-                    accrued[phys] = (accrued.TryGetValue(phys, out var v2) ? v2 : 0) + sum;
-                }
-                else
-                {
-                    if (accK != Spoje10) closeNet[phys] = (closeNet.TryGetValue(phys, out var v) ? v : 0) - sum;
-                    // Paid counts only postings on or after `from`. Accrued and the closing net
-                    // take every posting up to the end of `to`, including those before the period.
-                    if (inPeriod) paid[phys] = (paid.TryGetValue(phys, out var v2) ? v2 : 0) + sum;
-                }
+                // Only the salary account (6710 and its subaccounts) counts, per person in its subconto.
+                if (!core.AccHasPrefix(accK, SalaryPrefix)) return;
+                if (ed == null || !ed.Any(e => e.t == physNum)) return;
+                string phys = ed.First(e => e.t == physNum).referenced;
+                // closeNet holds credit minus debit of every posting up to the end of `to`.
+                closeNet[phys] = (closeNet.TryGetValue(phys, out var v) ? v : 0) + (isDt ? -sum : sum);
+                // Accrued is the credit turnover and paid the debit turnover, both within the period.
+                if (!inPeriod) return;
+                if (isDt) paid[phys] = (paid.TryGetValue(phys, out var v2) ? v2 : 0) + sum;
+                else accrued[phys] = (accrued.TryGetValue(phys, out var v3) ? v3 : 0) + sum;
             }
             Che(dtK, edDt, true); Che(ctK, edCt, false);
         }
@@ -344,9 +330,9 @@ public static partial class DirectRecipes
         foreach (var k in set)
         {
             decimal ac = accrued.TryGetValue(k, out var v1) ? v1 : 0, pd = paid.TryGetValue(k, out var v2) ? v2 : 0;
-            // closeNet holds debits minus credits, so a payable balance comes out positive. For
-            // example, debit 100 and credit 300 give closeNet −200 and py 200.
-            decimal py = -(closeNet.TryGetValue(k, out var v3) ? v3 : 0);
+            // closeNet holds credits minus debits, so a payable balance comes out positive. For
+            // example, debit 100 and credit 300 give py 200.
+            decimal py = closeNet.TryGetValue(k, out var v3) ? v3 : 0;
             // People whose three totals are all zero are left out.
             if (ac == 0 && pd == 0 && py == 0) continue;
             var (t1, t2) = refRepr.Get(physNum, k);

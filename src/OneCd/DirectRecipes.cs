@@ -18,8 +18,6 @@ public static partial class DirectRecipes
     private const int KizCodesPerLineCap = 200;
     public const string SalaryPrefix = "6710";
     public sealed record BalItem(string code, string name, double debit, double credit);
-    public sealed record DebtItem(string code, string name, double debit, double credit, double net, IReadOnlyList<CpCurLine>? currencyLines, string partnerId, IReadOnlyList<DebtAccLine>? debtAccounts);
-    public sealed record ChartAccItem(string code, string name, int type, bool offBalance);
     /// <summary>Chart of accounts: code, name, type (0 or 1, otherwise 2) and off-balance flag. No balances — those come from Balances.</summary>
     public static List<ChartAccItem> ChartAccounts(string oneCdPath)
     {
@@ -211,7 +209,6 @@ public static partial class DirectRecipes
 
     private static bool IsMoney(string code, string[] prefixes) => prefixes.Any(p => code.StartsWith(p, StringComparison.Ordinal));
 
-    public sealed record CashItem(string code, string name, double balance, double debet, double kredit);
     public static List<CashItem> Cashflow(string oneCdPath, DateTime from, DateTime to)
     {
         var e = GetEnv(oneCdPath);

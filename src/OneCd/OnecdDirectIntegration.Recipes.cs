@@ -31,8 +31,8 @@ public static partial class DirectRecipes
         var numCol = docT.Fields.Keys.FirstOrDefault(k => string.Equals(k, "_NUMBER", StringComparison.OrdinalIgnoreCase)) ?? "_NUMBER";
         var dateCol = docT.Fields.Keys.FirstOrDefault(k => string.Equals(k, "_DATE_TIME", StringComparison.OrdinalIgnoreCase)) ?? "_DATE_TIME";
         var postedCol = docT.Fields.Keys.FirstOrDefault(k => string.Equals(k, "_POSTED", StringComparison.OrdinalIgnoreCase));
-        string custCol = DocCol(docT, pairs, "RREF", "Контрагент");
-        string kizFlagCol = DocCol(docT, pairs, "", "ЕстьМаркировка");
+        string custCol = FindFldCol(docT, pairs, "RREF", "Контрагент");
+        string kizFlagCol = FindFldCol(docT, pairs, "", "ЕстьМаркировка");
 
         var docs = new Dictionary<string, (string num, string date, bool posted, string cust, bool hasKiz)>();
         foreach (var r in docT.Rows())
@@ -68,9 +68,9 @@ public static partial class DirectRecipes
             var tp = AnyTab(db, vts, "Товары");
             if (tp != null)
             {
-                string numL = DocCol(tp, pairs, "", "НомерСтрокиПоМаркировке", "УдалитьНомерСтрокиПоМаркировке");
-                string nomL = DocCol(tp, pairs, "RREF", "Номенклатура");
-                string qtyL = DocCol(tp, pairs, "", "Количество");
+                string numL = FindFldCol(tp, pairs, "", "НомерСтрокиПоМаркировке", "УдалитьНомерСтрокиПоМаркировке");
+                string nomL = FindFldCol(tp, pairs, "RREF", "Номенклатура");
+                string qtyL = FindFldCol(tp, pairs, "", "Количество");
                 if (numL.Length > 0)
                     foreach (var r in tp.Rows())
                     {
@@ -91,9 +91,9 @@ public static partial class DirectRecipes
             var mk = AnyTab(db, vts, "Маркировка", "УдалитьМаркировка");
             if (mk != null)
             {
-                string numM = DocCol(mk, pairs, "", "НомерСтрокиПродукции", "УдалитьНомерСтрокиПродукции");
-                string codeM = DocCol(mk, pairs, "", "Код", "УдалитьКод", "КодМаркировки");
-                string tupM = DocCol(mk, pairs, "RREF", "ТипУпаковки", "УдалитьТипУпаковки");
+                string numM = FindFldCol(mk, pairs, "", "НомерСтрокиПродукции", "УдалитьНомерСтрокиПродукции");
+                string codeM = FindFldCol(mk, pairs, "", "Код", "УдалитьКод", "КодМаркировки");
+                string tupM = FindFldCol(mk, pairs, "RREF", "ТипУпаковки", "УдалитьТипУпаковки");
                 if (codeM.Length > 0)
                     foreach (var r in mk.Rows())
                     {
@@ -126,16 +126,16 @@ public static partial class DirectRecipes
         if (measObj != null && db.Tables.TryGetValue(measObj.Physical, out var rsT))
         {
             var rsPairs = meta.AttrFieldPairs(measObj.Uuid);
-            string regRef = RsCol(rsT, rsPairs, "_RRREF", "Документ");
-            string regType = RsCol(rsT, rsPairs, "_RTREF", "Документ");
+            string regRef = FindFldCol(rsT, rsPairs, "_RRREF", "Документ");
+            string regType = FindFldCol(rsT, rsPairs, "_RTREF", "Документ");
             // Falls back to a plain reference column when the composite "_RRREF" form is absent;
             // the type filter is then skipped.
-            if (regRef.Length == 0) regRef = RsCol(rsT, rsPairs, "RREF", "Документ");
-            string codeL = RsCol(rsT, rsPairs, "", "КодМаркировки", "Код");
-            string lineL = RsCol(rsT, rsPairs, "", "НомерСтрокиПродукции");
-            string nomL = RsCol(rsT, rsPairs, "RREF", "Номенклатура");
-            string tupL = RsCol(rsT, rsPairs, "RREF", "ТипУпаковки");
-            string qtyL = RsCol(rsT, rsPairs, "", "КоличествоТовары", "Количество");
+            if (regRef.Length == 0) regRef = FindFldCol(rsT, rsPairs, "RREF", "Документ");
+            string codeL = FindFldCol(rsT, rsPairs, "", "КодМаркировки", "Код");
+            string lineL = FindFldCol(rsT, rsPairs, "", "НомерСтрокиПродукции");
+            string nomL = FindFldCol(rsT, rsPairs, "RREF", "Номенклатура");
+            string tupL = FindFldCol(rsT, rsPairs, "RREF", "ТипУпаковки");
+            string qtyL = FindFldCol(rsT, rsPairs, "", "КоличествоТовары", "Количество");
             if (regRef.Length > 0 && codeL.Length > 0)
                 foreach (var r in rsT.Rows())
                 {
@@ -203,11 +203,11 @@ public static partial class DirectRecipes
                 }
                 lines.Add(new KizLineItem(
                     docGuid: RefToGuid(key.doc), docNum: h.num, docDate: h.date,
-                    posted: h.posted, customer: custName, customerId: custId,
-                    lineNo: key.line, nomenclature: ResolveId(nom, g),
-                    quantity: (double)q, kizCount: codes.Count,
-                    packageType: ResolveId(tuHex, g),
-                    kizCodes: codes.Count > KizCodesPerLineCap
+                    posted: h.posted, cpName: custName, cpInn: custId,
+                    lineNo: key.line, itemName: RefRepr(g, db, nom),
+                    qty: (double)q, kizCount: codes.Count,
+                    packType: RefRepr(g, db, tuHex),
+                    codes: codes.Count > KizCodesPerLineCap
                         ? codes.Take(KizCodesPerLineCap).ToList() : codes));
                 withKiz.TryGetValue(key.doc, out int c0);
                 withKiz[key.doc] = c0 + codes.Count;
@@ -222,7 +222,7 @@ public static partial class DirectRecipes
             // flagged documents with zero codes still appear.
             if (cnt == 0 && !h.hasKiz) continue;
             result.Add(new KizDocItem(docGuid: RefToGuid(docRef), docNum: h.num,
-                docDate: h.date, hasKiz: h.hasKiz, kizCount: cnt));
+                docDate: h.date, hasMarking: h.hasKiz, kizCount: cnt));
         }
 
         // Dates are "yyyy-MM-dd" strings, so ordinal comparison sorts them chronologically;
@@ -234,6 +234,21 @@ public static partial class DirectRecipes
             [.. result.OrderBy(x => x.docDate, StringComparer.Ordinal)
                       .ThenBy(x => x.docNum, StringComparer.Ordinal)]);
     }
+
+    /// <summary>Табличная часть по первому из имён names, что есть у документа: таблица *_VT{n}; null — нет.</summary>
+    private static IOneCTable? AnyTab(IOneCSource db, IReadOnlyDictionary<string, int> vts, params string[] names)
+    {
+        foreach (var nm in names)
+            if (vts.TryGetValue(nm, out var n)
+                && db.Tables.Values.FirstOrDefault(t => t.Name.EndsWith("_VT" + n, StringComparison.OrdinalIgnoreCase)) is { } t)
+                return t;
+        return null;
+    }
+
+    /// <summary>Покупатель: наименование и ИНН из справочника контрагентов, иначе — представление без ИНН.</summary>
+    private static (string name, string inn) ResolveCustomer(string hex, Dictionary<string, string> g,
+        Dictionary<string, (string name, string unit)> cpById)
+        => cpById.TryGetValue(hex, out var c) ? (c.name.Trim(), c.unit) : (hex.Length == 32 && g.TryGetValue(hex, out var v) ? v : "", "");
 
     // ---------------------- карточка сотрудников --------------------------
 
@@ -326,12 +341,12 @@ public static partial class DirectRecipes
                 dept = Rep(Hex(row.GetRawBytes(curDeptCol)));
             salary.TryGetValue(empHex, out decimal sal);
             items.Add(new EmployeeCardItem(
-                employee: personHex.Length == 32 ? RefToGuid(personHex) : "",
+                physRef: personHex.Length == 32 ? RefToGuid(personHex) : "",
                 fullName: (row.GetString("_DESCRIPTION") ?? "").Trim(),
                 position: pos,
                 department: dept,
                 hireDate: IsoDate(hireCol is not null ? row.GetDateTime(hireCol) : null),
-                dismissalDate: FireIso(disCol is not null ? row.GetDateTime(disCol) : null),
+                fireDate: FireIso(disCol is not null ? row.GetDateTime(disCol) : null),
                 salary: Kop(sal),
                 employmentType: empTypeCol is not null ? Rep(Hex(row.GetRawBytes(empTypeCol))) : ""));
         }

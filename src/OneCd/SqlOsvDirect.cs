@@ -1,7 +1,6 @@
 using System.Data.Common;
 using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
-using Tunnel.Yandex;
 
 namespace Tunnel.OneCd;
 
