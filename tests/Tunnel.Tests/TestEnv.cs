@@ -42,6 +42,18 @@ internal static class TestEnv
     public static string PageOf(Control root) =>
         All(root).OfType<WebView2>().Single().CoreWebView2?.Source ?? "";
 
-    /// <summary>Адрес кабинета-заглушки, запущенной командой тестов (CABINET_URL).</summary>
+    /// <summary>Адрес кабинета-заглушки, запущенной командой тестов (CABINET_URL), и её учётная запись.</summary>
     public static string Cabinet => Environment.GetEnvironmentVariable("CABINET_URL") ?? "http://127.0.0.1:5199";
+    public const string Email = "test@example.com", Password = "secret", AnonKey = "anon";
+
+    /// <summary>Новая папка данных и config.json, направленный на кабинет-заглушку.</summary>
+    public static AppConfig CabinetConfig()
+    {
+        NewDir();
+        var app = AppConfig.Load();
+        app.SupabaseUrl = app.PortalUrl = app.CabinetUrl = Cabinet;
+        app.SupabaseAnonKey = AnonKey;
+        app.Save();
+        return app;
+    }
 }
