@@ -29,7 +29,11 @@ internal sealed class AppConfig
     public List<BridgeConfig> Bases { get; set; } = new();
     public UpdateConfig Update { get; set; } = new();
 
-    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
+    // Кириллица пишется как есть, без \uXXXX.
+    private static readonly JsonSerializerOptions Json = new()
+    {
+        WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+    };
 
     /// <summary>Прочитать config.json; нет файла — настройки по умолчанию.</summary>
     public static AppConfig Load()

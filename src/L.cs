@@ -12,7 +12,7 @@ internal static class L
     /// Order matches the column order of every row in S; T looks up a row cell by a code's index
     /// here, so adding a language means appending a column to every row in the same position.
     /// </summary>
-    private static readonly string[] Codes = ["ru", "uz", "uzc", "en", "zh", "ko"];
+    internal static readonly string[] Codes = ["ru", "uz", "uzc", "en", "zh", "ko"];
 
     public static string Code { get; private set; } = "ru";
 

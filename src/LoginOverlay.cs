@@ -213,7 +213,7 @@ internal sealed class LoginOverlay : Panel
         string url = _app.CabinetUrl + "/dallavik/settings/app-login?k=" + challenge;
         try
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+            Program.StartUrl(url);
         }
         catch (Exception ex) { Reset(); ShowError("Не удалось открыть браузер: " + ex.Message); return; }
 

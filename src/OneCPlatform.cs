@@ -23,7 +23,7 @@ static class OneCPlatform
     {
         try { return Type.GetTypeFromProgID(progId); }
         catch (NotImplementedException) { }
-        foreach (var dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
+        foreach (var dll in Directory.GetFiles(Path.GetDirectoryName(typeof(OneCPlatform).Assembly.Location)!, "*.dll"))
         {
             Type[] types;
             try { types = System.Reflection.Assembly.LoadFrom(dll).GetTypes(); }
@@ -127,7 +127,7 @@ static class OneCPlatform
             // Registration is redone only when both versions are known and the installed one is
             // newer.
             if (reg == null || fresh == null || fresh <= reg)
-                return (true, $"COM-соединение 1С уже зарегистрировано ({(object?)reg ?? DetectedVersion()}).");
+                return (true, $"COM-соединение 1С уже зарегистрировано{(((object?)reg ?? DetectedVersion()) is { } v ? $" ({v})" : "")}.");
         }
         var dll = FindComConnectorDll();
         if (dll == null)

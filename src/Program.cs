@@ -17,6 +17,8 @@ internal static class Program
         Ui.InitDpi();
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+        // «--shots папка» — снимки окон для документации, затем выход.
+        if (args is ["--shots", var dir]) { Shots(AppConfig.Load(), dir); return; }
         using var shell = Start(AppConfig.Load(), out var main);
         using (main) Application.Run(shell);
     }
@@ -31,10 +33,25 @@ internal static class Program
         return shell;
     }
 
+    /// <summary>Режим автоснимков: окна в состояниях для документации — PNG в папку dir.</summary>
+    internal static List<string> Shots(AppConfig app, string dir)
+    {
+        UiShotMode = true;
+        return UiShots.Run(app, dir);
+    }
+
     /// <summary>Открыть адрес или файл в системе; сбой только пишется в лог — вызывающие его не ловят.</summary>
     public static void OpenUrlExternal(string url)
     {
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        try { StartUrl(url); }
         catch (Exception ex) { Console.WriteLine("Не удалось открыть " + url + ": " + ex.Message); }
+    }
+
+    /// <summary>Открыть адрес в системе (исключение — вызывающему). Mono на Linux сам xdg-open
+    /// не запускает (ShellExecute отвечает «файл не найден»), поэтому зовём его прямо.</summary>
+    internal static void StartUrl(string url)
+    {
+        if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", "\"" + url + "\"");
+        else Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
     }
 }

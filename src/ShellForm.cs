@@ -402,7 +402,7 @@ internal sealed class ShellForm : FramelessForm
         _overlay = Ui.Fit(new LoginOverlay(_app) { Dock = DockStyle.Fill }, this);
         // The overlay closes first in both outcomes; the cabinet opens only on a successful
         // sign-in.
-        _overlay.Done += async ok => { CloseOverlay(); SyncLoginButton(); if (ok) await _view.ShowCabinetAsync("/fincore"); };
+        _overlay.Done += async ok => { CloseOverlay(); SyncLoginButton(); _settings.OnAccountChanged(); if (ok) await _view.ShowCabinetAsync("/fincore"); };
         _overlay.Register += async () => { CloseOverlay(); await _view.ShowRegisterAsync(); };
         Controls.Add(Ui.Fit(_overlay, this));
         _overlay.BringToFront();

@@ -78,9 +78,9 @@ public static partial class DirectRecipes
         var core = env.Core; var edRich = env.EdRich(); var extDim = env.ExtDim(); var repr = env.Repr();
         var dayAfterTo = to.Date.AddDays(1);
         var abandoned = env.Abandoned();
-        // `prefixes` must not be null. An account is selected when its code starts with any of the
-        // given prefixes.
-        var acc2num = core.AccById.Where(kv => prefixes.Any(kv.Value.Code.StartsWith)).ToDictionary(kv => kv.Key, kv => kv.Value.Code);
+        // Without `prefixes` the settlement accounts (SettlePrefixes) are taken. An account is
+        // selected when its code starts with any of the given prefixes.
+        var acc2num = core.AccById.Where(kv => (prefixes ?? SettlePrefixes).Any(kv.Value.Code.StartsWith)).ToDictionary(kv => kv.Key, kv => kv.Value.Code);
         var code2name = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var kv in core.AccById) if (acc2num.ContainsKey(kv.Key)) code2name[kv.Value.Code] = kv.Value.Item2;
         var agg = new Dictionary<string, (int tS, int subNum, decimal dr, decimal cr)>();

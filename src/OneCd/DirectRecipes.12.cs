@@ -306,23 +306,22 @@ public static partial class DirectRecipes
             // Accounts are filtered by code prefix, e.g. prefix "60" takes both 60 and 60.01.
             if (!prefixes.Any(ai.Code.StartsWith)) return;
 
-            // The set merges repeated counterparties on one side, so a line adds its amount once
-            // per distinct name/INN pair.
+            // Only values found in the counterparty catalog count (a contract on the same side does
+            // not), and the set merges repeats, so a line adds its amount once per counterparty id.
             var pairs = new HashSet<(string, string)>();
             var named = ed is { Count: > 0 };
             if (named)
                 foreach (var (ty, rr) in ed!)
-                    pairs.Add((cp.CpById.GetValueOrDefault(rr).name ?? "", cp.CpById.GetValueOrDefault(rr).inn ?? ""));
-            // With no counterparty dimension the amount goes to a row with empty name and INN, so
-            // the account total stays complete.
+                    if (cp.CpById.TryGetValue(rr, out var ni)) pairs.Add((rr, ni.inn));
+            // With no counterparty dimension the amount goes to a row with an empty id, so the
+            // account total stays complete.
             if (pairs.Count == 0) pairs.Add(("", ""));
             foreach (var (cn, ci) in pairs)
             {
                 var k = ai.Code + "\u0001" + ai.Name + "\u0001" + cn + "\u0001" + ci;
                 grain.TryGetValue(k, out var cell);
-                // The second tuple item holds a running sum of amounts; the name part is carried
-                // over from the existing cell.
-                grain[k] = (cell.name ?? "", cell.unitPrice + sumv);
+                // The first tuple item is the counterparty id, the second a running sum of amounts.
+                grain[k] = (cn, cell.unitPrice + sumv);
             }
         }
     }

@@ -25,9 +25,8 @@ public static partial class DirectRecipes
         // A result that is not 32 hex characters means the GUID or ИНН was not resolved.
         var cpId = ResolveCpId(cp, cpKey);  // GUID or ИНН -> counterparty GUID
         if (cpId.Length != 32) throw new ArgumentException("контрагент «" + cpKey + "» не найден (GUID или ИНН)");
-        // With no prefixes, an empty prefix list is passed to IsMoney, and the set of accounts
-        // scanned depends on that filter.
-        var accById = core.AccById.Where(kv => IsMoney(kv.Value.Code, prefixes ?? []))
+        // Without prefixes the settlement accounts (SettlePrefixes) are scanned.
+        var accById = core.AccById.Where(kv => IsMoney(kv.Value.Code, prefixes ?? SettlePrefixes))
             .ToDictionary(kv => kv.Key, kv => kv.Value.Code);
 
         var sums = new Dictionary<string, (int exId, decimal opening, decimal bv, decimal bk)>();

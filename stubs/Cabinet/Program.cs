@@ -19,7 +19,7 @@
 //   GET|POST /dallavik/settings/app-login?k=…                       page that confirms a site sign-in
 //   GET|POST /api/tunnel/link, POST /api/tunnel/web-link, POST /api/tunnel/cloud (Bearer = access token)
 //   POST /api/tunnel/renew                                          (Bearer = channel key)
-//   GET /update/manifest.json, GET /update/<file>
+//   GET /update/manifest.json[?version=V], GET /update/<file>
 //   WS  /realtime/v1/websocket?apikey=…&token=…&vsn=1.0.0
 //   POST /stub/confirm-login {k,email}                              confirms a site sign-in without the page
 //   POST /stub/command/{code} {recipe,from,to,args,zip}             → the agent's result payload (504 after 60 s)
@@ -47,6 +47,7 @@ for (int i = 0; i < args.Length; i++)
 var gate = new object();                      // guards everything below
 var orgs = new List<Org>();
 var refreshTokens = new Dictionary<string, string>();                    // refresh token → e-mail
+var spentTokens = new Dictionary<string, (string Email, DateTime Until)>(); // rotated refresh tokens, still good for 10 s
 var magicLinks = new Dictionary<string, (string Email, DateTime Until)>(); // token_hash → e-mail
 var logins = new Dictionary<string, AppLogin>();                         // k → pending site sign-in
 var renewed = new HashSet<string>();          // jti of channel keys already traded for new ones
@@ -83,9 +84,12 @@ app.MapPost("/auth/v1/token", (HttpRequest req, string? grant_type, JsonElement 
         }
         if (grant_type == "refresh_token")
         {
-            // Rotation: the presented token is spent whether or not the caller keeps the new one.
-            if (!refreshTokens.Remove(S(body, "refresh_token"), out var owner))
-                return Fail(400, "refresh_token_not_found", "Сессия недействительна — войдите заново.");
+            // Rotation: the presented token is spent whether or not the caller keeps the new one; as with
+            // the real service, a spent token still works for 10 s (parallel refreshes of one session).
+            string rt = S(body, "refresh_token");
+            if (refreshTokens.Remove(rt, out var owner)) spentTokens[rt] = (owner, DateTime.UtcNow.AddSeconds(10));
+            else if (spentTokens.TryGetValue(rt, out var spent) && spent.Until > DateTime.UtcNow) owner = spent.Email;
+            else return Fail(400, "refresh_token_not_found", "Сессия недействительна — войдите заново.");
             return Session(owner);
         }
         return Fail(400, "unsupported_grant_type", "Неизвестный способ входа: " + grant_type);
@@ -247,8 +251,9 @@ app.MapPost("/api/tunnel/renew", (HttpRequest req) =>
 
 // --- Updates ---
 
-app.MapGet("/update/manifest.json", (HttpRequest req) =>
-    Results.Ok(new { version = updateVersion, url = $"{req.Scheme}://{req.Host}/update/Tunnel-{updateVersion}.zip" }));
+// ?version=V names another version in the manifest (a test can offer the agent's own one).
+app.MapGet("/update/manifest.json", (HttpRequest req, string? version) =>
+    Results.Ok(new { version = version ?? updateVersion, url = $"{req.Scheme}://{req.Host}/update/Tunnel-{updateVersion}.zip" }));
 
 app.MapGet("/update/{file}", (string file) =>
 {

@@ -180,11 +180,12 @@ public static class SampleBase
 
     // ── Документы ──
     private static readonly (string, string)[] CpDoc = { ("Контрагент", "RREF"), ("ДоговорКонтрагента", "RREF"), ("СуммаДокумента", "N15.2") };
+    private static readonly (string, string)[] BankDoc = CpDoc.Append(("НазначениеПлатежа", "NVC150")).ToArray();
     public static readonly Obj OperBuh = new("Document", "ОперацияБух", "Операция (бухгалтерский и налоговый учет)", ("Содержание", "NVC150"));
     public static readonly Obj Receipt = new("Document", "ПоступлениеТоваровУслуг", "Поступление товаров и услуг", CpDoc);
     public static readonly Obj Sale = new("Document", "РеализацияТоваровУслуг", "Реализация товаров и услуг", CpDoc);
-    public static readonly Obj BankIn = new("Document", "ПлатежноеПоручениеВходящее", "Платежное поручение входящее", CpDoc);
-    public static readonly Obj BankOut = new("Document", "ПлатежноеПоручениеИсходящее", "Платежное поручение исходящее", CpDoc);
+    public static readonly Obj BankIn = new("Document", "ПлатежноеПоручениеВходящее", "Платежное поручение входящее", BankDoc);
+    public static readonly Obj BankOut = new("Document", "ПлатежноеПоручениеИсходящее", "Платежное поручение исходящее", BankDoc);
     public static readonly Obj CashIn = new("Document", "ПриходныйКассовыйОрдер", "Приходный кассовый ордер", CpDoc);
     public static readonly Obj CashOut = new("Document", "РасходныйКассовыйОрдер", "Расходный кассовый ордер", CpDoc);
     public static readonly Obj Payroll = new("Document", "НачислениеЗарплаты", "Начисление зарплаты");
@@ -288,24 +289,24 @@ public static class SampleBase
         D(Receipt, T(1, 10), Gamma, GammaBuy, 8_960_000m)
             .P("2910", "6010", 8_000_000, S(Cement), S(Gamma, GammaBuy), qtyDt: 200)
             .P("6410", "6010", 960_000, ctSub: S(Gamma, GammaBuy));
-        D(BankOut, T(1, 15), Gamma, GammaBuy, 8_000_000m).P("6010", "5110", 8_000_000, S(Gamma, GammaBuy));
+        D(BankOut, T(1, 15), Gamma, GammaBuy, 8_000_000m, "Оплата по договору поставки № 3-П за цемент").P("6010", "5110", 8_000_000, S(Gamma, GammaBuy));
         D(Sale, T(1, 20), Alfa, AlfaSale, 11_200_000m)
             .P("4010", "9010", 10_000_000, S(Alfa, AlfaSale))
             .P("4010", "6410", 1_200_000, S(Alfa, AlfaSale))
             .P("9110", "2910", 6_000_000, ctSub: S(Cement), qtyCt: 150);
         D(Receipt, T(1, 25), Delta, DeltaBuy, 25_600_000m)
             .P("2910", "6010", 25_600_000, S(Brick), S(Delta, DeltaBuy), qtyDt: 1000, curCt: Usd, valCt: 2000);
-        D(BankIn, T(1, 28), Alfa, AlfaSale, 12_000_000m).P("5110", "4010", 12_000_000, ctSub: S(Alfa, AlfaSale));
+        D(BankIn, T(1, 28), Alfa, AlfaSale, 12_000_000m, "Оплата по договору поставки № 12").P("5110", "4010", 12_000_000, ctSub: S(Alfa, AlfaSale));
         Accrue(T(1, 31), jan);
         D(CashIn, T(2, 3), null, null, 10_000_000m).P("5010", "5110", 10_000_000);
         Pay(CashOut, T(2, 5), "5010", jan);
-        D(BankIn, T(2, 10), Alfa, AlfaSale, 11_200_000m).P("5110", "4010", 11_200_000, ctSub: S(Alfa, AlfaSale));
+        D(BankIn, T(2, 10), Alfa, AlfaSale, 11_200_000m, "Оплата по договору поставки № 12, в т.ч. НДС").P("5110", "4010", 11_200_000, ctSub: S(Alfa, AlfaSale));
         D(Sale, T(2, 14), Beta, BetaSale, 16_800_000m)
             .P("4010", "9010", 15_000_000, S(Beta, BetaSale))
             .P("4010", "6410", 1_800_000, S(Beta, BetaSale))
             .P("9110", "2910", 12_800_000, ctSub: S(Brick), qtyCt: 500);
         D(OperBuh, T(2, 18), "Покупка валюты").P("5210", "5110", 25_800_000, curDt: Usd, valDt: 2000);
-        D(BankOut, T(2, 20), Delta, DeltaBuy, 12_900_000m)
+        D(BankOut, T(2, 20), Delta, DeltaBuy, 12_900_000m, "Payment under contract D-2025/1")
             .P("6010", "5210", 12_900_000, S(Delta, DeltaBuy), curDt: Usd, valDt: 1000, curCt: Usd, valCt: 1000);
         Accrue(T(2, 28), feb);
         D(CashIn, T(3, 4), null, null, 10_000_000m).P("5010", "5110", 10_000_000);
@@ -314,9 +315,9 @@ public static class SampleBase
             .P("4010", "9010", 5_000_000, S(Alfa, AlfaSale2))
             .P("4010", "6410", 600_000, S(Alfa, AlfaSale2))
             .P("9110", "2910", 4_000_000, ctSub: S(Cement), qtyCt: 100);
-        D(BankIn, T(3, 20), Beta, BetaSale, 10_000_000m).P("5110", "4010", 10_000_000, ctSub: S(Beta, BetaSale));
-        D(BankIn, T(3, 25), Alfa, null, 3_000_000m).P("5110", "6310", 3_000_000, ctSub: S(Alfa));   // аванс без договора
-        D(BankOut, T(3, 28), Gamma, GammaBuy, 2_000_000m).P("4310", "5110", 2_000_000, S(Gamma, GammaBuy));
+        D(BankIn, T(3, 20), Beta, BetaSale, 10_000_000m, "Оплата по договору № 7").P("5110", "4010", 10_000_000, ctSub: S(Beta, BetaSale));
+        D(BankIn, T(3, 25), Alfa, null, 3_000_000m, "Предоплата за товар").P("5110", "6310", 3_000_000, ctSub: S(Alfa));   // аванс без договора
+        D(BankOut, T(3, 28), Gamma, GammaBuy, 2_000_000m, "Аванс по договору поставки № 3-П").P("4310", "5110", 2_000_000, S(Gamma, GammaBuy));
         Accrue(T(3, 31), feb);
         Pay(BankOut, T(4, 4), "5110", feb);
         D(Receipt, T(4, 10), Gamma, GammaBuy, 13_440_000m)
@@ -328,7 +329,7 @@ public static class SampleBase
             .P("2910", "6010", 999_000, S(Brick), S(Gamma, GammaBuy), qtyDt: 10, active: false);
         Accrue(T(4, 30), apr);
         Pay(BankOut, T(5, 6), "5110", apr);
-        D(BankIn, T(5, 12), Beta, BetaSale, 6_800_000m).P("5110", "4010", 6_800_000, ctSub: S(Beta, BetaSale));
+        D(BankIn, T(5, 12), Beta, BetaSale, 6_800_000m, "Оплата по договору № 7").P("5110", "4010", 6_800_000, ctSub: S(Beta, BetaSale));
         D(Sale, T(5, 15), Alfa, AlfaSale2, 8_960_000m)
             .P("4010", "9010", 8_000_000, S(Alfa, AlfaSale2))
             .P("4010", "6410", 960_000, S(Alfa, AlfaSale2))

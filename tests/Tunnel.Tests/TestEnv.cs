@@ -29,6 +29,13 @@ internal static class TestEnv
         return true;
     }
 
+    /// <summary>Дождаться задачи, прокачивая сообщения (после создания окна await в тесте ждал бы вечно).</summary>
+    public static T Wait<T>(Task<T> task)
+    {
+        Assert.True(Pump(() => task.IsCompleted, 30000));
+        return task.Result;
+    }
+
     public static IEnumerable<Control> All(Control root)
     {
         foreach (Control c in root.Controls)

@@ -1,0 +1,228 @@
+using System.Reflection;
+
+namespace Tunnel.Tests;
+
+/// <summary>Окно настроек: мастер добавления базы, правка и удаление баз, пароль доступа, проверка обновлений.</summary>
+public class SettingsTests
+{
+    private static T F<T>(object o, string name) =>
+        (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
+
+    /// <summary>Когда откроется окно T (модальное ждёт в своём цикле) — выполнить над ним действие.</summary>
+    private static void OnForm<T>(Func<Form, bool> match, Action<T> act) where T : Form
+    {
+        var t = new System.Windows.Forms.Timer { Interval = 50 };
+        t.Tick += (_, _) =>
+        {
+            var f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible && match(x));
+            if (f is null) return;
+            t.Stop(); t.Dispose();
+            act(f);
+        };
+        t.Start();
+    }
+
+    private static void OnForm<T>(Action<T> act) where T : Form => OnForm(_ => true, act);
+
+    /// <summary>Ответить на окно сообщения; вернёт его текст.</summary>
+    private static Func<string> AnswerBox(DialogResult answer)
+    {
+        string text = "";
+        OnForm<Form>(f => f.GetType().Name.Contains("MessageBox"), f =>
+        {
+            text = string.Join(" ", f.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+                .Where(x => x.FieldType == typeof(string)).Select(x => x.GetValue(f) as string));
+            f.DialogResult = answer;
+        });
+        return () => text;
+    }
+
+    private static PillButton Btn(Control root, string text) =>
+        TestEnv.All(root).OfType<PillButton>().First(b => b.Text == text);
+
+    private static async Task<AppConfig> SignedIn()
+    {
+        var app = TestEnv.CabinetConfig();
+        var (s, err) = await AccountAuth.SignInAsync(app, TestEnv.Email, TestEnv.Password);
+        Assert.True(s != null, err);
+        app.AccountEmail = s!.Email; app.AccountRefresh = s.RefreshToken;
+        app.Save();
+        return app;
+    }
+
+    private static string Sample()
+    {
+        var dir = Path.Combine(AppConfig.Dir, "base");
+        Directory.CreateDirectory(dir);
+        SampleBase.Write(dir);
+        return dir;
+    }
+
+    [Fact]
+    public async Task WizardAddsCabinetBaseAndItsTunnelConnects()
+    {
+        var app = await SignedIn();
+        var folder = Sample();
+        var (access, refresh, _) = await Portal.AccessAsync(app);
+        app.AccountRefresh = refresh;
+        app.Save();
+        var (bases, _) = await Portal.ListBasesAsync(access);
+        var org = bases.First(b => b.Code.Length > 0);
+        var shell = Program.Start(app, out var main);
+        using (main) using (shell)
+        {
+            shell.Show();
+            main.ShowSettings(shell);
+            string probe = "";
+            OnForm<WizardForm>(w =>
+            {
+                var list = F<DarkPicker>(w, "_org");
+                Assert.True(TestEnv.Pump(() => list.Enabled && list.Items.Count > 2));
+                list.SelectedIndex = list.Items.IndexOf(org.Name + " · ИНН " + org.Inn);
+                F<PillButton>(w, "_bNext").PerformClick();
+                F<TextBox>(w, "_file").Text = folder;
+                F<PillButton>(w, "_bNext").PerformClick();
+                F<PillButton>(w, "_bProbe").PerformClick();
+                var result = F<Label>(w, "_probeResult");
+                TestEnv.Pump(() => result.Text.StartsWith("Подключение успешно") || result.Text.StartsWith("Не удалось"));
+                probe = result.Text;
+                F<PillButton>(w, "_bNext").PerformClick();
+            });
+            main.StartAddBase(null, null);
+
+            Assert.StartsWith("Подключение успешно: прямое чтение .1CD", probe);
+            var b = Assert.Single(app.Bases);
+            Assert.Equal(org.Code, b.ClientCode);
+            Assert.True(b.DirectRead);
+            Assert.Equal(BaseKind.File, b.Kind);
+            Assert.Contains(org.Code, File.ReadAllText(Path.Combine(AppConfig.Dir, "config.json")));
+            var runner = main.RunnerOf(b)!;
+            Assert.True(TestEnv.Pump(() => runner.TunnelConnected, 30000), runner.TunnelStatus);
+        }
+    }
+
+    [Fact]
+    public void WizardRefusesManualCodeInWrongFormat()
+    {
+        var app = TestEnv.CabinetConfig();
+        using var w = new WizardForm(app);
+        w.Show();
+        var list = F<DarkPicker>(w, "_org");
+        Assert.True(TestEnv.Pump(() => list.Enabled));
+        list.SelectedIndex = 1;   // «Ввести код вручную»
+        F<TextBox>(w, "_code").Text = "FYAB-12";
+        var text = AnswerBox(DialogResult.OK);
+        F<PillButton>(w, "_bNext").PerformClick();
+        Assert.Contains("FYAB-XXXX-XXXX", text());
+        Assert.Equal("Шаг 1 из 3 · Организация", F<Label>(w, "_stepLabel").Text);
+    }
+
+    [Fact]
+    public void OptionsListEditRemoveBases()
+    {
+        TestEnv.NewDir();
+        var app = AppConfig.Load();
+        app.Bases.Add(new BridgeConfig { ClientCode = "FYAB-AAAA-0001", BaseName = "Первая", DirectRead = true });
+        app.Bases.Add(new BridgeConfig { ClientCode = "FYAB-BBBB-0002", BaseName = "Вторая", DirectRead = true });
+        app.Save();
+        var shell = Program.Start(app, out var main);
+        using (main) using (shell)
+        {
+            main.ShowSettings(shell);
+            var oldCfg = app.Bases[0];
+
+            OnForm<OptionsForm>(o =>
+            {
+                Assert.Contains(TestEnv.All(o).OfType<Label>(), l => l.Text == "FYAB-BBBB-0002");
+                Btn(o, "Отмена").PerformClick();
+            });
+            Btn(main, "Параметры…").PerformClick();
+
+            F<ListBox>(main, "_bases").SelectedIndex = 0;
+            OnForm<SettingsForm>(s =>
+            {
+                TestEnv.All(s).OfType<TextBox>().First(t => t.Text == "Первая").Text = "Новое имя";
+                Btn(s, "Сохранить").PerformClick();
+            });
+            Btn(main, "Изменить…").PerformClick();
+            Assert.Equal("Новое имя", app.Bases[0].BaseName);
+            Assert.Contains("Новое имя", File.ReadAllText(Path.Combine(AppConfig.Dir, "config.json")));
+            Assert.Null(main.RunnerOf(oldCfg));   // изменённая база — тоннель перезапущен
+            Assert.NotNull(main.RunnerOf(app.Bases[0]));
+
+            var second = app.Bases[1];
+            F<ListBox>(main, "_bases").SelectedIndex = 1;
+            AnswerBox(DialogResult.Yes);
+            Btn(main, "Удалить").PerformClick();
+            Assert.DoesNotContain(second, app.Bases);
+            Assert.Null(main.RunnerOf(second));
+            Assert.DoesNotContain("FYAB-BBBB-0002", File.ReadAllText(Path.Combine(AppConfig.Dir, "config.json")));
+        }
+    }
+
+    [Fact]
+    public void AccessPasswordGuardsSettingsWindow()
+    {
+        TestEnv.NewDir();
+        var app = AppConfig.Load();
+        var shell = Program.Start(app, out var main);
+        using (main) using (shell)
+        {
+            main.ShowSettings(shell);
+            OnForm<PasswordForm>(p =>
+            {
+                foreach (var t in TestEnv.All(p).OfType<TextBox>()) t.Text = "тайна";
+                Btn(p, "Сохранить").PerformClick();
+            });
+            Btn(main, "Пароль доступа…").PerformClick();
+            var saved = File.ReadAllText(Path.Combine(AppConfig.Dir, "config.json"));
+            Assert.NotEqual("", app.AccessPasswordHash);
+            Assert.DoesNotContain("тайна", saved);
+            main.Hide();
+
+            // Неверный пароль — окно не открывается.
+            OnForm<PasswordForm>(p =>
+            {
+                TestEnv.All(p).OfType<TextBox>().First().Text = "не та";
+                AnswerBox(DialogResult.OK);
+                Btn(p, "Войти").PerformClick();
+            });
+            main.ShowSettings(shell);
+            Assert.False(main.Visible);
+
+            OnForm<PasswordForm>(p =>
+            {
+                TestEnv.All(p).OfType<TextBox>().First().Text = "тайна";
+                Btn(p, "Войти").PerformClick();
+            });
+            main.ShowSettings(shell);
+            Assert.True(main.Visible);
+
+            // Пустой пароль снимает защиту.
+            OnForm<PasswordForm>(p => Btn(p, "Сохранить").PerformClick());
+            Btn(main, "Пароль доступа…").PerformClick();
+            Assert.Equal("", app.AccessPasswordHash);
+        }
+    }
+
+    [Fact]
+    public void ManifestCheckTellsNewerFromCurrent()
+    {
+        var app = TestEnv.CabinetConfig();
+        using var o = new OptionsForm(app);
+        o.Show();
+        F<TextBox>(o, "_updUrl").Text = TestEnv.Cabinet + "/update/manifest.json";
+        Btn(o, "Проверить сейчас").PerformClick();
+        var result = F<Label>(o, "_checkResult");
+        Assert.True(TestEnv.Pump(() => result.Text != "Проверяю…"));
+        Assert.Equal($"Доступна версия 9.9.9 (текущая {Program.AppVersion}).", result.Text);
+
+        app.Update.Url = TestEnv.Cabinet + "/update/manifest.json?version=" + Program.AppVersion;
+        // После окна в потоке свой контекст WinForms: ждём с прокачкой сообщений.
+        var same = TestEnv.Wait(Updater.QueryAsync(app));
+        Assert.Null(same.Error);
+        Assert.False(same.Newer);
+        app.Update.Url = TestEnv.Cabinet + "/nothing.json";
+        Assert.NotNull(TestEnv.Wait(Updater.QueryAsync(app)).Error);
+    }
+}
