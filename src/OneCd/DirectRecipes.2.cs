@@ -231,21 +231,9 @@ public static partial class DirectRecipes
 
     public static List<CpTurnItem> AccountOsv(string oneCdPath, DateTime from, DateTime to, string account)
     {
-        static decimal Get(Dictionary<string, decimal> map, string key)
-        {
-            map.TryGetValue(key, out var value);
-            return value;
-        }
-
         var env = GetEnv(oneCdPath);
-        var db = env.Db;
         var core = env.Core;
-        var totals = new OsvTotals();
-        totals.EdRich = BuildEdRich(db, core);
-        var extDim = env.ExtDim();
         var parent = BuildParent(core);
-        var repr = new RefRepr(db, env.Meta());
-        var upperExcl = to.Date.AddDays(1);
 
         // An exact account match takes that account and all its sub-accounts. Only when nothing
         // matches exactly are accounts selected by code prefix instead.
@@ -253,12 +241,35 @@ public static partial class DirectRecipes
             .Where(kv => IsOsvAccount(kv, account))
             .Select(kv => kv.Key)
             .ToHashSet();
-        totals.Targets = exact.Count > 0
+        var targets = exact.Count > 0
             ? WithDescendants(exact, parent)
             : core.AccById
                 .Where(kv => IsOsvAccountPrefix(kv, account))
                 .Select(kv => kv.Key)
                 .ToHashSet();
+        return OsvByCounterparty(env, from, to, targets, -1);
+    }
+
+    /// <summary>
+    /// Сальдо и обороты счетов targets в разрезе первого субконто (AccountOsv, CpTurnovers);
+    /// catalog ≥ 0 оставляет только значения этого справочника.
+    /// </summary>
+    private static List<CpTurnItem> OsvByCounterparty(Env env, DateTime from, DateTime to, HashSet<string> targets, int catalog)
+    {
+        static decimal Get(Dictionary<string, decimal> map, string key)
+        {
+            map.TryGetValue(key, out var value);
+            return value;
+        }
+
+        var db = env.Db;
+        var core = env.Core;
+        var totals = new OsvTotals();
+        totals.EdRich = BuildEdRich(db, core);
+        var extDim = env.ExtDim();
+        var repr = new RefRepr(db, env.Meta());
+        var upperExcl = to.Date.AddDays(1);
+        totals.Targets = targets;
 
         var valueResource = ResolveSplitResource(core.Reg, 2);
         var valueDtField = valueResource != null ? valueResource + "DT" : null;
@@ -327,6 +338,8 @@ public static partial class DirectRecipes
             if (open != 0m || turnDt != 0m || turnCt != 0m || close != 0m)
             {
                 var (ed, refHex) = totals.Meta[cpId];
+                // Subconto values of another catalog (contracts, employees, …) are left out.
+                if (catalog >= 0 && ed != catalog) continue;
                 var (name, inn) = repr.Get(ed, refHex);
                 currencyMap.TryGetValue(cpId, out var currencyLines);
                 result.Add(new CpTurnItem(RefToGuid(cpId), name, inn, (double)open, (double)turnDt, (double)turnCt, (double)close, currencyLines));
@@ -436,62 +449,11 @@ public static partial class DirectRecipes
     public static List<CpTurnItem> CpTurnovers(string oneCdPath, DateTime from, DateTime to, string[]? prefixes)
     {
         var env = GetEnv(oneCdPath);
-        var db = env.Db;
-        var core = env.Core;
-        var cpNum = env.Cp().CpTableNum;
-        var extDim = env.ExtDim();
-        var repr = env.Repr();
-        var totals = new OsvTotals();
-        totals.EdRich = env.EdRich();
-        totals.Targets = core.AccById
+        var targets = env.Core.AccById
             .Where(kv => IsMoney(kv.Value.Code, prefixes ?? SettlePrefixes))
             .Select(kv => kv.Key)
             .ToHashSet();
-        var upperExcl = to.Date.AddDays(1);
-
-        var valueResource = ResolveSplitResource(core.Reg, 2);
-        var (curDtField, curCtField, currencyNames) = valueResource != null
-            ? ResolveCurrencyDim(db, core.Reg, valueResource)
-            : (null, null, new Dictionary<string, string>());
-        totals.HasCur = valueResource != null && curDtField != null && curCtField != null;
-
-        foreach (IOneCRow row in core.Reg.Rows())
-        {
-            if (row.IsEmpty) continue;
-            if (!row.GetBool("_ACTIVE").GetValueOrDefault(true)) continue;
-            var period = row.GetDateTime(core.PeriodF);
-            if (!period.HasValue || period.Value >= upperExcl) continue;
-            var posting = new OsvPosting
-            {
-                Before = period.Value < from,
-                Sum = row.GetNumeric(core.SumF),
-                Rref = Hex(row.GetRawBytes("_RECORDERRREF")),
-                LineNo = (int)row.GetNumeric("_LINENO"),
-                ValueDt = totals.HasCur ? row.GetNumeric(valueResource + "DT") : 0m,
-                ValueCt = totals.HasCur ? row.GetNumeric(valueResource + "CT") : 0m,
-                CurDt = totals.HasCur ? Hex(row.GetRawBytes(curDtField!)) : "",
-                CurCt = totals.HasCur ? Hex(row.GetRawBytes(curCtField!)) : "",
-            };
-            AddOsvSide(totals, extDim, Hex(row.GetRawBytes("_ACCOUNTDTRREF")), 0, true, ref posting);
-            AddOsvSide(totals, extDim, Hex(row.GetRawBytes("_ACCOUNTCTRREF")), 1, false, ref posting);
-        }
-
-        var currencyMap = BuildCpCurMap(totals.OpenFx, totals.TurnDtFx, totals.TurnCtFx, currencyNames);
-        var result = new List<CpTurnItem>();
-        foreach (var (cpId, (ed, refHex)) in totals.Meta)
-        {
-            // Subconto values of another catalog (contracts, employees, …) are left out.
-            if (ed != cpNum) continue;
-            totals.Open.TryGetValue(cpId, out var open);
-            totals.TurnDt.TryGetValue(cpId, out var turnDt);
-            totals.TurnCt.TryGetValue(cpId, out var turnCt);
-            var close = open + turnDt - turnCt;
-            if (open == 0m && turnDt == 0m && turnCt == 0m && close == 0m) continue;
-            var (name, inn) = repr.Get(ed, refHex);
-            currencyMap.TryGetValue(cpId, out var currencyLines);
-            result.Add(new CpTurnItem(RefToGuid(cpId), name, inn, (double)open, (double)turnDt, (double)turnCt, (double)close, currencyLines));
-        }
-        return result.OrderByDescending(r => Math.Abs(r.turnDt) + Math.Abs(r.turnCt)).ToList();
+        return OsvByCounterparty(env, from, to, targets, env.Cp().CpTableNum);
     }
 
     /// <summary>

@@ -58,4 +58,15 @@ public class StartTests
         Assert.Equal(12, back.Update.IntervalHours);
         Assert.Same(back, AppConfig.Current);
     }
+
+    [Fact]
+    public void ReaderFactoryRoutesByKind()
+    {
+        Assert.IsType<ComOneCReader>(OneCReaderFactory.Create(null));
+        Assert.IsType<ComOneCReader>(OneCReaderFactory.Create(new BridgeConfig { Kind = BaseKind.File, UseCom = true, DirectRead = true }));
+        Assert.IsType<DirectOneCReader>(OneCReaderFactory.Create(new BridgeConfig { Kind = BaseKind.File, DirectRead = true }));
+        Assert.IsType<ComOneCReader>(OneCReaderFactory.Create(new BridgeConfig { Kind = BaseKind.File }));
+        Assert.IsType<SqlOneCReader>(OneCReaderFactory.Create(new BridgeConfig { Kind = BaseKind.Sql, SqlServer = "h", SqlBase = "b" }));
+        Assert.IsType<ComOneCReader>(OneCReaderFactory.Create(new BridgeConfig { Kind = BaseKind.Sql, UseCom = true }));
+    }
 }
