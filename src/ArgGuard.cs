@@ -8,20 +8,6 @@ using System.Globalization;
 /// </summary>
 internal static class ArgGuard
 {
-    private static readonly HashSet<string> Recipes = new(StringComparer.OrdinalIgnoreCase)
-    {
-        "ping", "update_now",
-        "osv", "balances", "cashflow", "org_card", "catalogs", "gtd_list",
-        "goods_wh", "chart_accounts", "monthly_series", "counterparties", "employees_card",
-        "debtors", "gtd_doc", "gtd_vat", "creditors", "recon_act", "employees",
-        "meta_find", "kiz_lines", "mark_scan", "cp_turnovers", "item_history",
-        "catalog_list", "catalog_rows", "cp_contracts", "fixed_assets", "doc_registry",
-        "aging", "account_osv", "goods_items", "settle_docs", "org_signers",
-        "cross_table", "main_ledger", "currency_balances", "audit_entries",
-        "contract_reqs", "employee_months", "inventory_count", "aging_lots",
-        "no_contract_docs", "account_analysis", "subconto_turnovers",
-    };
-
     // Ссылки, имена и строка поиска — свободный текст до MaxText символов; он уходит в 1С только параметром.
     private const int MaxText = 200;
 
@@ -32,7 +18,9 @@ internal static class ArgGuard
     /// <summary>null — команда допустима; иначе причина отказа для кабинета.</summary>
     public static string? Check(string recipe, string? from, string? to, Dictionary<string, string> args)
     {
-        if (!Recipes.Contains(recipe)) return $"Неизвестный рецепт «{recipe}».";
+        var key = recipe.ToLowerInvariant();
+        if (!(key is "ping" or "update_now" || DirectOneCReader.Recipes.Contains(key)))
+            return $"Неизвестный рецепт «{recipe}».";
         // Пустая дата — значение по умолчанию; непустая должна читаться.
         if (!string.IsNullOrEmpty(from) && !DateTime.TryParse(from, CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
             return $"Неверная дата начала периода «{from}».";

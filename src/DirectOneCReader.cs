@@ -15,6 +15,20 @@ class DirectOneCReader : IOneCReader
 
     public DirectOneCReader(BridgeConfig cfg) { _cfg = cfg; _com = new ComOneCReader(cfg); }
 
+    /// <summary>Рецепты прямого чтения (их же пропускает ArgGuard).</summary>
+    internal static readonly HashSet<string> Recipes = new()
+    {
+        "osv", "balances", "cashflow", "org_card", "catalogs", "gtd_list",
+        "goods_wh", "chart_accounts", "monthly_series", "counterparties", "employees_card",
+        "debtors", "gtd_doc", "gtd_vat", "creditors", "recon_act", "employees",
+        "meta_find", "kiz_lines", "mark_scan", "cp_turnovers", "item_history",
+        "catalog_list", "catalog_rows", "cp_contracts", "fixed_assets", "doc_registry",
+        "aging", "account_osv", "goods_items", "settle_docs", "org_signers",
+        "cross_table", "main_ledger", "currency_balances", "audit_entries",
+        "contract_reqs", "employee_months", "inventory_count", "aging_lots",
+        "no_contract_docs", "account_analysis", "subconto_turnovers",
+    };
+
     /// <summary>Чем читаем — для сообщений.</summary>
     protected virtual string Kind => ".1CD";
 
@@ -63,17 +77,9 @@ class DirectOneCReader : IOneCReader
             json = $"{{\"pong\":true,\"version\":\"{Program.AppVersion}\",\"host\":\"{Environment.MachineName}\"}}";
             return true;
         }
-        // This list must stay in step with the switch below; a recipe added to only one place is
+        // Recipes must stay in step with the switch below; a recipe added to only one place is
         // either rejected here or falls through to the default and fails as an exception.
-        if (key is not ("osv" or "balances" or "cashflow" or "org_card" or "catalogs" or "gtd_list"
-            or "goods_wh" or "chart_accounts" or "monthly_series" or "counterparties" or "employees_card"
-            or "debtors" or "gtd_doc" or "gtd_vat" or "creditors" or "recon_act" or "employees"
-            or "meta_find" or "kiz_lines" or "mark_scan" or "cp_turnovers" or "item_history"
-            or "catalog_list" or "catalog_rows" or "cp_contracts" or "fixed_assets" or "doc_registry"
-            or "aging" or "account_osv" or "goods_items" or "settle_docs" or "org_signers"
-            or "cross_table" or "main_ledger" or "currency_balances" or "audit_entries"
-            or "contract_reqs" or "employee_months" or "inventory_count" or "aging_lots"
-            or "no_contract_docs" or "account_analysis" or "subconto_turnovers"))
+        if (!Recipes.Contains(key))
         {
             json = $"Неизвестный рецепт «{recipe}» — прямое чтение {Kind} его не поддерживает. Обновите мост.";
             return false;
