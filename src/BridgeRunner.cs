@@ -28,7 +28,8 @@ internal sealed class BridgeRunner
         if (_reader is DirectOneCReader)
             _ = Task.Run(() =>
             {
-                try { DirectRecipes.Warmup(Path.Combine(_cfg.FilePath, "1Cv8.1CD")); }
+                // Под общим замком чтения: прогрев и отчёты читают один открытый файл.
+                try { lock (ComGate.Lock) DirectRecipes.Warmup(Path.Combine(_cfg.FilePath, "1Cv8.1CD")); }
                 catch (Exception e) { Console.WriteLine($"[{_cfg.ClientCode}] Прогрев .1CD не удался: {e.Message}"); }
             });
         _ = Task.Run(_tunnel.RunAsync);

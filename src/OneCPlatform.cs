@@ -23,8 +23,12 @@ static class OneCPlatform
     {
         try { return Type.GetTypeFromProgID(progId); }
         catch (NotImplementedException) { }
+        var needle = System.Text.Encoding.UTF8.GetBytes(progId);
         foreach (var dll in Directory.GetFiles(Path.GetDirectoryName(typeof(OneCPlatform).Assembly.Location)!, "*.dll"))
         {
+            // Загружаем только сборку, где этот ProgId вообще записан: лишние LoadFrom дали бы
+            // вторые копии библиотек, которые программа загрузит позже обычным путём.
+            if (File.ReadAllBytes(dll).AsSpan().IndexOf(needle) < 0) continue;
             Type[] types;
             try { types = System.Reflection.Assembly.LoadFrom(dll).GetTypes(); }
             catch { continue; }

@@ -153,7 +153,8 @@ public static partial class DirectRecipes
                 var added = 0;
                 foreach (var row in fTbl.Rows())
                 {
-                    if (row.IsEmpty || row.GetBool("_MARKED") == true) continue;
+                    // A register has no deletion mark; only catalog rows are checked for it.
+                    if (row.IsEmpty || row.Has("_MARKED") && row.GetBool("_MARKED") == true) continue;
                     var org = ownerCol != null ? Hex(row.GetRawBytes(ownerCol)) : "";
                     OrgCardRow? card = null;
                     if (org.Length == 32) orgs.TryGetValue(org, out card);

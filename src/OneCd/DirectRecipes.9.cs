@@ -150,14 +150,13 @@ public static partial class DirectRecipes
                 if (ed == null || !ed.Any(e => e.t == nomNum)) return;
                 string nom = ed.First(e => e.t == nomNum).referenced;
                 string key = nom + "|" + accK;
-                // Credits before the period go into the same outgoing bucket as credits inside it,
-                // while pre-period debits go to the opening bucket. So qtyOut and sumOut cover
-                // every credit up to the end date, and open + in − out still equals the balance at
-                // the end of `to`.
-                var agg = before ? (isDt ? openQ : outQ) : (isDt ? inQ : outQ);
-                agg[key] = (agg.TryGetValue(key, out var v) ? v : 0) + q;
-                var aggS = before ? (isDt ? openS : outS) : (isDt ? inS : outS);
-                aggS[key] = (aggS.TryGetValue(key, out var vs) ? vs : 0) + sum;
+                // Movements before the period net into the opening balance (a credit subtracts);
+                // within it debits are incoming and credits outgoing, so open + in − out is the
+                // balance at the end of `to`.
+                var agg = before ? openQ : (isDt ? inQ : outQ);
+                agg[key] = (agg.TryGetValue(key, out var v) ? v : 0) + (before && !isDt ? -q : q);
+                var aggS = before ? openS : (isDt ? inS : outS);
+                aggS[key] = (aggS.TryGetValue(key, out var vs) ? vs : 0) + (before && !isDt ? -sum : sum);
                 if (!meta.ContainsKey(key)) meta[key] = (accK, nom);
             }
         }

@@ -40,10 +40,10 @@ public class SettingsTests
     private static PillButton Btn(Control root, string text) =>
         TestEnv.All(root).OfType<PillButton>().First(b => b.Text == text);
 
-    private static async Task<AppConfig> SignedIn()
+    private static AppConfig SignedIn()
     {
         var app = TestEnv.CabinetConfig();
-        var (s, err) = await AccountAuth.SignInAsync(app, TestEnv.Email, TestEnv.Password);
+        var (s, err) = TestEnv.Wait(AccountAuth.SignInAsync(app, TestEnv.Email, TestEnv.Password));
         Assert.True(s != null, err);
         app.AccountEmail = s!.Email; app.AccountRefresh = s.RefreshToken;
         app.Save();
@@ -59,14 +59,15 @@ public class SettingsTests
     }
 
     [Fact]
-    public async Task WizardAddsCabinetBaseAndItsTunnelConnects()
+    public void WizardAddsCabinetBaseAndItsTunnelConnects()
     {
-        var app = await SignedIn();
+        // Без await: окна теста живут в одном потоке с остальными тестами.
+        var app = SignedIn();
         var folder = Sample();
-        var (access, refresh, _) = await Portal.AccessAsync(app);
+        var (access, refresh, _) = TestEnv.Wait(Portal.AccessAsync(app));
         app.AccountRefresh = refresh;
         app.Save();
-        var (bases, _) = await Portal.ListBasesAsync(access);
+        var (bases, _) = TestEnv.Wait(Portal.ListBasesAsync(access));
         var org = bases.First(b => b.Code.Length > 0);
         var shell = Program.Start(app, out var main);
         using (main) using (shell)
