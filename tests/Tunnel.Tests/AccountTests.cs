@@ -63,19 +63,6 @@ public class AccountTests
         return (ShellMenu)typeof(ShellForm).GetField("_menu", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(shell)!;
     }
 
-    /// <summary>Модальное окно (вопрос, LoginForm) держит свой цикл сообщений: ответ даёт таймер из него.</summary>
-    private static void OnModal(Action<Form> act)
-    {
-        var t = new System.Windows.Forms.Timer { Interval = 100 };
-        t.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal) is not { } f) return;
-            t.Dispose();
-            act(f);
-        };
-        t.Start();
-    }
-
     [Fact]
     public void PasswordSignInClosesCardAndKeepsOnlyRefreshToken()
     {
@@ -195,12 +182,12 @@ public class AccountTests
             Assert.True(TestEnv.Pump(() => InCabinet(shell)));
             var item = Menu(shell).Items.OfType<ToolStripMenuItem>().First(i => i.Text == L.T("signOut"));
             string asked = "";
-            OnModal(f => { asked = f.Text; f.DialogResult = DialogResult.No; });
+            TestEnv.OnForm<Form>(f => f.Modal, f => { asked = f.Text; f.DialogResult = DialogResult.No; });
             item.PerformClick();
             Assert.Equal(L.T("title"), asked);
             Assert.NotEqual("", AppConfig.Load().AccountRefresh);
 
-            OnModal(f => f.DialogResult = DialogResult.Yes);
+            TestEnv.OnForm<Form>(f => f.Modal, f => f.DialogResult = DialogResult.Yes);
             item.PerformClick();
             Assert.True(TestEnv.Pump(() => TestEnv.PageOf(shell) == "https://cabinet.example/logout?to=landing"));
             Assert.Equal("", AppConfig.Load().AccountRefresh);
@@ -217,7 +204,7 @@ public class AccountTests
         using (main) using (shell)
         {
             main.ShowSettings(shell);
-            OnModal(f =>
+            TestEnv.OnForm<Form>(f => f.Modal, f =>
             {
                 var boxes = TestEnv.All(f).OfType<TextBox>().ToList();
                 boxes[0].Text = TestEnv.Email; boxes[1].Text = TestEnv.Password;

@@ -8,27 +8,11 @@ public class SettingsTests
     private static T F<T>(object o, string name) =>
         (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
 
-    /// <summary>Когда откроется окно T (модальное ждёт в своём цикле) — выполнить над ним действие.</summary>
-    private static void OnForm<T>(Func<Form, bool> match, Action<T> act) where T : Form
-    {
-        var t = new System.Windows.Forms.Timer { Interval = 50 };
-        t.Tick += (_, _) =>
-        {
-            var f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible && match(x));
-            if (f is null) return;
-            t.Stop(); t.Dispose();
-            act(f);
-        };
-        t.Start();
-    }
-
-    private static void OnForm<T>(Action<T> act) where T : Form => OnForm(_ => true, act);
-
     /// <summary>Ответить на окно сообщения; вернёт его текст.</summary>
     private static Func<string> AnswerBox(DialogResult answer)
     {
         string text = "";
-        OnForm<Form>(f => f.GetType().Name.Contains("MessageBox"), f =>
+        TestEnv.OnForm<Form>(f => f.GetType().Name.Contains("MessageBox"), f =>
         {
             text = string.Join(" ", f.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
                 .Where(x => x.FieldType == typeof(string)).Select(x => x.GetValue(f) as string));
@@ -75,7 +59,7 @@ public class SettingsTests
             shell.Show();
             main.ShowSettings(shell);
             string probe = "";
-            OnForm<WizardForm>(w =>
+            TestEnv.OnForm<WizardForm>(w =>
             {
                 var list = F<DarkPicker>(w, "_org");
                 Assert.True(TestEnv.Pump(() => list.Enabled && list.Items.Count > 2));
@@ -132,7 +116,7 @@ public class SettingsTests
             main.ShowSettings(shell);
             var oldCfg = app.Bases[0];
 
-            OnForm<OptionsForm>(o =>
+            TestEnv.OnForm<OptionsForm>(o =>
             {
                 Assert.Contains(TestEnv.All(o).OfType<Label>(), l => l.Text == "FYAB-BBBB-0002");
                 Btn(o, "Отмена").PerformClick();
@@ -140,7 +124,7 @@ public class SettingsTests
             Btn(main, "Параметры…").PerformClick();
 
             F<ListBox>(main, "_bases").SelectedIndex = 0;
-            OnForm<SettingsForm>(s =>
+            TestEnv.OnForm<SettingsForm>(s =>
             {
                 TestEnv.All(s).OfType<TextBox>().First(t => t.Text == "Первая").Text = "Новое имя";
                 Btn(s, "Сохранить").PerformClick();
@@ -170,7 +154,7 @@ public class SettingsTests
         using (main) using (shell)
         {
             main.ShowSettings(shell);
-            OnForm<PasswordForm>(p =>
+            TestEnv.OnForm<PasswordForm>(p =>
             {
                 foreach (var t in TestEnv.All(p).OfType<TextBox>()) t.Text = "тайна";
                 Btn(p, "Сохранить").PerformClick();
@@ -182,7 +166,7 @@ public class SettingsTests
             main.Hide();
 
             // Неверный пароль — окно не открывается.
-            OnForm<PasswordForm>(p =>
+            TestEnv.OnForm<PasswordForm>(p =>
             {
                 TestEnv.All(p).OfType<TextBox>().First().Text = "не та";
                 AnswerBox(DialogResult.OK);
@@ -191,7 +175,7 @@ public class SettingsTests
             main.ShowSettings(shell);
             Assert.False(main.Visible);
 
-            OnForm<PasswordForm>(p =>
+            TestEnv.OnForm<PasswordForm>(p =>
             {
                 TestEnv.All(p).OfType<TextBox>().First().Text = "тайна";
                 Btn(p, "Войти").PerformClick();
@@ -200,7 +184,7 @@ public class SettingsTests
             Assert.True(main.Visible);
 
             // Пустой пароль снимает защиту.
-            OnForm<PasswordForm>(p => Btn(p, "Сохранить").PerformClick());
+            TestEnv.OnForm<PasswordForm>(p => Btn(p, "Сохранить").PerformClick());
             Btn(main, "Пароль доступа…").PerformClick();
             Assert.Equal("", app.AccessPasswordHash);
         }

@@ -36,6 +36,22 @@ internal static class TestEnv
         return task.Result;
     }
 
+    /// <summary>Когда откроется окно T (модальное держит свой цикл сообщений) — выполнить над ним действие из таймера.</summary>
+    public static void OnForm<T>(Func<T, bool> match, Action<T> act) where T : Form
+    {
+        var t = new System.Windows.Forms.Timer { Interval = 50 };
+        t.Tick += (_, _) =>
+        {
+            var f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible && match(x));
+            if (f is null) return;
+            t.Dispose();
+            act(f);
+        };
+        t.Start();
+    }
+
+    public static void OnForm<T>(Action<T> act) where T : Form => OnForm<T>(_ => true, act);
+
     public static IEnumerable<Control> All(Control root)
     {
         foreach (Control c in root.Controls)
