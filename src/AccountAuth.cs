@@ -79,23 +79,20 @@ internal static class AccountAuth
 
     private static Session? Read(JsonElement e)
     {
-        string access = Str(e, "access_token"), refresh = Str(e, "refresh_token");
+        string access = Portal.Str(e, "access_token"), refresh = Portal.Str(e, "refresh_token");
         if (access.Length == 0 || refresh.Length == 0) return null;
-        string email = e.TryGetProperty("user", out var u) && u.ValueKind == JsonValueKind.Object ? Str(u, "email") : "";
+        string email = e.TryGetProperty("user", out var u) && u.ValueKind == JsonValueKind.Object ? Portal.Str(u, "email") : "";
         return new Session { Email = email, AccessToken = access, RefreshToken = refresh };
     }
 
     private static string ErrorText(JsonElement e, int status)
     {
-        foreach (var name in new[] { "error_description", "msg", "message", "error" })
-        {
-            var s = Str(e, name);
-            if (s.Length > 0) return s;
-        }
+        if (e.ValueKind == JsonValueKind.Object)
+            foreach (var name in new[] { "error_description", "msg", "message", "error" })
+            {
+                var s = Portal.Str(e, name);
+                if (s.Length > 0) return s;
+            }
         return $"Сервис входа ответил ошибкой {status}.";
     }
-
-    private static string Str(JsonElement e, string name) =>
-        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
-            ? v.GetString() ?? "" : "";
 }

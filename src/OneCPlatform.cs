@@ -18,11 +18,22 @@ static class OneCPlatform
         => ComType("V83.COMConnector") != null;
 
     /// <summary>Класс COM по ProgID. Где среда не умеет COM (Mono), — класс программы
-    /// с этим ProgId из сборок рядом с агентом.</summary>
+    /// с этим ProgId из сборок рядом с агентом (ищется один раз: сборки не меняются).</summary>
     public static Type? ComType(string progId)
     {
         try { return Type.GetTypeFromProgID(progId); }
         catch (NotImplementedException) { }
+        lock (Scanned)
+        {
+            if (!Scanned.TryGetValue(progId, out var t)) Scanned[progId] = t = ScanProgId(progId);
+            return t;
+        }
+    }
+
+    private static readonly Dictionary<string, Type?> Scanned = new();
+
+    private static Type? ScanProgId(string progId)
+    {
         var needle = System.Text.Encoding.UTF8.GetBytes(progId);
         foreach (var dll in Directory.GetFiles(Path.GetDirectoryName(typeof(OneCPlatform).Assembly.Location)!, "*.dll"))
         {

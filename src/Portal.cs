@@ -348,7 +348,7 @@ internal static class Portal
     /// Returns "" when the property is absent, null or of another JSON kind, so callers test Length
     /// instead of null; it throws only if e is not an object.
     /// </summary>
-    private static string Str(JsonElement e, string name) =>
+    internal static string Str(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
             ? v.GetString() ?? "" : "";
 }
