@@ -25,7 +25,7 @@ internal sealed class BridgeRunner
     /// <summary>Тоннель в фоне; файловая база прямого чтения заодно прогревает кэш .1CD.</summary>
     public void Start()
     {
-        if (_reader is DirectOneCReader)
+        if (_reader is DirectOneCReader and not SqlOneCReader)
             _ = Task.Run(() =>
             {
                 // Под общим замком чтения: прогрев и отчёты читают один открытый файл.

@@ -217,16 +217,7 @@ internal sealed class OptionsForm : Form
         // A ref parameter cannot be captured in a lambda, so the predicate and IndexOf use a local
         // copy.
         var cur = current;
-        // Codes are compared ignoring case, against every base except the one being edited, so
-        // saving an unchanged code is not a duplicate.
-        if (_app.Bases.Any(b => !ReferenceEquals(b, cur)
-            && b.ClientCode.Equals(edited.ClientCode, StringComparison.OrdinalIgnoreCase)))
-        {
-            MessageBox.Show(owner,
-                $"Код клиента «{edited.ClientCode}» уже используется другой базой.\nКоды должны быть уникальны.",
-                "Туннель к Ядру бизнеса", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            return;
-        }
+        if (CodeTaken(_app, cur, edited, owner)) return;
         // The edited config replaces the entry by reference. If that entry is no longer in the
         // list, the result is appended instead of being lost.
         var idx = _app.Bases.IndexOf(cur);
@@ -235,6 +226,19 @@ internal sealed class OptionsForm : Form
         codeLabel.Text = edited.ClientCode;
         info.Text = BaseInfo(edited);
         BasesChanged = true;
+    }
+
+    /// <summary>Код правленой базы уже занят другой базой агента — предупредить и вернуть true.</summary>
+    internal static bool CodeTaken(AppConfig app, BridgeConfig current, BridgeConfig edited, IWin32Window owner)
+    {
+        // Codes are compared ignoring case, against every base except the one being edited, so
+        // saving an unchanged code is not a duplicate.
+        if (!app.Bases.Any(b => !ReferenceEquals(b, current)
+            && b.ClientCode.Equals(edited.ClientCode, StringComparison.OrdinalIgnoreCase))) return false;
+        MessageBox.Show(owner,
+            $"Код клиента «{edited.ClientCode}» уже используется другой базой.\nКоды должны быть уникальны.",
+            "Туннель к Ядру бизнеса", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        return true;
     }
 
     /// <summary>Заголовок таблицы: метки только у своих колонок, колонка кнопок без подписи.</summary>
@@ -293,14 +297,7 @@ internal sealed class OptionsForm : Form
         {
             using var dlg = new SettingsForm(current);
             if (dlg.ShowDialog(this) != DialogResult.OK || dlg.Result == null) return;
-            // Same uniqueness rule as EditBase: case-insensitive, excluding the base being edited.
-            if (_app.Bases.Any(c => !ReferenceEquals(c, current)
-                && c.ClientCode.Equals(dlg.Result.ClientCode, StringComparison.OrdinalIgnoreCase)))
-            {
-                MessageBox.Show(this, $"Код клиента «{dlg.Result.ClientCode}» уже используется другой базой.\nКоды должны быть уникальны.",
-                    "Туннель к Ядру бизнеса", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return;
-            }
+            if (CodeTaken(_app, current, dlg.Result, this)) return;
             var idx = _app.Bases.IndexOf(current);
             if (idx >= 0) _app.Bases[idx] = dlg.Result; else _app.Bases.Add(dlg.Result);
             current = dlg.Result;

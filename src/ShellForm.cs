@@ -400,13 +400,19 @@ internal sealed class ShellForm : FramelessForm
         // An existing overlay is reused and only refocused, so repeated prompts never stack.
         if (_overlay is { IsDisposed: false }) { _overlay.FocusEmail(); return; }
         _overlay = Ui.Fit(new LoginOverlay(_app) { Dock = DockStyle.Fill }, this);
-        // The overlay closes first in both outcomes; the cabinet opens only on a successful
-        // sign-in.
-        _overlay.Done += async ok => { CloseOverlay(); SyncLoginButton(); _settings.OnAccountChanged(); if (ok) await _view.ShowCabinetAsync("/fincore"); };
+        _overlay.Done += LoginDone;
         _overlay.Register += async () => { CloseOverlay(); await _view.ShowRegisterAsync(); };
         Controls.Add(Ui.Fit(_overlay, this));
         _overlay.BringToFront();
         _overlay.FocusEmail();
+    }
+
+    /// <summary>Конец входа — в карточке или в окне настроек.</summary>
+    internal async void LoginDone(bool ok)
+    {
+        // The overlay closes first in both outcomes; the cabinet opens only on a successful
+        // sign-in.
+        CloseOverlay(); SyncLoginButton(); _settings.OnAccountChanged(); if (ok) await _view.ShowCabinetAsync("/fincore");
     }
 
     private void CloseOverlay()

@@ -10,6 +10,9 @@ internal static class Updater
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(60) };
 
+    /// <summary>Поток окон (задаёт MainForm): выход из агента идёт в нём, а не в пуле потоков.</summary>
+    internal static SynchronizationContext? Ui;
+
     /// <summary>Ответ манифеста: Error == null — проверка прошла.</summary>
     public sealed record R(string? Error, bool Newer, string Latest, string Current, string Url);
 
@@ -44,7 +47,7 @@ internal static class Updater
             File.WriteAllBytes(file, await Http.GetByteArrayAsync(src).ConfigureAwait(false));
             Console.WriteLine("Обновление скачано: " + file + " — запускаю и закрываю агент.");
             Program.OpenUrlExternal(file);
-            Application.Exit();
+            if (Ui is null) Application.Exit(); else Ui.Post(_ => Application.Exit(), null);
             return r;
         }
         catch (Exception ex) { return r with { Error = "не удалось скачать обновление: " + ex.Message }; }

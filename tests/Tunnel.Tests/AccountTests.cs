@@ -214,6 +214,10 @@ public class AccountTests
             Assert.True(Shows(main, TestEnv.Email));
             Assert.False(Pill(main, "Войти…").Visible);
             Assert.NotEqual("", AppConfig.Load().AccountRefresh);
+            // Главное окно заканчивает вход так же, как после карточки: кабинет, без «Войти» и подсказки.
+            Assert.True(TestEnv.Pump(() => InCabinet(shell)));
+            Assert.False(Head(shell, "signIn").Visible);
+            Assert.False(Shows(shell, L.T("notSignedIn")));
         }
     }
 

@@ -119,11 +119,24 @@ public class SettingsTests
             TestEnv.OnForm<OptionsForm>(o =>
             {
                 Assert.Contains(TestEnv.All(o).OfType<Label>(), l => l.Text == "FYAB-BBBB-0002");
-                Btn(o, "Отмена").PerformClick();
+                F<TextBox>(o, "_interval").Text = "2";
+                Btn(o, "Сохранить").PerformClick();
             });
             Btn(main, "Параметры…").PerformClick();
+            Assert.Equal(2 * 3600_000, F<System.Windows.Forms.Timer>(main, "_autoUpdate").Interval);   // идущий таймер
 
+            // Код другой базы (регистр не важен) — отказ с сообщением, как в окне параметров.
             F<ListBox>(main, "_bases").SelectedIndex = 0;
+            TestEnv.OnForm<SettingsForm>(s =>
+            {
+                TestEnv.All(s).OfType<TextBox>().First(t => t.Text == "FYAB-AAAA-0001").Text = "fyab-bbbb-0002";
+                Btn(s, "Сохранить").PerformClick();
+            });
+            var refused = AnswerBox(DialogResult.OK);
+            Btn(main, "Изменить…").PerformClick();
+            Assert.Contains("Код клиента «fyab-bbbb-0002» уже используется другой базой.", refused());
+            Assert.Same(oldCfg, app.Bases[0]);
+
             TestEnv.OnForm<SettingsForm>(s =>
             {
                 TestEnv.All(s).OfType<TextBox>().First(t => t.Text == "Первая").Text = "Новое имя";
@@ -209,5 +222,28 @@ public class SettingsTests
         Assert.False(same.Newer);
         app.Update.Url = TestEnv.Cabinet + "/nothing.json";
         Assert.NotNull(TestEnv.Wait(Updater.QueryAsync(app)).Error);
+    }
+
+    [Fact]
+    public void FoundUpdateDownloadsHandsOnAndExits()
+    {
+        // Агент целиком, отдельным процессом: под Mono его папка данных — $XDG_CONFIG_HOME/Tunnel.
+        var home = TestEnv.NewDir();
+        AppConfig.Dir = Path.Combine(home, "Tunnel");
+        var app = AppConfig.Load();
+        app.Update.Url = TestEnv.Cabinet + "/update/manifest.json";   // 9.9.9 — новее
+        app.Save();
+        string opened = Path.Combine(home, "opened.txt"), browser = Path.Combine(home, "browser.sh");
+        File.WriteAllText(browser, "echo \"$1\" >> '" + opened + "'\n");
+        var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + typeof(Program).Assembly.Location + "\"") { UseShellExecute = false };
+        psi.EnvironmentVariables["XDG_CONFIG_HOME"] = home;
+        psi.EnvironmentVariables["BROWSER"] = "sh " + browser;
+        using var p = System.Diagnostics.Process.Start(psi)!;
+        Assert.True(p.WaitForExit(60000));
+        Assert.Equal(0, p.ExitCode);
+        var file = Path.Combine(AppConfig.Dir, "update", "Tunnel-9.9.9.zip");
+        Assert.True(File.Exists(file));
+        Assert.True(TestEnv.Pump(() => File.Exists(opened)));
+        Assert.Equal(file, File.ReadAllText(opened).Trim());
     }
 }

@@ -74,6 +74,11 @@ public class TunnelTests
         var app = SignedInBase(TestEnv.Cabinet);
         var cfg = app.Bases[0];
         Assert.Equal("", cfg.ChannelToken);
+        // Рядом серверная база: файла .1CD у неё нет, и прогревать нечего.
+        app.Bases.Add(new BridgeConfig { ClientCode = "FYAB-SQL0-0001", Kind = BaseKind.Sql, SqlServer = "127.0.0.1,1", SqlBase = "none" });
+        var console = Console.Out;
+        var log = new StringWriter();
+        Console.SetOut(TextWriter.Synchronized(log));
         var shell = Program.Start(app, out var main);
         using (main) using (shell)
         {
@@ -97,8 +102,9 @@ public class TunnelTests
                 Assert.Equal(want.Select(kv => kv.Key), rows.EnumerateArray().Select(r => r.GetProperty("code").GetString()));
                 Assert.Equal(want.Select(kv => (double)kv.Value),
                     rows.EnumerateArray().Select(r => r.GetProperty("debit").GetDouble() - r.GetProperty("credit").GetDouble()));
+                Assert.DoesNotContain("Прогрев", log.ToString());
             }
-            finally { main.ExitApp(); }
+            finally { main.ExitApp(); Console.SetOut(console); }
         }
     }
 

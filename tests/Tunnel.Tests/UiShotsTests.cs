@@ -7,6 +7,11 @@ public class UiShotsTests
     {
         var data = TestEnv.NewDir();
         var dir = Path.Combine(data, "shots");
+        // Автопроверка включена, и в манифесте новая версия: снимки её не запускают.
+        var app = AppConfig.Load();
+        app.Update.Url = TestEnv.Cabinet + "/update/manifest.json";
+        app.Save();
+        var config = File.ReadAllText(Path.Combine(data, "config.json"));
         var files = Program.Shots(AppConfig.Load(), dir);
 
         Assert.True(Program.UiShotMode);
@@ -26,7 +31,8 @@ public class UiShotsTests
         Assert.NotEqual(File.ReadAllBytes(files[0]), File.ReadAllBytes(Path.Combine(dir, "shell-dark.png")));
         Assert.NotEqual(File.ReadAllBytes(Path.Combine(dir, "shell-dark.png")), File.ReadAllBytes(Path.Combine(dir, "shell-light.png")));
         Assert.NotEqual(File.ReadAllBytes(Path.Combine(dir, "shell-lang-ru.png")), File.ReadAllBytes(Path.Combine(dir, "shell-lang-en.png")));
-        // Язык — только для снимка: config.json не записан.
-        Assert.False(File.Exists(Path.Combine(data, "config.json")));
+        // Язык — только для снимка: config.json не записан; обновление не скачано.
+        Assert.Equal(config, File.ReadAllText(Path.Combine(data, "config.json")));
+        Assert.False(Directory.Exists(Path.Combine(data, "update")));
     }
 }
