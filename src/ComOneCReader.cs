@@ -20,13 +20,22 @@ internal sealed class ComOneCReader : IOneCReader
         System.Globalization.CultureInfo.GetCultureInfo(1049);
 
     private static object? Prop(object o, string n) =>
-        o.GetType().InvokeMember(n, System.Reflection.BindingFlags.GetProperty, null, o, Array.Empty<object?>(), null, Ru, null);
+        Invoke(o, n, System.Reflection.BindingFlags.GetProperty, Array.Empty<object?>());
 
     private static void SetP(object o, string n, object? v) =>
-        o.GetType().InvokeMember(n, System.Reflection.BindingFlags.SetProperty, null, o, new object?[] { v }, null, Ru, null);
+        Invoke(o, n, System.Reflection.BindingFlags.SetProperty, new object?[] { v });
 
     private static object? Meth(object o, string n, params object?[] a) =>
-        o.GetType().InvokeMember(n, System.Reflection.BindingFlags.InvokeMethod, null, o, a, null, Ru, null)!;
+        Invoke(o, n, System.Reflection.BindingFlags.InvokeMethod, a)!;
+
+    /// <summary>InvokeMember оборачивает исключение коннектора в TargetInvocationException — наружу идёт
+    /// оно само, чтобы COMException с текстом платформы дошёл до catch (COMException).</summary>
+    private static object? Invoke(object o, string n, System.Reflection.BindingFlags how, object?[] a)
+    {
+        try { return o.GetType().InvokeMember(n, how, null, o, a, null, Ru, null); }
+        catch (System.Reflection.TargetInvocationException ex) when (ex.InnerException is { } inner)
+        { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(inner).Throw(); throw; }
+    }
 
     private object? Connect()
     {

@@ -27,10 +27,10 @@ public static partial class DirectRecipes
 		var dim = ResolveCurrencyDim(db, reg, vtName);
 		var cfd = dim.dt; var cdf = dim.ct; var dcur = dim.rep;
 
-		// Period rows are compared with "per >= end", so end is the last second of the day: a row
-		// stamped exactly at midnight of the next day is excluded, and so is one at 23:59:59 of
-		// the given day.
-		var end = on.Date.AddDays(1).AddSeconds(-1);
+		// Period rows are compared with "per >= end", so end is the midnight after the day: a row
+		// stamped exactly at midnight of the next day is excluded, one at 23:59:59 of the given
+		// day is in.
+		var end = on.Date.AddDays(1);
 		var AccById = core.AccById; var PeriodF = core.PeriodF; var SumF = core.SumF;
 		var dBal = new Dictionary<(string, string), decimal>();
 		var dSum = new Dictionary<(string, string), decimal>();

@@ -111,9 +111,9 @@ public static partial class DirectRecipes
         var buckets = new Dictionary<string, decimal>[4];
         for (int i = 0; i < 4; i++)
         {
-            // The last second of the day 30*i days before on. With i = 2, this is 23:59:59 on the
-            // day 60 days before on.
-            var upper = on.AddDays(-30 * i).Date.AddDays(1).AddSeconds(-1);
+            // The midnight after the day 30*i days before on (exclusive). With i = 2, the whole day
+            // 60 days before on is in.
+            var upper = on.AddDays(-30 * i).Date.AddDays(1);
             buckets[i] = DebtorsNetByCp(core, cp, prefixes, upper, credit);
         }
 

@@ -80,9 +80,8 @@ namespace Tunnel.OneCd
         public static List<FixedAssetItem> FixedAssets(string oneCdPath, DateTime asOf)
         {
             var e = GetEnv(oneCdPath); var db = e.Db; var core = e.Core;
-            // The cutoff is the last second of asOf, and rows at or after that second are
-            // excluded.
-            var end = asOf.Date.AddDays(1).AddSeconds(-1);
+            // The cutoff is the midnight after asOf, and rows at or after it are excluded.
+            var end = asOf.Date.AddDays(1);
             Dictionary<string, List<Cl>> ed;
             // If Cp throws, the index is rebuilt directly from the database.
             try { ed = e.Cp().EdIndex; } catch { ed = BuildEdIndex(db, core); }

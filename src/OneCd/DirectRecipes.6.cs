@@ -229,10 +229,9 @@ public static partial class DirectRecipes
             if (r.IsEmpty) continue;
             if (r.GetBool("_ACTIVE") == false) continue;
             var period = r.GetDateTime(core.PeriodF);
-            // Register rows at or after onEod are skipped, so a posting stamped exactly 23:59:59
-            // is excluded, while the salary, history and sale-price slices keep rows equal to
-            // onEod.
-            if (period == null || period.Value >= onEod) continue;
+            // Register rows after onEod are skipped, so a posting stamped exactly 23:59:59 counts,
+            // as in the salary, history and sale-price slices.
+            if (period == null || period.Value > onEod) continue;
             var recorder = Hex(r.GetRawBytes("_RECORDERRREF"));
             var lineNo = (int)r.GetNumeric("_LINENO");
             var sum = r.GetNumeric(core.SumF);

@@ -227,12 +227,13 @@ public static partial class DirectRecipes
             int rt = Be4(r.GetRawBytes("_RECORDERTREF"));
             string docLabel = docIndex.Get(rt, rec);
             string recLabel = DocLabel(env, rt);
-            // If both sides reference the item, the row is reported as a debit, and the credit
-            // side is not listed separately.
-            string accName = core.AccById[md ? dtK : ctK].Item1;
-            acc.Add((pdt.Value, new ItemHistItem(pdt.Value.ToString("yyyy-MM-dd"), recLabel, docLabel, accName,
-                md ? (double)sum : 0, md ? 0 : (double)sum,
-                md ? (double)r.GetNumeric(qdt) : 0, md ? 0 : (double)r.GetNumeric(qct))));
+            void Add(bool debit) => acc.Add((pdt.Value, new ItemHistItem(pdt.Value.ToString("yyyy-MM-dd"), recLabel, docLabel, core.AccById[debit ? dtK : ctK].Item1,
+                debit ? (double)sum : 0, debit ? 0 : (double)sum,
+                debit ? (double)r.GetNumeric(qdt) : 0, debit ? 0 : (double)r.GetNumeric(qct))));
+            // If both sides reference the item (a transfer between warehouses), both are listed:
+            // the debit row, then the credit row.
+            if (md) Add(true);
+            if (mc) Add(false);
         }
         // OrderBy is stable, so rows from the same day keep their register order.
         return acc.OrderBy(x => x.day).Select(x => x.row).ToList();

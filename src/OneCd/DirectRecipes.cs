@@ -35,9 +35,9 @@ public static partial class DirectRecipes
         var e = GetEnv(oneCdPath);
         _ = e.Db;
         var c = e.Core;
-        // asOf is inclusive: rows dated before the last second of that day count, so a row stamped
-        // exactly 23:59:59 on asOf is left out.
-        var withinExcl = asOf.Date.AddDays(1).AddSeconds(-1);
+        // asOf is inclusive: rows dated before the next midnight count, so the whole day of asOf,
+        // 23:59:59 included, is in.
+        var withinExcl = asOf.Date.AddDays(1);
         var net = new Dictionary<string, decimal>();
         void Acc(string accId, decimal signed)
         {
@@ -75,7 +75,7 @@ public static partial class DirectRecipes
     {
         var e = GetEnv(oneCdPath);
         var db = e.Db; var c = e.Core;
-        var withinExcl = asOf.Date.AddDays(1).AddSeconds(-1);
+        var withinExcl = asOf.Date.AddDays(1);
         var extDim = e.ExtDim();                              // accountId → field per subconto slot
         var edRich = e.EdRich();                              // "recorder|line|corr" → [(dim, name, valueId32)]
         var cpByRef = e.Repr();                               // (dim, subId) → (id, partner)

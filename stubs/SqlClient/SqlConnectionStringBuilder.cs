@@ -20,9 +20,6 @@ public sealed class SqlConnectionStringBuilder : DbConnectionStringBuilder
 
     public bool IntegratedSecurity { get => Flag("Integrated Security", "Trusted_Connection"); set => Set(value ? "True" : "False", "Integrated Security", "Trusted_Connection"); }
 
-    // Kept in the string only: the local PostgreSQL is reached without encryption checks.
-    public bool TrustServerCertificate { get => Flag("TrustServerCertificate", "Trust Server Certificate"); set => Set(value ? "True" : "False", "TrustServerCertificate", "Trust Server Certificate"); }
-
     private string Get(params string[] keys)
     {
         foreach (var k in keys)

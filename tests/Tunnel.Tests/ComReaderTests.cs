@@ -44,6 +44,9 @@ public class ComReaderTests
         Assert.StartsWith("COM-ошибка: Нет файла данных базы: ", info);
         Assert.False(reader.ReadReport("osv", DateTime.Today, DateTime.Today, NoArgs, out var json));
         Assert.StartsWith("COM-ошибка: Нет файла данных базы: ", json);
+        // Ошибка запроса в открытой базе — текстом платформы (в примере нет плана счетов).
+        Assert.False(Reader().ReadReport("chart_accounts", DateTime.Today, DateTime.Today, NoArgs, out json));
+        Assert.Equal("COM-ошибка: Ошибка в тексте запроса: таблица не найдена «ПланСчетов.Хозрасчетный»", json);
         // ping не открывает базу
         Assert.True(reader.ReadReport("ping", DateTime.Today, DateTime.Today, NoArgs, out json));
         var pong = JsonDocument.Parse(json).RootElement;

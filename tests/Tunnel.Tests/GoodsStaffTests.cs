@@ -76,11 +76,11 @@ public class GoodsStaffTests : IClassFixture<SampleFolder>
         Assert.Equal(Sorted(wh.GroupBy(x => x.wh).Select(g => L(g.Key, g.Sum(x => x.q), g.Sum(x => K(x.s)), g.Count()))),
             Rows(res.GetProperty("warehouses"), "warehouse,qty,sumK,items"));
 
-        // Перемещение между складами — позиция по обе стороны: одна строка, по дебету.
+        // Перемещение между складами — позиция по обе стороны: строка по дебету и строка по кредиту.
         bool Hit(Account? a, Item?[] sub) => a != null && DirectRecipes.GoodsPrefixes.Any(a.Code.StartsWith) && sub.FirstOrDefault() == Rebar;
-        var hist = Postings.Where(p => p.Active && In(p.Doc.Date) && (Hit(p.Dt, p.DtSub) || Hit(p.Ct, p.CtSub))).Select(p => Hit(p.Dt, p.DtSub)
-            ? L(Day(p.Doc.Date), p.Doc.Of.Synonym, p.Doc.Number, p.Dt.Code, p.Sum, 0, p.QtyDt, 0)
-            : L(Day(p.Doc.Date), p.Doc.Of.Synonym, p.Doc.Number, p.Ct!.Code, 0, p.Sum, 0, p.QtyCt));
+        var hist = Postings.Where(p => p.Active && In(p.Doc.Date)).SelectMany(p =>
+            (Hit(p.Dt, p.DtSub) ? new[] { L(Day(p.Doc.Date), p.Doc.Of.Synonym, p.Doc.Number, p.Dt.Code, p.Sum, 0, p.QtyDt, 0) } : new string[0])
+            .Concat(Hit(p.Ct, p.CtSub) ? new[] { L(Day(p.Doc.Date), p.Doc.Of.Synonym, p.Doc.Number, p.Ct!.Code, 0, p.Sum, 0, p.QtyCt) } : new string[0]));
         Assert.Equal(Sorted(hist), _s.Rows("item_history", "date,docType,docNum,account,dt,kt,qtyDt,qtyKt", "nom=" + Rebar.Name));
         Assert.Equal("Прямое чтение .1CD (item_history): нужен аргумент args.nom", _s.Fail("item_history"));
         Assert.Equal("Прямое чтение .1CD (item_history): номенклатура «Бетон» не найдена (GUID или наименование)", _s.Fail("item_history", "nom=Бетон"));
