@@ -213,18 +213,19 @@ internal sealed class CabinetView : UserControl
     private static string ProfileDir =>
         Path.Combine(AppConfig.Dir, Program.UiShotMode ? "webview-shot" : "webview");
 
-    /// <summary>Можно ли такой адрес открывать во встроенном окне: только https
-    /// и только наш сайт или его поддомены. Окну с кукой сессии чужие страницы
+    /// <summary>Можно ли такой адрес открывать во встроенном окне: только по схеме
+    /// адреса кабинета (https) и только наш сайт или его поддомены. Окну с кукой сессии чужие страницы
     /// открывать нельзя, иначе кука уйдёт не туда. Остальное открывает обычный
     /// браузер.</summary>
-    internal static bool IsPortal(string uri)
+    internal bool IsPortal(string uri)
     {
-        if (!Uri.TryCreate(uri, UriKind.Absolute, out var u) || u.Scheme != Uri.UriSchemeHttps)
+        var site = new Uri(_app.CabinetUrl);
+        if (!Uri.TryCreate(uri, UriKind.Absolute, out var u) || u.Scheme != site.Scheme)
             return false;
-        // Only https URLs whose host equals this host or ends with "." plus it pass; a host like
+        // Only URLs whose host equals the cabinet's host or ends with "." plus it pass; a host like
         // "evilcabinet.example" fails because the dot is required. Pages outside this set never
         // get the window's session cookie, and messages from them are dropped.
-        var host = new Uri("https://cabinet.example").Host;
+        var host = site.Host;
         return string.Equals(u.Host, host, StringComparison.OrdinalIgnoreCase)
             || u.Host.EndsWith("." + host, StringComparison.OrdinalIgnoreCase);
     }
@@ -433,7 +434,7 @@ internal sealed class CabinetView : UserControl
         _last = Last.Landing;  // запоминаем страницу, чтобы «Обновить» её перечитывала
         HideText();
         StatusChanged?.Invoke("");
-        _web.CoreWebView2.Navigate("https://cabinet.example/");
+        _web.CoreWebView2.Navigate(_app.CabinetUrl + "/");
     }
 
     /// <summary>Выход: открыть /logout?to=landing, чтобы сайт закрыл сессию
@@ -448,7 +449,7 @@ internal sealed class CabinetView : UserControl
         _lastTarget = "/dallavik";   // после нового входа — в кабинет, а не назад
         HideText();
         StatusChanged?.Invoke("");
-        _web.CoreWebView2.Navigate("https://cabinet.example/logout?to=landing");
+        _web.CoreWebView2.Navigate(_app.CabinetUrl + "/logout?to=landing");
     }
 
     public async Task ShowRegisterAsync()
@@ -457,7 +458,7 @@ internal sealed class CabinetView : UserControl
         _last = Last.Register;
         HideText();
         StatusChanged?.Invoke("Регистрация — заполните форму, потом нажмите «Войти»");
-        _web.CoreWebView2.Navigate("https://cabinet.example/register");
+        _web.CoreWebView2.Navigate(_app.CabinetUrl + "/register");
     }
 
     public async Task ShowCabinetAsync(string target = "/dallavik")
@@ -496,7 +497,7 @@ internal sealed class CabinetView : UserControl
         if (url.Length > 0) { Program.OpenUrlExternal(url); return ""; }
 
         // Кабинета не достичь — страницу входа открыть можно всегда.
-        Program.OpenUrlExternal("https://cabinet.example/login?next=" + Uri.EscapeDataString(target));
+        Program.OpenUrlExternal(_app.CabinetUrl + "/login?next=" + Uri.EscapeDataString(target));
         // It compares against the same fixed text as ShowCabinetAsync. Both places must match the
         // error string that Portal returns.
         if (err == "Не удалось подтвердить вход — войдите заново.")
@@ -610,7 +611,7 @@ internal sealed class CabinetView : UserControl
         StatusChanged?.Invoke("");
         // Unlike ShowCabinetAsync, this navigates directly with no sign-in link, relying on the
         // existing cookie in the profile.
-        _web.CoreWebView2.Navigate("https://cabinet.example" + target);
+        _web.CoreWebView2.Navigate(_app.CabinetUrl + target);
     }
 
     // Страница, которую показывали, — чтобы «Обновить» и возврат в окно

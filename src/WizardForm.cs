@@ -459,7 +459,7 @@ internal sealed class WizardForm : Form
         };
         var openCabinet = new PillButton { Text = "Открыть кабинет", Height = 30, TabStop = true };
         openCabinet.Width = Ui.TextW(openCabinet.Text, openCabinet.Font, TextFormatFlags.Default) + 30;
-        openCabinet.Click += (_, _) => Program.OpenUrlExternal("https://cabinet.example/settings");
+        openCabinet.Click += (_, _) => Program.OpenUrlExternal(_app.CabinetUrl + "/settings");
         cloudInfo.Controls.AddRange(Ui.FitAll(cloudInfo, new Control[] { cloudText, openCabinet }));
         _lCloud = Ui.AddRow(grid, "Как подключить", cloudInfo);
         _fCloud = cloudInfo;

@@ -152,6 +152,10 @@ public class AccountTests
             Assert.NotEqual(old, saved);
             Assert.NotNull(Run(() => AccountAuth.RefreshAsync(app, saved)));
             Assert.Empty(TestEnv.All(shell).OfType<LoginOverlay>());
+            // ⌂ внутри кабинета — страница на настроенном адресе кабинета.
+            Assert.True(TestEnv.Pump(() => (bool)typeof(ShellForm).GetField("_inCabinet", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(shell)!));
+            Click(TestEnv.All(shell).OfType<TitleBar>().Single().Home);
+            Assert.True(TestEnv.Pump(() => TestEnv.PageOf(shell) == TestEnv.Cabinet + "/fincore"), TestEnv.PageOf(shell));
         }
     }
 
@@ -189,7 +193,7 @@ public class AccountTests
 
             TestEnv.OnForm<Form>(f => f.Modal, f => f.DialogResult = DialogResult.Yes);
             item.PerformClick();
-            Assert.True(TestEnv.Pump(() => TestEnv.PageOf(shell) == "https://cabinet.example/logout?to=landing"));
+            Assert.True(TestEnv.Pump(() => TestEnv.PageOf(shell) == TestEnv.Cabinet + "/logout?to=landing"));
             Assert.Equal("", AppConfig.Load().AccountRefresh);
             Assert.Equal("", AppConfig.Current.AccountEmail);
             Assert.True(Head(shell, "signIn").Visible);
