@@ -214,9 +214,9 @@ internal sealed class CabinetView : UserControl
         Path.Combine(AppConfig.Dir, Program.UiShotMode ? "webview-shot" : "webview");
 
     /// <summary>Можно ли такой адрес открывать во встроенном окне: только по схеме
-    /// адреса кабинета (https) и только наш сайт или его поддомены. Окну с кукой сессии чужие страницы
-    /// открывать нельзя, иначе кука уйдёт не туда. Остальное открывает обычный
-    /// браузер.</summary>
+    /// адреса кабинета (https) и только наш сайт или его поддомены. Окну с кукой
+    /// сессии чужие страницы открывать нельзя, иначе кука уйдёт не туда. Остальное
+    /// открывает обычный браузер.</summary>
     internal bool IsPortal(string uri)
     {
         var site = new Uri(_app.CabinetUrl);
