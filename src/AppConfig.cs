@@ -44,11 +44,17 @@ internal sealed class AppConfig
         return Current = app;
     }
 
+    // Пишут тоннели из своих задач и окно настроек: по одному за раз.
+    private static readonly object s_saveLock = new();
+
     /// <summary>Записать config.json (исключение — вызывающему).</summary>
     public void Save()
     {
-        Directory.CreateDirectory(Dir);
-        File.WriteAllText(FilePath, JsonSerializer.Serialize(this, Json));
+        lock (s_saveLock)
+        {
+            Directory.CreateDirectory(Dir);
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(this, Json));
+        }
     }
 }
 

@@ -90,6 +90,8 @@ public class TunnelTests
                 Assert.True(runner.TunnelConnected);
                 Assert.True(TunnelClient.JwtExp(cfg.ChannelToken) > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                 Assert.Contains(cfg.ChannelToken, File.ReadAllText(Path.Combine(AppConfig.Dir, "config.json")));
+                // Тоннели пишут config.json из своих задач одновременно: ни одна запись не теряется.
+                Parallel.For(0, 32, _ => app.Save());
 
                 var pong = Table(Command(TestEnv.Cabinet, cfg, new { recipe = "ping" }));
                 Assert.True(pong.GetProperty("pong").GetBoolean());
