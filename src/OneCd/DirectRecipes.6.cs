@@ -40,7 +40,7 @@ public static partial class DirectRecipes
                     // With several register rows for one employee, the last row read wins.
                     cur[f] = (cPos != null ? Hex(r.GetRawBytes(cPos)) : "", cDep != null ? Hex(r.GetRawBytes(cDep)) : "",
                               IsoDate(cFrom != null ? r.GetDateTime(cFrom) : null),
-                              FireIso(cTo != null ? r.GetDateTime(cTo) : null),
+                              FireIso(cTo != null ? r.GetDateTime(cTo) : null, onEod),
                               cEor != null ? Hex(r.GetRawBytes(cEor)) : "");
                 }
         }
@@ -447,13 +447,12 @@ public static partial class DirectRecipes
         return "";
     }
 
-    // дата увольнения: только реальные и уже наступившие
-    static string FireIso(System.DateTime? d)
+    // дата увольнения: только реальные и наступившие к дате среза
+    static string FireIso(System.DateTime? d, System.DateTime on)
     {
-        // Years before 2002 are treated as empty, and future dismissals are hidden until they
-        // arrive.
+        // Years before 2002 are treated as empty, and dismissals after the slice date are hidden.
         if (d is System.DateTime v && v.Year >= 2002)
-            return v.Date <= System.DateTime.Today ? v.ToString("yyyy-MM-dd") : "";
+            return v.Date <= on.Date ? v.ToString("yyyy-MM-dd") : "";
         return "";
     }
 

@@ -26,7 +26,8 @@ public static partial class DirectRecipes
         foreach (IOneCRow r in cpt.Rows())
         {
             if (r.IsEmpty) continue;
-            if (folderCol != null && r.GetBool(folderCol) == false) continue;
+            // _FOLDER is false on a group, _ISFOLDER is true on one; groups are skipped.
+            if (folderCol != null && r.GetBool(folderCol) == (folderCol == "_ISFOLDER")) continue;
             string id = Hex(r.GetRawBytes("_IDRREF"));
             // A valid reference is 16 bytes, which is 32 hex characters; rows with any other
             // length are skipped.

@@ -32,9 +32,9 @@ public static partial class DirectRecipes
         {
             if (r.IsEmpty) continue;
             if (deletedOnly) { if (r.GetBool("_MARKED") != true) continue; }
-            // Rows whose folder flag reads explicitly false are dropped. Rows with a null flag
-            // stay.
-            if (foldCol != null && r.GetBool(foldCol) == false) continue;
+            // Group rows are dropped: _FOLDER reads false on a group, _ISFOLDER true. Rows with a
+            // null flag stay.
+            if (foldCol != null && r.GetBool(foldCol) == (foldCol == "_ISFOLDER")) continue;
             var idHex = Hex(r.GetRawBytes("_IDRREF"));
             string name = r.GetString("_DESCRIPTION") ?? "";
             string code = codeCol != null ? (r.GetString(codeCol) ?? "").Trim() : "";

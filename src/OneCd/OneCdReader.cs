@@ -28,22 +28,31 @@ public sealed class OneCdReader : IDisposable, IOneCSource
         // The sharing flags let the file open while another process holds it for writing or
         // deletion.
         _fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1 << 20);
-        var head = ReadAt(0, 20);
-        var sig = Encoding.ASCII.GetString(head, 0, 8);
-        if (sig != "1CDBMSV8") throw new InvalidDataException("Bad signature '" + sig + "'");
-        Version = $"{head[8]}.{head[9]}.{head[10]}.{head[11]}";
-        TotalPages = BitConverter.ToUInt32(head, 12);
-        PageSize = 4096;
-        if (Version == "8.3.8.0")
+        // A file that fails to open as a base is closed before the error goes to the caller.
+        try
         {
-            var b = ReadAt(20, 4);
-            PageSize = (int)BitConverter.ToUInt32(b, 0);
+            var head = ReadAt(0, 20);
+            var sig = Encoding.ASCII.GetString(head, 0, 8);
+            if (sig != "1CDBMSV8") throw new InvalidDataException("Bad signature '" + sig + "'");
+            Version = $"{head[8]}.{head[9]}.{head[10]}.{head[11]}";
+            TotalPages = BitConverter.ToUInt32(head, 12);
+            PageSize = 4096;
+            if (Version == "8.3.8.0")
+            {
+                var b = ReadAt(20, 4);
+                PageSize = (int)BitConverter.ToUInt32(b, 0);
+            }
+            else if (Version != "8.2.14.0")
+            {
+                Console.Error.WriteLine("[warn] untested format version " + Version);
+            }
+            ReadRoot();
         }
-        else if (Version != "8.2.14.0")
+        catch
         {
-            Console.Error.WriteLine("[warn] untested format version " + Version);
+            _fs.Dispose();
+            throw;
         }
-        ReadRoot();
     }
 
     public byte[] ReadAt(long pos, int len)

@@ -346,7 +346,7 @@ public static partial class DirectRecipes
                 position: pos,
                 department: dept,
                 hireDate: IsoDate(hireCol is not null ? row.GetDateTime(hireCol) : null),
-                fireDate: FireIso(disCol is not null ? row.GetDateTime(disCol) : null),
+                fireDate: FireIso(disCol is not null ? row.GetDateTime(disCol) : null, onEod),
                 salary: Kop(sal),
                 employmentType: empTypeCol is not null ? Rep(Hex(row.GetRawBytes(empTypeCol))) : ""));
         }

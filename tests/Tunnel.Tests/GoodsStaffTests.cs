@@ -178,6 +178,8 @@ public class GoodsStaffTests : IClassFixture<SampleFolder>
         };
         Assert.Equal(Sorted(cards.Select(c => L(c.p.Guid, c.p.Name, c.pos.Name, c.dep.Name, c.hire, c.fire, K(c.pay), c.kind))),
             Rows(Json("employees_card").GetProperty("rows"), "physRef,fullName,position,department,hireDate,fireDate,salary,employmentType"));
+        // Увольнение после даты среза на ней ещё не показано.
+        Assert.Equal("", DirectRecipes.EmployeesCard(Path.Combine(_s.Dir, "1Cv8.1CD"), new(2025, 3, 31)).rows.Single(r => r.physRef == Petrova.Guid).fireDate);
 
         // Начислено — кредитовый оборот 6710, выплачено — дебетовый, остаток — кредитовое сальдо на конец; по физлицу.
         var staff = On(DirectRecipes.SalaryPrefix).GroupBy(l => l.Sub1!).Select(g =>
