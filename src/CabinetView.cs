@@ -295,7 +295,8 @@ internal sealed class CabinetView : UserControl
         _web.CoreWebView2.NavigationCompleted += async (_, e) =>
         {
             _watchdog.Stop();
-            if (!e.IsSuccess)
+            // A navigation cancelled by a newer one or turned into a download is no failure.
+            if (!e.IsSuccess && e.WebErrorStatus is not (CoreWebView2WebErrorStatus.OperationCanceled or CoreWebView2WebErrorStatus.ConnectionAborted))
             {
                 ShowText("Страница не открылась.\n\nПроверьте интернет и нажмите «Обновить страницу».\nМост работает: данные в кабинет идут как обычно.");
                 return;

@@ -94,6 +94,8 @@ internal sealed class DarkPicker : Control
         // Keeps the menu at least as wide as the box so it lines up under it. The height is left
         // free.
         menu.MinimumSize = new Size(Width, 0);
+        // Each opening builds its own menu, so a closed one is released after its click is handled.
+        menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
         // The menu opens just below the control with a small scaled gap.
         menu.Show(this, new Point(0, Height + Ui.S(2)));
     }

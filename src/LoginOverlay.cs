@@ -246,6 +246,7 @@ internal sealed class LoginOverlay : Panel
             // Reached only for any other state (confirmed); the returned vhash is exchanged for a
             // session.
             var session = await AccountAuth.VerifyMagicLinkAsync(_app, vhash);
+            if (cts.IsCancellationRequested) break;
             if (session is null)
             {
                 Reset(); ShowError("Сайт подтвердил вход, но сессию получить не удалось — попробуйте ещё раз."); return;

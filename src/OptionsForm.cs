@@ -26,6 +26,8 @@ internal sealed class OptionsForm : Form
     private readonly TextBox _interval;
     private readonly Label _checkResult;
     private readonly TableLayoutPanel _grid;
+    /// <summary>Инлайн-строки баз: перечитать свою базу из _app.Bases после окна всех баз.</summary>
+    private readonly List<Action> _syncRows = new();
 
     public OptionsForm(AppConfig app)
     {
@@ -134,7 +136,7 @@ internal sealed class OptionsForm : Form
             Margin = new Padding(0, 4, 0, 8)
         };
 
-        var win = new FramelessForm
+        using var win = new FramelessForm
         {
             Text = "Все базы · Фин. ядро бизнеса", StartPosition = FormStartPosition.CenterParent,
             ClientSize = new Size(820, 560), MinimumSize = new Size(620, 360), BackColor = MainForm.Bg
@@ -202,9 +204,10 @@ internal sealed class OptionsForm : Form
         win.Controls.Add(Ui.Fit(grid, win));
         win.Controls.Add(Ui.Fit(head, win));
         win.MakeCaption(head);
-        // Modal; edits made here change _app.Bases directly, but the inline rows of this form are
-        // not rebuilt.
+        // Modal; edits made here change _app.Bases directly, and the inline rows of this form then
+        // take their bases from it again.
         win.ShowDialog(this);
+        _syncRows.ForEach(sync => sync());
     }
 
     /// <summary>«Изменить…» для базы из окна всех баз: проверка уникальности кода,
@@ -291,6 +294,9 @@ internal sealed class OptionsForm : Form
         inner.Controls.Add(Ui.Fit(info, inner), 0, 0);
         inner.Controls.Add(Ui.Fit(edit, inner), 1, 0);
         var codeLabel = Ui.AddRow(_grid, current.ClientCode, inner);   // слева — код базы
+        // The row keeps its place in _app.Bases, so an edit made in the show-all window reaches it.
+        var pos = _app.Bases.IndexOf(cfg);
+        _syncRows.Add(() => { current = _app.Bases[pos]; codeLabel.Text = current.ClientCode; info.Text = BaseInfo(current); });
         // Edits go straight into _app.Bases, before Save is pressed; Cancel on this form does not
         // undo them.
         edit.Click += (_, _) =>

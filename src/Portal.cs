@@ -297,9 +297,9 @@ internal static class Portal
                 .ConfigureAwait(false);
             string body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
             // Parsed before the status check so the server's own "error" text is shown when
-            // present; only when it is missing or not a string does Explain supply the generic
-            // wording.
-            using var doc = JsonDocument.Parse(body);
+            // present; only when it is missing, not a string or the error body is no JSON does
+            // Explain supply the generic wording.
+            using var doc = JsonDocument.Parse(resp.IsSuccessStatusCode || body.TrimStart().StartsWith("{") ? body : "{}");
             var e = doc.RootElement;
             if (!resp.IsSuccessStatusCode)
             {
@@ -323,9 +323,9 @@ internal static class Portal
                 .ConfigureAwait(false);
             string body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
             // The body is parsed before the status check so a failed reply can carry its own
-            // "error" text and "canAskClobus" flag; a non-JSON error body throws and ends up in
-            // the catch as a connection message instead.
-            using var doc = JsonDocument.Parse(body);
+            // "error" text and "canAskClobus" flag; a non-JSON error body gets the status
+            // explanation.
+            using var doc = JsonDocument.Parse(resp.IsSuccessStatusCode || body.TrimStart().StartsWith("{") ? body : "{}");
             var e = doc.RootElement;
             if (!resp.IsSuccessStatusCode)
             {

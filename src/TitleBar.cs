@@ -437,12 +437,12 @@ internal sealed class HeadButton : Control
             using (var b = new SolidBrush(fill)) g.FillPath(b, path);
             if (!Primary) using (var n = new Pen(Line ?? MainForm.CardLine)) g.DrawPath(n, path);
             if (Focused && ShowFocusCues)
-                using (var p = new Pen(MainForm.Accent, Ui.Sf(1.4f)))
+                using (var p = new Pen(Primary ? Color.White : MainForm.Accent, Ui.Sf(1.4f)))
                 {
-                    int ho = Ui.S(2);   // clear of the pill's own edge
+                    int ho = Ui.S(2);   // inside the pill's own edge, within the control
                     using var ring = MainForm.Rounded(    // huge radius caps to a pill
-                        new Rectangle(rect.X - ho, rect.Y - ho,
-                            rect.Width + 2 * ho, rect.Height + 2 * ho), Height / 2 + ho);
+                        new Rectangle(rect.X + ho, rect.Y + ho,
+                            rect.Width - 2 * ho, rect.Height - 2 * ho), Height / 2 - ho);
                     g.DrawPath(p, ring);
                 }
         }

@@ -362,6 +362,9 @@ internal sealed class RoundHost : Panel
         Dock = DockStyle.Fill;
         inner.Dock = DockStyle.Fill;
         Controls.Add(inner);
+        // The frame colour follows the inner control's focus.
+        inner.GotFocus += delegate { Invalidate(); };
+        inner.LostFocus += delegate { Invalidate(); };
         Resize += delegate { ClipInner(); };
         ClipInner();
     }

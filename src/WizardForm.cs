@@ -68,6 +68,9 @@ internal sealed class WizardForm : Form
 
     private readonly List<Portal.Base> _portal = new();
     private string _access = "", _channelToken = "", _clientId = "";
+    /// <summary>Организация, уже заведённая мастером под этим названием: «Назад» и «Далее» не заводят вторую.</summary>
+    private (string Name, Portal.Link Link)? _created;
+    private int _probeRun;
 
     public WizardForm(AppConfig app, string? wantCode = null, string? wantName = null)
     {
@@ -277,6 +280,7 @@ internal sealed class WizardForm : Form
 
     private void FillOrgItems(bool signedIn, string error = "")
     {
+        var typed = _name.Text;
         _org.Items.Clear();
         _org.Items.Add(ItemNew);
         _org.Items.Add(ItemManual);
@@ -295,6 +299,8 @@ internal sealed class WizardForm : Form
         if (_wantCode.Length > 0)
         {
             var wp = _portal.FindIndex(b => b.Code.Equals(_wantCode, StringComparison.OrdinalIgnoreCase));
+            // The name filled in for the first unused organization gives way to the wanted one.
+            _name.Text = typed;
             _org.SelectedIndex = wp >= 0 ? wp + SpecialItems : 1;
             // This assignment must follow the selection change above: SyncOrgFields for the manual
             // item leaves the code as it is, so the preset value stays.
@@ -589,6 +595,7 @@ internal sealed class WizardForm : Form
         if (_step == 2)
         {
             _probeOk = false;                  // на экране проверки заново нужна проверка
+            _probeRun++;                       // и результат прежней проверки уже не в счёт
             _probeResult.ForeColor = MainForm.TextMuted;
             _probeResult.Text = "";
             FillSummary();
@@ -628,6 +635,8 @@ internal sealed class WizardForm : Form
         // For a cabinet or new organization this call sets the code through the network; only
         // manual mode checks the typed code as it stands.
         if (!_manualCode && !ResolveCodeFromPortal()) return false;
+        // A typed code carries no channel key of an organization resolved earlier.
+        if (_manualCode) _channelToken = _clientId = "";
 
         // Example: "fyab abcd efgh" becomes "FYABABCDEFGH", and the next step turns it into
         // "FYAB-ABCD-EFGH".
@@ -693,7 +702,7 @@ internal sealed class WizardForm : Form
                     }
                 }
                 return isNew
-                    ? await Portal.CreateAsync(_access, name, "").ConfigureAwait(false)
+                    ? _created is { } c && c.Name == name ? (c.Link, "") : await Portal.CreateAsync(_access, name, "").ConfigureAwait(false)
                     : await Portal.LinkExistingAsync(_access, _portal[i].ClientId).ConfigureAwait(false);
             });
             // After the 30 seconds run out the task keeps going in the background and its result
@@ -716,6 +725,7 @@ internal sealed class WizardForm : Form
                 return false;
             }
             _code.Text = link.Code;
+            if (isNew) _created = (name, link);
             // The channel token and client id from the cabinet go into the saved config and the
             // cloud request. In manual mode they stay empty.
             _channelToken = link.Token;
@@ -917,6 +927,7 @@ internal sealed class WizardForm : Form
     private void Probe()
     {
         var cfg = BuildConfig();
+        var run = _probeRun;
         _bProbe.Enabled = false;
         _probeOk = false;
         UpdateFinishState();
@@ -941,6 +952,7 @@ internal sealed class WizardForm : Form
             {
                 BeginInvoke(() =>
                 {
+                    if (run != _probeRun) { _bProbe.Enabled = true; return; }
                     _probeOk = ok;
                     _probeResult.ForeColor = ok ? MainForm.Success : MainForm.Danger;
                     _probeResult.Text = ok ? "Подключение успешно: " + info + "." : "Не удалось подключиться: " + info;

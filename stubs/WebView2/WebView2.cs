@@ -33,6 +33,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public enum CoreWebView2DownloadState { InProgress, Interrupted, Completed }
     public enum CoreWebView2PermissionState { Default, Allow, Deny }
+    public enum CoreWebView2WebErrorStatus { Unknown, ConnectionAborted, OperationCanceled }
 
     public sealed class CoreWebView2NewWindowRequestedEventArgs : EventArgs
     {
@@ -53,6 +54,7 @@ namespace Microsoft.Web.WebView2.Core
     public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
         public bool IsSuccess { get; internal set; }
+        public CoreWebView2WebErrorStatus WebErrorStatus { get; internal set; }
     }
 
     public sealed class CoreWebView2DownloadOperation

@@ -63,6 +63,11 @@ public class SettingsTests
             {
                 var list = F<DarkPicker>(w, "_org");
                 Assert.True(TestEnv.Pump(() => list.Enabled && list.Items.Count > 2));
+                // Новая организация, «Далее», «Назад», «Далее» — в кабинете она заводится один раз.
+                list.SelectedIndex = 0;
+                F<TextBox>(w, "_name").Text = "ООО «Новая»";
+                foreach (var b in new[] { "_bNext", "_bBack", "_bNext", "_bBack" }) F<PillButton>(w, b).PerformClick();
+                F<TextBox>(w, "_name").Text = "";
                 list.SelectedIndex = list.Items.IndexOf(org.Name + " · ИНН " + org.Inn);
                 F<PillButton>(w, "_bNext").PerformClick();
                 F<TextBox>(w, "_file").Text = folder;
@@ -83,23 +88,37 @@ public class SettingsTests
             Assert.Contains(org.Code, File.ReadAllText(Path.Combine(AppConfig.Dir, "config.json")));
             var runner = main.RunnerOf(b)!;
             Assert.True(TestEnv.Pump(() => runner.TunnelConnected, 30000), runner.TunnelStatus);
+            Assert.Single(TestEnv.Wait(Portal.ListBasesAsync(access)).Bases, x => x.Name == "ООО «Новая»");
         }
     }
 
     [Fact]
     public void WizardRefusesManualCodeInWrongFormat()
     {
-        var app = TestEnv.CabinetConfig();
+        var app = SignedIn();
         using var w = new WizardForm(app);
         w.Show();
         var list = F<DarkPicker>(w, "_org");
-        Assert.True(TestEnv.Pump(() => list.Enabled));
+        Assert.True(TestEnv.Pump(() => list.Enabled && list.Items.Count > 2));
+        // Сначала организация из кабинета (её ключ канала получен), затем «Назад».
+        list.SelectedIndex = 2;
+        F<PillButton>(w, "_bNext").PerformClick();
+        F<PillButton>(w, "_bBack").PerformClick();
         list.SelectedIndex = 1;   // «Ввести код вручную»
         F<TextBox>(w, "_code").Text = "FYAB-12";
         var text = AnswerBox(DialogResult.OK);
         F<PillButton>(w, "_bNext").PerformClick();
         Assert.Contains("FYAB-XXXX-XXXX", text());
         Assert.Equal("Шаг 1 из 3 · Организация", F<Label>(w, "_stepLabel").Text);
+
+        // Верный код вручную — база без ключа канала прежней организации.
+        F<TextBox>(w, "_code").Text = "FYAB-TEST-0001";
+        F<PillButton>(w, "_bNext").PerformClick();
+        F<TextBox>(w, "_file").Text = AppConfig.Dir;
+        F<PillButton>(w, "_bNext").PerformClick();
+        F<SwitchBox>(w, "_skipProbe").Checked = true;
+        F<PillButton>(w, "_bNext").PerformClick();
+        Assert.Equal(("FYAB-TEST-0001", ""), (w.Result!.ClientCode, w.Result.ChannelToken));
     }
 
     [Fact]
@@ -156,6 +175,23 @@ public class SettingsTests
             Assert.Null(main.RunnerOf(second));
             Assert.DoesNotContain("FYAB-BBBB-0002", File.ReadAllText(Path.Combine(AppConfig.Dir, "config.json")));
         }
+
+        // Правка в окне всех баз доходит до инлайн-строки той же базы.
+        for (int i = 0; i < 5; i++) app.Bases.Add(new BridgeConfig { ClientCode = "FYAB-CCCC-000" + i, BaseName = "База " + i });
+        using var o = new OptionsForm(app);
+        o.Show();
+        TestEnv.OnForm<FramelessForm>(f => f.Text.StartsWith("Все базы"), win =>
+        {
+            TestEnv.OnForm<SettingsForm>(s =>
+            {
+                TestEnv.All(s).OfType<TextBox>().First(t => t.Text == "Новое имя").Text = "Из окна всех баз";
+                Btn(s, "Сохранить").PerformClick();
+            });
+            Btn(win, "Изменить…").PerformClick();
+            win.Close();
+        });
+        Btn(o, "Показать все базы (6)").PerformClick();
+        Assert.Contains(TestEnv.All(o).OfType<Label>(), l => l.Text == "Из окна всех баз · файловая");
     }
 
     [Fact]
