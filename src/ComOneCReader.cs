@@ -42,11 +42,12 @@ internal sealed class ComOneCReader : IOneCReader
         var comType = OneCPlatform.ComType("V83.COMConnector");
         if (comType is null) return null;
 
-        // Values are placed between double quotes in the connection string without escaping, so a
-        // quote inside a path or password would break the string.
+        // Values are placed between double quotes in the connection string, a quote inside doubled,
+        // so a path or password may hold one.
+        static string Q(string v) => v.Replace("\"", "\"\"");
         var connStr = _cfg.Kind == BaseKind.File
-            ? $"File=\"{_cfg.FilePath}\";Usr=\"{_cfg.OneCUser}\";Pwd=\"{_cfg.OneCPassword}\";"
-            : $"Srvr=\"{_cfg.SqlServer}\";Ref=\"{_cfg.SqlBase}\";Usr=\"{_cfg.OneCUser}\";Pwd=\"{_cfg.OneCPassword}\";";
+            ? $"File=\"{Q(_cfg.FilePath)}\";Usr=\"{Q(_cfg.OneCUser)}\";Pwd=\"{Q(_cfg.OneCPassword)}\";"
+            : $"Srvr=\"{Q(_cfg.SqlServer)}\";Ref=\"{Q(_cfg.SqlBase)}\";Usr=\"{Q(_cfg.OneCUser)}\";Pwd=\"{Q(_cfg.OneCPassword)}\";";
         dynamic connector = Activator.CreateInstance(comType)!;
         return connector.Connect(connStr);
     }
@@ -61,27 +62,30 @@ internal sealed class ComOneCReader : IOneCReader
             info = OneCPlatform.StatusLine();
             return false;
         }
+        object? conn = null;
         try
         {
-            var conn = Connect();
+            conn = Connect();
             if (conn is null) { info = "COMConnector недоступен."; return false; }
             var md = Prop(conn, "Метаданные");
             var name = Prop(md, "Имя")?.ToString() ?? "?";
             var syn = Prop(md, "Синоним")?.ToString() ?? "";
             var ver = Prop(md, "Версия")?.ToString() ?? "";
-            if (System.Runtime.InteropServices.Marshal.IsComObject(conn)) System.Runtime.InteropServices.Marshal.ReleaseComObject(conn);
             info = $"конфигурация «{name}» {ver}" + (string.IsNullOrEmpty(syn) ? "" : $" ({syn})");
             return true;
         }
         catch (COMException ex) { info = $"COM-ошибка: {ex.Message}"; return false; }
         catch (Exception ex) { info = $"Ошибка: {ex.Message}"; return false; }
+        // The connection is released on every path, errors included.
+        finally { if (conn is not null && Marshal.IsComObject(conn)) Marshal.ReleaseComObject(conn); }
     }
 
     public bool ReadSales(DateTime from, DateTime to, out string result)
     {
+        object? conn = null;
         try
         {
-            var conn = Connect();
+            conn = Connect();
             if (conn is null) { result = "COMConnector недоступен."; return false; }
 
             var q = Meth(conn, "NewObject", "Запрос")!;
@@ -115,13 +119,13 @@ internal sealed class ComOneCReader : IOneCReader
                 // Only the first row is reported in detail as a sample; the totals cover all rows.
                 if (n == 1) first = $"{Prop(sel, "Контрагент")} · ИНН {Prop(sel, "ИНН")} · ИКПУ {ikpu}";
             }
-            if (Marshal.IsComObject(conn)) Marshal.ReleaseComObject(conn);
             result = $"{n} строк реализаций · {ikpus.Count} уник. ИКПУ · сумма {sum:N0} · НДС {nds:N0}" +
                      (n > 0 ? $"\n  первая: {first}" : "");
             return true;
         }
         catch (COMException ex) { result = $"COM-ошибка: {ex.Message}"; return false; }
         catch (Exception ex) { result = $"Ошибка: {ex.Message}"; return false; }
+        finally { if (conn is not null && Marshal.IsComObject(conn)) Marshal.ReleaseComObject(conn); }
     }
 
     // ── Рецепты отчётов → JSON ─────────
@@ -140,6 +144,7 @@ internal sealed class ComOneCReader : IOneCReader
     public bool ReadReport(string recipe, DateTime from, DateTime to,
         IReadOnlyDictionary<string, string> args, out string json)
     {
+        object? conn = null;
         try
         {
             // ping answers without opening the database so the bridge can be checked even when the
@@ -149,7 +154,7 @@ internal sealed class ComOneCReader : IOneCReader
                 json = $"{{\"pong\":true,\"version\":\"{Program.AppVersion}\",\"host\":\"{Environment.MachineName}\"}}";
                 return true;
             }
-            var conn = Connect();
+            conn = Connect();
             if (conn is null) { json = "COMConnector недоступен."; return false; }
 
             // Recipe names are matched in lower case; direct-only recipes fail with
@@ -183,14 +188,13 @@ internal sealed class ComOneCReader : IOneCReader
                     => throw new NotSupportedException($"рецепт «{recipe.ToLowerInvariant()}» — recipe direct-only: доступен только прямым чтением .1CD (directRead)"),
                 _ => throw new ArgumentException($"неизвестный рецепт «{recipe}» (osv|balances|currency_balances|cashflow|debtors|creditors|cp_turnovers|recon_act|account_osv|goods_items|item_history|employees|employee_months|aging|counterparties|monthly_series|settle_docs|org_signers|catalogs|audit_entries|fixed_assets)")
             };
-            // The connection is released only on the success path; when a query throws, control
-            // goes to the catch without releasing it.
-            if (Marshal.IsComObject(conn)) Marshal.ReleaseComObject(conn);
             json = System.Text.Json.JsonSerializer.Serialize(rows, JsonOpts);
             return true;
         }
         catch (COMException ex) { json = $"COM-ошибка: {ex.Message}"; return false; }
         catch (Exception ex) { json = $"Ошибка: {ex.Message}"; return false; }
+        // The connection is released on every path, also when a query throws.
+        finally { if (conn is not null && Marshal.IsComObject(conn)) Marshal.ReleaseComObject(conn); }
     }
 
     private static string Req(IReadOnlyDictionary<string, string> args, string key) =>

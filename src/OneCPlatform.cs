@@ -85,9 +85,11 @@ static class OneCPlatform
         {
             // The default value of the ProgID's CLSID key holds the class id; the InprocServer32
             // default value holds the DLL path.
-            var clsid = Registry.ClassesRoot.OpenSubKey(@"V83.COMConnector\CLSID")?.GetValue(null) as string;
+            using var progKey = Registry.ClassesRoot.OpenSubKey(@"V83.COMConnector\CLSID");
+            var clsid = progKey?.GetValue(null) as string;
             if (string.IsNullOrEmpty(clsid)) return null;
-            var dll = Registry.ClassesRoot.OpenSubKey($@"CLSID\{clsid}\InprocServer32")?.GetValue(null) as string;
+            using var dllKey = Registry.ClassesRoot.OpenSubKey($@"CLSID\{clsid}\InprocServer32");
+            var dll = dllKey?.GetValue(null) as string;
             if (string.IsNullOrEmpty(dll)) return null;
             // The path may be quoted; two levels up from the DLL is the version folder, e.g.
             // ...\1cv8\8.3.24.1342\bin\comcntr.dll gives 8.3.24.1342.
@@ -158,12 +160,11 @@ static class OneCPlatform
                 UseShellExecute = true,
                 Verb = "runas", // UAC
             };
-            var p = System.Diagnostics.Process.Start(psi);
+            using var p = System.Diagnostics.Process.Start(psi);
             if (p == null) return (false, "Не удалось запустить regsvr32.");
-            // Waits at most 30 seconds; if regsvr32 is still running, the check below may not yet
-            // see the new registration.
-            p.WaitForExit(30000);
-            return ComRegistered()
+            // Waits at most 30 seconds; only regsvr32 finished with code 0 counts, because an older
+            // registration already makes the connector visible.
+            return p.WaitForExit(30000) && p.ExitCode == 0 && ComRegistered()
                 ? (true, $"COM-соединение 1С зарегистрировано ({DetectedVersion()}). Нажмите «Переподключить».")
                 : (false, "regsvr32 отработал, но коннектор ещё не виден — перезапустите мост и проверьте снова.");
         }

@@ -389,8 +389,10 @@ namespace Tunnel
                 try { realtime.Disconnect(); } catch { }
                 throw new TimeoutException($"сокет Realtime не открылся за {ConnectTimeoutMs / 1000} с");
             }
-            // Awaiting again rethrows a failure from ConnectAsync, so the caller sees it.
-            await connecting; // успешное или упавшее подключение
+            // Awaiting again rethrows a failure from ConnectAsync, so the caller sees it; the failed
+            // client is closed first, as on timeout.
+            try { await connecting; } // успешное или упавшее подключение
+            catch { try { realtime.Disconnect(); } catch { } throw; }
 
             // The channel key is also set as the client's auth token, after the socket is open.
             if (usePrivate)
@@ -485,9 +487,9 @@ namespace Tunnel
                     _ = RejectAsync(broadcast, requestId, err);
                     return;
                 }
-                // HandleAsync runs synchronously up to its first await. The cache lookup and
-                // report read therefore happen on the thread that raised this event.
-                _ = HandleAsync(broadcast, requestId, recipe, Get(d, "from"), Get(d, "to"), prms, zip);
+                // HandleAsync runs on the thread pool: a report that waits for the 1C lock or reads
+                // for long does not hold the socket's thread, and heartbeats keep coming.
+                _ = Task.Run(() => HandleAsync(broadcast, requestId, recipe, Get(d, "from"), Get(d, "to"), prms, zip));
             });
 
             // Ожидание join ограничено: без ответа на phx_join канал снимается и

@@ -9,8 +9,8 @@ public class RealtimeBroadcast<T> where T : BaseBroadcast, new()
 {
     private readonly RealtimeChannel _channel;
     private readonly List<BroadcastEventHandler> _handlers = new();
-    // Each broadcast is handled on its own pool thread (not the receive loop, so a long handler
-    // holds up neither heartbeats nor other broadcasts); Current() on that thread gives that broadcast.
+    // Each broadcast is handled on the receive loop, as in the library: a long handler holds up
+    // heartbeats and the broadcasts after it; Current() during a handler gives that broadcast.
     private readonly ThreadLocal<T?> _handling = new();
     private volatile T? _last;
 
@@ -31,7 +31,7 @@ public class RealtimeBroadcast<T> where T : BaseBroadcast, new()
     {
         var item = new T { Event = (string?)frame["event"], Payload = (frame["payload"] as JObject)?.ToObject<Dictionary<string, object?>>() };
         _last = item;
-        _ = Task.Run(() => Raise(item));
+        Raise(item);
     }
 
     private void Raise(T item)

@@ -105,6 +105,20 @@ public class TunnelTests
                 Assert.Equal(want.Select(kv => (double)kv.Value),
                     rows.EnumerateArray().Select(r => r.GetProperty("debit").GetDouble() - r.GetProperty("credit").GetDouble()));
                 Assert.DoesNotContain("Прогрев", log.ToString());
+
+                // Отчёт, который ждёт замка 1С, не держит сокет: ping отвечает сразу.
+                Task<JsonElement> busy;
+                Monitor.Enter(ComGate.Lock);
+                try
+                {
+                    busy = Task.Run(() => Command(TestEnv.Cabinet, cfg, new { recipe = "balances", to = From }));
+                    Thread.Sleep(1000);
+                    var sw = Stopwatch.StartNew();
+                    Table(Command(TestEnv.Cabinet, cfg, new { recipe = "ping" }));
+                    Assert.True(sw.Elapsed < TimeSpan.FromSeconds(10), sw.Elapsed.ToString());
+                }
+                finally { Monitor.Exit(ComGate.Lock); }
+                Table(busy.Result);
             }
             finally { main.ExitApp(); Console.SetOut(console); }
         }
