@@ -174,6 +174,10 @@ public static partial class DirectRecipes
 
     private static string Hex(byte[]? b) => b == null ? "" : Convert.ToHexString(b);
 
+    /// <summary>Строка-группа справочника: _FOLDER у группы false, _ISFOLDER — true; null-флаг — не группа.</summary>
+    private static bool IsGroup(IOneCRow r, string? folderCol) =>
+        folderCol != null && r.GetBool(folderCol) == (folderCol == "_ISFOLDER");
+
     /// deflate-контейнер (raw) с 2 байт/zlib заголовка: пробуем offset 0, затем 2.
     private static byte[] RawInflate(byte[] data)
     {

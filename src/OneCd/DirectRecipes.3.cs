@@ -103,7 +103,7 @@ public static partial class DirectRecipes
         foreach (var row in ct.Rows())
         {
             if (row.IsEmpty) continue;
-            if (folderF != null && row.GetBool(folderF) == (folderF == "_ISFOLDER")) continue; // a group (_FOLDER false, _ISFOLDER true) is not a contract
+            if (IsGroup(row, folderF)) continue; // a group is not a contract
             var refHex = Hex(row.GetRawBytes("_IDRREF"));
             var name = row.GetString("_DESCRIPTION") ?? "";
             var num = nF != "" ? (row.GetString(nF) ?? "").Trim() : "";

@@ -26,8 +26,7 @@ public static partial class DirectRecipes
         foreach (IOneCRow r in cpt.Rows())
         {
             if (r.IsEmpty) continue;
-            // _FOLDER is false on a group, _ISFOLDER is true on one; groups are skipped.
-            if (folderCol != null && r.GetBool(folderCol) == (folderCol == "_ISFOLDER")) continue;
+            if (IsGroup(r, folderCol)) continue;
             string id = Hex(r.GetRawBytes("_IDRREF"));
             // A valid reference is 16 bytes, which is 32 hex characters; rows with any other
             // length are skipped.

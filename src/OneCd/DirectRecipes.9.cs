@@ -32,9 +32,8 @@ public static partial class DirectRecipes
         {
             if (r.IsEmpty) continue;
             if (deletedOnly) { if (r.GetBool("_MARKED") != true) continue; }
-            // Group rows are dropped: _FOLDER reads false on a group, _ISFOLDER true. Rows with a
-            // null flag stay.
-            if (foldCol != null && r.GetBool(foldCol) == (foldCol == "_ISFOLDER")) continue;
+            // Group rows are dropped. Rows with a null flag stay.
+            if (IsGroup(r, foldCol)) continue;
             var idHex = Hex(r.GetRawBytes("_IDRREF"));
             string name = r.GetString("_DESCRIPTION") ?? "";
             string code = codeCol != null ? (r.GetString(codeCol) ?? "").Trim() : "";
