@@ -107,7 +107,7 @@ internal sealed class ComOneCReader : IOneCReader
             Meth(q, "УстановитьПараметр", "К", to.Date.AddDays(1).AddSeconds(-1));
             var sel = Meth(Meth(q, "Выполнить")!, "Выбрать")!;
             int n = 0; double sum = 0, nds = 0;
-            var ikpus = new System.Collections.Generic.HashSet<string>();
+            var ikpus = new HashSet<string>();
             string first = "";
             while (Convert.ToBoolean(Meth(sel, "Следующий")))
             {

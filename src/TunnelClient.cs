@@ -347,7 +347,7 @@ namespace Tunnel
                                 // point repair on the same client rejoins with this same key; a
                                 // renewed key takes effect only through a full reconnect.
                                 pl["access_token"] = jwt;
-                                frame = j.ToString(Newtonsoft.Json.Formatting.None);
+                                frame = j.ToString(Formatting.None);
                             }
                         }
                         catch { } // фрейм не разобрался — уходит как есть
