@@ -614,7 +614,7 @@ internal sealed class ComOneCReader : IOneCReader
   {(posRes != null ? $"ПРЕДСТАВЛЕНИЕ(Т.{posRes})" : "\"\"")} КАК Должн,
   {(deptRes != null ? $"ПРЕДСТАВЛЕНИЕ(Т.{deptRes})" : "\"\"")} КАК Подр
 ИЗ {"РегистрСведений.РаботникиОрганизаций"}.СрезПоследних(&На) КАК Т";
-            sel = Q(conn, q, ("На", (object)Eod(on)));
+            sel = Q(conn, q, ("На", Eod(on)));
             while (Next(sel))
             {
                 var p = (position: S(Prop(sel, "Должн")), dept: S(Prop(sel, "Подр")));
@@ -1135,7 +1135,7 @@ internal sealed class ComOneCReader : IOneCReader
             var sel = Q(conn, @"
 ВЫБРАТЬ КОЛИЧЕСТВО(*) КАК Н ИЗ Документ.ИнвентаризацияТоваровНаСкладе КАК Д
 ГДЕ Д.Проведен И Д.Дата МЕЖДУ &С И &По",
-                ("С", (object)from.Date), ("По", (object)to.Date.AddDays(1).AddSeconds(-1)));
+                ("С", from.Date), ("По", to.Date.AddDays(1).AddSeconds(-1)));
             return new InvCountRow(Next(sel) ? (int)D(Prop(sel, "Н")) : 0);
         }
         catch
@@ -1161,7 +1161,7 @@ internal sealed class ComOneCReader : IOneCReader
 ИЗ РегистрБухгалтерии.Хозрасчетный.Остатки(&На) КАК Т
 СГРУППИРОВАТЬ ПО Т.Счет, Т.Валюта
 УПОРЯДОЧИТЬ ПО Код, Валюта",
-            ("На", (object)Eod(on)));
+            ("На", Eod(on)));
         var rows = new List<FxBalRow>();
         while (Next(sel))
         {
@@ -1197,7 +1197,7 @@ internal sealed class ComOneCReader : IOneCReader
         // Account prefixes are bound as query parameters &П0, &П1… rather than spliced into the
         // text, so each code reaches ПОДОБНО as a value with "%" appended below; the parameter
         // names must stay in step with the loop that sets them.
-        var cond = string.Join(" ИЛИ ", accounts.Select((a, i) => (string)$"Счет.Код ПОДОБНО &П{i}"));
+        var cond = string.Join(" ИЛИ ", accounts.Select((a, i) => $"Счет.Код ПОДОБНО &П{i}"));
         var q = Meth(conn, "NewObject", "Запрос")!;
         SetP(q, "Текст", @"
 ВЫБРАТЬ
