@@ -424,7 +424,7 @@ internal sealed class ComOneCReader : IOneCReader
         var accounts = AccountsArg(args, SettleAccounts);
         // The counterparty can be given as a GUID, an ИНН or a name; FindRef throws if none of
         // them matches, and the request then fails.
-        var cp1 = FindRef(conn, "Контрагенты", cp, "ИНН");
+        var cpRef = FindRef(conn, "Контрагенты", cp, "ИНН");
         var sel = Q(conn, $@"
 ВЫБРАТЬ
   Т.Период КАК Дата, ПРЕДСТАВЛЕНИЕ(Т.Регистратор) КАК Док, Т.Регистратор.Номер КАК Номер,
@@ -436,7 +436,7 @@ internal sealed class ComOneCReader : IOneCReader
 ИЗ РегистрБухгалтерии.Хозрасчетный.ДвиженияССубконто(&Н, &К,
   (СубконтоДт1 = &Кп И {Acc("СчетДт.Код", accounts)}) ИЛИ (СубконтоКт1 = &Кп И {Acc("СчетКт.Код", accounts)})) КАК Т
 УПОРЯДОЧИТЬ ПО Т.Период",
-            ("Н", from), ("К", Eod(to)), ("Кп", cp1));
+            ("Н", from), ("К", Eod(to)), ("Кп", cpRef));
         var rows = new List<ReconRow>();
         while (Next(sel))
         {
@@ -635,11 +635,11 @@ internal sealed class ComOneCReader : IOneCReader
         // on the first of January.
         var from = new DateTime(to.Year, to.Month, 1).AddMonths(-(months - 1));
         // физлицо ищется в ФизическиеЛица, затем в СотрудникиОрганизаций — что есть в конфигурации
-        var credCats = new[] { "ФизическиеЛица", "СотрудникиОрганизаций" }
+        var physCatalogs = new[] { "ФизическиеЛица", "СотрудникиОрганизаций" }
             .Where(c => HasMeta(conn, "Справочник." + c)).ToArray();
         // Catalogs are tried in order and the first one where the person is found and has salary
         // movements wins; if the person is not found there, the next catalog is tried.
-        foreach (var cat in credCats)
+        foreach (var cat in physCatalogs)
         {
             object physRef;
             try { physRef = FindRef(conn, cat, phys, null); } catch { continue; }
@@ -681,25 +681,25 @@ internal sealed class ComOneCReader : IOneCReader
         for (var d = 0; d < 4; d++)
         {
             buckets[d] = new Dictionary<string, double>();
-            var s2 = Q(conn, @"
+            var sel = Q(conn, @"
 ВЫБРАТЬ Т.Субконто1 КАК Кп, ПРЕДСТАВЛЕНИЕ(Т.Субконто1) КАК Имя, Т.Субконто1.ИНН КАК ИНН,
   Т.СуммаОстатокДт КАК Дт, Т.СуммаОстатокКт КАК Кт
 ИЗ РегистрБухгалтерии.Хозрасчетный.Остатки(&На, " + Acc("Счет.Код", accounts) + @") КАК Т
 ГДЕ Т.Субконто1 ССЫЛКА Справочник.Контрагенты",
                 ("На", Eod(on.AddDays(-30 * d))));
-            while (Next(s2))
+            while (Next(sel))
             {
-                var guid = RefGuid(conn, Prop(s2, "Кп"));
-                var nm = S(Prop(s2, "Имя"));
+                var guid = RefGuid(conn, Prop(sel, "Кп"));
+                var nm = S(Prop(sel, "Имя"));
                 var key = guid.Length > 0 ? guid : nm;
-                var b = D(Prop(s2, "Дт")) - D(Prop(s2, "Кт"));
+                var b = D(Prop(sel, "Дт")) - D(Prop(sel, "Кт"));
                 // Balances are summed per key within a snapshot, so one counterparty spread across
                 // several accounts gives a single figure per date.
                 buckets[d][key] = buckets[d].GetValueOrDefault(key) + (credit ? -b : b);
                 // Name and ИНН come from the first snapshot in which the counterparty appears, so
                 // one that appears only in an older snapshot still gets a row.
                 if (!meta.ContainsKey(key))
-                    meta[key] = (guid, nm, S(Prop(s2, "ИНН")));
+                    meta[key] = (guid, nm, S(Prop(sel, "ИНН")));
             }
         }
         return meta
@@ -812,11 +812,11 @@ internal sealed class ComOneCReader : IOneCReader
             {
                 var (type, num) = SplitDoc(docKey, S(Prop(sel, "Номер")));
                 // Accounts 40 and 43 mark a sale, all other settlement accounts a purchase.
-                var sign = DebtorAccounts.Any(p => acc.StartsWith(p)) ? "sale" : "purchase";
+                var side = DebtorAccounts.Any(p => acc.StartsWith(p)) ? "sale" : "purchase";
                 agg[key] = new SettleDocRow(
                     Convert.ToDateTime(Prop(sel, "Дата")).ToString("yyyy-MM-dd"),
                     type, num, S(Prop(sel, debtor ? "ИННДт" : "ИННКт")),
-                    S(Prop(sel, debtor ? "КпДт" : "КпКт")), acc, sum, sign);
+                    S(Prop(sel, debtor ? "КпДт" : "КпКт")), acc, sum, side);
             }
         }
         return agg.Values.OrderBy(r => r.date).ThenBy(r => r.docNum).ToList();
