@@ -1,8 +1,3 @@
-using System.Windows.Forms;
-using Microsoft.Data.SqlClient;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-
 namespace Tunnel
 {
     // ==================================================================

@@ -1,6 +1,5 @@
 namespace Tunnel;
 
-using System.Text.Json.Nodes;
 using Supabase.Realtime.Models;
 
 /// <summary>
