@@ -26,7 +26,7 @@ internal sealed class ComOneCReader : IOneCReader
         Invoke(o, n, System.Reflection.BindingFlags.SetProperty, new object?[] { v });
 
     private static object? Meth(object o, string n, params object?[] a) =>
-        Invoke(o, n, System.Reflection.BindingFlags.InvokeMethod, a)!;
+        Invoke(o, n, System.Reflection.BindingFlags.InvokeMethod, a);
 
     /// <summary>InvokeMember оборачивает исключение коннектора в TargetInvocationException — наружу идёт
     /// оно само, чтобы COMException с текстом платформы дошёл до catch (COMException).</summary>

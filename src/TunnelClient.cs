@@ -290,7 +290,7 @@ namespace Tunnel
             bool usePrivate = !string.IsNullOrWhiteSpace(jwt);
             // Only a readable, already-passed exp triggers this, and at most once per 6 hours. If
             // renewal fails, the connection still goes ahead with the expired key.
-            if (usePrivate && JwtExp(jwt!) > 0 && JwtExp(jwt!) < DateTimeOffset.UtcNow.ToUnixTimeSeconds()
+            if (usePrivate && JwtExp(jwt) > 0 && JwtExp(jwt) < DateTimeOffset.UtcNow.ToUnixTimeSeconds()
                 && DateTime.UtcNow - _renewLastTry >= TimeSpan.FromMinutes(RenewRetryMinutes))
             {
                 // Истёкший ключ — перед подключением просим продлить.
