@@ -209,7 +209,7 @@ internal static class Ui
     }
 
     /// <summary>Kak AddText, no vozvrashchaet i podpis.</summary>
-    public static (TextBox Box, Label Slawa) AddTextRow(TableLayoutPanel g, string label, string value, string cue = "")
+    public static (TextBox Box, Label Label) AddTextRow(TableLayoutPanel g, string label, string value, string cue = "")
     {
         var fld = new DarkField(value);
         var l = AddRow(g, label, fld);
@@ -240,7 +240,7 @@ internal static class Ui
     {
         // The flow runs right to left, so cancel, added first, sits at the right edge and save
         // sits to its left. The 14 px left margin on cancel is the gap between them.
-        var bar = new FlowLayoutPanel { FlowDirection = System.Windows.Forms.FlowDirection.RightToLeft, Margin = new Padding(0),
+        var bar = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, Margin = new Padding(0),
             AutoSize = true, Padding = new Padding(12, 10, 22, 20), BackColor = MainForm.Bg };
         cancel = new PillButton { Text = "Отмена", Width = 104, Height = 36, TabStop = true, Margin = new Padding(14, 0, 0, 0) };
         save = new PillButton { Text = saveText, Primary = true, Width = 124, Height = 36, Margin = new Padding(0), TabStop = true };
@@ -398,8 +398,8 @@ internal sealed class RoundHost : Panel
 /// </summary>
 internal sealed class SwitchBox : Control
 {
-    private static int TrackW => Ui.S(42);
-    private static int TrackH => Ui.S(22);
+    private static int TrackW => Ui.S(TrackWL);
+    private static int TrackH => Ui.S(TrackHL);
 
     private const int TrackWL = 42;
     private const int TrackHL = 22;
