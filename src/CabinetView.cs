@@ -474,9 +474,8 @@ internal sealed class CabinetView : UserControl
         if (url.Length == 0)
         {
             StatusChanged?.Invoke("");
-            // This exact error text is what marks a dead app session. If the message text in
-            // Portal changes, this branch stops firing and SessionLost is never raised.
-            if (err == "Не удалось подтвердить вход — войдите заново.")
+            // Portal's AuthLost text is what marks a dead app session.
+            if (err == Portal.AuthLost)
             {
                 // сессия приложения умерла — просим войти заново
                 ShowText("Сессия приложения устарела — войдите заново.\n\nНажмите «Войти» в шапке окна; «Открыть в браузере» откроет страницу входа на сайте.");
@@ -499,9 +498,8 @@ internal sealed class CabinetView : UserControl
 
         // Кабинета не достичь — страницу входа открыть можно всегда.
         Program.OpenUrlExternal(_app.CabinetUrl + "/login?next=" + Uri.EscapeDataString(target));
-        // It compares against the same fixed text as ShowCabinetAsync. Both places must match the
-        // error string that Portal returns.
-        if (err == "Не удалось подтвердить вход — войдите заново.")
+        // The same AuthLost check as in ShowCabinetAsync.
+        if (err == Portal.AuthLost)
             SessionLost?.Invoke();
         StatusChanged?.Invoke((err.Length > 0 ? err : "Кабинет не выдал ссылку входа.") + " Открыта страница входа в браузере.");
         return "";

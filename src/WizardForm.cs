@@ -259,7 +259,7 @@ internal sealed class WizardForm : Form
     {
         // Only this exact error text means an expired session; every other error returns false and
         // is shown by the caller in its own way.
-        if (error != "Не удалось подтвердить вход — войдите заново.") return false;
+        if (error != Portal.AuthLost) return false;
         // Without force the offer is made at most once per wizard, so a repeated list reload does
         // not keep asking. Explicit cabinet actions pass force to ask again.
         if (!force && _reloginOffered) return false;
