@@ -17,7 +17,7 @@ internal sealed class CabinetView : UserControl
     // строку мыши. Теперь это спокойный блок по центру с обеими фразами и
     // кнопками перезагрузки и открытия в браузере. Кнопки — обычные
     // PillButton, а не Ui.Button: WebView2 лежит поверх формы, и нативная
-    // кнопка под ним перехватывает нажатия (B-NAV-03).
+    // кнопка под ним перехватывает нажатия.
     private readonly Panel _pane = new() { Dock = DockStyle.Fill, Visible = false, BackColor = MainForm.Bg };
     private readonly Label _paneText = new()
     {
@@ -233,7 +233,7 @@ internal sealed class CabinetView : UserControl
     /// <summary>Инициализирует WebView2. Без компонента Microsoft Edge WebView2
     /// (его поставляет Windows 11 и свежий Edge) или с повреждённым профилем
     /// окно не открывается. Тогда показываем понятную плашку, а не падаем:
-    /// мост работает, и кабинет открывается в браузере одной кнопкой (B-NAV-03).</summary>
+    /// мост работает, и кабинет открывается в браузере одной кнопкой.</summary>
     public async Task<bool> EnsureAsync()
     {
         if (_ready) return true;
@@ -505,7 +505,7 @@ internal sealed class CabinetView : UserControl
         return "";
     }
 
-    // SECURITY-NORTH-STAR: без сессии приложения кабинет больше не даёт ссылку
+    // Без сессии приложения кабинет больше не даёт ссылку
     // входа (401) — окно показывает объяснение и «Войти», «В браузере» открывает
     // обычный вход. Обновляем сессию входа клиента и берём свежую ссылку.
     private async Task<(string url, string err)> FreshLinkAsync(string target)
