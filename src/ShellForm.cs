@@ -20,7 +20,7 @@ internal sealed class ShellForm : FramelessForm
         _settings = settings;
         Text = L.T("title");
         Icon = icon;
-        CaptionHeight = 40;
+        CaptionHeight = TitleBar.Height0;
         // Окно рассчитано на примерно 1456×908 в физических пикселях (прежняя настройка
         // на 100% масштабе). Значения ниже — в DIP; Ui.ScaleTree переведёт их в нужный DPI.
         var area = Screen.PrimaryScreen?.WorkingArea.Size ?? new Size(1600, 900);
@@ -143,8 +143,8 @@ internal sealed class ShellForm : FramelessForm
         double lum = (0.2126 * pageBg.R + 0.7152 * pageBg.G + 0.0722 * pageBg.B) / 255.0;
         bool dark = lum < 0.5;
         _head = Shift(pageBg, dark ? 10 : -8);
-        _ink = dark ? Color.FromArgb(240, 244, 252) : Color.FromArgb(23, 32, 51);
-        _muted = dark ? Color.FromArgb(150, 160, 185) : Color.FromArgb(102, 112, 138);
+        _ink = dark ? MainForm.TextMain : Color.FromArgb(23, 32, 51);
+        _muted = dark ? MainForm.TextMuted : Color.FromArgb(102, 112, 138);
         _line = dark ? Shift(_head, 22) : Shift(_head, -28);
         _btn = dark ? Shift(pageBg, 22) : Color.White;
         _btnHover = dark ? Shift(pageBg, 34) : Shift(pageBg, -14);
