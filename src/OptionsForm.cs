@@ -51,7 +51,7 @@ internal sealed class OptionsForm : Form
         Ui.AddRow(_grid, "", bCheck);
         _checkResult = new Label
         {
-            Text = "", AutoSize = true, MaximumSize = new Size(372, 0),
+            Text = "", AutoSize = true, MaximumSize = new Size(Ui.FieldW, 0),
             ForeColor = MainForm.TextMuted, BackColor = MainForm.Bg, Margin = new Padding(0, 2, 0, 4)
         };
         Ui.AddRow(_grid, "", _checkResult);

@@ -77,7 +77,7 @@ sealed class SettingsForm : Form
         // can be checked at a time across both file and SQL options, and SyncKindFields shows just
         // the subset for the chosen kind.
         var methodAll = new[] { _rDirect, _rCom, _mSqlWin, _mSqlLogin, _mSqlCom };
-        foreach (var r in methodAll) r.MaximumSize = new System.Drawing.Size(372, 0);
+        foreach (var r in methodAll) r.MaximumSize = new Size(Ui.FieldW, 0);
         methodBox.Controls.AddRange(methodAll);
         _lMethod = Ui.AddRow(_grid, "Способ чтения", methodBox);
         _fMethod = methodBox;

@@ -379,7 +379,7 @@ internal sealed class WizardForm : Form
         _rServer = Ui.MkRadio("Серверная — 1С в офисе, данные в MS SQL", false);
         _rCloud = Ui.MkRadio("Облачная — база у провайдера (Clobus и другие)", false);
         foreach (var r in new[] { _rLocal, _rServer, _rCloud })
-            r.MaximumSize = new Size(372, 0);
+            r.MaximumSize = new Size(Ui.FieldW, 0);
         kinds.Controls.AddRange(Ui.FitAll(kinds, new Control[] { _rLocal, _rServer, _rCloud }));
         Ui.AddRow(grid, "Тип базы", kinds);
 
@@ -397,7 +397,7 @@ internal sealed class WizardForm : Form
         _mCloudAtb = Ui.MkRadio("На серверах ATB — подключает оператор", false);
         var methods = new[] { _mFileDirect, _mFileCom, _mSqlWin, _mSqlLogin, _mSqlCom, _mCloudOwn, _mCloudAtb };
         foreach (var m in methods)
-            m.MaximumSize = new Size(372, 0);
+            m.MaximumSize = new Size(Ui.FieldW, 0);
         ways.Controls.AddRange(methods);
         _lWay = Ui.AddRow(grid, "Способ чтения", ways);
         _fWay = ways;
@@ -460,7 +460,7 @@ internal sealed class WizardForm : Form
         var cloudText = new Label
         {
             Text = "Облачную базу читает СЕРВЕР напрямую по OData — мост для неё не нужен. Но вводить\nдоступы можно прямо здесь: мы проверим адрес и соединимся вашим логином, пароль\nуйдёт в кабинет зашифрованным. Если OData у провайдера ещё не открыт — отсюда же\nотправим заявку в Clobus.",
-            AutoSize = true, MaximumSize = new Size(372, 0), ForeColor = MainForm.TextMuted, BackColor = MainForm.Bg,
+            AutoSize = true, MaximumSize = new Size(Ui.FieldW, 0), ForeColor = MainForm.TextMuted, BackColor = MainForm.Bg,
             Font = new Font("Segoe UI", 8.75f), Margin = new Padding(0, 0, 0, 8),
         };
         var openCabinet = new PillButton { Text = "Открыть кабинет", Height = 30, TabStop = true };
@@ -535,7 +535,7 @@ internal sealed class WizardForm : Form
 
         _probeResult = new Label
         {
-            Text = "", AutoSize = true, MaximumSize = new Size(372, 0), ForeColor = MainForm.TextMuted,
+            Text = "", AutoSize = true, MaximumSize = new Size(Ui.FieldW, 0), ForeColor = MainForm.TextMuted,
             BackColor = MainForm.Bg, Margin = new Padding(0, 4, 0, 4),
         };
         Ui.AddRow(grid, "", _probeResult);
