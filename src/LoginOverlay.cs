@@ -66,7 +66,7 @@ internal sealed class LoginOverlay : Panel
         {
             Text = "или по почте и паролю", AutoSize = false, TextAlign = ContentAlignment.MiddleCenter,
             ForeColor = MainForm.TextMuted, BackColor = MainForm.CardBg,
-            Font = new Font("Segoe UI", 8.5f), Location = new Point(L(14), L(234)), Size = new Size(CardW - 28, Pad),
+            Font = new Font("Segoe UI", 8.5f), Location = new Point(L(14), L(234)), Size = new Size(CardW - 28, 18),
         };
 
         _email = MakeField(card, "Почта", L(32), L(256), CardW - 64, app.AccountEmail);
@@ -228,7 +228,7 @@ internal sealed class LoginOverlay : Panel
             try { await Task.Delay(3000, cts.Token); }
             catch (OperationCanceledException) { break; }
 
-            var (state, vhash, poolError) = await Portal.AppLoginPickupAsync(secret);
+            var (state, tokenHash, pollError) = await Portal.AppLoginPickupAsync(secret);
             // Re-checked after the await, so a close or restart during the request does not sign
             // the user in.
             if (cts.IsCancellationRequested) break;
@@ -238,14 +238,14 @@ internal sealed class LoginOverlay : Panel
                 case Portal.AppLoginState.Error:
                     // Up to four network errors in a row are tolerated; the fifth aborts. The
                     // counter is not reset on success, so these are five errors in total.
-                    if (++netErrors >= 5) { Reset(); ShowError(poolError); return; }
+                    if (++netErrors >= 5) { Reset(); ShowError(pollError); return; }
                     continue;
                 case Portal.AppLoginState.Gone:
                     Reset(); ShowError("Запрос входа устарел — нажмите «Войти через сайт» ещё раз."); return;
             }
-            // Reached only for any other state (confirmed); the returned vhash is exchanged for a
+            // Reached only for any other state (confirmed); the returned token hash is exchanged for a
             // session.
-            var session = await AccountAuth.VerifyMagicLinkAsync(_app, vhash);
+            var session = await AccountAuth.VerifyMagicLinkAsync(_app, tokenHash);
             if (cts.IsCancellationRequested) break;
             if (session is null)
             {
