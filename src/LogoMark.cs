@@ -46,9 +46,9 @@ internal sealed class LogoMark : Control
         float stroke = s * 0.3f;
         // Sine is mapped to 0…1; the ring reaches its largest at 1, where alpha falls to 0, so it
         // fades as it grows.
-        float waxe = (MathF.Sin(_phase) + 1f) / 2f;
-        float outer = stroke + s * (0.1f + 0.22f * waxe);
-        int alpha = (int)(90f * (1f - waxe));
+        float grow = (MathF.Sin(_phase) + 1f) / 2f;
+        float outer = stroke + s * (0.1f + 0.22f * grow);
+        int alpha = (int)(90f * (1f - grow));
         // At the peak alpha is 0 and nothing is drawn, which avoids creating a fully transparent
         // pen.
         if (alpha <= 0) return;
