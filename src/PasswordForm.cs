@@ -22,7 +22,7 @@ internal sealed class PasswordForm : Form
         Ui.Dialog(this);
         var grid = Ui.Grid();
         Ui.AddSection(grid, mode == Mode.Enter ? "Вход" : "Новый пароль");
-        var pass = Ui.AddPassword(grid, mode == Mode.Enter ? "Пароль" : "Пароль",
+        var pass = Ui.AddPassword(grid, "Пароль",
             "", mode == Mode.Enter ? "введите пароль агента" : "минимум 4 символа");
         TextBox? again = null;
         if (mode == Mode.Set)
