@@ -25,9 +25,9 @@ internal static class L
         if (p.Length == 0) return "";
         // Checked before the loop because "uz-cyrl-…" would otherwise match the "uz-" prefix and
         // select the Latin column.
-        if (p == "uzc" || p.StartsWith("uz-cyrl", System.StringComparison.Ordinal)) return "uzc";
+        if (p == "uzc" || p.StartsWith("uz-cyrl", StringComparison.Ordinal)) return "uzc";
         foreach (var c in Codes)
-            if (p == c || p.StartsWith(c + "-", System.StringComparison.Ordinal)) return c;
+            if (p == c || p.StartsWith(c + "-", StringComparison.Ordinal)) return c;
         return "";
     }
 
@@ -44,7 +44,7 @@ internal static class L
     }
 
     /// <summary>Срабатывает после смены языка.</summary>
-    public static event System.Action? Changed;
+    public static event Action? Changed;
 
     /// <summary>
     /// Each row holds one text per entry in Codes, in that order; an empty or missing cell falls
@@ -95,7 +95,7 @@ internal static class L
         // An unknown key is shown as the key itself, so a missing text is visible on screen but
         // never throws.
         if (!S.TryGetValue(key, out var row)) return key;             // нет ключа — сам ключ, не падаем
-        var i = System.Array.IndexOf(Codes, Code);
+        var i = Array.IndexOf(Codes, Code);
         // Index checks cover rows shorter than Codes; for example, a three-cell row viewed in "en"
         // (index 3) shows the Russian text.
         var s = i >= 0 && i < row.Length && row[i].Length > 0 ? row[i] : row[0];
