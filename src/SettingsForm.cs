@@ -64,15 +64,15 @@ sealed class SettingsForm : Form
         };
         // A new base defaults to direct reading; for an existing base direct reading applies only
         // when COM is off, so a stored UseCom wins over a stored DirectRead.
-        bool useDirect0 = isNew || cfg.DirectRead;
-        bool useCom0 = cfg.UseCom;
-        _rDirect = Ui.MkRadio("Прямое чтение файла — 1С не нужна, быстрее (рекомендуется)", useDirect0 && !useCom0);
-        _rCom = Ui.MkRadio("Через 1С (COM-коннектор) — нужна установленная 1С", useCom0 && cfg.Kind == BaseKind.File);
+        bool useDirect = isNew || cfg.DirectRead;
+        bool useCom = cfg.UseCom;
+        _rDirect = Ui.MkRadio("Прямое чтение файла — 1С не нужна, быстрее (рекомендуется)", useDirect && !useCom);
+        _rCom = Ui.MkRadio("Через 1С (COM-коннектор) — нужна установленная 1С", useCom && cfg.Kind == BaseKind.File);
         // Windows login is inferred from an empty stored SqlLogin, and SQL login from a non-empty
         // one, since the config keeps no separate flag for it.
-        _mSqlWin = Ui.MkRadio("Прямое чтение MS SQL по Windows-учётке (рекомендуется)", !useCom0 && cfg.SqlLogin.Length == 0);
-        _mSqlLogin = Ui.MkRadio("Прямое чтение MS SQL по логину SQL", !useCom0 && cfg.SqlLogin.Length > 0);
-        _mSqlCom = Ui.MkRadio("Через 1С (COM-коннектор) — если к SQL нет доступа", useCom0 && cfg.Kind == BaseKind.Sql);
+        _mSqlWin = Ui.MkRadio("Прямое чтение MS SQL по Windows-учётке (рекомендуется)", !useCom && cfg.SqlLogin.Length == 0);
+        _mSqlLogin = Ui.MkRadio("Прямое чтение MS SQL по логину SQL", !useCom && cfg.SqlLogin.Length > 0);
+        _mSqlCom = Ui.MkRadio("Через 1С (COM-коннектор) — если к SQL нет доступа", useCom && cfg.Kind == BaseKind.Sql);
         // All five method radios share methodBox, so WinForms treats them as one group: only one
         // can be checked at a time across both file and SQL options, and SyncKindFields shows just
         // the subset for the chosen kind.
