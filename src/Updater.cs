@@ -14,26 +14,26 @@ internal static class Updater
     internal static SynchronizationContext? Ui;
 
     /// <summary>Ответ манифеста: Error == null — проверка прошла.</summary>
-    public sealed record R(string? Error, bool Newer, string Latest, string Current, string Url);
+    public sealed record CheckResult(string? Error, bool Newer, string Latest, string Current, string Url);
 
-    public static async Task<R> QueryAsync(AppConfig app)
+    public static async Task<CheckResult> QueryAsync(AppConfig app)
     {
         string cur = Program.AppVersion;
-        if (app.Update.Url.Length == 0) return new R("не задан URL манифеста", false, "", cur, "");
+        if (app.Update.Url.Length == 0) return new CheckResult("не задан URL манифеста", false, "", cur, "");
         try
         {
             using var doc = JsonDocument.Parse(await Http.GetStringAsync(app.Update.Url).ConfigureAwait(false));
             var root = doc.RootElement;
             string latest = root.TryGetProperty("version", out var v) ? v.GetString() ?? "" : "";
             string url = root.TryGetProperty("url", out var u) ? u.GetString() ?? "" : "";
-            if (!Version.TryParse(latest, out var lv)) return new R("в манифесте нет версии", false, latest, cur, url);
-            return new R(null, lv > Version.Parse(cur), latest, cur, url);
+            if (!Version.TryParse(latest, out var lv)) return new CheckResult("в манифесте нет версии", false, latest, cur, url);
+            return new CheckResult(null, lv > Version.Parse(cur), latest, cur, url);
         }
-        catch (Exception ex) { return new R(ex.Message, false, "", cur, ""); }
+        catch (Exception ex) { return new CheckResult(ex.Message, false, "", cur, ""); }
     }
 
     /// <summary>Проверить и, если есть новая версия, скачать её, запустить и закрыть агент.</summary>
-    public static async Task<R> CheckAsync(AppConfig app)
+    public static async Task<CheckResult> CheckAsync(AppConfig app)
     {
         var r = await QueryAsync(app).ConfigureAwait(false);
         Console.WriteLine("Проверка обновлений: " + (r.Error ?? (r.Newer ? "доступна " + r.Latest : "актуальная " + r.Current)));
