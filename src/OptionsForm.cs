@@ -364,13 +364,13 @@ internal sealed class OptionsForm : Form
             // BeginInvoke throws once the form's handle is gone, e.g. when the dialog was closed
             // before the query finished. The result is then dropped, and the button stays disabled
             // on a form that no longer exists.
-            try { BeginInvoke(new Action(() =>
+            try { BeginInvoke(() =>
             {
                 _checkResult.Text = text;
                 _checkResult.ForeColor = r.Error != null ? MainForm.Danger
                     : r.Newer ? MainForm.Accent : MainForm.TextMuted;
                 btn.Enabled = true;
-            })); }
+            }); }
             catch { /* форма закрыта до финала — ок */ }
         });
     }
