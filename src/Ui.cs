@@ -315,9 +315,8 @@ internal sealed class DarkField : Panel
         MinimumSize = new Size(0, 34);
         Margin = new Padding(0, 4, 0, 4);
         Padding = new Padding(12, 8, 12, 7);
-        var tb = new LtrTextBox { Text = value, Dock = DockStyle.Fill, BorderStyle = BorderStyle.None,
+        Box = new LtrTextBox { Text = value, Dock = DockStyle.Fill, BorderStyle = BorderStyle.None,
             BackColor = Ui.FieldBg, ForeColor = MainForm.TextMain, Font = new Font("Segoe UI", 9.0F) };
-        Box = tb;
         Controls.Add(Box);
         // The frame colour depends on the box's focus, so the panel is redrawn on every focus
         // change.
