@@ -110,7 +110,7 @@ internal sealed class TitleBar : Control
             rightX -= b.Width + Ui.S(8);
         }
         // Everything the title and nav cluster use must stay left of this x.
-        int gcx = rightX - Ui.S(8);            // right edge of the nav cluster
+        int navRight = rightX - Ui.S(8);       // right edge of the nav cluster
 
         // The title hugs the brand: just right of the brand mark, vertically
         // centered, and as wide as the text (a long one clips via the ellipsis
@@ -124,9 +124,9 @@ internal sealed class TitleBar : Control
         // against clipping the last glyph.
         int fullW = TextRenderer.MeasureText(Title, Font,
                         new Size(int.MaxValue, barH), TitleFlags).Width + Ui.S(4);
-        // With unscaled sizes and gcx = 500: tx = 14 + 22 + 10 = 46, navW = 3·30 + 2·2 = 94, maxW
-        // = 500 − 14 − 94 − 46 = 346. On a narrow bar maxW goes negative.
-        int maxW = gcx - Ui.S(14) - navW - tx;                     // keep a hug off the cluster
+        // With unscaled sizes and navRight = 500: tx = 14 + 22 + 10 = 46, navW = 3·30 + 2·2 = 94,
+        // maxW = 500 − 14 − 94 − 46 = 346. On a narrow bar maxW goes negative.
+        int maxW = navRight - Ui.S(14) - navW - tx;                // keep a hug off the cluster
         // Clamped to 0, so on a narrow bar the title collapses to nothing and the nav cluster
         // starts right after the brand mark.
         _textRight = tx + Math.Max(0, Math.Min(fullW, maxW));      // clip edge for OnPaint
