@@ -303,8 +303,8 @@ internal static class Portal
             var e = doc.RootElement;
             if (!resp.IsSuccessStatusCode)
             {
-                string smsErr = Str(e, "error");
-                return (false, smsErr.Length > 0 ? smsErr : Explain(resp.StatusCode));
+                string err = Str(e, "error");
+                return (false, err.Length > 0 ? err : Explain(resp.StatusCode));
             }
             return (true, Str(e, "text"));
         }
@@ -331,8 +331,8 @@ internal static class Portal
             {
                 string err = Str(e, "error");
                 // Only a literal JSON true counts; a string "true" or 1 leaves the flag false.
-                bool askClobus = e.TryGetProperty("canAskClobus", out var ok1)
-                    && ok1.ValueKind == JsonValueKind.True;
+                bool askClobus = e.TryGetProperty("canAskClobus", out var flag)
+                    && flag.ValueKind == JsonValueKind.True;
                 return new CloudResult(false, "", "",
                     err.Length > 0 ? err : Explain(resp.StatusCode), askClobus);
             }
