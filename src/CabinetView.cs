@@ -168,9 +168,9 @@ internal sealed class CabinetView : UserControl
             // The button is disabled while the link is fetched so that repeated clicks do not open
             // several browser tabs.
             _paneBrowser.Enabled = false;
-            var bmsg = await OpenInBrowserAsync(_lastTarget);
+            var failure = await OpenInBrowserAsync(_lastTarget);
             _paneBrowser.Enabled = true;
-            if (bmsg.Length > 0) StatusChanged?.Invoke(bmsg);
+            if (failure.Length > 0) StatusChanged?.Invoke(failure);
         };
         _watchdog.Tick += (_, _) =>
         {
