@@ -221,15 +221,15 @@ internal sealed class WizardForm : Form
         // update goes back through BeginInvoke below.
         Task.Run(async () =>
         {
-            var (access, account, err) = await Portal.AccessAsync(_app).ConfigureAwait(false);
+            var (access, refresh, err) = await Portal.AccessAsync(_app).ConfigureAwait(false);
             var bases = new List<Portal.Base>();
             if (err.Length == 0)
             {
                 // The cabinet may hand back a new refresh token; it is stored so the next start
                 // reuses it. A failure to save is swallowed because the list can still be shown.
-                if (account.Length > 0 && account != _app.AccountRefresh)
+                if (refresh.Length > 0 && refresh != _app.AccountRefresh)
                 {
-                    _app.AccountRefresh = account;
+                    _app.AccountRefresh = refresh;
                     try { _app.Save(); } catch { }
                 }
                 (bases, err) = await Portal.ListBasesAsync(access).ConfigureAwait(false);
@@ -692,12 +692,12 @@ internal sealed class WizardForm : Form
             {
                 if (_access.Length == 0)
                 {
-                    var (access, account, err) = await Portal.AccessAsync(_app).ConfigureAwait(false);
+                    var (access, refresh, err) = await Portal.AccessAsync(_app).ConfigureAwait(false);
                     if (err.Length > 0) return (null, err);
                     _access = access;
-                    if (account.Length > 0 && account != _app.AccountRefresh)
+                    if (refresh.Length > 0 && refresh != _app.AccountRefresh)
                     {
-                        _app.AccountRefresh = account;
+                        _app.AccountRefresh = refresh;
                         try { _app.Save(); } catch { }
                     }
                 }
@@ -777,12 +777,12 @@ internal sealed class WizardForm : Form
             {
                 if (_access.Length == 0)
                 {
-                    var (access, account, err) = await Portal.AccessAsync(_app).ConfigureAwait(false);
+                    var (access, refresh, err) = await Portal.AccessAsync(_app).ConfigureAwait(false);
                     if (err.Length > 0) return new Portal.CloudResult(false, "", "", err, false);
                     _access = access;
-                    if (account.Length > 0 && account != _app.AccountRefresh)
+                    if (refresh.Length > 0 && refresh != _app.AccountRefresh)
                     {
-                        _app.AccountRefresh = account;
+                        _app.AccountRefresh = refresh;
                         try { _app.Save(); } catch { }
                     }
                 }
