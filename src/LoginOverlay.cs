@@ -66,7 +66,7 @@ internal sealed class LoginOverlay : Panel
         {
             Text = "или по почте и паролю", AutoSize = false, TextAlign = ContentAlignment.MiddleCenter,
             ForeColor = MainForm.TextMuted, BackColor = MainForm.CardBg,
-            Font = new Font("Segoe UI", 8.5f), Location = new Point(L(14), L(234)), Size = new Size(CardW - 28, 18),
+            Font = new Font("Segoe UI", 8.5f), Location = new Point(L(14), L(234)), Size = new Size(CardW - 28, Pad),
         };
 
         _email = MakeField(card, "Почта", L(32), L(256), CardW - 64, app.AccountEmail);
