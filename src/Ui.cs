@@ -61,7 +61,7 @@ internal static class Ui
         return (int)Math.Round(TextRenderer.MeasureText(text, font, Size.Empty, flags).Width / Real);
     }
 
-    /// <summary>Masshtabiruet dobavlyaemyj kontrol, esli ego forma uzhe otmasshtabirovana.</summary>
+    /// <summary>Масштабирует добавляемый контрол, если его форма уже отмасштабирована.</summary>
     internal static T Fit<T>(T child, Control host) where T : Control
     {
         // A host not yet attached to a form has no FindForm result. The lookup then falls back to
@@ -208,7 +208,7 @@ internal static class Ui
         return fld.Box;
     }
 
-    /// <summary>Kak AddText, no vozvrashchaet i podpis.</summary>
+    /// <summary>Как AddText, но возвращает и подпись.</summary>
     public static (TextBox Box, Label Label) AddTextRow(TableLayoutPanel g, string label, string value, string cue = "")
     {
         var fld = new DarkField(value);
@@ -271,7 +271,7 @@ internal static class Ui
     }
 }
 
-// TextBox, kotoryj snimaet WS_EX_RTL, esli Windows vystavila ego pri smene stilya.
+// TextBox, который снимает WS_EX_RTL, если Windows выставила его при смене стиля.
 internal sealed class LtrTextBox : TextBox
 {
     private const int WM_STYLECHANGED = 0x007D;
@@ -343,7 +343,7 @@ internal sealed class DarkField : Panel
 }
 
 /// <summary>
-/// Skruglennaya ramka dlya drugih polej vvoda: vnutrennij kontrol obrezaetsya po skruglennomu kontury.
+/// Скруглённая рамка для других полей ввода: внутренний контрол обрезается по скруглённому контуру.
 /// </summary>
 internal sealed class RoundHost : Panel
 {
