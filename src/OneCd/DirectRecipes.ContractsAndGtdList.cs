@@ -340,8 +340,8 @@ public static partial class DirectRecipes
                 ResolveDocField(curCol, row, global),
                 bd,
                 (double)NumOf(sumCol, row),
-                GtdQ1C(acc1Col, row, accById),
-                GtdQ1C(acc2Col, row, accById)));
+                AccCodeOf(acc1Col, row, accById),
+                AccCodeOf(acc2Col, row, accById)));
         }
         // Newest first. The ISO dates are compared as strings, which gives the same order as
         // comparing the dates.
@@ -381,6 +381,6 @@ public static partial class DirectRecipes
     }
 
     /// <summary>Код счёта из реквизита-ссылки на план счетов; "" — нет.</summary>
-    static string GtdQ1C(string col, IOneCRow row, Dictionary<string, (string Code, string Name, bool OffBalance, int OrderType)> acc)
+    static string AccCodeOf(string col, IOneCRow row, Dictionary<string, (string Code, string Name, bool OffBalance, int OrderType)> acc)
         => col.EndsWith("RREF", StringComparison.OrdinalIgnoreCase) && acc.TryGetValue(Hex(row.GetRawBytes(col)), out var a) ? a.Code : "";
 }

@@ -177,7 +177,7 @@ public static partial class DirectRecipes
 		// Maps account reference to account code for settlement accounts only, selected by ordinal
 		// code prefix.
 		var settleAccCodes = AccById.Where(kv => SettleDocPrefixes.Any(pf => kv.Value.Code.StartsWith(pf, StringComparison.Ordinal))).ToDictionary(kv => kv.Key, kv => kv.Value.Code);
-		var agg = new Dictionary<(string, string), (DateTime d, string num, string label, string part, string balA, string acc, decimal sum, string direct)>();
+		var agg = new Dictionary<(string, string), (DateTime d, string num, string label, string cpInn, string cpName, string acc, decimal sum, string side)>();
 		foreach (var r in core.Reg.Rows())
 		{
 			if (r.IsEmpty || r.GetBool("_ACTIVE") == false) continue;
@@ -195,18 +195,18 @@ public static partial class DirectRecipes
 			// credit, matching what the register stores per leg.
 			var extKey = rrRef + "|" + ln + "|" + (isD ? "0" : "1");
 			ed.TryGetValue(extKey, out var eds);
-			var oper = AcceResolve(acc, eds, extMap);
+			var sub1 = SideSubconto1(acc, eds, extMap);
 
-			string contr = "", contrClass = "";
-			if (oper != null)
+			string cpName = "", cpInn = "";
+			if (sub1 != null)
 			{
-				var (cn, cc) = repr.Get(oper.Value.t, oper.Value.refc);
-				contr = cn; contrClass = cc;
+				var (cn, cc) = repr.Get(sub1.Value.t, sub1.Value.refc);
+				cpName = cn; cpInn = cc;
 			}
 			// Later rows of the same document and account add their sum and can only move the date
 			// earlier; number, label, counterparty and direction stay from the first row seen.
 			if (agg.TryGetValue(key, out var a))
-				agg[key] = (per.Value < a.d ? per.Value : a.d, a.num, a.label, a.part, a.balA, a.acc, a.sum + sum, a.direct);
+				agg[key] = (per.Value < a.d ? per.Value : a.d, a.num, a.label, a.cpInn, a.cpName, a.acc, a.sum + sum, a.side);
 			else
 			{
 				var tp = Be4(r.GetRawBytes("_RECORDERTREF"));
@@ -214,12 +214,12 @@ public static partial class DirectRecipes
 				// purchase.
 				var dr = SaleSettlePrefixes.Any(pf => accCode.StartsWith(pf, StringComparison.Ordinal)) ? "sale" : "purchase";
 				agg[key] = (per.Value, nres.Get(tp, rrRef), DocLabel(env, tp),
-					contrClass, contr, accCode, sum, dr);
+					cpInn, cpName, accCode, sum, dr);
 			}
 		}
 		// Dates are formatted as yyyy-MM-dd, so ordering by the string equals ordering by date.
-		return agg.Select(kv => new SettleDocItem(kv.Value.d.ToString("yyyy-MM-dd"), kv.Value.label, kv.Value.num, kv.Value.part,
-			kv.Value.balA, kv.Value.acc, (double)kv.Value.sum, kv.Value.direct))
+		return agg.Select(kv => new SettleDocItem(kv.Value.d.ToString("yyyy-MM-dd"), kv.Value.label, kv.Value.num, kv.Value.cpInn,
+			kv.Value.cpName, kv.Value.acc, (double)kv.Value.sum, kv.Value.side))
 			.OrderBy(r => r.date).ThenBy(r => r.docNum, StringComparer.Ordinal).ToList();
 	}
 
@@ -258,7 +258,7 @@ public static partial class DirectRecipes
 			ed.TryGetValue(rrRef + "|" + ln + "|1", out var edC);
 			// The counterparty is taken from the debit leg first and only falls back to the credit
 			// leg; an empty string means none was found.
-			var contrRef = AcceResolve(dr, edD, cp, extMap) ?? AcceResolve(cr, edC, cp, extMap) ?? "";
+			var contrRef = SideCatalogCp(dr, edD, cp, extMap) ?? SideCatalogCp(cr, edC, cp, extMap) ?? "";
 			var tp = Be4(r.GetRawBytes("_RECORDERTREF"));
 			tmp.Add((per.Value, new AuditEntryItem(per.Value.ToString("yyyy-MM-dd"), DocLabel(env, tp), nres.Get(tp, rrRef),
 				(double)sum, core.AccById.TryGetValue(dr, out var ad) ? ad.Code : "", core.AccById.TryGetValue(cr, out var ac) ? ac.Code : "",

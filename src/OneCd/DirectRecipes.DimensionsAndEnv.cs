@@ -206,11 +206,11 @@ public static partial class DirectRecipes
         => ExtBody(ext, acc, 1, lines)?.refHex;
 
     /// <summary>Субконто 1 стороны проводки: номер таблицы и ссылка.</summary>
-    private static (int t, string refc)? AcceResolve(string acc, List<(int dim, string name, string valueId)>? ds, Dictionary<string, Dictionary<int, string>> ext)
+    private static (int t, string refc)? SideSubconto1(string acc, List<(int dim, string name, string valueId)>? ds, Dictionary<string, Dictionary<int, string>> ext)
         => ExtBody(ext, acc, 1, ds);
 
     /// <summary>Субконто 1 стороны проводки, если это контрагент из справочника; иначе null.</summary>
-    private static string? AcceResolve(string acc, List<(int dim, string name, string valueId)>? ds, Cp cp, Dictionary<string, Dictionary<int, string>> ext)
+    private static string? SideCatalogCp(string acc, List<(int dim, string name, string valueId)>? ds, Cp cp, Dictionary<string, Dictionary<int, string>> ext)
         => ExtBody(ext, acc, 1, ds) is { } b && cp.CpById.ContainsKey(b.refHex) ? b.refHex : null;
 
     /// <summary>Id → родитель в плане счетов.</summary>

@@ -85,10 +85,10 @@ public static partial class DirectRecipes
             cpById = new Dictionary<string, (string, string)>();
         }
         var accById = env.Core.AccById;
-        var kodByOkpoId = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        var okpoObj = meta.FindObject("Reference", "НомераГТД");
+        var gtdNumById = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var gtdNumObj = meta.FindObject("Reference", "НомераГТД");
         // Номера ГТД: представление по _DESCRIPTION, иначе по _CODE.
-        if (fldNumberGtd.Length > 0 && okpoObj != null && db.Tables.TryGetValue(okpoObj.Physical, out var ot))
+        if (fldNumberGtd.Length > 0 && gtdNumObj != null && db.Tables.TryGetValue(gtdNumObj.Physical, out var ot))
         {
             bool hasDesc2 = ot.Fields.ContainsKey("_DESCRIPTION");
             bool hasCode = ot.Fields.ContainsKey("_CODE");
@@ -101,7 +101,7 @@ public static partial class DirectRecipes
                 if (d2.Length == 0 && hasCode) d2 = (row.GetString("_CODE") ?? "").Trim();
                 // Entries with neither description nor code are not stored, so such GTD numbers
                 // resolve to an empty string.
-                if (d2.Length > 0) kodByOkpoId[kk] = d2;
+                if (d2.Length > 0) gtdNumById[kk] = d2;
             }
         }
 
@@ -111,19 +111,19 @@ public static partial class DirectRecipes
         var vts = meta.VtNums(doc.Uuid);
         var gtdByOwner = new Dictionary<string, List<(int ln, GtdSecItem it)>>();
         {
-            var vt20400 = ObjTable(db, doc, vts, "Разделы");
-            if (vt20400 != null)
+            var sectionsVt = ObjTable(db, doc, vts, "Разделы");
+            if (sectionsVt != null)
             {
-                var vtLine = LineCol(vt20400);
-                var vtTav = FindFldCol(vt20400, pairs, "", "ТаможеннаяСтоимость");
-                var vtRate = FindFldCol(vt20400, pairs, "", "СтавкаПошлины");
-                var vtDuty = FindFldCol(vt20400, pairs, "", "СуммаПошлины");
-                var vtVatAmt = FindFldCol(vt20400, pairs, "", "СуммаНДС");
-                var vtVatRef = FindFldCol(vt20400, pairs, "RREF", "СтавкаНДС");
+                var vtLine = LineCol(sectionsVt);
+                var vtTav = FindFldCol(sectionsVt, pairs, "", "ТаможеннаяСтоимость");
+                var vtRate = FindFldCol(sectionsVt, pairs, "", "СтавкаПошлины");
+                var vtDuty = FindFldCol(sectionsVt, pairs, "", "СуммаПошлины");
+                var vtVatAmt = FindFldCol(sectionsVt, pairs, "", "СуммаНДС");
+                var vtVatRef = FindFldCol(sectionsVt, pairs, "RREF", "СтавкаНДС");
                 // The numeric VAT-rate column is looked up only when there is no reference column;
                 // with a reference the rate is parsed from its representation.
-                var vtVatRate = vtVatRef.Length > 0 ? "" : FindFldCol(vt20400, pairs, "", "СтавкаНДС");
-                foreach (var row in vt20400.Rows())
+                var vtVatRate = vtVatRef.Length > 0 ? "" : FindFldCol(sectionsVt, pairs, "", "СтавкаНДС");
+                foreach (var row in sectionsVt.Rows())
                 {
                     if (row.IsEmpty) continue;
                     var od = Hex(row.GetRawBytes(ownerCol));
@@ -149,25 +149,25 @@ public static partial class DirectRecipes
 
         // Товары и ссылки на документы партий.
         var goodsByOwner = new Dictionary<string, List<GtdGoodItem>>();
-        var gtdBatches = new Dictionary<string, (int doc, string payload)>();
+        var gtdBatches = new Dictionary<string, (int line, string rcptRef)>();
 
         var pn = meta.FindObject("Document", "ПоступлениеТоваровУслуг");
         {
-            var vt20339 = ObjTable(db, doc, vts, "Товары");
-            if (vt20339 != null)
+            var goodsVt = ObjTable(db, doc, vts, "Товары");
+            if (goodsVt != null)
             {
-                var lineCol = LineCol(vt20339);
-                var cNom = FindFldCol(vt20339, pairs, "RREF", "Номенклатура");
-                var cQty = FindFldCol(vt20339, pairs, "", "Количество");
-                var cCus = FindFldCol(vt20339, pairs, "", "ФактурнаяСтоимость");
-                var cDut = FindFldCol(vt20339, pairs, "", "СуммаПошлины");
-                var cVat = FindFldCol(vt20339, pairs, "", "СуммаНДС");
-                var cDatRef = FindFldCol(vt20339, pairs, "_RRREF", "ДокументПартии");
-                var cDatTyp = FindFldCol(vt20339, pairs, "_RTREF", "ДокументПартии");
-                var cInvAcc = FindFldCol(vt20339, pairs, "RREF", "СчетУчетаБУ", "СчетУчета");
-                var cVatAcc = FindFldCol(vt20339, pairs, "RREF", "СчетУчетаНДС", "СчетНДС");
-                var cWh = FindFldCol(vt20339, pairs, "RREF", "Склад");
-                foreach (var row in vt20339.Rows())
+                var lineCol = LineCol(goodsVt);
+                var cNom = FindFldCol(goodsVt, pairs, "RREF", "Номенклатура");
+                var cQty = FindFldCol(goodsVt, pairs, "", "Количество");
+                var cCus = FindFldCol(goodsVt, pairs, "", "ФактурнаяСтоимость");
+                var cDut = FindFldCol(goodsVt, pairs, "", "СуммаПошлины");
+                var cVat = FindFldCol(goodsVt, pairs, "", "СуммаНДС");
+                var cDatRef = FindFldCol(goodsVt, pairs, "_RRREF", "ДокументПартии");
+                var cDatTyp = FindFldCol(goodsVt, pairs, "_RTREF", "ДокументПартии");
+                var cInvAcc = FindFldCol(goodsVt, pairs, "RREF", "СчетУчетаБУ", "СчетУчета");
+                var cVatAcc = FindFldCol(goodsVt, pairs, "RREF", "СчетУчетаНДС", "СчетНДС");
+                var cWh = FindFldCol(goodsVt, pairs, "RREF", "Склад");
+                foreach (var row in goodsVt.Rows())
                 {
                     if (row.IsEmpty) continue;
                     var od = Hex(row.GetRawBytes(ownerCol));
@@ -176,7 +176,7 @@ public static partial class DirectRecipes
                     // Goods without a line-number column all get 0, so their order after the
                     // stable sort is read order.
                     int ln = lineCol.Length > 0 ? (int)row.GetNumeric(lineCol) : 0;
-                    string batchHex = "";
+                    string batchLabel = "";
                     GtdGoodItem item;
                     if (cDatRef.Length > 0)
                     {
@@ -188,7 +188,7 @@ public static partial class DirectRecipes
                         {
                             var numBatch = env.Docs().Get(typ, refh);
                             // Метка документа партии для отображения.
-                            batchHex = numBatch.Length > 0 ? DocLabel(env, typ) + " №" + numBatch : DocLabel(env, typ);
+                            batchLabel = numBatch.Length > 0 ? DocLabel(env, typ) + " №" + numBatch : DocLabel(env, typ);
                             // Партия из «Поступление товаров и услуг»: запоминаем документ из строки с наименьшим номером.
                             if (pn != null && typ == pn.Num)
                             {
@@ -198,7 +198,7 @@ public static partial class DirectRecipes
                                 int aln = lineCol.Length > 0 ? ln : int.MaxValue;
                                 // Keeps the receipt reference from the lowest line number per
                                 // document; on equal numbers the earlier row read wins.
-                                if (!gtdBatches.TryGetValue(od, out var prev) || aln < prev.doc) gtdBatches[od] = (aln, refh);
+                                if (!gtdBatches.TryGetValue(od, out var prev) || aln < prev.line) gtdBatches[od] = (aln, refh);
                             }
                         }
                     }
@@ -209,7 +209,7 @@ public static partial class DirectRecipes
                         cCus.Length > 0 ? (double)row.GetNumeric(cCus) : 0,
                         cDut.Length > 0 ? (double)row.GetNumeric(cDut) : 0,
                         cVat.Length > 0 ? (double)row.GetNumeric(cVat) : 0,
-                        batchHex,
+                        batchLabel,
                         cInvAcc.Length > 0 ? AccCode(accById, Hex(row.GetRawBytes(cInvAcc))) : "",
                         cWh.Length > 0 ? RefRepr(g, db, Hex(row.GetRawBytes(cWh))) : "",
                         cVatAcc.Length > 0 ? AccCode(accById, Hex(row.GetRawBytes(cVatAcc))) : "");
@@ -220,7 +220,7 @@ public static partial class DirectRecipes
         }
         // Контрагенты документов поступления - одним пакетным запросом по ID.
         var inBatches = pn != null && gtdBatches.Count > 0
-                    ? GtdBatchCpIds(env, pn, gtdBatches.Values.Select(x => x.payload).ToHashSet(StringComparer.OrdinalIgnoreCase))
+                    ? GtdBatchCpIds(env, pn, gtdBatches.Values.Select(x => x.rcptRef).ToHashSet(StringComparer.OrdinalIgnoreCase))
                     : new Dictionary<string, string>();
 
         // Final assembly
@@ -228,24 +228,24 @@ public static partial class DirectRecipes
         foreach (var (owner, b) in selected)
         {
             // Defaults come from the document's own counterparty; the goods-receipt counterparty
-            // below overrides them only when it resolves to a non-empty code.
-            var (contraHex, gtdHex) = KodOkpoOf(cpById, b.konter);
-            string kod = contraHex;
-            string naim = gtdHex;
+            // below overrides them only when it resolves to a non-empty name.
+            var (docCpName, docCpInn) = CpNameInn(cpById, b.konter);
+            string cpName = docCpName;
+            string cpInn = docCpInn;
             // The GTD number is looked up only for a 32-character reference; otherwise it stays
             // empty.
-            string areaIn = b.gtd.Length == 32 && kodByOkpoId.TryGetValue(b.gtd, out var ns) ? ns : "";
+            string gtdNum = b.gtd.Length == 32 && gtdNumById.TryGetValue(b.gtd, out var ns) ? ns : "";
             // Если партия из поступления, контрагент берётся из этого документа.
-            if (gtdBatches.TryGetValue(owner, out var gb) && inBatches.TryGetValue(gb.payload, out var givenId))
+            if (gtdBatches.TryGetValue(owner, out var gb) && inBatches.TryGetValue(gb.rcptRef, out var givenId))
             {
-                var (ak, ank) = KodOkpoOf(cpById, givenId);
-                if (ak.Length > 0) { kod = ak; naim = ank; }
+                var (rcptName, rcptInn) = CpNameInn(cpById, givenId);
+                if (rcptName.Length > 0) { cpName = rcptName; cpInn = rcptInn; }
             }
             gtdByOwner.TryGetValue(owner, out var lst);
             goodsByOwner.TryGetValue(owner, out var glist);
             outItems.Add(new GtdDocItem(
-                RefToGuid(owner), b.num, b.date, areaIn, kod, naim,
-                contraHex, RefRepr(g, db, b.valuta), (double)b.kurs, (double)b.sbor, (double)b.shtraf,
+                RefToGuid(owner), b.num, b.date, gtdNum, cpName, cpInn,
+                docCpName, RefRepr(g, db, b.valuta), (double)b.kurs, (double)b.sbor, (double)b.shtraf,
                 (lst ?? new List<(int, GtdSecItem)>()).OrderBy(x => x.ln).Select(x => x.it).ToList(),
                 (glist ?? new List<GtdGoodItem>()).OrderBy(x => x.lineNo).ToList()));
         }
@@ -264,7 +264,7 @@ public static partial class DirectRecipes
         => hex.Length == 32 && g.TryGetValue(hex, out var v) ? v : "";
 
     /// <summary>Наименование и ИНН контрагента по ссылке; ("", "") — не найден.</summary>
-    private static (string, string) KodOkpoOf(Dictionary<string, (string, string)> cpById, string hex)
+    private static (string, string) CpNameInn(Dictionary<string, (string, string)> cpById, string hex)
         => cpById.TryGetValue(hex, out var v) ? (v.Item1.Trim(), v.Item2) : ("", "");
 
     /// <summary>Код счёта по ссылке; "" — нет в плане счетов.</summary>
