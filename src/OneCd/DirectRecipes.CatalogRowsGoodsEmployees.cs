@@ -64,7 +64,7 @@ public static partial class DirectRecipes
 
     public static List<GoodsItem> GoodsItems(string oneCdPath, DateTime from, DateTime to)
     {
-        static decimal G(Dictionary<string, decimal> agg, string key) => agg.TryGetValue(key, out var v) ? v : 0;
+        static decimal Get(Dictionary<string, decimal> agg, string key) => agg.TryGetValue(key, out var v) ? v : 0;
         var env = GetEnv(oneCdPath); var db = env.Db; var core = env.Core;
         var idx = BuildEdIndex(db, core);
         var refRepr = new RefRepr(db, env.Meta());
@@ -165,8 +165,8 @@ public static partial class DirectRecipes
             var (accK, nomK) = kv.Value;
             var (accName, _, _, _) = core.AccById[accK];
             string nomName = refRepr.Get(nomNum, nomK).Item1;
-            decimal oq = G(openQ, kv.Key), iq = G(inQ, kv.Key), oq2 = G(outQ, kv.Key);
-            decimal os = G(openS, kv.Key), is_ = G(inS, kv.Key), os2 = G(outS, kv.Key);
+            decimal oq = Get(openQ, kv.Key), iq = Get(inQ, kv.Key), oq2 = Get(outQ, kv.Key);
+            decimal os = Get(openS, kv.Key), is_ = Get(inS, kv.Key), os2 = Get(outS, kv.Key);
             // Items are merged by account name and item name, not by reference. Two references
             // with equal names are summed into one row, which keeps the GUID, unit, code and VAT
             // rate of the first one met.

@@ -12,7 +12,7 @@ public static partial class DirectRecipes
         // everything posted before 1 January of the year of `to`. Turnovers run from that date
         // through the end of the day `to`, and are split into one bucket per month up to `to`.
         var core = GetEnv(oneCdPath).Core;
-        decimal G(Dictionary<string, decimal> m, string k) => m.TryGetValue(k, out var v) ? v : 0;
+        decimal Get(Dictionary<string, decimal> m, string k) => m.TryGetValue(k, out var v) ? v : 0;
         int year = to.Year; int nMonths = to.Month;
         // Creates the per-month array on first use and stores it, so later additions for the same
         // account land in the same buckets. Its length is the month of `to`, for example 5 when
@@ -60,7 +60,7 @@ public static partial class DirectRecipes
             var (code, namesOfAcc, isPassive, order) = core.AccById[key];
             // Closing balance equals opening plus debit turnover minus credit turnover. For
             // example, 100 + 30 − 50 gives 80.
-            decimal o = G(open, key), dD = G(tDt, key), dC = G(tCt, key); decimal b = o + dD - dC;
+            decimal o = Get(open, key), dD = Get(tDt, key), dC = Get(tCt, key); decimal b = o + dD - dC;
             if (o == 0 && dD == 0 && dC == 0 && b == 0) continue;
             // `Split` decides, from the account's kind (`order`), which column, debit or credit, a
             // signed balance is shown in.

@@ -132,8 +132,8 @@ internal static class OsvDirect
             var (code, nm, bal, kind) = acc[k];
             // Net opening balance is debit minus credit, e.g. debit 1500 and credit 400 give 1100
             // before Split assigns it to a side.
-            decimal o = G(dt, k) - G(ct, k);
-            decimal dbt = G(pdt, k), cr = G(pct, k);
+            decimal o = Get(dt, k) - Get(ct, k);
+            decimal dbt = Get(pdt, k), cr = Get(pct, k);
             // Closing follows the same debit-positive convention: opening 1100, turnover debit
             // 200, credit 500 gives 800.
             decimal c = o + dbt - cr;
@@ -148,7 +148,7 @@ internal static class OsvDirect
         // Ordinal sort by account code text, so "10" comes before "2".
         return out0.OrderBy(r => r.code, StringComparer.Ordinal).ToList();
 
-        decimal G(Dictionary<string, decimal> d, string kk) { d.TryGetValue(kk, out var v); return v; }
+        decimal Get(Dictionary<string, decimal> d, string kk) { d.TryGetValue(kk, out var v); return v; }
     }
 
     /// <summary>Чистое сальдо счёта → (дебет, кредит) по КВиду (ОСВ-правило 1С:

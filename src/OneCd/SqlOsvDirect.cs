@@ -131,12 +131,12 @@ internal static class SqlOsvDirect
         foreach (var pk in keys)
         {
             var (code, name, off, kind) = plan[pk];
-            decimal G(Dictionary<string, decimal> d, string k) { d.TryGetValue(k, out var v); return v; }
+            decimal Get(Dictionary<string, decimal> d, string k) { d.TryGetValue(k, out var v); return v; }
             // Opening net = debit before minus credit before; e.g. 500 − 200 = 300, turnovers 100
             // Dt and 50 Ct give a closing net of 350.
-            var net = G(dtBefore, pk) - G(ctBefore, pk);
-            var rDt = G(dtIn, pk);
-            var rCt = G(ctIn, pk);
+            var net = Get(dtBefore, pk) - Get(ctBefore, pk);
+            var rDt = Get(dtIn, pk);
+            var rCt = Get(ctIn, pk);
             var oDt = net + rDt - rCt;
             // Accounts with all figures zero are left out of the result.
             if (net == 0 && rDt == 0 && rCt == 0 && oDt == 0) continue;
