@@ -6,7 +6,7 @@ namespace Tunnel.OneCd;
 
 public static partial class DirectRecipes
 {
-    static System.Collections.Generic.List<EmployeeCardItem> EmployeesCard30(Env env, ConfigMeta.Obj so, System.DateTime onEod)
+    static List<EmployeeCardItem> EmployeesCard30(Env env, ConfigMeta.Obj so, DateTime onEod)
     {
         var db = env.Db;
         var meta = env.Meta();
@@ -20,7 +20,7 @@ public static partial class DirectRecipes
         var persCol = RefColAny(emp, attr, "ФизическоеЛицо", "Физлицо");
 
         // текущие кадровые данные (регистр): сотрудник → (должность, подразделение, dom_от, dom_до, вид занятости)
-        var cur = new System.Collections.Generic.Dictionary<string, (string pos, string dep, string from, string to, string eor)>(System.StringComparer.OrdinalIgnoreCase);
+        var cur = new Dictionary<string, (string pos, string dep, string from, string to, string eor)>(StringComparer.OrdinalIgnoreCase);
         var curObj = meta.FindObject("InfoRg", "ТекущиеКадровыеДанныеСотрудников");
         if (curObj != null && db.Tables.TryGetValue(curObj.Physical, out var ct))
         {
@@ -46,7 +46,7 @@ public static partial class DirectRecipes
         }
 
         // фоллбэк по истории кадров: последняя запись ≤ дата среза (как у "Кем работает")
-        var posIdx = new System.Collections.Generic.Dictionary<string, (string pos, string dep)>(System.StringComparer.OrdinalIgnoreCase);
+        var posIdx = new Dictionary<string, (string pos, string dep)>(StringComparer.OrdinalIgnoreCase);
         var hist = meta.FindObject("InfoRg", "КадроваяИсторияСотрудников");
         if (hist != null && db.Tables.TryGetValue(hist.Physical, out var ht) && ht.Fields.ContainsKey("_PERIOD"))
         {
@@ -58,7 +58,7 @@ public static partial class DirectRecipes
         // (ПлановыеНачисления и ПлановыеНачисленияИнтервальный)
         var salKop = PlannedSalary(env, "ПлановыеНачисления", "ПлановыеНачисленияИнтервальный", onEod);
 
-        var list = new System.Collections.Generic.List<EmployeeCardItem>();
+        var list = new List<EmployeeCardItem>();
         foreach (var r in emp.Rows())
         {
             if (r.IsEmpty) continue;
@@ -86,12 +86,12 @@ public static partial class DirectRecipes
     // Плановые начисления на дату ≤ onEod: по каждой паре (сотрудник, вид расчёта) — последняя запись по _Period.
     // Учитываются только используемые и не прекращённые записи; разовые начисления пропускаются.
     // Итог: сотрудник → сумма размеров.
-    static System.Collections.Generic.Dictionary<string, decimal> PlannedSalary(Env env, string rgName, string? rgExtraName, System.DateTime onEod)
+    static Dictionary<string, decimal> PlannedSalary(Env env, string rgName, string? rgExtraName, DateTime onEod)
     {
         var db = env.Db;
         var meta = env.Meta();
-        var topV = new System.Collections.Generic.Dictionary<string, (System.DateTime period, decimal size, bool use)>( // сотрудник+вид → последняя запись
-            System.StringComparer.OrdinalIgnoreCase);
+        var topV = new Dictionary<string, (DateTime period, decimal size, bool use)>( // сотрудник+вид → последняя запись
+            StringComparer.OrdinalIgnoreCase);
         foreach (var rn in new[] { rgName, rgExtraName })
         {
             if (rn == null) continue;
@@ -112,7 +112,7 @@ public static partial class DirectRecipes
                 if (hasActive && r.GetBool("_ACTIVE") == false) continue;
                 if (onceCol != null && r.GetBool(onceCol) == true) continue; // разовые не учитываются
                 // A missing period counts as MinValue, so the row is always within the slice.
-                var per = r.GetDateTime("_PERIOD") ?? System.DateTime.MinValue;
+                var per = r.GetDateTime("_PERIOD") ?? DateTime.MinValue;
                 if (per > onEod) continue;
                 var emp = Hex(r.GetRawBytes(empCol));
                 if (emp.Length != 32) continue;
@@ -129,7 +129,7 @@ public static partial class DirectRecipes
                 topV[key] = (per, r.GetNumeric(sizeCol), !stopped && use);
             }
         }
-        var result = new System.Collections.Generic.Dictionary<string, decimal>(System.StringComparer.OrdinalIgnoreCase);
+        var result = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
         foreach (var kv in topV)
         {
             var (key, v) = kv;
@@ -144,18 +144,18 @@ public static partial class DirectRecipes
     }
 
     // История кадров на дату ≤ onEod: по сотруднику — последние непустые должность и подразделение (каждое отдельно).
-    static System.Collections.Generic.Dictionary<string, (string pos, string dep)> BuildPosDeptSlice(IOneCTable t, string? empCol, string? posCol, string? depCol, System.DateTime onEod)
+    static Dictionary<string, (string pos, string dep)> BuildPosDeptSlice(IOneCTable t, string? empCol, string? posCol, string? depCol, DateTime onEod)
     {
-        var result = new System.Collections.Generic.Dictionary<string, (string pos, string dep)>(System.StringComparer.OrdinalIgnoreCase);
+        var result = new Dictionary<string, (string pos, string dep)>(StringComparer.OrdinalIgnoreCase);
         if (empCol == null || !t.Fields.ContainsKey("_PERIOD")) return result;
-        var posAt = new System.Collections.Generic.Dictionary<string, System.DateTime>(System.StringComparer.OrdinalIgnoreCase);
-        var depAt = new System.Collections.Generic.Dictionary<string, System.DateTime>(System.StringComparer.OrdinalIgnoreCase);
+        var posAt = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
+        var depAt = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
         var hasActive = t.Fields.ContainsKey("_ACTIVE");
         foreach (var r in t.Rows())
         {
             if (r.IsEmpty) continue;
             if (hasActive && r.GetBool("_ACTIVE") == false) continue;
-            var per = r.GetDateTime("_PERIOD") ?? System.DateTime.MinValue;
+            var per = r.GetDateTime("_PERIOD") ?? DateTime.MinValue;
             if (per > onEod) continue;
             var emp = Hex(r.GetRawBytes(empCol));
             if (emp.Length != 32) continue;
@@ -191,7 +191,7 @@ public static partial class DirectRecipes
 
     // Остатки товаров по счетам и складам на конец дня asOf: количество, сумма, средняя цена,
     // последняя цена поступления и последняя цена продажи.
-    public static GoodsWhResult GoodsWh(string oneCdPath, System.DateTime asOf)
+    public static GoodsWhResult GoodsWh(string oneCdPath, DateTime asOf)
     {
         var env = GetEnv(oneCdPath);
         var db = env.Db;
@@ -202,10 +202,10 @@ public static partial class DirectRecipes
         var onEod = asOf.Date.AddDays(1).AddSeconds(-1);
         var qtyRes = ResolveSplitResource(core.Reg, 6);
         if (qtyRes == null)
-            throw new System.IO.InvalidDataException("количественный ресурс регистра (точность 6) не найден");
+            throw new InvalidDataException("количественный ресурс регистра (точность 6) не найден");
         var qtyDt = qtyRes + "DT";
         var qtyCt = qtyRes + "CT";
-        System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<(int, string)>> edIndex;
+        Dictionary<string, List<(int, string)>> edIndex;
         // Any failure while loading the cached subkonto index falls back to building it from the
         // database.
         try { edIndex = env.Cp().EdIndex; }
@@ -220,10 +220,10 @@ public static partial class DirectRecipes
         // склада)" for a non-32-char value.
         var whNum = whObj != null ? whObj.Num : 0;
         if (nomNum <= 0)
-            return new GoodsWhResult(new System.Collections.Generic.List<GoodsWhItem>(), new System.Collections.Generic.List<GoodsWhSumItem>());
+            return new GoodsWhResult(new List<GoodsWhItem>(), new List<GoodsWhSumItem>());
 
-        var grain = new System.Collections.Generic.Dictionary<string, (string acc, string wh, string nom, decimal qty, decimal sum)>();
-        var lastIn = new System.Collections.Generic.Dictionary<string, (System.DateTime at, decimal price)>(System.StringComparer.OrdinalIgnoreCase);
+        var grain = new Dictionary<string, (string acc, string wh, string nom, decimal qty, decimal sum)>();
+        var lastIn = new Dictionary<string, (DateTime at, decimal price)>(StringComparer.OrdinalIgnoreCase);
         foreach (var r in core.Reg.Rows())
         {
             if (r.IsEmpty) continue;
@@ -249,7 +249,7 @@ public static partial class DirectRecipes
 
         var salePrices = LastSalePrices(env, onEod);
         var repr = env.Repr();
-        var units = new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+        var units = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var nomRef = meta.ByPhysical("_Reference" + nomNum);
         if (nomRef != null && db.Tables.TryGetValue(nomRef.Physical, out var nomT))
         {
@@ -260,7 +260,7 @@ public static partial class DirectRecipes
                 units = ResolveRefAttr(env, nomRef.Uuid, nomT, "ЕдиницаИзмерения");
         }
 
-        var items = new System.Collections.Generic.List<GoodsWhItem>();
+        var items = new List<GoodsWhItem>();
         foreach (var g in grain.Values)
         {
             // A grain with both zero quantity and zero sum is dropped, but a zero quantity with a
@@ -287,11 +287,11 @@ public static partial class DirectRecipes
                 saleP.at == default ? "" : saleP.at.ToString("yyyy-MM-dd")));
         }
 
-        var ru = System.StringComparer.Create(CultureInfo.GetCultureInfo("ru-RU"), true);
+        var ru = StringComparer.Create(CultureInfo.GetCultureInfo("ru-RU"), true);
         var sorted = items
-            .OrderBy(x => x.account, System.StringComparer.Ordinal)
+            .OrderBy(x => x.account, StringComparer.Ordinal)
             .ThenBy(x => x.warehouse, ru)
-            .ThenByDescending(x => System.Math.Abs(x.sumK))
+            .ThenByDescending(x => Math.Abs(x.sumK))
             .ToList();
         var sums = sorted
             .GroupBy(x => x.warehouse)
@@ -304,10 +304,10 @@ public static partial class DirectRecipes
     // Одна сторона проводки по счёту товаров: количество и сумма — в зерно счёт|склад|номенклатура
     // (дебет прибавляет, кредит вычитает); дебет против счёта поставщиков (60…) — цена последней закупки.
     static void AddGoodsLeg(Core core, int nomNum, int whNum,
-        System.Collections.Generic.Dictionary<string, (string acc, string wh, string nom, decimal qty, decimal sum)> grain,
-        System.Collections.Generic.Dictionary<string, (System.DateTime at, decimal price)> lastIn,
-        string acc, System.Collections.Generic.List<(int t, string d)>? sub, decimal qty, bool isDebit,
-        System.DateTime? period, decimal sum, string ctAcc)
+        Dictionary<string, (string acc, string wh, string nom, decimal qty, decimal sum)> grain,
+        Dictionary<string, (DateTime at, decimal price)> lastIn,
+        string acc, List<(int t, string d)>? sub, decimal qty, bool isDebit,
+        DateTime? period, decimal sum, string ctAcc)
     {
         if (sub == null || !AccMaterial(core, acc)) return;
         var nom = sub.FirstOrDefault(x => x.t == nomNum).d;
@@ -324,9 +324,9 @@ public static partial class DirectRecipes
     }
 
     // Последняя цена продажи на дату ≤ excl: из документов реализации (непомеченных), иначе из регистра цен.
-    static System.Collections.Generic.Dictionary<string, (System.DateTime at, decimal price)> LastSalePrices(Env env, System.DateTime excl)
+    static Dictionary<string, (DateTime at, decimal price)> LastSalePrices(Env env, DateTime excl)
     {
-        var result = new System.Collections.Generic.Dictionary<string, (System.DateTime at, decimal price)>(System.StringComparer.OrdinalIgnoreCase);
+        var result = new Dictionary<string, (DateTime at, decimal price)>(StringComparer.OrdinalIgnoreCase);
         var db = env.Db;
         var meta = env.Meta();
         var doc = meta.FindObject("Document", "РеализацияТоваровУслуг");
@@ -344,8 +344,8 @@ public static partial class DirectRecipes
                 {
                     // Uses the header's own spelling of _DATE_TIME when present, so later lookups
                     // match the stored key.
-                    var dateCol = head.Fields.Keys.FirstOrDefault(k => k.Equals("_DATE_TIME", System.StringComparison.OrdinalIgnoreCase)) ?? "_DATE_TIME";
-                    var docDate = new System.Collections.Generic.Dictionary<string, System.DateTime>(System.StringComparer.OrdinalIgnoreCase);
+                    var dateCol = head.Fields.Keys.FirstOrDefault(k => k.Equals("_DATE_TIME", StringComparison.OrdinalIgnoreCase)) ?? "_DATE_TIME";
+                    var docDate = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
                     foreach (var r in head.Rows())
                     {
                         if (r.IsEmpty) continue;
@@ -382,7 +382,7 @@ public static partial class DirectRecipes
             var priceCol = NumColAny(pt, pa, "Цена");
             if (nomCol != null && priceCol != null)
             {
-                var latest = new System.Collections.Generic.Dictionary<string, (System.DateTime at, decimal price)>(System.StringComparer.OrdinalIgnoreCase);
+                var latest = new Dictionary<string, (DateTime at, decimal price)>(StringComparer.OrdinalIgnoreCase);
                 foreach (var r in pt.Rows())
                 {
                     if (r.IsEmpty) continue;
@@ -406,7 +406,7 @@ public static partial class DirectRecipes
         return result;
     }
 
-    static string? RefColAny(IOneCTable t, System.Collections.Generic.IReadOnlyDictionary<string, int> attr, params string[] names)
+    static string? RefColAny(IOneCTable t, IReadOnlyDictionary<string, int> attr, params string[] names)
     {
         foreach (var n in names)
         {
@@ -419,7 +419,7 @@ public static partial class DirectRecipes
         return null;
     }
 
-    static string? PlainCol(IOneCTable t, System.Collections.Generic.IReadOnlyDictionary<string, int> attr, params string[] names)
+    static string? PlainCol(IOneCTable t, IReadOnlyDictionary<string, int> attr, params string[] names)
     {
         foreach (var n in names)
             if (attr.TryGetValue(n, out var num) && t.Fields.ContainsKey("_Fld" + num))
@@ -427,7 +427,7 @@ public static partial class DirectRecipes
         return null;
     }
 
-    static string? NumColAny(IOneCTable t, System.Collections.Generic.IReadOnlyDictionary<string, int> attr, params string[] names)
+    static string? NumColAny(IOneCTable t, IReadOnlyDictionary<string, int> attr, params string[] names)
     {
         foreach (var n in names)
         {
@@ -439,19 +439,19 @@ public static partial class DirectRecipes
         return null;
     }
 
-    static string IsoDate(System.DateTime? d)
+    static string IsoDate(DateTime? d)
     {
         // Years 1901 and earlier are treated as an empty date.
-        if (d is System.DateTime v && v.Year > 1901)
+        if (d is DateTime v && v.Year > 1901)
             return v.ToString("yyyy-MM-dd");
         return "";
     }
 
     // дата увольнения: только реальные и наступившие к дате среза
-    static string FireIso(System.DateTime? d, System.DateTime on)
+    static string FireIso(DateTime? d, DateTime on)
     {
         // Years before 2002 are treated as empty, and dismissals after the slice date are hidden.
-        if (d is System.DateTime v && v.Year >= 2002)
+        if (d is DateTime v && v.Year >= 2002)
             return v.Date <= on.Date ? v.ToString("yyyy-MM-dd") : "";
         return "";
     }
@@ -459,5 +459,5 @@ public static partial class DirectRecipes
     /// <summary>
     /// Converts to kopecks rounding halves away from zero: 12.345 gives 1235, -12.345 gives -1235.
     /// </summary>
-    static long Kop(decimal v) => (long)System.Math.Round(v * 100m, System.MidpointRounding.AwayFromZero);
+    static long Kop(decimal v) => (long)Math.Round(v * 100m, MidpointRounding.AwayFromZero);
 }
