@@ -276,7 +276,7 @@ public static partial class DirectRecipes
     private static void AccumulateRegister(Core core, Cp cp,
         Dictionary<string, List<(int, string)>> ed,
         string[] prefixes,
-        DateTime upperExcl, Dictionary<string, (string name, decimal unitPrice)> grain)
+        DateTime upperExcl, Dictionary<string, (string cpId, decimal sum)> grain)
     {
         foreach (var r in core.Reg.Rows())
         {
@@ -296,11 +296,11 @@ public static partial class DirectRecipes
             ed.TryGetValue(rec + "|" + ln + "|1", out var edK);
             // The debit side adds the amount and the credit side subtracts it, so one account used
             // on both sides nets to zero.
-            cic(dt, edD, sum);
-            cic(ct, edK, -sum);
+            AddSide(dt, edD, sum);
+            AddSide(ct, edK, -sum);
         }
 
-        void cic(string acc, List<(int, string)>? ed, decimal sumv)
+        void AddSide(string acc, List<(int, string)>? ed, decimal sumv)
         {
             if (!core.AccById.TryGetValue(acc, out var ai)) return;
             // Accounts are filtered by code prefix, e.g. prefix "60" takes both 60 and 60.01.
@@ -321,7 +321,7 @@ public static partial class DirectRecipes
                 var k = ai.Code + "\u0001" + ai.Name + "\u0001" + cn + "\u0001" + ci;
                 grain.TryGetValue(k, out var cell);
                 // The first tuple item is the counterparty id, the second a running sum of amounts.
-                grain[k] = (cn, cell.unitPrice + sumv);
+                grain[k] = (cn, cell.sum + sumv);
             }
         }
     }

@@ -82,8 +82,8 @@ public static partial class DirectRecipes
         var splitRes = ResolveSplitResource(c.Reg, 2);
         var splitDtG = splitRes != null ? splitRes + "DT" : null;
         var splitCtG = splitRes != null ? splitRes + "CT" : null;
-        var (curTbl, cdimF, curRefByS) = splitRes != null ? ResolveCurrencyDim(db, c.Reg, splitRes) : (null, null, new Dictionary<string, string>());
-        bool hasCur = splitRes != null && curTbl != null && cdimF != null;
+        var (curDtF, curCtF, curNames) = splitRes != null ? ResolveCurrencyDim(db, c.Reg, splitRes) : (null, null, new Dictionary<string, string>());
+        bool hasCur = splitRes != null && curDtF != null && curCtF != null;
         // movement by grain = (account, sub)
         var grain = new Dictionary<string, (string subId, int rtref, decimal amt)>();
         var grainFx = new Dictionary<string, decimal>();                // "sub|currencyRef" → currency movement
@@ -125,8 +125,8 @@ public static partial class DirectRecipes
             var amt = r.GetNumeric(c.SumF);
             var curDt = hasCur ? r.GetNumeric(splitDtG!) : 0m;
             var curCt = hasCur ? r.GetNumeric(splitCtG!) : 0m;
-            var curRefDt = hasCur ? Hex(r.GetRawBytes(curTbl!)) : "";
-            var curRefCt = hasCur ? Hex(r.GetRawBytes(cdimF!)) : "";
+            var curRefDt = hasCur ? Hex(r.GetRawBytes(curDtF!)) : "";
+            var curRefCt = hasCur ? Hex(r.GetRawBytes(curCtF!)) : "";
             // Debit side is looked up with correspondence 0 and credit side with 1, matching the
             // key layout of edRich.
             Side(Hex(r.GetRawBytes("_ACCOUNTDTRREF")) ?? "", rec, lineNo, 0, amt, curDt, curRefDt ?? "");
@@ -166,7 +166,7 @@ public static partial class DirectRecipes
             var curRef = gk[(idx + 1)..];
             // Currency lines need a known counterparty dimension and a currency name; anything
             // else is skipped.
-            if (curRef.Length != 32 || !rtrefBySub.TryGetValue(sub, out var dim) || !curRefByS.TryGetValue(curRef, out var curName)) continue;
+            if (curRef.Length != 32 || !rtrefBySub.TryGetValue(sub, out var dim) || !curNames.TryGetValue(curRef, out var curName)) continue;
             // the reporting currency (sum/UZS) is left out of the currency lines
             if (string.IsNullOrEmpty(curName) || Regex.IsMatch(curName, "сум|so'?m|uzs", RegexOptions.IgnoreCase)) continue;
             var k = cpByRef.Get(dim, sub);
