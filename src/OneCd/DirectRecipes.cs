@@ -78,7 +78,7 @@ public static partial class DirectRecipes
         var withinExcl = asOf.Date.AddDays(1);
         var extDim = e.ExtDim();                              // accountId → field per subconto slot
         var edRich = e.EdRich();                              // "recorder|line|corr" → [(dim, name, valueId32)]
-        var cpByRef = e.Repr();                               // (dim, subId) → (id, partner)
+        var cpByRef = e.Repr();                               // (dim, subId) → (name, inn)
         var splitRes = ResolveSplitResource(c.Reg, 2);
         var splitDtG = splitRes != null ? splitRes + "DT" : null;
         var splitCtG = splitRes != null ? splitRes + "CT" : null;
@@ -134,9 +134,9 @@ public static partial class DirectRecipes
         }
         // fold the grains into the per-counterparty shape: debit = sum of positive amounts, credit = -negatives,
         // the deal = the grain with the largest |amt|.
-        var debitCredit = new Dictionary<(string id, string partner), (decimal d, decimal c)>();
-        var dealByKey = new Dictionary<(string id, string partner), (string? deal, decimal max)>();
-        var partnerByKey = new Dictionary<(string id, string partner), Dictionary<string, decimal>>(); // movement by account code
+        var debitCredit = new Dictionary<(string name, string inn), (decimal d, decimal c)>();
+        var dealByKey = new Dictionary<(string name, string inn), (string? deal, decimal max)>();
+        var accountsByKey = new Dictionary<(string name, string inn), Dictionary<string, decimal>>(); // movement by account code
         foreach (var (gk, g) in grain)
         {
             var sub = cpByRef.Get(g.rtref, g.subId);
@@ -149,8 +149,8 @@ public static partial class DirectRecipes
             var accId = gk[..gk.IndexOf('|')];
             if (c.AccById.TryGetValue(accId, out var a))
             {
-                if (!partnerByKey.TryGetValue(key, out var accMap))
-                    partnerByKey[key] = accMap = new Dictionary<string, decimal>(StringComparer.Ordinal);
+                if (!accountsByKey.TryGetValue(key, out var accMap))
+                    accountsByKey[key] = accMap = new Dictionary<string, decimal>(StringComparer.Ordinal);
                 accMap.TryGetValue(a.Code, out var curAcc);
                 accMap[a.Code] = curAcc + g.amt;
             }
@@ -158,7 +158,7 @@ public static partial class DirectRecipes
             // On equal magnitudes the first grain seen keeps the deal.
             if (!dealByKey.TryGetValue(key, out var dm) || mag > dm.max) dealByKey[key] = (g.subId, mag);
         }
-        var curSum = new Dictionary<(string id, string partner), Dictionary<string, decimal>>();
+        var curSum = new Dictionary<(string name, string inn), Dictionary<string, decimal>>();
         foreach (var (gk, cv) in grainFx)
         {
             var idx = gk.IndexOf('|');
@@ -176,23 +176,23 @@ public static partial class DirectRecipes
             map[curName] = value + cv;
         }
         var outp = new List<DebtItem>();
-        foreach (var (accKey, dcv) in debitCredit)
+        foreach (var (cpKey, dcv) in debitCredit)
         {
             if (dcv.d == 0 && dcv.c == 0) continue;
             List<CpCurLine>? currency = null;
-            if (curSum.TryGetValue(accKey, out var cur))
+            if (curSum.TryGetValue(cpKey, out var cur))
                 currency = cur.Where(x => x.Value != 0).Select(x => new CpCurLine(x.Key, 0, 0, 0, (double)x.Value)).OrderBy(x => x.currency, StringComparer.Ordinal).ToList();
             // Empty lists become null so callers see no currency block rather than an empty one.
             if (currency?.Count == 0) currency = null;
-            var deal = dealByKey.TryGetValue(accKey, out var d) ? d.deal : null;
+            var deal = dealByKey.TryGetValue(cpKey, out var d) ? d.deal : null;
             // how much of the debt comes from each account
             List<DebtAccLine>? debtAccounts = null;
-            if (partnerByKey.TryGetValue(accKey, out var accMap))
+            if (accountsByKey.TryGetValue(cpKey, out var accMap))
                 debtAccounts = accMap.Where(x => x.Value != 0).OrderByDescending(x => Math.Abs(x.Value)).Select(x => new DebtAccLine(x.Key, (double)x.Value)).ToList();
             if (debtAccounts?.Count == 0) debtAccounts = null;
             // Net is debit minus credit; the deal is turned into a Guid only for a 32-character
             // id, otherwise empty.
-            outp.Add(new(accKey.id, accKey.partner, (double)dcv.d, (double)dcv.c, (double)(dcv.d - dcv.c), currency, deal is { Length: 32 } ? RefToGuid(deal) : "", debtAccounts));
+            outp.Add(new(cpKey.name, cpKey.inn, (double)dcv.d, (double)dcv.c, (double)(dcv.d - dcv.c), currency, deal is { Length: 32 } ? RefToGuid(deal) : "", debtAccounts));
         }
         // Sorted by debit, largest first, not by net.
         return outp.OrderByDescending(r => r.debit).ToList();
