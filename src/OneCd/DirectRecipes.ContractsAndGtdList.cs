@@ -188,12 +188,12 @@ public static partial class DirectRecipes
         var db = env.Db;
         var good = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // An empty request or a missing table returns an empty map, with no scan.
-        if (postIds.Count == 0 || !db.Tables.TryGetValue(post.Physical, out var T)) return good;
+        if (postIds.Count == 0 || !db.Tables.TryGetValue(post.Physical, out var postT)) return good;
         string cpF = "";
         foreach (var (nm, fn) in env.Meta().AttrFieldPairs(post.Uuid))
-            if (nm.Equals("Контрагент", StringComparison.OrdinalIgnoreCase) && T.Fields.ContainsKey("_Fld" + fn + "RREF")) { cpF = "_Fld" + fn + "RREF"; break; }
+            if (nm.Equals("Контрагент", StringComparison.OrdinalIgnoreCase) && postT.Fields.ContainsKey("_Fld" + fn + "RREF")) { cpF = "_Fld" + fn + "RREF"; break; }
         if (cpF.Length == 0) return good;
-        foreach (var row in T.Rows())
+        foreach (var row in postT.Rows())
         {
             if (row.IsEmpty) continue;
             string id = Hex(row.GetRawBytes("_IDRREF"));
@@ -219,11 +219,11 @@ public static partial class DirectRecipes
         ConfigMeta meta = env.Meta();
         var global = env.GlobalRepr();
         var doc = meta.FindObject("Document", "ГТДИмпорт");
-        if (doc == null || !db.Tables.TryGetValue(doc.Physical, out var T)) return new List<GtdItem>();
+        if (doc == null || !db.Tables.TryGetValue(doc.Physical, out var docT)) return new List<GtdItem>();
         var af = meta.AttrFields(doc.Uuid);
-        string supCol = AttrCol(af, T, "Контрагент"), gtdCol = AttrCol(af, T, "НомерГТД"), dutyCol = AttrCol(af, T, "ТаможенныйСбор");
-        string curCol = AttrCol(af, T, "ВалютаДокумента"), rateCol = AttrCol(af, T, "КурсДокумента"), multCol = AttrCol(af, T, "КратностьДокумента");
-        string sumCol = AttrCol(af, T, "СуммаДокумента"), acc1Col = AttrCol(af, T, "СчетУчетаРасчетовСКонтрагентом"), acc2Col = AttrCol(af, T, "СчетУчетаРасходовБУ");
+        string supCol = AttrCol(af, docT, "Контрагент"), gtdCol = AttrCol(af, docT, "НомерГТД"), dutyCol = AttrCol(af, docT, "ТаможенныйСбор");
+        string curCol = AttrCol(af, docT, "ВалютаДокумента"), rateCol = AttrCol(af, docT, "КурсДокумента"), multCol = AttrCol(af, docT, "КратностьДокумента");
+        string sumCol = AttrCol(af, docT, "СуммаДокумента"), acc1Col = AttrCol(af, docT, "СчетУчетаРасчетовСКонтрагентом"), acc2Col = AttrCol(af, docT, "СчетУчетаРасходовБУ");
         var accById = env.Core.AccById;
         int? tgF = TabAttr(af, "ТаможеннаяСтоимость"), duF = TabAttr(af, "СуммаПошлины"), vaF = TabAttr(af, "СуммаНДС");
 
@@ -248,7 +248,7 @@ public static partial class DirectRecipes
 
         // Goods lines: line count per declaration and the receipt document (ПоступлениеТоваровУслуг)
         // of the lowest-numbered line that refers to one.
-        var postCount = new Dictionary<string, int>();   // line count per ГТД document
+        var lineCount = new Dictionary<string, int>();   // line count per ГТД document
         var pairBest = new Dictionary<string, (int ln, string post)>();
         var post = meta.FindObject("Document", "ПоступлениеТоваровУслуг");
         if (ItemSectionTable(db, doc, TabAttr(af, "Номенклатура"), true) is { } it)
@@ -262,8 +262,8 @@ public static partial class DirectRecipes
             {
                 if (irow.IsEmpty) continue;
                 string itId = Hex(irow.GetRawBytes(itOwF));
-                postCount.TryGetValue(itId, out var c);
-                postCount[itId] = c + 1;
+                lineCount.TryGetValue(itId, out var c);
+                lineCount[itId] = c + 1;
                 if (post == null || dokF.Length == 0 || dokTypeF.Length == 0) continue;
                 // Only lines whose party document is of the receipt type are paired, because type
                 // numbers are compared directly.
@@ -283,17 +283,17 @@ public static partial class DirectRecipes
         var goodCp = post != null && pairBest.Count > 0 ? GtdBatchCpIds(env, post, pairBest.Values.Select(x => x.post).ToHashSet(StringComparer.OrdinalIgnoreCase)) : [];
 
         var endDay = to.Date.AddDays(1);
-        string numCol = T.Fields.Keys.FirstOrDefault(k => k.Equals("_NUMBER", StringComparison.OrdinalIgnoreCase)) ?? "_NUMBER";
-        string datCol = T.Fields.Keys.FirstOrDefault(k => k.Equals("_DATE_TIME", StringComparison.OrdinalIgnoreCase)) ?? "_DATE_TIME";
+        string numCol = docT.Fields.Keys.FirstOrDefault(k => k.Equals("_NUMBER", StringComparison.OrdinalIgnoreCase)) ?? "_NUMBER";
+        string datCol = docT.Fields.Keys.FirstOrDefault(k => k.Equals("_DATE_TIME", StringComparison.OrdinalIgnoreCase)) ?? "_DATE_TIME";
         var gtdNums = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // Справочник НомераГТД: _Description, при пустом — _Code.
         var gtdRefMeta = meta.FindObject("Reference", "НомераГТД");
         // A declaration number lookup is built only if the declaration has a НомерГТД attribute
         // and the catalog table exists.
-        if (gtdCol.Length > 0 && gtdRefMeta != null && db.Tables.TryGetValue(gtdRefMeta.Physical, out var G))
+        if (gtdCol.Length > 0 && gtdRefMeta != null && db.Tables.TryGetValue(gtdRefMeta.Physical, out var gtdT))
         {
-            bool dscrCol = G.Fields.ContainsKey("_DESCRIPTION"), codeCol = G.Fields.ContainsKey("_CODE");
-            foreach (var gr in G.Rows())
+            bool dscrCol = gtdT.Fields.ContainsKey("_DESCRIPTION"), codeCol = gtdT.Fields.ContainsKey("_CODE");
+            foreach (var gr in gtdT.Rows())
             {
                 if (gr.IsEmpty) continue;
                 string gid = Hex(gr.GetRawBytes("_IDRREF"));
@@ -304,23 +304,23 @@ public static partial class DirectRecipes
             }
         }
         var list = new List<GtdItem>();
-        foreach (var row in T.Rows())
+        foreach (var row in docT.Rows())
         {
             if (row.IsEmpty) continue;
             if (row.GetBool("_MARKED") == true) continue;
             // The posted check applies only when the column exists. Without it, every unmarked
             // document passes.
-            if (T.Fields.ContainsKey("_POSTED") && row.GetBool("_POSTED") != true) continue; // только проведённые
+            if (docT.Fields.ContainsKey("_POSTED") && row.GetBool("_POSTED") != true) continue; // только проведённые
             var date = row.GetDateTime(datCol);
             if (date == null || date < from || date >= endDay) continue;
             var refHex = Hex(row.GetRawBytes("_IDRREF"));
             sect.TryGetValue(refHex, out var s);
-            postCount.TryGetValue(refHex, out var cnt);
+            lineCount.TryGetValue(refHex, out var cnt);
             string supReq = ResolveDocField(supCol, row, global);   // supplier from the document's own requisite
             // The supplier of the paired receipt takes precedence. The declaration's own supplier
             // is used only when there is no pair, no counterparty, or a blank representation.
-            string supId = pairBest.TryGetValue(refHex, out var pb) && goodCp.TryGetValue(pb.post, out var g) && global.TryGetValue(g, out var ggt) && ggt.Trim().Length > 0
-                           ? ggt.Trim()
+            string supplier = pairBest.TryGetValue(refHex, out var pb) && goodCp.TryGetValue(pb.post, out var g) && global.TryGetValue(g, out var rcptSup) && rcptSup.Trim().Length > 0
+                           ? rcptSup.Trim()
                            : supReq;
             decimal denom = NumOf(multCol, row); decimal rate = NumOf(rateCol, row);
             // The rate is divided by the multiplicity, and a multiplicity of 0 is treated as 1.
@@ -331,7 +331,7 @@ public static partial class DirectRecipes
                 RefToGuid(refHex),
                 (row.GetString(numCol) ?? "").Trim(),
                 date.Value.ToString("yyyy-MM-dd"),
-                supId,
+                supplier,
                 GtdNumber(row, gtdCol, gtdNums),
                 (double)s.tg, (double)s.duty, (double)s.vat,
                 dutyCol.Length > 0 && !dutyCol.EndsWith("RREF") ? (double)row.GetNumeric(dutyCol) : 0.0,
