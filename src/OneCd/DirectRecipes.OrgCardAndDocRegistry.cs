@@ -257,13 +257,13 @@ public static partial class DirectRecipes
                 if (o != null && string.Equals(o.Name, want, StringComparison.OrdinalIgnoreCase)) { tbl = t; dObj = o; break; }
             }
         if (tbl == null) throw new ArgumentException($"тип документа «{entity}» не найден");
-        var openMode = mode.Equals("posted", StringComparison.OrdinalIgnoreCase);
+        var postedMode = mode.Equals("posted", StringComparison.OrdinalIgnoreCase);
         var markedMode = mode.Equals("deleted", StringComparison.OrdinalIgnoreCase);
         // If the table has no _NUMBER field, the literal name is still used; numberNum below then
         // stays false and numbers come out empty.
         string? noteF = null, agreeSumF = null, refF = null, numberF = tbl.Fields.Keys.FirstOrDefault(k => k.Equals("_NUMBER", StringComparison.OrdinalIgnoreCase)) ?? "_NUMBER";
         var dateF = tbl.Fields.Keys.FirstOrDefault(k => k.Equals("_DATE_TIME", StringComparison.OrdinalIgnoreCase)) ?? "_DATE_TIME";
-        string? toRegF = null;
+        string? cpF = null;
         try
         {
             // Attribute fields are found as _Fld plus the field number. Any failure reading
@@ -277,30 +277,30 @@ public static partial class DirectRecipes
             foreach (var nm in new[] { "Контрагент", "Поставщик", "Покупатель" })
                 if (fields.TryGetValue(nm, out var ck))
                 {
-                    if (tbl.Fields.ContainsKey("_Fld" + ck + "RREF")) { toRegF = "_Fld" + ck + "RREF"; break; }
-                    if (tbl.Fields.ContainsKey("_Fld" + ck + "_RRREF")) { toRegF = "_Fld" + ck + "_RRREF"; break; }   // составной тип ссылки
+                    if (tbl.Fields.ContainsKey("_Fld" + ck + "RREF")) { cpF = "_Fld" + ck + "RREF"; break; }
+                    if (tbl.Fields.ContainsKey("_Fld" + ck + "_RRREF")) { cpF = "_Fld" + ck + "_RRREF"; break; }   // составной тип ссылки
                 }
         }
         catch { /* без метаданных — отбор без дополнительных колонок */ }
         // Numbers are read only when the column is string-typed, NVC or NC; numeric numbers give
         // "".
         var numberNum = tbl.Fields.TryGetValue(numberF, out var ntf) && ntf.Type is "NVC" or "NC";
-        var toReg = toRegF != null ? env.Cp().CpById : null;
-        var emptyToH = new string('0', 32);
+        var cpById = cpF != null ? env.Cp().CpById : null;
+        var zeroRef = new string('0', 32);
         var acc = refF != null ? env.Core.AccById : null;
-        Regex? buhRe = null;   // q — регулярное выражение по назначению платежа
+        Regex? purposeRe = null;   // q — регулярное выражение по назначению платежа
         if (!string.IsNullOrWhiteSpace(q))
         {
             // The 200 ms timeout limits slow patterns. An invalid pattern turns the purpose filter
             // off instead of failing.
-            try { buhRe = new Regex(q, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(200)); }
-            catch { buhRe = null; }
+            try { purposeRe = new Regex(q, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(200)); }
+            catch { purposeRe = null; }
         }
         // "to" is inclusive by day: to = 2024-03-31 gives an exclusive bound of 2024-04-01 00:00,
         // so 31 March at 23:59 still passes.
         var toExcl = to?.Date.AddDays(1);
         var rows = new List<DocRegItem>();
-        var defers = new List<string>();   // _IDRREF документов (hex) — по тем же индексам, что rows
+        var docRefs = new List<string>();   // _IDRREF документов (hex) — по тем же индексам, что rows
         foreach (var row in tbl.Rows())
         {
             if (row.IsEmpty) continue;
@@ -308,13 +308,13 @@ public static partial class DirectRecipes
             var posted = tbl.Fields.ContainsKey("_POSTED") && row.GetBool("_POSTED") == true;
             // "posted" keeps posted, unmarked rows; "deleted" keeps marked rows; any other mode
             // keeps unposted, unmarked rows. A table without _POSTED treats every row as unposted.
-            if (openMode ? !posted || marked : markedMode ? !marked : posted || marked) continue;
+            if (postedMode ? !posted || marked : markedMode ? !marked : posted || marked) continue;
             var dt = row.GetDateTime(dateF);
             // When a period is set, rows without a date are excluded.
             if (from.HasValue && (dt == null || dt < from.Value)) continue;          // период: к "по" включительно
             if (toExcl.HasValue && (dt == null || dt >= toExcl.Value)) continue;
             var purpose = noteF != null ? TextField(row, tbl, noteF).Trim() : "";
-            if (buhRe != null && !buhRe.IsMatch(purpose)) continue;
+            if (purposeRe != null && !purposeRe.IsMatch(purpose)) continue;
             var settleCode = "";
             var settleName = "";
             if (refF != null) {                                                      // счёт расчётов — код и название из плана счетов
@@ -323,14 +323,14 @@ public static partial class DirectRecipes
             }
             var number = numberNum ? (row.GetString(numberF!) ?? "").Trim() : "";
             double? sum = agreeSumF != null ? (double)row.GetNumeric(agreeSumF) : null;       // сумма документа, если есть
-            var toName = ""; var toReg20 = ""; var sign = "";
-            if (toRegF != null) {                                                    // контрагент документа
-                var rh = Hex(row.GetRawBytes(toRegF!));
+            var cpName = ""; var cpRef = ""; var cpInn = "";
+            if (cpF != null) {                                                    // контрагент документа
+                var rh = Hex(row.GetRawBytes(cpF!));
                 // An all-zero reference means no counterparty and leaves the guid and name empty.
-                if (rh.Length == 32 && rh != emptyToH)
+                if (rh.Length == 32 && rh != zeroRef)
                 {
-                    toReg20 = RefToGuid(rh);
-                    if (toReg!.TryGetValue(rh, out var rv)) { toName = rv.Item1; sign = rv.Item2; }
+                    cpRef = RefToGuid(rh);
+                    if (cpById!.TryGetValue(rh, out var rv)) { cpName = rv.Item1; cpInn = rv.Item2; }
                 }
             }
             rows.Add(new DocRegItem(
@@ -340,12 +340,12 @@ public static partial class DirectRecipes
                 sum,
                 "",
                 false,
-                toReg20, toName, sign, purpose, settleCode, settleName));
-            // defers must stay in step with rows, so that index i in both refers to the same
+                cpRef, cpName, cpInn, purpose, settleCode, settleName));
+            // docRefs must stay in step with rows, so that index i in both refers to the same
             // document for the posting pass below.
-            defers.Add(Hex(row.GetRawBytes("_IDRREF")));
+            docRefs.Add(Hex(row.GetRawBytes("_IDRREF")));
         }
-        if (openMode)
+        if (postedMode)
         {
             // незаполненный счёт расчётов — из проводок документа: дебет проводки с кредитом 5x и наибольшей суммой
             if (rows.Any(x => x.settleAcc.Length == 0))
@@ -353,9 +353,9 @@ public static partial class DirectRecipes
                 var rowOfDoc = new Dictionary<string, int>();
                 // Only documents still lacking a settlement account are indexed; the rest keep
                 // their stored account.
-                for (var i = 0; i < rows.Count; i++) if (rows[i].settleAcc.Length == 0) rowOfDoc[defers[i]] = i;
+                for (var i = 0; i < rows.Count; i++) if (rows[i].settleAcc.Length == 0) rowOfDoc[docRefs[i]] = i;
                 var core = env.Core;
-                var outHex = new Dictionary<int, (decimal sum, string code, string name)>();
+                var settleByRow = new Dictionary<int, (decimal sum, string code, string name)>();
                 foreach (var row in core.Reg.Rows())
                 {
                     if (row.IsEmpty || row.GetBool("_ACTIVE") == false) continue;
@@ -375,13 +375,13 @@ public static partial class DirectRecipes
                     var sum1 = Math.Abs(row.GetNumeric(core.SumF));
                     // The largest absolute amount wins. On equal sums the first posting seen is
                     // kept.
-                    if (!outHex.TryGetValue(ri, out var cur) || sum1 > cur.sum) outHex[ri] = (sum1, accV.Item1, accV.Item2);
+                    if (!settleByRow.TryGetValue(ri, out var cur) || sum1 > cur.sum) settleByRow[ri] = (sum1, accV.Item1, accV.Item2);
                 }
-                foreach (var (ri, kv) in outHex) rows[ri] = rows[ri] with { settleAcc = kv.code, settleAccName = kv.name };
+                foreach (var (ri, kv) in settleByRow) rows[ri] = rows[ri] with { settleAcc = kv.code, settleAccName = kv.name };
             }
         }
         // The output is sorted by the ISO date text, newest first, which matches chronological
         // order. It is capped at 5000 rows for posted mode and 1000 otherwise.
-        return rows.OrderByDescending(x => x.date).Take(openMode ? 5000 : 1000).ToList();
+        return rows.OrderByDescending(x => x.date).Take(postedMode ? 5000 : 1000).ToList();
     }
 }
