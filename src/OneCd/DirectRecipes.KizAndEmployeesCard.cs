@@ -286,7 +286,7 @@ public static partial class DirectRecipes
 
     /// <summary>Справочник «СотрудникиОрганизаций» + регистр «РаботникиОрганизаций».</summary>
     private static List<EmployeeCardItem> EmployeesCard13(
-        DirectRecipes.Env env, ConfigMeta.Obj so, ConfigMeta.Obj wo, DateTime onEod)
+        Env env, ConfigMeta.Obj so, ConfigMeta.Obj wo, DateTime onEod)
     {
         IOneCSource db = env.Db;
         ConfigMeta meta = env.Meta();
@@ -295,34 +295,34 @@ public static partial class DirectRecipes
         // yields an empty string.
         string Rep(string id) => id.Length == 32 && g.TryGetValue(id, out var v) ? v.Trim() : "";
 
-        var so_t = db.Tables[so.Physical];
-        var wo_t = db.Tables[wo.Physical];
+        var soTable = db.Tables[so.Physical];
+        var woTable = db.Tables[wo.Physical];
         var eAttrs = meta.AttrFields(so.Uuid);
         var wAttrs = meta.AttrFields(wo.Uuid);
 
-        string? deleted = so_t.Fields.ContainsKey("_FOLDER") ? "_FOLDER" : null;
-        string? persRef = RefColAny(so_t, eAttrs, "Физлицо", "ФизическоеЛицо");
-        string? hireCol = PlainCol(so_t, eAttrs, "ДатаПриемаНаРаботу");
-        string? disCol = PlainCol(so_t, eAttrs, "ДатаУвольнения");
-        string? empTypeCol = RefColAny(so_t, eAttrs, "ВидЗанятости");
-        string? curPosCol = RefColAny(so_t, eAttrs, "ТекущаяДолжностьОрганизации");
-        string? curDeptCol = RefColAny(so_t, eAttrs, "ТекущееПодразделениеОрганизации");
+        string? folderCol = soTable.Fields.ContainsKey("_FOLDER") ? "_FOLDER" : null;
+        string? persRef = RefColAny(soTable, eAttrs, "Физлицо", "ФизическоеЛицо");
+        string? hireCol = PlainCol(soTable, eAttrs, "ДатаПриемаНаРаботу");
+        string? disCol = PlainCol(soTable, eAttrs, "ДатаУвольнения");
+        string? empTypeCol = RefColAny(soTable, eAttrs, "ВидЗанятости");
+        string? curPosCol = RefColAny(soTable, eAttrs, "ТекущаяДолжностьОрганизации");
+        string? curDeptCol = RefColAny(soTable, eAttrs, "ТекущееПодразделениеОрганизации");
 
         // отдел и должность — из регистра: срез = последняя запись на дату.
-        string? rsEmp = RefColAny(wo_t, wAttrs, "Сотрудник");
-        string? rsPos = RefColAny(wo_t, wAttrs, "Должность");
-        string? rsDept = RefColAny(wo_t, wAttrs, "ПодразделениеОрганизации", "Подразделение");
-        var posDeptSlice = BuildPosDeptSlice(wo_t, rsEmp, rsPos, rsDept, onEod);
+        string? rsEmp = RefColAny(woTable, wAttrs, "Сотрудник");
+        string? rsPos = RefColAny(woTable, wAttrs, "Должность");
+        string? rsDept = RefColAny(woTable, wAttrs, "ПодразделениеОрганизации", "Подразделение");
+        var posDeptSlice = BuildPosDeptSlice(woTable, rsEmp, rsPos, rsDept, onEod);
 
         var salary = PlannedSalary(env, "ПлановыеНачисленияРаботниковОрганизаций", null, onEod);
 
         var items = new List<EmployeeCardItem>();
-        foreach (var row in so_t.Rows())
+        foreach (var row in soTable.Rows())
         {
             if (row.IsEmpty) continue;
             // Rows whose "_FOLDER" flag reads false are skipped; a null read does not skip the
             // row.
-            if (deleted is not null && row.GetBool(deleted) == false) continue;
+            if (folderCol is not null && row.GetBool(folderCol) == false) continue;
             string empHex = Hex(row.GetRawBytes("_IDRREF"));
             if (empHex.Length != 32) continue;
             string personHex = persRef is not null ? Hex(row.GetRawBytes(persRef)) : "";
