@@ -57,7 +57,7 @@ public static partial class DirectRecipes
         var items = new List<MainLedgerAccItem>();
         foreach (var key in keys)
         {
-            var (code, namesOfAcc, isPassive, order) = core.AccById[key];
+            var (code, name, offBalance, order) = core.AccById[key];
             // Closing balance equals opening plus debit turnover minus credit turnover. For
             // example, 100 + 30 − 50 gives 80.
             decimal o = Get(open, key), dD = Get(tDt, key), dC = Get(tCt, key); decimal b = o + dD - dC;
@@ -65,7 +65,7 @@ public static partial class DirectRecipes
             // `Split` decides, from the account's kind (`order`), which column, debit or credit, a
             // signed balance is shown in.
             var (oD, oC) = Split(o, order); var (bD, bC) = Split(b, order);
-            items.Add(new MainLedgerAccItem(code, namesOfAcc, isPassive, (double)oD, (double)oC, (double)dD, (double)dC, (double)bD, (double)bC, MArr(tDtM, key), MArr(tCtM, key)));
+            items.Add(new MainLedgerAccItem(code, name, offBalance, (double)oD, (double)oC, (double)dD, (double)dC, (double)bD, (double)bC, MArr(tDtM, key), MArr(tCtM, key)));
         }
         // Ordinal ordering sorts account codes character by character, independent of culture.
         return items.OrderBy(r => r.code, StringComparer.Ordinal).ToList();
@@ -83,7 +83,7 @@ public static partial class DirectRecipes
         var acc2num = core.AccById.Where(kv => (prefixes ?? SettlePrefixes).Any(kv.Value.Code.StartsWith)).ToDictionary(kv => kv.Key, kv => kv.Value.Code);
         var code2name = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var kv in core.AccById) if (acc2num.ContainsKey(kv.Key)) code2name[kv.Value.Code] = kv.Value.Item2;
-        var agg = new Dictionary<string, (int tS, int subNum, decimal dr, decimal cr)>();
+        var agg = new Dictionary<string, (int num1, int num2, decimal dr, decimal cr)>();
         foreach (var r in core.Reg.Rows())
         {
             if (r.IsEmpty) continue;
@@ -115,7 +115,7 @@ public static partial class DirectRecipes
                 var cur = agg.TryGetValue(ck, out var c) ? c : default;
                 // The type numbers of the dimension tables are taken from the latest row for each
                 // key. They are later used to look up the display name.
-                cur.tS = s1.Value.Item1; if (s2 is not null) cur.subNum = s2.Value.Item1;
+                cur.num1 = s1.Value.Item1; if (s2 is not null) cur.num2 = s2.Value.Item1;
                 if (side) cur.dr += cs; else cur.cr += cs;
                 agg[ck] = cur;
             }
@@ -126,8 +126,8 @@ public static partial class DirectRecipes
             var parts = kv.Key.Split('|'); string code = parts[0]; string id1 = parts[1]; string id2 = parts.Length > 2 ? parts[2] : "";
             var (_, _, drs, crs) = kv.Value;
             if (drs == 0 && crs == 0) continue;
-            string sa1 = repr.Get(kv.Value.tS, id1).Item1;
-            string sa2 = id2.Length == 32 ? repr.Get(kv.Value.subNum, id2).Item1 : "";
+            string sa1 = repr.Get(kv.Value.num1, id1).Item1;
+            string sa2 = id2.Length == 32 ? repr.Get(kv.Value.num2, id2).Item1 : "";
             big.Add(new SubcontoItem(code, RefToGuid(id1), sa1, id2.Length == 32 ? RefToGuid(id2) : "", sa2, (double)drs, (double)crs, code2name.TryGetValue(code, out var cn) ? cn : ""));
         }
         // Sorted by total movement, largest first, regardless of sign.
