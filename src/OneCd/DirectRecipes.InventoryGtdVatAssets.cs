@@ -20,13 +20,13 @@ namespace Tunnel.OneCd
             // Adding a day to the date of 'to' gives an exclusive upper bound, so every time on
             // the last day counts; for example, to = 2024-03-31 14:00 gives a bound of 2024-04-01
             // 00:00.
-            var lo = to.Date.AddDays(1);
+            var hi = to.Date.AddDays(1);
             var dateF = t.Fields.Keys.FirstOrDefault(k => k.Equals("_DATE_TIME", StringComparison.OrdinalIgnoreCase)) ?? "_DATE_TIME";
             var postedF = t.Fields.Keys.FirstOrDefault(k => k.Equals("_POSTED", StringComparison.OrdinalIgnoreCase));
             int n = 0;
             // When the table has no posted field, every unmarked, non-empty row is counted.
             foreach (var r in t.Rows()) { if (r.IsEmpty) continue; if (r.GetBool("_MARKED") == true) continue; if (postedF != null && r.GetBool(postedF) != true) continue;
-                var dt = r.GetDateTime(dateF); if (dt == null || dt < from || dt >= lo) continue; n++; }
+                var dt = r.GetDateTime(dateF); if (dt == null || dt < from || dt >= hi) continue; n++; }
             return new InventoryCountItem(n);
         }
 
@@ -40,10 +40,10 @@ namespace Tunnel.OneCd
             // result is empty.
             var vatAccs = new HashSet<string>(core.AccById.Where(kv => kv.Value.Code.StartsWith("4410", StringComparison.Ordinal)).Select(kv => kv.Key), StringComparer.OrdinalIgnoreCase);
             if (vatAccs.Count == 0) return new List<GtdVatItem>();
-            var lo = to.Date.AddDays(1);
+            var hi = to.Date.AddDays(1);
             var agg = new Dictionary<string, (decimal dt, decimal cr)>(StringComparer.OrdinalIgnoreCase);
             var loose = new List<(DateTime, decimal)>();
-            void Cje(string accHex, string recHex, int line, int side, bool isDt, decimal sum, DateTime period)
+            void AddSide(string accHex, string recHex, int line, int side, bool isDt, decimal sum, DateTime period)
             {
                 if (!vatAccs.Contains(accHex)) return;
                 // The lookup key is recorder|line|side, as everywhere in EdRich. Only a 32-character
@@ -63,12 +63,12 @@ namespace Tunnel.OneCd
                 // The comparison with false lets rows with a null active flag through.
                 if (r.GetBool("_ACTIVE") == false) continue;
                 var pd = r.GetDateTime(core.PeriodF);
-                if (pd == null || pd < from || pd >= lo) continue;
+                if (pd == null || pd < from || pd >= hi) continue;
                 var da = Hex(r.GetRawBytes("_ACCOUNTDTRREF")); var ca = Hex(r.GetRawBytes("_ACCOUNTCTRREF"));
                 var sum = r.GetNumeric(core.SumF); var recHex = Hex(r.GetRawBytes("_RECORDERRREF")); var line = (int)r.GetNumeric("_LINENO");
                 // Side 0 is the debit account and side 1 the credit account, and each side is
                 // checked on its own.
-                Cje(da, recHex, line, 0, true, sum, pd.Value); Cje(ca, recHex, line, 1, false, sum, pd.Value);
+                AddSide(da, recHex, line, 0, true, sum, pd.Value); AddSide(ca, recHex, line, 1, false, sum, pd.Value);
             }
             var list = agg.Where(kv => kv.Value.dt != 0 || kv.Value.cr != 0).Select(kv => new GtdVatItem(RefToGuid(kv.Key), (double)kv.Value.dt, (double)kv.Value.cr, null)).ToList();
             // Unattributed sums are sorted by date, capped at 5000 entries and reported as credit
@@ -90,7 +90,7 @@ namespace Tunnel.OneCd
             var ctRot = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
             void Add(Dictionary<string, decimal> d, string key, decimal v) { d.TryGetValue(key, out var x); d[key] = x + v; }
             // The asset is the subkonto of that side pointing into the fixed-asset catalog; "" — none.
-            string SubkontoTableKey(int side, (string recorder, int lineNo) rk)
+            string AssetRef(int side, (string recorder, int lineNo) rk)
                 => ed.TryGetValue(rk.recorder + "|" + rk.lineNo + "|" + side, out var l) && l.FirstOrDefault(x => x.Item1 == osNum) is { Item2.Length: 32 } s ? s.Item2 : "";
             foreach (var r in core.Reg.Rows())
             {
@@ -105,16 +105,16 @@ namespace Tunnel.OneCd
                 var rk = (recorder: Hex(r.GetRawBytes("_RECORDERRREF")), lineNo: (int)r.GetNumeric("_LINENO"));
                 // Account 01 holds cost: a debit adds to the asset on subkonto side 0, and a
                 // credit subtracts on side 1.
-                if (aD1) Add(dtRot, SubkontoTableKey(0, rk), sum);
-                if (aC1) Add(dtRot, SubkontoTableKey(1, rk), -sum);
+                if (aD1) Add(dtRot, AssetRef(0, rk), sum);
+                if (aC1) Add(dtRot, AssetRef(1, rk), -sum);
                 // Account 02 holds depreciation: a credit adds to it, and a debit reduces it.
-                if (aD2) Add(ctRot, SubkontoTableKey(0, rk), -sum);
-                if (aC2) Add(ctRot, SubkontoTableKey(1, rk), sum);
+                if (aD2) Add(ctRot, AssetRef(0, rk), -sum);
+                if (aC2) Add(ctRot, AssetRef(1, rk), sum);
             }
             var descMap = new Dictionary<string, (string name, string inv)>(StringComparer.OrdinalIgnoreCase);
             if (osNum > 0 && db.Tables.TryGetValue("_Reference" + osNum, out var osTbl) && osTbl.Fields.ContainsKey("_DESCRIPTION"))
             {
-                FieldDescription? described = osTbl.Fields.TryGetValue("_CODE", out var car) ? car : null;
+                FieldDescription? codeField = osTbl.Fields.TryGetValue("_CODE", out var cf) ? cf : null;
                 foreach (var r in osTbl.Rows())
                 {
                     if (r.IsEmpty) continue;
@@ -122,7 +122,7 @@ namespace Tunnel.OneCd
                     if (h.Length != 32) continue;
                     // String code types are trimmed, and numeric codes are formatted with the
                     // invariant culture so the inventory number does not depend on the locale.
-                    var inv = described == null ? "" : (described.Type is "NC" or "NVC" ? (r.GetString(described.Name) ?? "").Trim() : r.GetNumeric(described.Name).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    var inv = codeField == null ? "" : (codeField.Type is "NC" or "NVC" ? (r.GetString(codeField.Name) ?? "").Trim() : r.GetNumeric(codeField.Name).ToString(System.Globalization.CultureInfo.InvariantCulture));
                     descMap[h] = ((r.GetString("_DESCRIPTION") ?? "").Trim(), inv);
                 }
             }
