@@ -86,21 +86,21 @@ public static partial class DirectRecipes
             string dt = Hex(r.GetRawBytes("_ACCOUNTDTRREF")), ct = Hex(r.GetRawBytes("_ACCOUNTCTRREF"));
             // Analytics keys have the form recorder|line|side, where side 0 is the debit and side
             // 1 is the credit of the same line.
-            edIndex.TryGetValue(rIx + "|" + rNo + "|0", out List<(int num, string repr)>? drParts);
-            edIndex.TryGetValue(rIx + "|" + rNo + "|1", out List<(int num, string repr)>? ccParts);
+            edIndex.TryGetValue(rIx + "|" + rNo + "|0", out List<(int num, string refId)>? drParts);
+            edIndex.TryGetValue(rIx + "|" + rNo + "|1", out List<(int num, string refId)>? ccParts);
             decimal sum = r.GetNumeric(core.SumF);
             string m = period.Value.ToString("yyyy-MM");
             bool inRange = period >= from;
 
-            void post(string? accId, List<(int num, string repr)>? parts, bool accrual)
+            void post(string? accId, List<(int num, string refId)>? parts, bool accrual)
             {
                 // Only the salary account (6710 and its subaccounts) is processed; entries on any
                 // other account leave all totals unchanged.
                 if (accId == null || !core.AccHasPrefix(accId, SalaryPrefix)) return;
-                foreach ((int num, string repr) in parts ?? new())
+                foreach ((int num, string refId) in parts ?? new())
                 {
                     // Only the requested person counts: a credit is an accrual, a debit a payment.
-                    if (num != physNum || physId != repr) continue;
+                    if (num != physNum || physId != refId) continue;
                     if (inRange)
                     {
                         if (accrual) accr[m] = accr.GetValueOrDefault(m) + sum;
@@ -142,10 +142,10 @@ public static partial class DirectRecipes
         {
             DateTime mStart = from.AddMonths(i);
             string m = mStart.ToString("yyyy-MM");
-            decimal net = accr.TryGetValue(m, out decimal v) ? v : 0m;
+            decimal accrued = accr.TryGetValue(m, out decimal v) ? v : 0m;
             decimal pd = paid.TryGetValue(m, out decimal w) ? w : 0m;
             // Sums are converted from decimal to double only here, after all accumulation is done.
-            rows.Add(new EmpMonthItem(m, (double)net, (double)pd, (double)closingBal(m)));
+            rows.Add(new EmpMonthItem(m, (double)accrued, (double)pd, (double)closingBal(m)));
         }
         return rows;
     }
@@ -229,10 +229,10 @@ public static partial class DirectRecipes
         string orgAddrFull = "";
         if (orgId.Length == 32)
         {
-            ConfigMeta.Obj? kind = meta.FindObject("InfoRg", "КонтактнаяИнформация");
-            if (kind != null && db.Tables.TryGetValue(kind.Physical, out IOneCTable kt))
+            ConfigMeta.Obj? contactObj = meta.FindObject("InfoRg", "КонтактнаяИнформация");
+            if (contactObj != null && db.Tables.TryGetValue(contactObj.Physical, out IOneCTable kt))
             {
-                IReadOnlyDictionary<string, int> ka = meta.AttrFields(kind.Uuid);
+                IReadOnlyDictionary<string, int> ka = meta.AttrFields(contactObj.Uuid);
                 string? objCol = ka.TryGetValue("Объект", out int oc) && kt.Fields.ContainsKey("_Fld" + oc + "_RRREF") ? "_Fld" + oc + "_RRREF" : null;
                 string? typeCol = RefCol(kt, ka, new[] { "Тип" });
                 string? vCol = ka.TryGetValue("Представление", out int vc) && kt.Fields.ContainsKey("_Fld" + vc) ? "_Fld" + vc : null;

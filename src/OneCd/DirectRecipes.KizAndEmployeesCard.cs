@@ -122,10 +122,10 @@ public static partial class DirectRecipes
 
         // регистр КодыМаркировки: Регистратор(Документ) + КодМаркировки (+ НомерСтрокиПродукции)
         var fromRegister = new Dictionary<(string, int), (List<string> codes, string tu, string nom, decimal qty)>();
-        var measObj = meta.FindObject("InfoRg", "КодыМаркировки");
-        if (measObj != null && db.Tables.TryGetValue(measObj.Physical, out var rsT))
+        var kizRegObj = meta.FindObject("InfoRg", "КодыМаркировки");
+        if (kizRegObj != null && db.Tables.TryGetValue(kizRegObj.Physical, out var rsT))
         {
-            var rsPairs = meta.AttrFieldPairs(measObj.Uuid);
+            var rsPairs = meta.AttrFieldPairs(kizRegObj.Uuid);
             string regRef = FindFldCol(rsT, rsPairs, "_RRREF", "Документ");
             string regType = FindFldCol(rsT, rsPairs, "_RTREF", "Документ");
             // Falls back to a plain reference column when the composite "_RRREF" form is absent;
