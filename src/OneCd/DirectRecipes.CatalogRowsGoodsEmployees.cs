@@ -125,7 +125,7 @@ public static partial class DirectRecipes
 
         var openQ = new Dictionary<string, decimal>(); var inQ = new Dictionary<string, decimal>(); var outQ = new Dictionary<string, decimal>();
         var openS = new Dictionary<string, decimal>(); var inS = new Dictionary<string, decimal>(); var outS = new Dictionary<string, decimal>();
-        var meta = new Dictionary<string, (string account, string nom)>();
+        var keyParts = new Dictionary<string, (string account, string nom)>();
         foreach (var r in core.Reg.Rows())
         {
             if (r.IsEmpty || r.GetBool("_ACTIVE") == false) continue;
@@ -140,8 +140,8 @@ public static partial class DirectRecipes
             string ctK = Hex(r.GetRawBytes("_ACCOUNTCTRREF"));
             idx.TryGetValue(rec + "|" + line + "|0", out var edDt);
             idx.TryGetValue(rec + "|" + line + "|1", out var edCt);
-            Cg(dtK, edDt, qdtVal, true); Cg(ctK, edCt, qctVal, false);
-            void Cg(string accK, List<(int t, string referenced)>? ed, decimal q, bool isDt)
+            AddSide(dtK, edDt, qdtVal, true); AddSide(ctK, edCt, qctVal, false);
+            void AddSide(string accK, List<(int t, string referenced)>? ed, decimal q, bool isDt)
             {
                 if (!AccMaterial(core, accK)) return;
                 // Only a subconto that points into the dominant goods table is considered. A
@@ -156,33 +156,33 @@ public static partial class DirectRecipes
                 agg[key] = (agg.TryGetValue(key, out var v) ? v : 0) + (before && !isDt ? -q : q);
                 var aggS = before ? openS : (isDt ? inS : outS);
                 aggS[key] = (aggS.TryGetValue(key, out var vs) ? vs : 0) + (before && !isDt ? -sum : sum);
-                if (!meta.ContainsKey(key)) meta[key] = (accK, nom);
+                if (!keyParts.ContainsKey(key)) keyParts[key] = (accK, nom);
             }
         }
         var map = new Dictionary<(string account, string nom), GoodsItem>();
-        foreach (var kv in meta)
+        foreach (var kv in keyParts)
         {
             var (accK, nomK) = kv.Value;
-            var (accName, _, _, _) = core.AccById[accK];
+            var (accCode, _, _, _) = core.AccById[accK];
             string nomName = refRepr.Get(nomNum, nomK).Item1;
             decimal oq = Get(openQ, kv.Key), iq = Get(inQ, kv.Key), oq2 = Get(outQ, kv.Key);
             decimal os = Get(openS, kv.Key), is_ = Get(inS, kv.Key), os2 = Get(outS, kv.Key);
-            // Items are merged by account name and item name, not by reference. Two references
+            // Items are merged by account code and item name, not by reference. Two references
             // with equal names are summed into one row, which keeps the GUID, unit, code and VAT
             // rate of the first one met.
-            var keyI = (account: accName, nom: nomName);
+            var keyI = (account: accCode, nom: nomName);
             map.TryGetValue(keyI, out var found);
             bool svc = service.TryGetValue(nomK, out var sv) && sv;
             string u = unit.TryGetValue(nomK, out var uu) ? uu : "";
             string rate = vat.TryGetValue(nomK, out var ve) ? ve : "";
             string code = ikpu.TryGetValue(nomK, out var ic) ? ic : "";
-            var acc = found ?? new GoodsItem(RefToGuid(nomK), nomName, accName, u, code, svc, rate, 0, 0, 0, 0, 0, 0, 0, 0);
-            map[keyI] = acc with
+            var item = found ?? new GoodsItem(RefToGuid(nomK), nomName, accCode, u, code, svc, rate, 0, 0, 0, 0, 0, 0, 0, 0);
+            map[keyI] = item with
             {
-                qtyOpen = acc.qtyOpen + (double)oq, qtyIn = acc.qtyIn + (double)iq,
-                qtyOut = acc.qtyOut + (double)oq2, qtyClose = acc.qtyClose + (double)(oq + iq - oq2),
-                sumOpen = acc.sumOpen + (double)os, sumIn = acc.sumIn + (double)is_,
-                sumOut = acc.sumOut + (double)os2, sumClose = acc.sumClose + (double)(os + is_ - os2),
+                qtyOpen = item.qtyOpen + (double)oq, qtyIn = item.qtyIn + (double)iq,
+                qtyOut = item.qtyOut + (double)oq2, qtyClose = item.qtyClose + (double)(oq + iq - oq2),
+                sumOpen = item.sumOpen + (double)os, sumIn = item.sumIn + (double)is_,
+                sumOut = item.sumOut + (double)os2, sumClose = item.sumClose + (double)(os + is_ - os2),
             };
         }
         // Pairs whose eight totals are all zero are dropped. The sort is ordinal, so the order
@@ -224,9 +224,9 @@ public static partial class DirectRecipes
             if (!md && !mc) continue;
             decimal sum = r.GetNumeric(core.SumF);
             int rt = Be4(r.GetRawBytes("_RECORDERTREF"));
-            string docLabel = docIndex.Get(rt, rec);
-            string recLabel = DocLabel(env, rt);
-            void Add(bool debit) => acc.Add((pdt.Value, new ItemHistItem(pdt.Value.ToString("yyyy-MM-dd"), recLabel, docLabel, core.AccById[debit ? dtK : ctK].Item1,
+            string docNum = docIndex.Get(rt, rec);
+            string docType = DocLabel(env, rt);
+            void Add(bool debit) => acc.Add((pdt.Value, new ItemHistItem(pdt.Value.ToString("yyyy-MM-dd"), docType, docNum, core.AccById[debit ? dtK : ctK].Item1,
                 debit ? (double)sum : 0, debit ? 0 : (double)sum,
                 debit ? (double)r.GetNumeric(qdt) : 0, debit ? 0 : (double)r.GetNumeric(qct))));
             // If both sides reference the item (a transfer between warehouses), both are listed:
@@ -309,7 +309,7 @@ public static partial class DirectRecipes
             string dtK = Hex(r.GetRawBytes("_ACCOUNTDTRREF"));
             string ctK = Hex(r.GetRawBytes("_ACCOUNTCTRREF"));
             idx.TryGetValue(rec + "|" + line + "|0", out var edDt); idx.TryGetValue(rec + "|" + line + "|1", out var edCt);
-            void Che(string accK, List<(int t, string referenced)>? ed, bool isDt)
+            void AddSide(string accK, List<(int t, string referenced)>? ed, bool isDt)
             {
                 // Only the salary account (6710 and its subaccounts) counts, per person in its subconto.
                 if (!core.AccHasPrefix(accK, SalaryPrefix)) return;
@@ -322,7 +322,7 @@ public static partial class DirectRecipes
                 if (isDt) paid[phys] = (paid.TryGetValue(phys, out var v2) ? v2 : 0) + sum;
                 else accrued[phys] = (accrued.TryGetValue(phys, out var v3) ? v3 : 0) + sum;
             }
-            Che(dtK, edDt, true); Che(ctK, edCt, false);
+            AddSide(dtK, edDt, true); AddSide(ctK, edCt, false);
         }
         var set = new HashSet<string>(); foreach (var d in new[] { accrued, paid, closeNet }) foreach (var k in d.Keys) set.Add(k);
         var map = new List<EmployeeItem>();
