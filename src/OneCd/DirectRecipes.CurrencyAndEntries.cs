@@ -25,7 +25,7 @@ public static partial class DirectRecipes
 		var vcol = vtName + "DT";
 		var vcol2 = vtName + "CT";
 		var dim = ResolveCurrencyDim(db, reg, vtName);
-		var cfd = dim.dt; var cdf = dim.ct; var dcur = dim.rep;
+		var curDtF = dim.dt; var curCtF = dim.ct; var curNames = dim.rep;
 
 		// Period rows are compared with "per >= end", so end is the midnight after the day: a row
 		// stamped exactly at midnight of the next day is excluded, one at 23:59:59 of the given
@@ -43,13 +43,13 @@ public static partial class DirectRecipes
 			var vt = r.GetNumeric(vcol); var vt2 = r.GetNumeric(vcol2);
 			var dtr = Hex(r.GetRawBytes("_ACCOUNTDTRREF"));
 			var ctr = Hex(r.GetRawBytes("_ACCOUNTCTRREF"));
-			var cF = cfd != null ? Hex(r.GetRawBytes(cfd)) : "";
-			var cC = cdf != null ? Hex(r.GetRawBytes(cdf)) : "";
-			if (AccById.ContainsKey(dtr)) { Acc(dBal, (dtr, cF), vt); Acc(dSum, (dtr, cF), sm); }
+			var curRefDt = curDtF != null ? Hex(r.GetRawBytes(curDtF)) : "";
+			var curRefCt = curCtF != null ? Hex(r.GetRawBytes(curCtF)) : "";
+			if (AccById.ContainsKey(dtr)) { Acc(dBal, (dtr, curRefDt), vt); Acc(dSum, (dtr, curRefDt), sm); }
 			// The credit leg subtracts the credit-side currency amount and the ruble sum, so one
 			// figure per account and currency is debit minus credit; a posting with both legs on
 			// known accounts adds to two keys.
-			if (AccById.ContainsKey(ctr)) { Acc(dBal, (ctr, cC), -vt2); Acc(dSum, (ctr, cC), -sm); }
+			if (AccById.ContainsKey(ctr)) { Acc(dBal, (ctr, curRefCt), -vt2); Acc(dSum, (ctr, curRefCt), -sm); }
 		}
 		// Keys come from both dictionaries, so a combination with a ruble balance but no currency
 		// amount still reaches the filter below.
@@ -61,7 +61,7 @@ public static partial class DirectRecipes
 			var acc = key.Item1; var cur = key.Item2;
 			// Only a 32-character hex reference is looked up; a missing or short currency
 			// reference gives an empty name and the line is dropped.
-			var curName = cur.Length == 32 && dcur.TryGetValue(cur, out var cn) ? cn : "";
+			var curName = cur.Length == 32 && curNames.TryGetValue(cur, out var cn) ? cn : "";
 			dBal.TryGetValue((acc, cur), out var bal);
 			dSum.TryGetValue((acc, cur), out var rub);
 			if (string.IsNullOrEmpty(curName)) continue;
@@ -88,8 +88,8 @@ public static partial class DirectRecipes
 		if (vtName == null) return new();
 		var vcol = vtName + "DT"; var vcol2 = vtName + "CT";
 		var dim = ResolveCurrencyDim(env.Db, core.Reg, vtName);
-		var cfd = dim.dt; var cdf = dim.ct; var dcur = dim.rep;
-		if (cfd == null || cdf == null) return new();
+		var curDtF = dim.dt; var curCtF = dim.ct; var curNames = dim.rep;
+		if (curDtF == null || curCtF == null) return new();
 
 		// Here end is exclusive midnight after "to", so every moment of the last day is included;
 		// rows before "from" feed only the opening balance.
@@ -110,19 +110,19 @@ public static partial class DirectRecipes
 			// skipped before any lookup.
 			if (vt == 0 && vt2 == 0) continue;
 			var dtr = Hex(r.GetRawBytes("_ACCOUNTDTRREF")); var ctr = Hex(r.GetRawBytes("_ACCOUNTCTRREF"));
-			var cD = Hex(r.GetRawBytes(cfd)); var cC = Hex(r.GetRawBytes(cdf));
+			var curRefDt = Hex(r.GetRawBytes(curDtF)); var curRefCt = Hex(r.GetRawBytes(curCtF));
 			bool hD = AccById.ContainsKey(dtr), hC = AccById.ContainsKey(ctr);
 			if (before)
 			{
-				if (hD) Acc(ibV, (dtr, cD), vt);
-				if (hC) Acc(ibV, (ctr, cC), -vt2);
+				if (hD) Acc(ibV, (dtr, curRefDt), vt);
+				if (hC) Acc(ibV, (ctr, curRefCt), -vt2);
 			}
 			else
 			{
-				if (hD) Acc(turDt, (dtr, cD), vt);
+				if (hD) Acc(turDt, (dtr, curRefDt), vt);
 				// Credit turnover is kept positive and subtracted when the closing balance is
 				// formed, e.g. opening 100, debit 40, credit 70 gives closing 70.
-				if (hC) Acc(turCt, (ctr, cC), vt2);
+				if (hC) Acc(turCt, (ctr, curRefCt), vt2);
 			}
 		}
 		var keys = new HashSet<(string, string)>();
@@ -133,7 +133,7 @@ public static partial class DirectRecipes
 		foreach (var key in keys)
 		{
 			var acc = key.Item1; var cur = key.Item2;
-			string curName = cur.Length == 32 && dcur.TryGetValue(cur, out var cn) ? cn : "";
+			string curName = cur.Length == 32 && curNames.TryGetValue(cur, out var cn) ? cn : "";
 			// Local currency is matched by name, in Cyrillic or Latin spelling, case-insensitive,
 			// and excluded.
 			if (string.IsNullOrEmpty(curName) || Regex.IsMatch(curName, "сум|so'?m|uzs", RegexOptions.IgnoreCase)) continue;
