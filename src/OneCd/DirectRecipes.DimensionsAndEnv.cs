@@ -14,18 +14,18 @@ public static partial class DirectRecipes
     {
         var dtName = valBase + "DT";
         var ctName = valBase + "CT";
-        var fieldTypes = reg.Fields.Values
+        var fldPrefixes = reg.Fields.Values
             .Where(f => Regex.IsMatch(f.Name, @"^_FLD\d+(DT|CT)RREF$", RegexOptions.IgnoreCase))
             .Select(f => Regex.Replace(f.Name, @"(DT|CT)RREF$", "", RegexOptions.IgnoreCase))
             .Distinct().ToList();
         // No _FLDn(DT|CT)RREF pair in the register means there is no dimension to resolve, and
         // null names go back with an empty map.
-        if (fieldTypes.Count == 0)
+        if (fldPrefixes.Count == 0)
             return (null, null, new Dictionary<string, string>());
 
         // One ref set per _FLDn prefix, so each candidate dimension is matched against reference
         // tables on its own.
-        var redistrib = fieldTypes.ToDictionary(d => d, _ => new HashSet<string>());
+        var refsByPrefix = fldPrefixes.ToDictionary(d => d, _ => new HashSet<string>());
 
         foreach (var row in reg.Rows())
         {
@@ -34,19 +34,19 @@ public static partial class DirectRecipes
             // with both at zero is skipped.
             if (row.GetNumeric(dtName) == 0 && row.GetNumeric(ctName) == 0)
                 continue;
-            foreach (var fldPrefix in fieldTypes)
+            foreach (var fldPrefix in fldPrefixes)
             {
                 var dt = Hex(row.GetRawBytes(fldPrefix + "DTRREF"));
                 var ct = Hex(row.GetRawBytes(fldPrefix + "CTRREF"));
                 // Only 32-character hex values count as refs; shorter or empty bytes are dropped.
-                if (dt.Length == 32) redistrib[fldPrefix].Add(dt);
-                if (ct.Length == 32) redistrib[fldPrefix].Add(ct);
+                if (dt.Length == 32) refsByPrefix[fldPrefix].Add(dt);
+                if (ct.Length == 32) refsByPrefix[fldPrefix].Add(ct);
             }
         }
 
-        foreach (var fld in fieldTypes)
+        foreach (var fld in fldPrefixes)
         {
-            if (redistrib[fld].Count == 0) continue;
+            if (refsByPrefix[fld].Count == 0) continue;
             foreach (var t in db.Tables.Values)
             {
                 if (!Regex.IsMatch(t.Name, @"^_Reference\d+$", RegexOptions.IgnoreCase))
@@ -56,12 +56,12 @@ public static partial class DirectRecipes
                 foreach (var r in t.Rows())
                 {
                     if (r.IsEmpty) continue;
-                    if (redistrib[fld].Contains(Hex(r.GetRawBytes("_IDRREF"))))
+                    if (refsByPrefix[fld].Contains(Hex(r.GetRawBytes("_IDRREF"))))
                     {
                         hits++;
                         // Stop probing this table once two refs match, or one when the set holds
                         // only one; hits then tells only whether the table is a candidate.
-                        if (hits >= Math.Min(redistrib[fld].Count, 2)) break;
+                        if (hits >= Math.Min(refsByPrefix[fld].Count, 2)) break;
                     }
                 }
                 if (hits == 0) continue;
@@ -74,7 +74,7 @@ public static partial class DirectRecipes
                     rep[id] = (r.GetString("_DESCRIPTION") ?? "").Trim();
                 }
                 // The first _ReferenceN table holding any collected ref wins, so the result
-                // depends on the order of fieldTypes and db.Tables.
+                // depends on the order of fldPrefixes and db.Tables.
                 return (fld + "DTRREF", fld + "CTRREF", rep);
             }
         }
@@ -82,7 +82,7 @@ public static partial class DirectRecipes
         return (null, null, new Dictionary<string, string>());
     }
 
-    private static Dictionary<string, List<(int c, string d, string k)>> BuildEdRich(
+    private static Dictionary<string, List<(int dim, string name, string valueId)>> BuildEdRich(
         IOneCSource db, Core core)
     {
         var t = FindEdTable(db, core);
@@ -101,7 +101,7 @@ public static partial class DirectRecipes
             ?? "_KINDRREF";
 
         // Presized to 2^20 entries because one entry is made per posting line and side.
-        var dict = new Dictionary<string, List<(int c, string d, string k)>>(1 << 20);
+        var dict = new Dictionary<string, List<(int dim, string name, string valueId)>>(1 << 20);
         foreach (var r in t.Rows())
         {
             if (r.IsEmpty) continue;
