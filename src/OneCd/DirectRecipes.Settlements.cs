@@ -20,7 +20,6 @@ public static partial class DirectRecipes
         }
 
         var env = GetEnv(oneCdPath);
-        _ = env.Db;
         var core = env.Core;
 
         // First day of the opening month. If to falls in month M and months is 3, the series
@@ -104,7 +103,6 @@ public static partial class DirectRecipes
         }
 
         var env = GetEnv(oneCdPath);
-        _ = env.Db;
         var core = env.Core;
         var cp = env.Cp();
 

@@ -33,7 +33,6 @@ public static partial class DirectRecipes
     public static List<BalItem> Balances(string oneCdPath, DateTime asOf)
     {
         var e = GetEnv(oneCdPath);
-        _ = e.Db;
         var c = e.Core;
         // asOf is inclusive: rows dated before the next midnight count, so the whole day of asOf,
         // 23:59:59 included, is in.
@@ -201,8 +200,6 @@ public static partial class DirectRecipes
     public static (int, string, int) CounterpartyDiagnostic(string oneCdPath)
     {
         var e = GetEnv(oneCdPath);
-        _ = e.Db;
-        _ = e.Core;
         var cp = e.Cp();
         return (cp.CpTableNum, "_Reference" + cp.CpTableNum, cp.CpById.Count);
     }
@@ -212,7 +209,7 @@ public static partial class DirectRecipes
     public static List<CashItem> Cashflow(string oneCdPath, DateTime from, DateTime to)
     {
         var e = GetEnv(oneCdPath);
-        _ = e.Db; var c = e.Core;
+        var c = e.Core;
         // Unlike Balances, the cutoff here is the start of the day after to, so every time on that
         // day counts.
         var withinExcl = to.Date.AddDays(1);
