@@ -335,10 +335,10 @@ public static partial class DirectRecipes
             var close = open + turnDt - turnCt;
             if (open != 0m || turnDt != 0m || turnCt != 0m || close != 0m)
             {
-                var (ed, refHex) = totals.Meta[cpId];
+                var (tableNum, refHex) = totals.SubcontoById[cpId];
                 // Subconto values of another catalog (contracts, employees, …) are left out.
-                if (catalog >= 0 && ed != catalog) continue;
-                var (name, inn) = repr.Get(ed, refHex);
+                if (catalog >= 0 && tableNum != catalog) continue;
+                var (name, inn) = repr.Get(tableNum, refHex);
                 currencyMap.TryGetValue(cpId, out var currencyLines);
                 result.Add(new CpTurnItem(RefToGuid(cpId), name, inn, (double)open, (double)turnDt, (double)turnCt, (double)close, currencyLines));
             }
@@ -466,7 +466,7 @@ public static partial class DirectRecipes
         t.EdRich.TryGetValue(p.Rref + "|" + p.LineNo + "|" + side, out var ds);
         var body = ExtBody(ext, acc, 1, ds);
         var cp = body?.refHex ?? "";
-        t.Meta[cp] = body ?? (0, "");
+        t.SubcontoById[cp] = body ?? (0, "");
         if (p.Before) Acc(t.Open, cp, isDebit ? p.Sum : -p.Sum);
         else Acc(isDebit ? t.TurnDt : t.TurnCt, cp, p.Sum);
         // Currency amounts follow the same split, keyed "counterparty|currency" for BuildCpCurMap.
@@ -504,7 +504,7 @@ public static partial class DirectRecipes
         public Dictionary<string, decimal> OpenFx = new Dictionary<string, decimal>();
         public Dictionary<string, decimal> TurnDtFx = new Dictionary<string, decimal>();
         public Dictionary<string, decimal> TurnCtFx = new Dictionary<string, decimal>();
-        public Dictionary<string, (int, string)> Meta = new Dictionary<string, (int, string)>();
+        public Dictionary<string, (int, string)> SubcontoById = new Dictionary<string, (int, string)>();
     }
 
     private struct OsvPosting
