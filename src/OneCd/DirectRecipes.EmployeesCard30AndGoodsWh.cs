@@ -20,7 +20,7 @@ public static partial class DirectRecipes
         var persCol = RefColAny(emp, attr, "ФизическоеЛицо", "Физлицо");
 
         // текущие кадровые данные (регистр): сотрудник → (должность, подразделение, dom_от, dom_до, вид занятости)
-        var cur = new Dictionary<string, (string pos, string dep, string from, string to, string eor)>(StringComparer.OrdinalIgnoreCase);
+        var cur = new Dictionary<string, (string pos, string dep, string from, string to, string empType)>(StringComparer.OrdinalIgnoreCase);
         var curObj = meta.FindObject("InfoRg", "ТекущиеКадровыеДанныеСотрудников");
         if (curObj != null && db.Tables.TryGetValue(curObj.Physical, out var ct))
         {
@@ -30,7 +30,7 @@ public static partial class DirectRecipes
             var cDep = RefColAny(ct, ca, "ТекущееПодразделение", "Подразделение");
             var cFrom = PlainCol(ct, ca, "ДатаПриема", "ДатаПриемаНаРаботу");
             var cTo = PlainCol(ct, ca, "ДатаУвольнения");
-            var cEor = RefColAny(ct, ca, "ТекущийВидЗанятости", "ВидЗанятости");
+            var cEmpType = RefColAny(ct, ca, "ТекущийВидЗанятости", "ВидЗанятости");
             if (cEmp != null)
                 foreach (var r in ct.Rows())
                 {
@@ -41,7 +41,7 @@ public static partial class DirectRecipes
                     cur[f] = (cPos != null ? Hex(r.GetRawBytes(cPos)) : "", cDep != null ? Hex(r.GetRawBytes(cDep)) : "",
                               IsoDate(cFrom != null ? r.GetDateTime(cFrom) : null),
                               FireIso(cTo != null ? r.GetDateTime(cTo) : null, onEod),
-                              cEor != null ? Hex(r.GetRawBytes(cEor)) : "");
+                              cEmpType != null ? Hex(r.GetRawBytes(cEmpType)) : "");
                 }
         }
 
@@ -56,7 +56,7 @@ public static partial class DirectRecipes
 
         // начисления: сотрудник → сумма плановых начислений на дату среза
         // (ПлановыеНачисления и ПлановыеНачисленияИнтервальный)
-        var salKop = PlannedSalary(env, "ПлановыеНачисления", "ПлановыеНачисленияИнтервальный", onEod);
+        var salaries = PlannedSalary(env, "ПлановыеНачисления", "ПлановыеНачисленияИнтервальный", onEod);
 
         var list = new List<EmployeeCardItem>();
         foreach (var r in emp.Rows())
@@ -68,17 +68,17 @@ public static partial class DirectRecipes
             var fk = Hex(r.GetRawBytes("_IDRREF"));
             if (fk.Length != 32) continue;
             var pers = persCol != null ? Hex(r.GetRawBytes(persCol)) : "";
-            string pos = "", dep = "", okAt = "", fireAt = "", eor = "";
+            string pos = "", dep = "", hireAt = "", fireAt = "", empType = "";
             // Current register data comes first; history fills the position only when it is still
             // empty, and the department only then too.
-            if (cur.TryGetValue(fk, out var c1)) { pos = Rep(c1.pos); dep = Rep(c1.dep); okAt = c1.from; fireAt = c1.to; eor = Rep(c1.eor); }
+            if (cur.TryGetValue(fk, out var c1)) { pos = Rep(c1.pos); dep = Rep(c1.dep); hireAt = c1.from; fireAt = c1.to; empType = Rep(c1.empType); }
             if (pos.Length == 0 && posIdx.TryGetValue(fk, out var pd)) { pos = Rep(pd.pos); if (dep.Length == 0) dep = Rep(pd.dep); }
             // An employee absent from the salary map gets 0.
-            salKop.TryGetValue(fk, out var salary);
+            salaries.TryGetValue(fk, out var salary);
             list.Add(new EmployeeCardItem(
                 pers.Length == 32 ? RefToGuid(pers) : "",
                 (r.GetString("_DESCRIPTION") ?? "").Trim(),
-                pos, dep, okAt, fireAt, Kop(salary), eor));
+                pos, dep, hireAt, fireAt, Kop(salary), empType));
         }
         return list;
     }
