@@ -90,7 +90,7 @@ public static partial class DirectRecipes
     {
         var db = env.Db;
         var meta = env.Meta();
-        var topV = new Dictionary<string, (DateTime period, decimal size, bool use)>( // сотрудник+вид → последняя запись
+        var latestByKey = new Dictionary<string, (DateTime period, decimal size, bool use)>( // сотрудник+вид → последняя запись
             StringComparer.OrdinalIgnoreCase);
         foreach (var rn in new[] { rgName, rgExtraName })
         {
@@ -99,7 +99,7 @@ public static partial class DirectRecipes
             if (rg == null || !db.Tables.TryGetValue(rg.Physical, out var t) || !t.Fields.ContainsKey("_PERIOD")) continue;
             var a = meta.AttrFields(rg.Uuid);
             var empCol = RefColAny(t, a, "Сотрудник");
-            var amtCol = RefColAny(t, a, "ВидРасчетаИзмерение", "ВидРасчета", "Начисление");
+            var kindCol = RefColAny(t, a, "ВидРасчетаИзмерение", "ВидРасчета", "Начисление");
             var sizeCol = NumColAny(t, a, "Размер");
             var stopCol = PlainCol(t, a, "ПрекращениеНачисления", "ПрекратитьНачисление");
             var useCol = PlainCol(t, a, "Используется");
@@ -118,19 +118,19 @@ public static partial class DirectRecipes
                 if (emp.Length != 32) continue;
                 // Without a calculation-kind column every record of an employee shares one key,
                 // and only the latest survives.
-                var key = emp + "|" + (amtCol != null ? Hex(r.GetRawBytes(amtCol)) : ""); // per-(сотрудник, вид расчёта)
+                var key = emp + "|" + (kindCol != null ? Hex(r.GetRawBytes(kindCol)) : ""); // per-(сотрудник, вид расчёта)
                 // A row older than the stored one is ignored; an equal period replaces it, so the
                 // last-read row wins ties.
-                if (topV.TryGetValue(key, out var cur) && cur.period > per) continue; // остаётся самая поздняя запись
+                if (latestByKey.TryGetValue(key, out var cur) && cur.period > per) continue; // остаётся самая поздняя запись
                 var stopped = stopCol != null && r.GetBool(stopCol) == true; // прекращение = нет
                 var use = useCol == null ? true : r.GetBool(useCol) != false; // Используется = да
                 // A stopped or unused latest record still occupies the key, masking older active
                 // records for the same pair.
-                topV[key] = (per, r.GetNumeric(sizeCol), !stopped && use);
+                latestByKey[key] = (per, r.GetNumeric(sizeCol), !stopped && use);
             }
         }
         var result = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
-        foreach (var kv in topV)
+        foreach (var kv in latestByKey)
         {
             var (key, v) = kv;
             if (!v.use || v.size == 0) continue;
