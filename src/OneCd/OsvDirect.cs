@@ -96,22 +96,22 @@ internal static class OsvDirect
             bool opening = p.Value < from;                          // до периода → входящее сальдо
             bool inPeriod = p.Value >= from && p.Value < toEx;      // в периоде → обороты
             if (!opening && !inPeriod) continue;
-            var dDt = Hex(r.GetRawBytes(pDtRef)); var cDt = Hex(r.GetRawBytes(pCtRef));
+            var dtRef = Hex(r.GetRawBytes(pDtRef)); var ctRef = Hex(r.GetRawBytes(pCtRef));
             var s = r.GetNumeric(sumF);
             // A side is posted only when its reference is 16 bytes (32 hex characters), not the
             // empty all-zero reference, and present in the chart of accounts; otherwise only the
             // other side of the entry is counted.
-            bool dOk = dDt.Length == 32 && dDt != zeroRref && acc.ContainsKey(dDt);
-            bool cOk = cDt.Length == 32 && cDt != zeroRref && acc.ContainsKey(cDt);
+            bool dOk = dtRef.Length == 32 && dtRef != zeroRref && acc.ContainsKey(dtRef);
+            bool cOk = ctRef.Length == 32 && ctRef != zeroRref && acc.ContainsKey(ctRef);
             if (opening)
             {
-                if (dOk) Add(dt, dDt, s);
-                if (cOk) Add(ct, cDt, s);
+                if (dOk) Add(dt, dtRef, s);
+                if (cOk) Add(ct, ctRef, s);
             }
             else
             {
-                if (dOk) Add(pdt, dDt, s);
-                if (cOk) Add(pct, cDt, s);
+                if (dOk) Add(pdt, dtRef, s);
+                if (cOk) Add(pct, ctRef, s);
             }
         }
 
@@ -129,7 +129,7 @@ internal static class OsvDirect
         {
             // Every key here came from an entry that passed acc.ContainsKey, so this lookup cannot
             // miss.
-            var (code, nm, bal, kind) = acc[k];
+            var (code, nm, offBal, kind) = acc[k];
             // Net opening balance is debit minus credit, e.g. debit 1500 and credit 400 give 1100
             // before Split assigns it to a side.
             decimal o = Get(dt, k) - Get(ct, k);
@@ -143,7 +143,7 @@ internal static class OsvDirect
             var (oDt, oCt) = Split(o, kind);
             var (cDt, cCt) = Split(c, kind);
             curLines.TryGetValue(code, out var cur);
-            out0.Add(new OsvRow(code, nm, (double)oDt, (double)oCt, (double)dbt, (double)cr, (double)cDt, (double)cCt, bal, cur));
+            out0.Add(new OsvRow(code, nm, (double)oDt, (double)oCt, (double)dbt, (double)cr, (double)cDt, (double)cCt, offBal, cur));
         }
         // Ordinal sort by account code text, so "10" comes before "2".
         return out0.OrderBy(r => r.code, StringComparer.Ordinal).ToList();
