@@ -36,23 +36,23 @@ internal static class SqlOsvDirect
             accTable = tables.FirstOrDefault(t => Regex.IsMatch(t, @"^_Acc\d+$", RegexOptions.IgnoreCase) && HasCols(con, t, "_IDRRef", "_Code"));
         if (accTable == null || rgTable == null)
             throw new InvalidDataException($"не найдены таблицы: план счетов={accTable ?? "—"}, регистр={rgTable ?? "—"}");
-        var agg = Columns(con, rgTable);
-        var acc = Columns(con, accTable);
-        var period   = Pick(agg, "_Period");
+        var rgCols = Columns(con, rgTable);
+        var accCols = Columns(con, accTable);
+        var period   = Pick(rgCols, "_Period");
         // Without an activity column every posting counts; with one, inactive postings are skipped
         // in the loop below.
-        var active   = agg.Keys.FirstOrDefault(k => k.Equals("_Active", StringComparison.OrdinalIgnoreCase));
-        var dtCol    = Pick(agg, "_AccountDtRRef");
-        var ctCol    = Pick(agg, "_AccountCtRRef");
+        var active   = rgCols.Keys.FirstOrDefault(k => k.Equals("_Active", StringComparison.OrdinalIgnoreCase));
+        var dtCol    = Pick(rgCols, "_AccountDtRRef");
+        var ctCol    = Pick(rgCols, "_AccountCtRRef");
         // Суммовой ресурс — НЕ по позиции! Берём строго _Sum, иначе
         // численный ресурс ПОСЛЕ ctCol. Парные поля Дт/Кт им не являются.
-        var sum      = ResolveSumResource(agg, ctCol);
-        var accCode  = Pick(acc, "_Code");
-        var accName  = Pick(acc, "_Description");
-        var offCol   = acc.Keys.FirstOrDefault(k => k.Equals("_OffBalance", StringComparison.OrdinalIgnoreCase));
+        var sumCol   = ResolveSumResource(rgCols, ctCol);
+        var accCode  = Pick(accCols, "_Code");
+        var accName  = Pick(accCols, "_Description");
+        var offCol   = accCols.Keys.FirstOrDefault(k => k.Equals("_OffBalance", StringComparison.OrdinalIgnoreCase));
         // With no kind column every account is treated as kind 0, so the balance always lands in
         // the debit column.
-        var kindCol  = acc.Keys.FirstOrDefault(k => k.Equals("_Kind", StringComparison.OrdinalIgnoreCase));   // 0 актив, 1 пассив, 2 активно-пассивный
+        var kindCol  = accCols.Keys.FirstOrDefault(k => k.Equals("_Kind", StringComparison.OrdinalIgnoreCase));   // 0 актив, 1 пассив, 2 активно-пассивный
 
         // --- план счетов: код/наименование/ЗБ/вид по ссылке ---
         var plan = new Dictionary<string, (string code, string name, bool off, int kind)>();
@@ -85,7 +85,7 @@ internal static class SqlOsvDirect
         var dtIn = new Dictionary<string, decimal>();
         var ctIn = new Dictionary<string, decimal>();
         var zeroHex = new string('0', 32);
-        var sel = new List<string> { period, dtCol, ctCol, sum };
+        var sel = new List<string> { period, dtCol, ctCol, sumCol };
         if (active != null) sel.Add(active);
         using (var cm = new SqlCommand("SELECT " + string.Join(",", sel.Select(Br)) + " FROM " + Br(rgTable), con))
         {
@@ -104,13 +104,13 @@ internal static class SqlOsvDirect
                 if (!isBefore && !inPeriod) continue;   // проводки после периода не нужны
                 var dtHex = HexOf(rd, dtCol);
                 var ctHex = HexOf(rd, ctCol);
-                var amt = NumOf(rd, sum);
+                var amt = NumOf(rd, sumCol);
                 // Нулевая ссылка-заглушка (проводка без счёта) и ссылки вне плана счетов не учитываются.
                 var hasD = dtHex.Length == 32 && dtHex != zeroHex && plan.ContainsKey(dtHex);
                 var hasC = ctHex.Length == 32 && ctHex != zeroHex && plan.ContainsKey(ctHex);
                 // One posting can add its amount to both a debit and a credit account.
-                if (hasD) Acu(isBefore ? dtBefore : dtIn, dtHex, amt);
-                if (hasC) Acu(isBefore ? ctBefore : ctIn, ctHex, amt);
+                if (hasD) Add(isBefore ? dtBefore : dtIn, dtHex, amt);
+                if (hasC) Add(isBefore ? ctBefore : ctIn, ctHex, amt);
             }
         }
         // Объединение ключей всех четырёх накопителей.
@@ -127,7 +127,7 @@ internal static class SqlOsvDirect
         }
         catch { curByAcc = new(); }
 
-        var fresh = new List<OsvRow>();
+        var rows = new List<OsvRow>();
         foreach (var pk in keys)
         {
             var (code, name, off, kind) = plan[pk];
@@ -137,18 +137,18 @@ internal static class SqlOsvDirect
             var net = Get(dtBefore, pk) - Get(ctBefore, pk);
             var rDt = Get(dtIn, pk);
             var rCt = Get(ctIn, pk);
-            var oDt = net + rDt - rCt;
+            var closeNet = net + rDt - rCt;
             // Accounts with all figures zero are left out of the result.
-            if (net == 0 && rDt == 0 && rCt == 0 && oDt == 0) continue;
+            if (net == 0 && rDt == 0 && rCt == 0 && closeNet == 0) continue;
             var (sdt, sct) = Split(net, kind);
-            var (odt, oct) = Split(oDt, kind);
+            var (odt, oct) = Split(closeNet, kind);
             // Currency lines are keyed by account code, not by reference; a missing code leaves
             // curs null.
             curByAcc.TryGetValue(code, out var curs);
-            fresh.Add(new OsvRow(code, name, (double)sdt, (double)sct, (double)rDt, (double)rCt, (double)odt, (double)oct, off, curs));
+            rows.Add(new OsvRow(code, name, (double)sdt, (double)sct, (double)rDt, (double)rCt, (double)odt, (double)oct, off, curs));
         }
         // Ordinal sort keeps codes in character order, independent of culture.
-        return fresh.OrderBy(r => r.code, StringComparer.Ordinal).ToList();
+        return rows.OrderBy(r => r.code, StringComparer.Ordinal).ToList();
     }
 
     /// <summary>Перевод нетто-сальдо в колонки дебет/кредит по виду счёта.</summary>
@@ -169,14 +169,14 @@ internal static class SqlOsvDirect
         // Иначе — числовой обязательный ресурс после кредитового счёта, не парный Дт/Кт;
         // при равенстве предпочитаем поле с двумя знаками после запятой.
         var ctOrdinal = cols.TryGetValue(ctField ?? "", out var ctCol) ? ctCol.Ordinal : 0;
-        bool Name(string name) =>
+        bool HasSidePair(string name) =>
             cols.Keys.Any(k => k.Equals(name + "DT", StringComparison.OrdinalIgnoreCase)
                 || k.Equals(name + "CT", StringComparison.OrdinalIgnoreCase));
         // Columns ending in DT/CT, or having a DT/CT pair, are per-side fields and not the amount.
         bool HasSplitSideField(Col c) =>
             c.Name.EndsWith("DT", StringComparison.OrdinalIgnoreCase)
             || c.Name.EndsWith("CT", StringComparison.OrdinalIgnoreCase)
-            || Name(c.Name);
+            || HasSidePair(c.Name);
         var candidates = cols.Values
             .Where(c => IsNumeric(c.DataType) && c.Ordinal > ctOrdinal
                 && !HasSplitSideField(c) && !c.Nullable)
@@ -275,7 +275,7 @@ internal static class SqlOsvDirect
     /// <summary>
     /// A missing key starts at 0, so the first add simply stores v.
     /// </summary>
-    internal static void Acu(Dictionary<string, decimal> d, string k, decimal v) { d.TryGetValue(k, out var c); d[k] = c + v; }
+    internal static void Add(Dictionary<string, decimal> d, string k, decimal v) { d.TryGetValue(k, out var c); d[k] = c + v; }
 
     private static bool IsNumeric(string dt) => dt is "numeric" or "decimal" or "int" or "bigint" or "smallint" or "tinyint" or "money" or "smallmoney" or "float" or "real";
 }
