@@ -182,7 +182,7 @@ public static partial class DirectRecipes
         if (all.Count > 0)
         {
             var g = env.GlobalRepr();
-            Dictionary<string, (string name, string unit)> cpById;
+            Dictionary<string, (string name, string inn)> cpById;
             // Failure to load the counterparty lookup must not abort the report; customers then
             // resolve only through the global representation map.
             try { cpById = env.Cp().CpById; } catch { cpById = []; }
@@ -190,7 +190,7 @@ public static partial class DirectRecipes
             foreach (var (key, codes, tuHex, nomHex, qty, regMeasured) in all)
             {
                 var h = docs[key.doc];
-                var (custName, custId) = ResolveCustomer(h.cust, g, cpById);
+                var (custName, custInn) = ResolveCustomer(h.cust, g, cpById);
                 string nom = qtyByLine.TryGetValue(key, out var qq) ? qq.nom : "";
                 decimal q = qtyByLine.TryGetValue(key, out var qq2) ? qq2.qty : 0m;
                 // Only register lines may borrow item and quantity from the register; values from
@@ -203,7 +203,7 @@ public static partial class DirectRecipes
                 }
                 lines.Add(new KizLineItem(
                     docGuid: RefToGuid(key.doc), docNum: h.num, docDate: h.date,
-                    posted: h.posted, cpName: custName, cpInn: custId,
+                    posted: h.posted, cpName: custName, cpInn: custInn,
                     lineNo: key.line, itemName: RefRepr(g, db, nom),
                     qty: (double)q, kizCount: codes.Count,
                     packType: RefRepr(g, db, tuHex),
@@ -247,8 +247,8 @@ public static partial class DirectRecipes
 
     /// <summary>Покупатель: наименование и ИНН из справочника контрагентов, иначе — представление без ИНН.</summary>
     private static (string name, string inn) ResolveCustomer(string hex, Dictionary<string, string> g,
-        Dictionary<string, (string name, string unit)> cpById)
-        => cpById.TryGetValue(hex, out var c) ? (c.name.Trim(), c.unit) : (hex.Length == 32 && g.TryGetValue(hex, out var v) ? v : "", "");
+        Dictionary<string, (string name, string inn)> cpById)
+        => cpById.TryGetValue(hex, out var c) ? (c.name.Trim(), c.inn) : (hex.Length == 32 && g.TryGetValue(hex, out var v) ? v : "", "");
 
     // ---------------------- карточка сотрудников --------------------------
 
