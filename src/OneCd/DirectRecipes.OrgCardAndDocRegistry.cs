@@ -50,12 +50,12 @@ public static partial class DirectRecipes
                 // If the text-field reader yields nothing, the plain string value is tried before
                 // falling back to the short description.
                 if (string.IsNullOrWhiteSpace(name) && nameCol != null) name = (row.GetString(nameCol) ?? "").Trim();
-                var short_ = (row.GetString("_DESCRIPTION") ?? "").Trim();
-                if (string.IsNullOrWhiteSpace(name)) name = short_;
+                var shortName = (row.GetString("_DESCRIPTION") ?? "").Trim();
+                if (string.IsNullOrWhiteSpace(name)) name = shortName;
                 var regDate = regDateCol != null ? row.GetDateTime(regDateCol) : null;
                 orgs[hex] = new OrgCardRow(
                     (row.GetString("_CODE") ?? "").Trim(),
-                    short_,
+                    shortName,
                     name,
                     innCol != null ? (row.GetString(innCol) ?? "").Trim() : "",
                     vatCol != null ? (row.GetString(vatCol) ?? "").Trim() : "",
@@ -207,7 +207,7 @@ public static partial class DirectRecipes
             // Only documents with _POSTED get a date column. Catalogs always report null for
             // overdue and future counts.
             var dtName = drilldown && hasPosted ? table.Fields.Keys.FirstOrDefault(k => k.Equals("_DATE_TIME", StringComparison.OrdinalIgnoreCase)) : null;
-            int marked = 0, unposted = 0, overdue = 0, fromdb = 0;
+            int marked = 0, unposted = 0, overdue = 0, postedFuture = 0;
             foreach (var row in table.Rows())
             {
                 if (row.IsEmpty) continue;
@@ -222,16 +222,16 @@ public static partial class DirectRecipes
                     if (dtName != null && row.GetDateTime(dtName) is { } dt)
                     {
                         if (!isPosted && closedBefore is { } cb && dt < cb) overdue++;
-                        if (isPosted && futureFrom is { } ff && dt >= ff) fromdb++;
+                        if (isPosted && futureFrom is { } ff && dt >= ff) postedFuture++;
                     }
                 }
             }
             // A table with only overdue rows is already counted as unposted. A table whose only
             // nonzero count is overdue cannot occur.
-            if (marked == 0 && unposted == 0 && fromdb == 0) continue;
+            if (marked == 0 && unposted == 0 && postedFuture == 0) continue;
             var objName = meta.ByPhysical(name)?.Name ?? name;
             res.Add(new MarkScanItem(isRef ? "Reference" : "Document", objName, name, marked, unposted,
-                dtName == null ? null : overdue, dtName == null ? null : fromdb));
+                dtName == null ? null : overdue, dtName == null ? null : postedFuture));
         }
         // Tables with the most marked and unposted rows together come first.
         return res.OrderByDescending(x => x.marked + x.unposted).ToList();
