@@ -26,10 +26,10 @@ public static partial class DirectRecipes
         var cpId = ResolveCpId(cp, cpKey);  // GUID or ИНН -> counterparty GUID
         if (cpId.Length != 32) throw new ArgumentException("контрагент «" + cpKey + "» не найден (GUID или ИНН)");
         // Without prefixes the settlement accounts (SettlePrefixes) are scanned.
-        var accById = core.AccById.Where(kv => IsMoney(kv.Value.Code, prefixes ?? SettlePrefixes))
+        var settleAccs = core.AccById.Where(kv => IsMoney(kv.Value.Code, prefixes ?? SettlePrefixes))
             .ToDictionary(kv => kv.Key, kv => kv.Value.Code);
 
-        var sums = new Dictionary<string, (int exId, decimal opening, decimal bv, decimal bk)>();
+        var sums = new Dictionary<string, (int exId, decimal opening, decimal turnDt, decimal turnCt)>();
         foreach (var row in core.Reg.Rows())
         {
             if (row.IsEmpty || row.GetBool("_ACTIVE") == false) continue;
@@ -38,7 +38,7 @@ public static partial class DirectRecipes
             string rRef = Hex(row.GetRawBytes("_RECORDERRREF"));
             int ln = (int)row.GetNumeric("_LINENO");
             string drId = Hex(row.GetRawBytes("_ACCOUNTDTRREF")), crId = Hex(row.GetRawBytes("_ACCOUNTCTRREF"));
-            bool mD = accById.ContainsKey(drId), mC = accById.ContainsKey(crId);
+            bool mD = settleAccs.ContainsKey(drId), mC = settleAccs.ContainsKey(crId);
             if (!mD && !mC) continue;
             ed.TryGetValue(rRef + "|" + ln + "|0", out var dsD);
             ed.TryGetValue(rRef + "|" + ln + "|1", out var dsC);
@@ -60,25 +60,25 @@ public static partial class DirectRecipes
             bool before = period < from;
             // Credit turnover is subtracted from the opening balance, so opening = debit − credit
             // before `from`. For example, 100 debit and 30 credit earlier give an opening of 70.
-            if (isD) { if (before) acc.opening += sum; else acc.bv += sum; }
-            else if (before) acc.opening -= sum; else acc.bk += sum;
+            if (isD) { if (before) acc.opening += sum; else acc.turnDt += sum; }
+            else if (before) acc.opening -= sum; else acc.turnCt += sum;
             sums[key] = acc;
         }
-        var list0 = new List<ContractBalItem>();
-        foreach (var (cpIdHex, v) in sums)
+        var list = new List<ContractBalItem>();
+        foreach (var (contractHex, v) in sums)
         {
             // For example, an opening of 70, debit 50 and credit 20 give a closing balance of 100.
-            decimal closing = v.opening + v.bv - v.bk;
+            decimal closing = v.opening + v.turnDt - v.turnCt;
             // A key can exist with every sum at zero, for instance after zero-sum postings. Such
             // rows are skipped.
-            if (v.opening == 0 && v.bv == 0 && v.bk == 0 && closing == 0) continue; // skip id-only rows
-            string nm = cpIdHex.Length == 32 ? repr.Get(v.exId, cpIdHex).text : "";
-            list0.Add(new ContractBalItem(cpIdHex.Length == 32 ? RefToGuid(cpIdHex) : "",
-                nm, (double)v.opening, (double)v.bv, (double)v.bk, (double)closing));
+            if (v.opening == 0 && v.turnDt == 0 && v.turnCt == 0 && closing == 0) continue; // skip id-only rows
+            string nm = contractHex.Length == 32 ? repr.Get(v.exId, contractHex).text : "";
+            list.Add(new ContractBalItem(contractHex.Length == 32 ? RefToGuid(contractHex) : "",
+                nm, (double)v.opening, (double)v.turnDt, (double)v.turnCt, (double)closing));
         }
         // Contracts are ordered by the size of the closing balance, so large negative balances
         // rank as high as positive ones.
-        return list0.OrderByDescending(x => Math.Abs(x.closing)).ToList();
+        return list.OrderByDescending(x => Math.Abs(x.closing)).ToList();
     }
 
     // Contracts catalog: number, date, deletion mark and owner.
@@ -89,9 +89,9 @@ public static partial class DirectRecipes
         ConfigMeta meta = env.Meta();
         var ctObj = meta.FindObject("Reference", "ДоговорыКонтрагентов")
                     ?? meta.Catalogs.FirstOrDefault(x => x.Name.Equals("ДоговорыКонтрагентов", StringComparison.OrdinalIgnoreCase));
-        var list0 = new List<ContractReqItem>();
+        var list = new List<ContractReqItem>();
         // If the catalog or its table is absent, an empty list is returned instead of an error.
-        if (ctObj == null || !env.Db.Tables.TryGetValue(ctObj.Physical, out var ct)) return list0;
+        if (ctObj == null || !env.Db.Tables.TryGetValue(ctObj.Physical, out var ct)) return list;
         var attrFields = meta.AttrFields(ctObj.Uuid);
         // The column is used only when it is both in the metadata and physically present.
         // Otherwise the number stays empty for every row.
@@ -119,9 +119,9 @@ public static partial class DirectRecipes
                 // An owner missing from the global representation map leaves the owner empty.
                 if (ownHex.Length == 32 && repr!.TryGetValue(ownHex, out var ownRepr)) own = ownRepr;
             }
-            list0.Add(new ContractReqItem(refHex.Length == 32 ? RefToGuid(refHex) : "", name, num, date, marked, own));
+            list.Add(new ContractReqItem(refHex.Length == 32 ? RefToGuid(refHex) : "", name, num, date, marked, own));
         }
-        return list0;
+        return list;
     }
 
     // Documents with settlement postings in the period whose contract subconto is empty
@@ -138,8 +138,8 @@ public static partial class DirectRecipes
         var docs = env.Docs();
 
         DateTime endDay = to.Date.AddDays(1);
-        var cpIdSet = core.AccById.Where(kv => IsMoney(kv.Value.Code, ReconSettlePrefixes)).ToDictionary(kv => kv.Key, kv => kv.Value.Code);
-        var agg = new Dictionary<string, (DateTime date, string docKey, string docName, string counterpartyKey, decimal sum)>();
+        var settleAccs = core.AccById.Where(kv => IsMoney(kv.Value.Code, ReconSettlePrefixes)).ToDictionary(kv => kv.Key, kv => kv.Value.Code);
+        var agg = new Dictionary<string, (DateTime date, string docType, string docNum, string cpName, decimal sum)>();
         foreach (var row in core.Reg.Rows())
         {
             if (row.IsEmpty || row.GetBool("_ACTIVE") == false) continue;
@@ -150,7 +150,7 @@ public static partial class DirectRecipes
             string rRef = Hex(row.GetRawBytes("_RECORDERRREF"));
             int ln = (int)row.GetNumeric("_LINENO");
             string drId = Hex(row.GetRawBytes("_ACCOUNTDTRREF")), crId = Hex(row.GetRawBytes("_ACCOUNTCTRREF"));
-            bool mD = cpIdSet.ContainsKey(drId), mC = cpIdSet.ContainsKey(crId);
+            bool mD = settleAccs.ContainsKey(drId), mC = settleAccs.ContainsKey(crId);
             if (!mD && !mC) continue;
             ed.TryGetValue(rRef + "|" + ln + "|0", out var dsD);
             ed.TryGetValue(rRef + "|" + ln + "|1", out var dsC);
@@ -159,7 +159,7 @@ public static partial class DirectRecipes
                 // Only a side whose account has an ext-dim at position 2 can have its contract
                 // checked. Accounts without that dimension are skipped, so they never show up as
                 // missing a contract.
-                if (!cpIdSet.ContainsKey(accKey) || !ext.TryGetValue(accKey, out var ats) || !ats.ContainsKey(2)) continue;
+                if (!settleAccs.ContainsKey(accKey) || !ext.TryGetValue(accKey, out var ats) || !ats.ContainsKey(2)) continue;
                 // The counterparty must resolve to a known catalog entry. Otherwise the posting is
                 // not listed.
                 if (ExtBody(ext, accKey, 1, ds) is not { } cpxv || !cp.CpById.ContainsKey(cpxv.refHex)) continue; // no контрагента
@@ -178,7 +178,7 @@ public static partial class DirectRecipes
                 break;
             }
         }
-        return agg.Values.Select(a => new NoContractDocItem(a.date.ToString("yyyy-MM-dd"), a.docKey, a.docName, a.counterpartyKey, (double)a.sum))
+        return agg.Values.Select(a => new NoContractDocItem(a.date.ToString("yyyy-MM-dd"), a.docType, a.docNum, a.cpName, (double)a.sum))
             .OrderByDescending(x => Math.Abs(x.sum)).ToList();
     }
 
