@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using System.Data;
-using Microsoft.Data.SqlClient;
-
 namespace Tunnel.OneCd;
 
 public static partial class DirectRecipes

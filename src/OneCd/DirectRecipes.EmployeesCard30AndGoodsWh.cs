@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Linq;
-using System.Text.Json;
 
 namespace Tunnel.OneCd;
 

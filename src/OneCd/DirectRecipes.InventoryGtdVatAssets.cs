@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
-using Tunnel;
-using System.Runtime.CompilerServices;
 using Cl = (int, string);
 
 namespace Tunnel.OneCd

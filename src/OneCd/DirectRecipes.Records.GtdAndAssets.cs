@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace Tunnel.OneCd
 {
     public static partial class DirectRecipes

@@ -1,13 +1,7 @@
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using Newtonsoft.Json.Linq;
-using Microsoft.Web.WebView2.Core;
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using System.Net.Http;
-using System.Text.Json;
-using System.Windows.Forms;
 
 namespace Tunnel.OneCd;
 
