@@ -270,18 +270,18 @@ public static partial class DirectRecipes
         var res = new Dictionary<string, List<CpCurLine>>();
         foreach (var key in all)
         {
-            // Keys have the form "account|currency-reference". Anything without a separator is
+            // Keys have the form "counterparty|currency-reference". Anything without a separator is
             // ignored.
             int i = key.IndexOf('|'); if (i < 0) continue;
-            string acc = key[..i], sub = key[(i + 1)..];
-            if (sub.Length != 32 || !curNames.TryGetValue(sub, out var nm) || string.IsNullOrEmpty(nm)) continue;
+            string cpId = key[..i], curRef = key[(i + 1)..];
+            if (curRef.Length != 32 || !curNames.TryGetValue(curRef, out var nm) || string.IsNullOrEmpty(nm)) continue;
             // Lines in the local currency (sum/so'm/UZS) are excluded. Only foreign-currency lines
             // are kept.
             if (Regex.IsMatch(nm, @"сум|so'?m|uzs", RegexOptions.IgnoreCase)) continue;
             openFx.TryGetValue(key, out var o); tDtFx.TryGetValue(key, out var dt); tCtFx.TryGetValue(key, out var ct);
             decimal b = o + dt - ct;
             if (o == 0 && dt == 0 && ct == 0 && b == 0) continue;
-            if (!res.TryGetValue(acc, out var l)) { l = new(); res[acc] = l; }
+            if (!res.TryGetValue(cpId, out var l)) { l = new(); res[cpId] = l; }
             l.Add(new CpCurLine(nm, (double)o, (double)dt, (double)ct, (double)b));
         }
         // Currencies within each account are listed in ordinal order by name.
