@@ -22,7 +22,7 @@ public sealed class ConfigMeta
     private Dictionary<string, List<byte[]>>? _bytesByUuid;
     // UUID объекта → сегменты BINARYDATA в порядке возрастания номера
     // (0,1,2… для больших файлов).
-    private readonly Dictionary<string, List<(uint Size, uint Block)>> _ptrByUuid =
+    private readonly Dictionary<string, List<(uint Chunk, uint Length)>> _ptrByUuid =
         new(StringComparer.OrdinalIgnoreCase);
     // UUID реквизита/поля → его номер Fld<n> (из таб. DBNAMES).
     private readonly Dictionary<string, int> _fldNumByUuid = new(StringComparer.OrdinalIgnoreCase);
@@ -270,12 +270,12 @@ public sealed class ConfigMeta
             // A single segment is read directly; several are streamed together in ascending
             // fragment order.
             if (segs.Count == 1)
-                bytes = new Blob(_db!, segs[0].Block, _blobOff, (int)segs[0].Size).Value();
+                bytes = new Blob(_db!, segs[0].Length, _blobOff, (int)segs[0].Chunk).Value();
             else
             {
                 using var ms = new MemoryStream();
-                foreach (var (size, block) in segs)
-                    ms.Write(new Blob(_db!, block, _blobOff, (int)size).Value());
+                foreach (var (chunk, length) in segs)
+                    ms.Write(new Blob(_db!, length, _blobOff, (int)chunk).Value());
                 bytes = ms.ToArray();
             }
             return DecodeText(Inflate(bytes));
@@ -409,8 +409,8 @@ public sealed class ConfigMeta
             var cfg = (Table)table;
             meta._db = reader;
             meta._blobOff = cfg.BlobOffset;
-            Dictionary<string, (uint Size, uint Block)> whole = new(StringComparer.OrdinalIgnoreCase);
-            Dictionary<string, SortedDictionary<int, (uint Size, uint Block)>> parts =
+            Dictionary<string, (uint Chunk, uint Length)> whole = new(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, SortedDictionary<int, (uint Chunk, uint Length)>> parts =
                 new(StringComparer.OrdinalIgnoreCase);
             foreach (var row in cfg.Rows())
             {
@@ -425,7 +425,7 @@ public sealed class ConfigMeta
                 else
                 {
                     if (!parts.TryGetValue(uuid, out var sorted))
-                        parts[uuid] = sorted = new SortedDictionary<int, (uint Size, uint Block)>();
+                        parts[uuid] = sorted = new SortedDictionary<int, (uint Chunk, uint Length)>();
                     // A sorted dictionary keeps fragments in ascending number order for
                     // concatenation; a repeated fragment number overwrites the earlier one.
                     sorted[frag] = ptr;
@@ -435,7 +435,7 @@ public sealed class ConfigMeta
             {
                 // A whole file takes precedence over fragments of the same UUID.
                 if (whole.TryGetValue(uuid, out var ptr))
-                    meta._ptrByUuid[uuid] = new List<(uint Size, uint Block)> { ptr };
+                    meta._ptrByUuid[uuid] = new List<(uint Chunk, uint Length)> { ptr };
                 else if (parts.TryGetValue(uuid, out var sorted))
                     meta._ptrByUuid[uuid] = sorted.Values.ToList();
             }
