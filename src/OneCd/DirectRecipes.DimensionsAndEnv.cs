@@ -538,7 +538,7 @@ public static partial class DirectRecipes
         var sumF = ResolveSumResource(reg, ctF);
         var hasKind = chart.Fields.ContainsKey("_KIND");
         var offF = chart.Fields.ContainsKey("_OFFBALANCE") ? "_OFFBALANCE" : null;
-        var accById = new Dictionary<string, (string c, string n, bool off, int kind)>();
+        var accById = new Dictionary<string, (string Code, string Name, bool OffBalance, int OrderType)>();
         foreach (var r in chart.Rows())
         {
             if (r.IsEmpty) continue;
