@@ -29,25 +29,24 @@ public static partial class DirectRecipes
 		// stamped exactly at midnight of the next day is excluded, one at 23:59:59 of the given
 		// day is in.
 		var end = on.Date.AddDays(1);
-		var AccById = core.AccById; var PeriodF = core.PeriodF; var SumF = core.SumF;
 		var dBal = new Dictionary<(string, string), decimal>();
 		var dSum = new Dictionary<(string, string), decimal>();
 		foreach (var r in reg.Rows())
 		{
 			if (r.IsEmpty || r.GetBool("_ACTIVE") == false) continue;
-			var per = r.GetDateTime(PeriodF);
+			var per = r.GetDateTime(core.PeriodF);
 			if (per == null || per >= end) continue;
-			var sm = r.GetNumeric(SumF);
+			var sm = r.GetNumeric(core.SumF);
 			var vt = r.GetNumeric(vcol); var vt2 = r.GetNumeric(vcol2);
 			var dtr = Hex(r.GetRawBytes("_ACCOUNTDTRREF"));
 			var ctr = Hex(r.GetRawBytes("_ACCOUNTCTRREF"));
 			var curRefDt = curDtF != null ? Hex(r.GetRawBytes(curDtF)) : "";
 			var curRefCt = curCtF != null ? Hex(r.GetRawBytes(curCtF)) : "";
-			if (AccById.ContainsKey(dtr)) { Acc(dBal, (dtr, curRefDt), vt); Acc(dSum, (dtr, curRefDt), sm); }
+			if (core.AccById.ContainsKey(dtr)) { Acc(dBal, (dtr, curRefDt), vt); Acc(dSum, (dtr, curRefDt), sm); }
 			// The credit leg subtracts the credit-side currency amount and the ruble sum, so one
 			// figure per account and currency is debit minus credit; a posting with both legs on
 			// known accounts adds to two keys.
-			if (AccById.ContainsKey(ctr)) { Acc(dBal, (ctr, curRefCt), -vt2); Acc(dSum, (ctr, curRefCt), -sm); }
+			if (core.AccById.ContainsKey(ctr)) { Acc(dBal, (ctr, curRefCt), -vt2); Acc(dSum, (ctr, curRefCt), -sm); }
 		}
 		// Keys come from both dictionaries, so a combination with a ruble balance but no currency
 		// amount still reaches the filter below.
@@ -66,7 +65,7 @@ public static partial class DirectRecipes
 			// A line survives if either the currency balance or the ruble balance is nonzero, e.g.
 			// 0 USD with 15.40 in rubles left from rounding is still reported.
 			if (bal == 0m && rub == 0m) continue;
-			var a = AccById[acc];
+			var a = core.AccById[acc];
 			items.Add(new FxBalItem(a.Code, a.Name, curName, (double)bal, (double)rub));
 		}
 		return items.OrderBy(r => r.account, StringComparer.Ordinal).ThenBy(r => r.currency, StringComparer.Ordinal).ToList();
@@ -92,7 +91,6 @@ public static partial class DirectRecipes
 		// Here end is exclusive midnight after "to", so every moment of the last day is included;
 		// rows before "from" feed only the opening balance.
 		var end = to.Date.AddDays(1);
-		var AccById = core.AccById;
 		var ibV = new Dictionary<(string, string), decimal>();
 		var turDt = new Dictionary<(string, string), decimal>();
 		var turCt = new Dictionary<(string, string), decimal>();
@@ -109,7 +107,7 @@ public static partial class DirectRecipes
 			if (vt == 0 && vt2 == 0) continue;
 			var dtr = Hex(r.GetRawBytes("_ACCOUNTDTRREF")); var ctr = Hex(r.GetRawBytes("_ACCOUNTCTRREF"));
 			var curRefDt = Hex(r.GetRawBytes(curDtF)); var curRefCt = Hex(r.GetRawBytes(curCtF));
-			bool hD = AccById.ContainsKey(dtr), hC = AccById.ContainsKey(ctr);
+			bool hD = core.AccById.ContainsKey(dtr), hC = core.AccById.ContainsKey(ctr);
 			if (before)
 			{
 				if (hD) Acc(ibV, (dtr, curRefDt), vt);
@@ -140,7 +138,7 @@ public static partial class DirectRecipes
 			turCt.TryGetValue((acc, cur), out var tc);
 			var oB = ib + td - tc;
 			if (ib == 0 && td == 0 && tc == 0 && oB == 0) continue;
-			var a = AccById[acc];
+			var a = core.AccById[acc];
 			var ca = a.Code;
 			if (!outp.TryGetValue(ca, out var list)) { list = new List<OsvCurLine>(); outp[ca] = list; }
 			// Signed balances are split into debit and credit columns: a negative opening of -25
@@ -166,7 +164,6 @@ public static partial class DirectRecipes
 		var db = env.Db;
 		var core = env.Core;
 		env.Cp();
-		var AccById = core.AccById; var PeriodF = core.PeriodF; var SumF = core.SumF;
 		var ed = BuildEdRich(db, core);
 		var extMap = env.ExtDim();
 		var repr = new RefRepr(db, env.Meta());
@@ -174,12 +171,12 @@ public static partial class DirectRecipes
 		var end = to.Date.AddDays(1);
 		// Maps account reference to account code for settlement accounts only, selected by ordinal
 		// code prefix.
-		var settleAccCodes = AccById.Where(kv => SettleDocPrefixes.Any(pf => kv.Value.Code.StartsWith(pf, StringComparison.Ordinal))).ToDictionary(kv => kv.Key, kv => kv.Value.Code);
+		var settleAccCodes = core.AccById.Where(kv => SettleDocPrefixes.Any(pf => kv.Value.Code.StartsWith(pf, StringComparison.Ordinal))).ToDictionary(kv => kv.Key, kv => kv.Value.Code);
 		var agg = new Dictionary<(string, string), (DateTime d, string num, string label, string cpInn, string cpName, string acc, decimal sum, string side)>();
 		foreach (var r in core.Reg.Rows())
 		{
 			if (r.IsEmpty || r.GetBool("_ACTIVE") == false) continue;
-			var per = r.GetDateTime(PeriodF); if (per == null || per < from || per >= end) continue;
+			var per = r.GetDateTime(core.PeriodF); if (per == null || per < from || per >= end) continue;
 			var dtr = Hex(r.GetRawBytes("_ACCOUNTDTRREF")); var ctr = Hex(r.GetRawBytes("_ACCOUNTCTRREF"));
 			bool hD = settleAccCodes.ContainsKey(dtr), hC = settleAccCodes.ContainsKey(ctr);
 			// Only rows with exactly one leg on a settlement account count; a posting between two
@@ -187,7 +184,7 @@ public static partial class DirectRecipes
 			if (!(hD || hC) || (hD && hC)) continue;
 			bool isD = hD; var acc = isD ? dtr : ctr; var accCode = settleAccCodes[acc];
 			var rrRef = Hex(r.GetRawBytes("_RECORDERRREF")); int ln = (int)r.GetNumeric("_LINENO");
-			var sum = r.GetNumeric(SumF);
+			var sum = r.GetNumeric(core.SumF);
 			var key = (rrRef, accCode);
 			// The analytics key is recorder, line number and side, "0" for debit and "1" for
 			// credit, matching what the register stores per leg.
@@ -274,22 +271,21 @@ public static partial class DirectRecipes
 	public static List<CrossItem> CrossTable(string oneCdPath, DateTime from, DateTime to)
 	{
 		var core = GetEnv(oneCdPath).Core;
-		var AccById = core.AccById; var PeriodF = core.PeriodF; var SumF = core.SumF;
 		var end = to.Date.AddDays(1);
 		var zeroID = new string('0', 32);
 		var agg = new Dictionary<string, decimal>();
 		foreach (var r in core.Reg.Rows())
 		{
 			if (r.IsEmpty || r.GetBool("_ACTIVE") == false) continue;
-			var per = r.GetDateTime(PeriodF);
+			var per = r.GetDateTime(core.PeriodF);
 			if (per == null || per < from || per >= end) continue;
 			var dr = Hex(r.GetRawBytes("_ACCOUNTDTRREF")); var cr = Hex(r.GetRawBytes("_ACCOUNTCTRREF"));
 			// A leg counts only when it is a full 32-character reference, not all zeros, and a
 			// known account; a posting missing either leg is left out of the table.
-			bool hD = dr.Length == 32 && dr != zeroID && AccById.ContainsKey(dr);
-			bool hC = cr.Length == 32 && cr != zeroID && AccById.ContainsKey(cr);
+			bool hD = dr.Length == 32 && dr != zeroID && core.AccById.ContainsKey(dr);
+			bool hC = cr.Length == 32 && cr != zeroID && core.AccById.ContainsKey(cr);
 			if (!hD || !hC) continue;
-			var sm = r.GetNumeric(SumF);
+			var sm = r.GetNumeric(core.SumF);
 			if (sm == 0) continue;
 			// The key is two 32-character hex strings joined by "|", split again below at the
 			// first separator.
@@ -301,7 +297,7 @@ public static partial class DirectRecipes
 		foreach (var kv in agg)
 		{
 			int sep = kv.Key.IndexOf('|');
-			var dAcc = AccById[kv.Key[..sep]]; var cAcc = AccById[kv.Key[(sep + 1)..]];
+			var dAcc = core.AccById[kv.Key[..sep]]; var cAcc = core.AccById[kv.Key[(sep + 1)..]];
 			items.Add(new CrossItem(dAcc.Code, cAcc.Code, dAcc.Name, cAcc.Name, (double)kv.Value));
 		}
 		return items.OrderBy(r => r.dr, StringComparer.Ordinal).ThenBy(r => r.cr, StringComparer.Ordinal).ToList();
